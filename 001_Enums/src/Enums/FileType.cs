@@ -1,0 +1,9 @@
+namespace SellaNex
+{
+    public enum FileType
+    {
+        PDF,
+        XLS
+    }
+
+}

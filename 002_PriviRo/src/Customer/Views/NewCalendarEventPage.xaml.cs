@@ -1,0 +1,49 @@
+using Microsoft.AppCenter.Crashes;
+using System;
+using System.Threading.Tasks;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+
+namespace PriviRo.Views
+{
+    public partial class NewCalendarEventPage : ContentPage
+    {
+        async Task SaveCalendarAsync()
+        {
+
+            if (SelectedSystem == null)
+            {
+                await DisplayAlert(Extensions.LocalizationWorker._("Error", trimString: false, toLower: false, toUpper: false, trimBlanks: false), Extensions.LocalizationWorker._("PickASystem", trimString: false, toLower: false, toUpper: false, trimBlanks: false), Extensions.LocalizationWorker._("Ok", trimString: false, toLower: false, toUpper: false, trimBlanks: false));
+                return;
+            }
+
+            if (ViewModel.Title.Length < 3 || ViewModel.Description.Length < 3)
+            {
+                await DisplayAlert(Extensions.LocalizationWorker._("Error", trimString: false, toLower: false, toUpper: false, trimBlanks: false), Extensions.LocalizationWorker._("TitleDescriptionTooShort", trimString: false, toLower: false, toUpper: false, trimBlanks: false), Extensions.LocalizationWorker._("Ok", trimString: false, toLower: false, toUpper: false, trimBlanks: false));
+                return;
+            }
+
+            if (!await DisplayAlert(Extensions.LocalizationWorker._("Confirm", trimString: false, toLower: false, toUpper: false, trimBlanks: false), ViewModel.IsNew ? Extensions.LocalizationWorker._("AskAddEvent", trimString: false, toLower: false, toUpper: false, trimBlanks: false) : Extensions.LocalizationWorker._("AskEditEvent", trimString: false, toLower: false, toUpper: false, trimBlanks: false), Extensions.LocalizationWorker._("Yes", trimString: false, toLower: false, toUpper: false, trimBlanks: false), Extensions.LocalizationWorker._("No", trimString: false, toLower: false, toUpper: false, trimBlanks: false)))
+                return;
+
+
+            ViewModel.SystemId = SelectedSystem.Id;
+            ViewModel.System = SelectedSystem;
+            ViewModel.SystemCustomer = SelectedCustomer;
+
+            if (ViewModel.AllDay)
+            {
+                ViewModel.StartTime = new TimeSpan(0, 0, 0);
+                ViewModel.StartDate = ViewModel.StartDate.Date;
+                ViewModel.EndTime = new TimeSpan(23, 59, 59);
+                ViewModel.EndDate = ViewModel.StartDate.Date;
+            }
+
+            MessagingCenter.Send<NewCalendarEventPage, ViewModels.EventModel>(this, App.MSG_CHANGED_EVENTMODEL, ViewModel);
+
+            await Navigation.PopModalAsync();
+
+            
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+using PriviRo.Extensions;
+using PriviRo.Types;
+using PriviRo.Extras;
+
+namespace PriviRo.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class ActiveEventsPage : ContentPage
+    {
+        public ActiveEventsPage()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,194 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Input;
+using Newtonsoft.Json;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+using PriviRo.Helpers;
+using PriviRo.ViewModels;
+using PriviRo.ViewModels.Foundation;
+using PriviRo.ViewModels.Lists;
+
+namespace PriviRo.Views
+{
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+	public partial class CustomerDetailPage : ContentPage
+	{
+		public CustomersLVM ViewModel
+		{
+			get { return BindingContext as CustomersLVM; }
+			set { BindingContext = value; }
+		}
+
+		public ICommand UnbindCommand { get; private set; }
+		public ICommand SystemSelectedCommand { get; private set; }
+		public ICommand PhoneCallCommand { get; private set; }
+		public ICommand MobileCallCommand { get; private set; }
+		public ICommand SendEmailCommand { get; private set; }
+
+		public CustomerDetailPage(CustomersLVM vm)
+		{
+			UnbindCommand = new AsyncCommand<FireSystemVM>(async sys =>
+			{
+				if (await DisplayAlert(Extensions.LocalizationWorker._("Info"), Extensions.LocalizationWorker._("AskUnbindingSystem") + " " + $"{sys.Name} " + Extensions.LocalizationWorker._("FromThisCustomer"), Extensions.LocalizationWorker._("Yes"), Extensions.LocalizationWorker._("No")))
+				{
+					await ((AsyncCommand)sys.UnbindCommand).ExecuteAsync();
+				}
+			}, null, null, false);
+
+			SystemSelectedCommand = new AsyncCommand<FireSystemVM>(async (system) =>
+			{
+				SystemsPage.FavoriteSystemId = system.Id.ToString();
+				cvItems.ItemsSource = new List<dynamic>();
+
+				await Navigation.PopToRootAsync();
+
+				await Shell.Current.GoToAsync($"//{App.SYSTEMS_ROUTE}");
+
+				await SystemsPage.SpaghettiCode_Instance.HACK_ToRootPage();
+			}, null, null, false);
+
+			PhoneCallCommand = new Command(() =>
+			{
+				PhoneDialer.Open(ViewModel.ActiveElement.Phone);
+			});
+
+			MobileCallCommand = new Command(() =>
+			{
+				PhoneDialer.Open(ViewModel.ActiveElement.Mobile);
+			});
+
+			SendEmailCommand = new AsyncCommand(async () =>
+			{
+				try
+				{
+					await Email.ComposeAsync("", "", new string[] { ViewModel.ActiveElement.Email });
+				}
+				catch (FeatureNotSupportedException)
+				{
+					Device.BeginInvokeOnMainThread(async () =>
+					{
+						await DisplayAlert(Extensions.LocalizationWorker._("Error"), Extensions.LocalizationWorker._("FeatureNotSupported") + "\nEmail: " + App.EMAIL_CONTACT, Extensions.LocalizationWorker._("Ok"));
+					});
+				}
+				catch (InvalidOperationException invEx)
+				{
+					Microsoft.AppCenter.Crashes.Crashes.TrackError(new Exception("XamarinEssentials temp on ComposeAsync (1) " + invEx.Message, invEx));
+				}
+			}, null, null, false);
+
+			InitializeComponent();
+
+			ViewModel = vm;
+
+			ViewModel.DeleteSelectedOperation.PreCommand += async () =>
+			{
+				return await DisplayAlert(Extensions.LocalizationWorker._("Delete") + "?", Extensions.LocalizationWorker._("Delete") + "?", Extensions.LocalizationWorker._("Yes"), Extensions.LocalizationWorker._("No"));
+			};
+
+			//Main successful delete
+			ViewModel.DeleteSelectedOperation.PostCommand += async result =>
+			{
+				if (result)
+				{
+					await Navigation.PopAsync();
+				}
+				else
+				{
+					Device.BeginInvokeOnMainThread(async () =>
+					{
+						if (ViewModel.DeleteSelectedOperation?.LastError != null)
+						{
+							await DisplayAlert(Extensions.LocalizationWorker._("Error"), ViewModel.DeleteSelectedOperation.LastError.ErrMsg, Extensions.LocalizationWorker._("Ok"));
+						}
+						else
+						{
+							await DisplayAlert(Extensions.LocalizationWorker._("Error"), Extensions.LocalizationWorker._("Error"), Extensions.LocalizationWorker._("Ok"));
+						}
+					});
+				}
+			};
+
+			//Main successful update
+			ViewModel.UpdateSelectedOperation.PostCommand += async result =>
+			{
+				if (result)
+				{
+					await Navigation.PopAsync();
+				}
+				else
+				{
+					Device.BeginInvokeOnMainThread(async () =>
+					{
+						if (ViewModel.UpdateSelectedOperation?.LastError != null)
+						{
+							await DisplayAlert(Extensions.LocalizationWorker._("Error"), ViewModel.UpdateSelectedOperation.LastError.ErrMsg, Extensions.LocalizationWorker._("Ok"));
+						}
+						else
+						{
+							await DisplayAlert(Extensions.LocalizationWorker._("Error"), Extensions.LocalizationWorker._("Error"), Extensions.LocalizationWorker._("Ok"));
+						}
+					});
+				}
+			};
+
+			//Main successful create
+			ViewModel.CreateOperation.PostCommand += async result =>
+			{
+				if (result)
+				{
+					await Navigation.PopAsync();
+				}
+				else
+				{
+					Device.BeginInvokeOnMainThread(async () =>
+					{
+						if (ViewModel.CreateOperation?.LastError != null)
+						{
+							await DisplayAlert(Extensions.LocalizationWorker._("Error"), ViewModel.CreateOperation.LastError.ErrMsg, Extensions.LocalizationWorker._("Ok"));
+						}
+						else
+						{
+							await DisplayAlert(Extensions.LocalizationWorker._("Error"), Extensions.LocalizationWorker._("Error"), Extensions.LocalizationWorker._("Ok"));
+						}
+					});
+				}
+			};
+
+			ViewModel.OnVMMessage += async (type, msg) =>
+			{
+				if (type == ViewMessage.ERROR)
+				{
+					await DisplayAlert(Extensions.LocalizationWorker._("Error"), msg, Extensions.LocalizationWorker._("Ok"));
+				}
+			};
+
+			MessagingCenter.Subscribe<SystemsPage, SellaNex.Data.WSData>(this, App.MSG_WS_CUSTOMER_EVENT_RESPONSE, async (sender, data) =>
+			{
+				if (pageShowing)
+				{
+					await ViewModel.ActiveElement.UpdateBoundSystems();
+				}
+			});
+		}
+
+		private bool pageShowing = false;
+
+		protected override void OnAppearing()
+		{
+			base.OnAppearing();
+			pageShowing = true;
+		}
+
+		protected override void OnDisappearing()
+		{
+			base.OnDisappearing();
+
+			ViewModel.ActiveElement.Close();
+
+			pageShowing = false;
+		}
+	}
+}

@@ -1,0 +1,186 @@
+using System;
+using System.Threading.Tasks;
+using SellaNex;
+using PriviRo.Helpers;
+using PriviRo.ViewModels;
+using Rg.Plugins.Popup.Extensions;
+using Rg.Plugins.Popup.Services;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace PriviRo.Views
+{
+    public partial class EventsPeekPopup : Rg.Plugins.Popup.Pages.PopupPage
+    {
+        public EventsLVM ViewModel
+        {
+            get => BindingContext as EventsLVM;
+            set => BindingContext = value;
+        }
+
+        uint eventsCount;
+        uint? systemId = null;
+        EventClass eventClass;
+        public System.Windows.Input.ICommand CloseCommand { get; private set; }
+        public System.Windows.Input.ICommand SelectionChCommand { get; private set; }
+        public System.Windows.Input.ICommand OpenCalendarCommand { get; private set; }
+
+        public int MoreEventsCount { get; private set; }
+
+        public bool IsCalendar => this.eventClass == EventClass.Calendar;
+
+        public Action PopupWithResetAppeared { get; set; } = () => { };
+
+        public EventsPeekPopup(EventClass evtClass, uint count, uint maxCount, uint? systemId = null)
+        {
+            this.eventClass = evtClass;
+
+            this.MoreEventsCount = (int)(count - maxCount);
+            this.MoreEventsCount = this.MoreEventsCount < 0 ? 0 : this.MoreEventsCount;
+
+            this.systemId = systemId;
+
+            this.eventsCount = count > maxCount ? maxCount : count;
+
+            this.CloseCommand = new AsyncCommand(async () =>
+            {
+                if (PopupNavigation.Instance.PopupStack.Count > 0)
+                {
+
+                    await this.Navigation.PopPopupAsync();
+                }
+            });
+
+            this.SelectionChCommand = new AsyncCommand<ActiveEventVM>(async (e) =>
+               {
+                   this.cvItems.SelectedItem = null;
+                   if (e == null || SystemsVM.Instance == null || SystemsVM.Instance.FireSystemVMById(e.DeviceId) == null)
+                       return;
+
+                   this.IsBusy = true;
+                   EventRegisterPage.EventFilter filter;
+                   switch (this.eventClass)
+                   {
+                       case EventClass.Alarm: filter = EventRegisterPage.EventFilter.ALARMS; break;
+                       case EventClass.Fault: filter = EventRegisterPage.EventFilter.FAULTS; break;
+                       case EventClass.Test: filter = EventRegisterPage.EventFilter.TESTS; break;
+                       default: filter = EventRegisterPage.EventFilter.ALL; break;
+                   }
+
+                   await SystemsVM.Instance.DeepLoadSystem(e.DeviceId);
+
+                   await this.Navigation.PushAsync(new EventRegisterPage(e.PathSegments, 
+                                                                         SystemsVM.Instance.FireSystemVMById(e.DeviceId),
+                                                                         filter));
+
+                   if (PopupNavigation.Instance.PopupStack.Count > 0)
+                   {
+
+                       await this.Navigation.PopPopupAsync();
+                   }
+
+                   this.IsBusy = false;
+
+               }, (s) => !this.IsBusy);
+
+            this.OpenCalendarCommand = new AsyncCommand(async () =>
+            {
+                await this.Navigation.PopToRootAsync();
+                await Shell.Current.GoToAsync($"//{App.CALENDAR_ROUTE}");
+
+                if (PopupNavigation.Instance.PopupStack.Count > 0)
+                    await this.Navigation.PopAllPopupAsync(); 
+            });
+
+            InitializeComponent();
+
+            switch (evtClass)
+            {
+                case EventClass.Alarm:
+                    this.ViewModel = new EventsLVM(count: eventsCount)
+                    {
+                        AlarmsFiltered = true,
+                        ToBeSignedFiltered = true
+                    };
+                    break;
+                case EventClass.Fault:
+                    this.ViewModel = new EventsLVM(count: eventsCount)
+                    {
+                        FaultsFiltered = true,
+                        ToBeSignedFiltered = true
+                    };
+                    break;
+                case EventClass.Test:
+                    this.ViewModel = new EventsLVM(count: eventsCount)
+                    {
+                        TestsFiltered = true,
+                        ToBeSignedFiltered = true
+                    };
+                    break;
+                case EventClass.Web:
+                    this.ViewModel = new EventsLVM(count: eventsCount)
+                    {
+                        CloudFiltered = true
+                    };
+                    break;
+                case EventClass.Calendar:
+                    this.ViewModel = new EventsLVM(count: eventsCount)
+                    {
+                        CalendarFiltered = true
+                    };
+                    break;
+                default:
+                    this.ViewModel = new EventsLVM(count: eventsCount)
+                    {
+                        ToBeSignedFiltered = true
+                    };
+                    break;
+            }
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+
+            if (this.eventsCount > 0)
+            {
+                Task.Run(async () =>
+                {
+                    await Task.Delay(500);
+
+                    await Device.InvokeOnMainThreadAsync(async () =>
+                    {
+                        await ((AsyncCommand)this.ViewModel.FetchAllCommand).ExecuteAsync();
+                    });
+
+                    if (this.eventClass == EventClass.Web)
+                    {
+                        if (systemId == null)
+                        {
+                            await App.API.ResetCountersAsync(eventClass: EventClass.Web);
+                        }
+                        else
+                        {
+                            await App.API.ResetCountersAsync(systemId, eventClass: EventClass.Web);
+                        }
+
+                        this.PopupWithResetAppeared?.Invoke();
+                    }
+                    else if (this.eventClass == EventClass.Calendar)
+                    {
+                        if (systemId == null)
+                        {
+                            await App.API.ResetCountersAsync(eventClass: EventClass.Calendar);
+                        }
+                        else
+                        {
+                            await App.API.ResetCountersAsync(systemId, eventClass: EventClass.Calendar);
+                        }
+
+                        this.PopupWithResetAppeared?.Invoke();
+                    }
+                });
+            }
+        }
+    }
+}

@@ -1,0 +1,69 @@
+using SellaNex;
+using PriviRo.Extensions;
+using PriviRo.Helpers;
+using PriviRo.ViewModels;
+using Rg.Plugins.Popup.Extensions;
+using Rg.Plugins.Popup.Services;
+using System;
+using System.Windows.Input;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace PriviRo.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class NewEventPage : ContentPage
+    {
+        readonly FireSystemVM systemVM;
+
+        public ICommand InsertCommand { get; private set; }
+
+        public NewEventPage ViewModel
+        {
+            get { return this.BindingContext as NewEventPage; }
+            set { this.BindingContext = value; }
+        }
+
+        public NewEventPage(FireSystemVM sysVM)
+        {
+            systemVM = sysVM;
+
+            InitializeComponent();
+
+            InsertCommand = new AsyncCommand(async () =>
+            {
+                // Validate
+                if (pickEventType.SelectedIndex < 0 || string.IsNullOrEmpty(txtMessage.Text))
+                {
+                    await DisplayAlert(LocalizationWorker._("Error", false, false, false, false), LocalizationWorker._("InvalidEventMessage", false, false, false, false), LocalizationWorker._("Ok", false, false, false, false));
+                    return;
+                }
+
+                // Create Event
+                EventType eventCode = pickEventType.SelectedIndex switch
+                {
+                    0 => EventType.WRD_EVENT_CUSTOM,
+                    1 => EventType.WRD_EVENT_TRAINING,
+                    2 => EventType.WRD_EVENT_NONCOMPLIANT,
+                    3 => EventType.WRD_EVENT_EVACTEST,
+                    4 => EventType.WRD_EVENT_CLOUDMAINTENANCE,
+                    _ => EventType.WRD_EVENT_CUSTOM,
+                };
+                var reply = await App.API.CreateCustomDeviceEventAsync(systemVM.Id, 
+                    eventCode, 
+                    txtMessage.Text,
+                    chkAddNote.IsChecked ? txtMessage.Text : null,
+                    chkAddNote.IsChecked && chkSignNote.IsChecked);
+
+                // Save reply
+                if (reply.Successful)
+                {
+                    await DisplayAlert(LocalizationWorker._("Info", false, false, false, false), LocalizationWorker._("EventSaved", false, false, false, false), LocalizationWorker._("Ok", false, false, false, false));
+                    await Navigation.PopAsync();
+                }
+                else await DisplayAlert(LocalizationWorker._("Error", false, false, false, false), reply.ErrMsg, LocalizationWorker._("Ok", false, false, false, false));
+            });
+            ViewModel = this;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using PriviRo.ViewModels;
+using Rg.Plugins.Popup.Extensions;
+
+
+namespace PriviRo.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class PointsPage : ContentPage
+    {
+        public PointsPage()
+        {
+            InitializeComponent();
+        }
+    }
+}

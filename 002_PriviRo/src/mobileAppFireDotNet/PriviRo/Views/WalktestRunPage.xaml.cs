@@ -1,0 +1,16 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using PriviRo.ViewModels;
+
+namespace PriviRo.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]    
+    public partial class WalktestRunPage : ContentPage
+    {
+        public WalktestRunPage()
+        {
+            InitializeComponent();
+        }
+
+    }
+}
