@@ -8,6 +8,7 @@ namespace SellaNex
         GROUP = 130,
         LOOP = 131,
         POINT = 132,
+        CONTROLLER = 132,
         IFM4IO = 133,
         IFM4R = 134,
         PSU = 135,
