@@ -188,7 +188,7 @@ namespace SellaNex {
 			double alternativeTimeout = -1)
 		{
 			// Check init
-			if (!Initialized && method != "RegisterClient" && method != "Authenticate" && method != "activate")
+			if (!Initialized && method != "RegisterClient" && method != "Authenticate" && method != "RenewToken" && method != "activate")
 				throw new TalmenexAPIEXception("API Not Initialized");
 
 			Stream streamResult = null;
