@@ -16,6 +16,7 @@ namespace SellaNex
         PANEL = 137,
         DIALER = 138,
         EXTINCTION = 139,
+        InventoryItem = 140,
         UNDEFINED = 255
     }
 

@@ -17,6 +17,8 @@ namespace SellaNex
         PSU = 25,
         MIMIC = 26,
         HUSH_BUTTON = 27,
+        DP_ASD = 28,
+        MULTI_DETECTOR = 29,
         UNDEFINED=255
     }
 

@@ -5,15 +5,11 @@ using Xamarin.Essentials;
 using System.Resources;
 using System.Globalization;
 using Newtonsoft.Json;
-using SellaNex.Poller;
-using SellaNex.Failures;
-using SellaNex.Tasks;
-using SellaNex.Configuration;
-using SellaNex.API;
 using Xamarin.Forms.Maps;
-using SellaNex.Authorization;
 using Plugin.Media;
-using PriviRo.CustomComponents;
+using SellaNex;
+using SellaNex.Data;
+using PriviRo.DependencyServices;
 
 namespace PriviRo
 {
@@ -40,6 +36,27 @@ namespace PriviRo
         }
         public static Language CurrLanguage = Language.DEFAULT;
 
+        public static TalmenexAPI API;
+        public static User CurrentUser;
+
+        public const string APP_NAME = "PriviRo";
+
+        public static string ClientId
+        {
+            get
+            {
+                return $"{APP_NAME}-{DependencyService.Get<IDeviceId>().GetIdentifier()}";
+            }
+        }
+
+        public static string Version
+        {
+            get
+            {
+                return $"v{VersionTracking.CurrentVersion} (b{VersionTracking.CurrentBuild})";
+            }
+        }
+
         // constants
         public static readonly int DISCLAIMER_VER = 1;
 
@@ -54,15 +71,15 @@ namespace PriviRo
         public static readonly String EMAIL_CONTACT = "fireapp@vendor.example";
 
         // API URLs
-        public static readonly String API_TEST_REST_URL = "https://api-test.firecloud.example";
-        public static readonly String API_TEST_WS_URL = "wss://ws-test.firecloud.example/events";
-        public static readonly String API_TEST_DATA_URL = "https://data-test.firecloud.example";
-        public static readonly String API_TEST_PUSH_URL = "https://push-test.firecloud.example/api";
+        public static readonly String API_TEST_REST_URL = CloudUrl("/rest", "https://api-test.firecloud.example");
+        public static readonly String API_TEST_WS_URL = CloudUrl("/ws", "wss://ws-test.firecloud.example/events");
+        public static readonly String API_TEST_DATA_URL = CloudUrl("/data", "https://data-test.firecloud.example");
+        public static readonly String API_TEST_PUSH_URL = CloudUrl("/push", "https://push-test.firecloud.example/api");
 
-        public static readonly String API_PROD_REST_URL = "https://api.firecloud.example";
-        public static readonly String API_PROD_WS_URL = "wss://ws.firecloud.example/events";
-        public static readonly String API_PROD_DATA_URL = "https://data.firecloud.example";
-        public static readonly String API_PROD_PUSH_URL = "https://push.firecloud.example/api";
+        public static readonly String API_PROD_REST_URL = CloudUrl("/rest", "https://api.firecloud.example");
+        public static readonly String API_PROD_WS_URL = CloudUrl("/ws", "wss://ws.firecloud.example/events");
+        public static readonly String API_PROD_DATA_URL = CloudUrl("/data", "https://data.firecloud.example");
+        public static readonly String API_PROD_PUSH_URL = CloudUrl("/push", "https://push.firecloud.example/api");
 
 
         // Here you'll need to use the Application's ID as it is on the push server
@@ -92,9 +109,13 @@ namespace PriviRo
         public static readonly Double WAITPOLLBEFORECANCEL = 18; // in seconds
         public static readonly float WAIT_AFTER_ALERT = 6; // in seconds
 
-        public App()
+        // PRIVIRO_CLOUD_URL (e.g. http://127.0.0.1:5055), when set, replaces the cloud addresses above
+        static String CloudUrl(String path, String fallback)
         {
-            InitializeComponent();
+            var baseUrl = Environment.GetEnvironmentVariable("PRIVIRO_CLOUD_URL")?.TrimEnd('/');
+            if (string.IsNullOrEmpty(baseUrl))
+                return fallback;
+            return (path == "/ws" ? "ws" + baseUrl.Substring(4) : baseUrl) + path;
         }
 
     }

@@ -77,7 +77,7 @@ namespace PriviRo.ViewModels
                                 Groups?.FirstOrDefault(group => group.UId == uid)?.Invalidate();
                                 
                             }
-                            else if (response.Type == WSResponseType.GROUP_POLL_RESPONSE)
+                            else if (response.Type == WSResponseType.EVENT)
                             {
                                 if (response.Data.PanelUId != ParentPanel.UId)
                                     return;
@@ -100,7 +100,7 @@ namespace PriviRo.ViewModels
                 }
                 else
                 {
-                    var fullData = await App.API.GetDevicesExtendedAsync(SellaNex.FireDeviceFilter.GROUPS,
+                    var fullData = await App.API.GetDevicesExtendedAsync(SellaNex.FireDeviceFilter.INFO_GROUPS,
                          new uint[] { ParentPanel.ParentSystem.Id });
 
                     var newSystem = fullData.Item2?.FirstOrDefault(d => d.Id == ParentPanel.ParentSystem.Id);
@@ -154,7 +154,7 @@ namespace PriviRo.ViewModels
                 IsBusy = true;
 
                 polling = true;
-                await App.API.RequestPollAsync(ParentPanel.ParentSystem.Id, SellaNex.PollType.GROUP, ParentPanel.Id);
+                await App.API.RequestPollAsync(ParentPanel.ParentSystem.Id, SellaNex.PollType.STATUS_UPDATE, ParentPanel.Id);
 
                 Device.StartTimer(TimeSpan.FromSeconds(App.WAITPOLLBEFORECANCEL), () =>
                 {
@@ -180,7 +180,7 @@ namespace PriviRo.ViewModels
                 do
                 {
                     await Task.Delay(1000);
-                    var (reply, value) = await App.API.GetDevicesExtendedAsync(SellaNex.FireDeviceFilter.GROUPS,
+                    var (reply, value) = await App.API.GetDevicesExtendedAsync(SellaNex.FireDeviceFilter.INFO_GROUPS,
                         new uint[] { ParentPanel.ParentSystem.Id }, null, null, null, null, new ulong[] { g.UId });
                     if (!reply.Successful)
                     {

@@ -57,7 +57,7 @@ namespace PriviRo.ViewModels {
 					MessagingCenter.Subscribe<SystemsVM, WSResponse>(this, App.MSG_WS_POINT_RESPONSE, async (sender, response) => {
 						if (response.Data.Device_Id != ParentPanel.ParentSystem.Id)
 							return;
-						if (response.Type == WSResponseType.FirePointStatus && !polling) {
+						if (response.Type == WSResponseType.ALERT && !polling) {
 							if (response.Data.Payload.Panel != ParentPanel.Id)
 								return;
 							ulong uid = response.Data.PointUId_FromAlert;
@@ -66,7 +66,7 @@ namespace PriviRo.ViewModels {
 							lastAlert = DateTime.Now;
 							Points?.FirstOrDefault(point => point.UId == uid)?.Invalidate();
 						}
-						else if (response.Type == WSResponseType.FireLoopStatus) {
+						else if (response.Type == WSResponseType.EVENT) {
 							if (response.Data.PanelUId != ParentPanel.UId)
 								return;
 							if (!polling || response.Data.InnerData.Points.Length >= 1) {
@@ -83,7 +83,7 @@ namespace PriviRo.ViewModels {
 					appeared = true;
 				}
 				else {
-					var devices = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.FirePoint, new uint[] { systemId });
+					var devices = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.INFO_POINTS, new uint[] { systemId });
 					var panel = devices.Item2?.FirstOrDefault(d => d.Id == systemId)?.Panels?.FirstOrDefault(p => p.Id == panelId);
 					if (panel != null) {
 						if (fromLoop) { // Loop
@@ -150,7 +150,7 @@ namespace PriviRo.ViewModels {
 			RequestPollCommand = new AsyncCommand(async () => {
 				IsBusy = true;
 				polling = true;
-				await App.API.RequestPollAsync(systemId, PollType.FirePointStatus, panelId);
+				await App.API.RequestPollAsync(systemId, PollType.STATUS_UPDATE, panelId);
 				Device.StartTimer(TimeSpan.FromSeconds(App.WAITPOLLBEFORECANCEL), () => {
 					if (polling) {
 						IsBusy = polling = false;

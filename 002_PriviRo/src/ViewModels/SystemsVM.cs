@@ -79,7 +79,7 @@ namespace PriviRo.ViewModels
                                 where (system.CustomerId == value.Id)
                                 orderby system.NetworkStatus
                                 select system;
-                    var query_list = query.OrderBy(s => s.Name).ToList();
+                    var query_list = query.ThenBy(s => s.Name).ToList();
                     query_list.ForEach(v => Systems.Add(v));
                     if (Systems.Count == 2)
                     {
@@ -246,7 +246,7 @@ namespace PriviRo.ViewModels
                     if (App.API != null && App.API.Initialized)
                     {
 
-                        (ReplyHeader rh, FireSystem[] fss) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.Panel | FireDeviceFilter.DataEvents);
+                        (ReplyHeader rh, FireSystem[] fss) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.INFO_PANELS | FireDeviceFilter.INFO_COUNTERS);
                         if (rh.Successful && fss != null)
                         {
                             dicDeepLoadedSystems.Clear();
@@ -420,7 +420,7 @@ namespace PriviRo.ViewModels
         public async Task DeepLoadSystem(uint systemId)
         {
             if (dicDeepLoadedSystems[systemId]) return;
-            (ReplyHeader rh, FireSystem[] fss) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.Everything, new[] { systemId });
+            (ReplyHeader rh, FireSystem[] fss) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.ALL, new[] { systemId });
             if (rh.Successful && fss != null && fss.Length == 1)
             {
                 if (dicFireSystems.ContainsKey(systemId))
@@ -533,8 +533,8 @@ namespace PriviRo.ViewModels
         private bool systemsFetched = false;
         private void API_OnWSResponse(SellaNex.Data.WSResponse wsResponse)
         {
-            if (wsResponse.Type == WSResponseType.Pong) return;
-            if (wsResponse.Data.Type == WSDataType.Pong)
+            if (wsResponse.Type == WSResponseType.UNKNOWN) return;
+            if (wsResponse.Data.Type == WSDataType.UNKOWN)
             {
                 if (wsResponse.Data.EventDate.Date == DateTime.MinValue.Date) return;
             }
@@ -542,15 +542,15 @@ namespace PriviRo.ViewModels
             var sysVM = unfilteredSystems.FirstOrDefault(s => s.Id == wsResponse.Data.Device_Id);
 
             var cat = wsResponse.Data.Category;
-            if (wsResponse.Type == WSResponseType.Data)
+            if (wsResponse.Type == WSResponseType.ALERT)
             {
                 FireItem bit = wsResponse.Data.Payload.BlockItemType;
                 switch (cat)
                 {
-                    case WSDataCategory.Bypass: // BYPASS or RESTORE
+                    case WSDataCategory.DISABLE: // BYPASS or RESTORE
                         switch (bit)
                         {
-                            case FireItem.Loop:
+                            case FireItem.LOOP:
                                 UInt64 loopUId = wsResponse.Data.LoopUId_FromAlert;
                                 if (dicFireLoops.ContainsKey(loopUId))
                                 {
@@ -566,7 +566,7 @@ namespace PriviRo.ViewModels
                                     MessagingCenter.Send(this, App.MSG_WS_POINT_RESPONSE, wsResponse);
                                 }
                                 break;
-                            case FireItem.Zone:
+                            case FireItem.ZONE:
                                 UInt64 zoneUId = wsResponse.Data.ZoneUId_FromAlert;
                                 if (dicFireZones.ContainsKey(zoneUId))
                                 {
@@ -574,7 +574,7 @@ namespace PriviRo.ViewModels
                                     MessagingCenter.Send(this, App.MSG_WS_ZONE_RESPONSE, wsResponse);
                                 }
                                 break;
-                            case FireItem.Group:
+                            case FireItem.GROUP:
                                 UInt64 groupUId = wsResponse.Data.GroupUId_FromAlert;
                                 if (dicFireGroups.ContainsKey(groupUId))
                                 {
@@ -582,7 +582,7 @@ namespace PriviRo.ViewModels
                                     MessagingCenter.Send(this, App.MSG_WS_GROUP_RESPONSE, wsResponse);
                                 }
                                 break;
-                            case FireItem.Timer:
+                            case FireItem.TIMER:
                                 UInt64 timerUId = wsResponse.Data.TimerUId_FromAlert;
                                 if (dicFireTimers.ContainsKey(timerUId))
                                 {
@@ -590,7 +590,7 @@ namespace PriviRo.ViewModels
                                     MessagingCenter.Send(this, App.MSG_WS_TIMER_RESPONSE, wsResponse);
                                 }
                                 break;
-                            case FireItem.Extinguisher:
+                            case FireItem.EXTINCTION:
                                 UInt64 extUId = wsResponse.Data.ExtinguisherUId_FromAlert;
                                 if (dicFireExtinguishers.ContainsKey(extUId))
                                 {
@@ -625,7 +625,7 @@ namespace PriviRo.ViewModels
                     case WSDataCategory _ when wsResponse.Data.IsFaultyCategory:
                         switch (bit)
                         {
-                            case FireItem.Loop:
+                            case FireItem.LOOP:
                                 UInt64 loopUId = wsResponse.Data.LoopUId_FromAlert;
                                 if (dicFireLoops.ContainsKey(loopUId))
                                 {
@@ -634,7 +634,7 @@ namespace PriviRo.ViewModels
                                 }
                                 break;
                             case FireItem _ when SellaNexHelper.IsDevice(bit):
-                            case FireItem.Zone:
+                            case FireItem.ZONE:
                                 UInt64 pointUId = wsResponse.Data.PointUId_FromAlert;
                                 if (dicFirePoints.ContainsKey(pointUId))
                                 {
@@ -648,7 +648,7 @@ namespace PriviRo.ViewModels
                                     MessagingCenter.Send(this, App.MSG_WS_ZONE_RESPONSE, wsResponse);
                                 }
                                 break;
-                            case FireItem.Extinguisher:
+                            case FireItem.EXTINCTION:
                                 UInt64 extUId = wsResponse.Data.ExtinguisherUId_FromAlert;
                                 if (dicFireExtinguishers.ContainsKey(extUId))
                                 {
@@ -675,7 +675,7 @@ namespace PriviRo.ViewModels
                                 break;
                         }
                         break;
-                    case WSDataCategory.AlarmLevel3:
+                    case WSDataCategory.ALARM:
                         UInt64 alarm3PointUId = wsResponse.Data.PointUId_FromAlert;
                         if (dicFirePoints.ContainsKey(alarm3PointUId))
                         {
@@ -695,7 +695,7 @@ namespace PriviRo.ViewModels
                             MessagingCenter.Send(this, App.MSG_WS_GROUP_RESPONSE, wsResponse);
                         }
                         break;
-                    case WSDataCategory.AlarmLevel2:
+                    case WSDataCategory.PREALARM:
                         UInt64 alarm2PointUId = wsResponse.Data.PointUId_FromAlert;
                         if (dicFirePoints.ContainsKey(alarm2PointUId))
                         {
@@ -735,7 +735,7 @@ namespace PriviRo.ViewModels
                             MessagingCenter.Send(this, App.MSG_WS_GROUP_RESPONSE, wsResponse);
                         }
                         break;
-                    case WSDataCategory.ResetAlarm:
+                    case WSDataCategory.REARM:
                         if (dicFireSystems.ContainsKey(wsResponse.Data.Device_Id) && dicDeepLoadedSystems[wsResponse.Data.Device_Id])
                         {
                             foreach (var oldPanel in dicFireSystems[wsResponse.Data.Device_Id].Panels)
@@ -760,7 +760,7 @@ namespace PriviRo.ViewModels
                             }
                         }
                         break;
-                    case WSDataCategory.AllZonesTest:
+                    case WSDataCategory.TEST:
                         UInt64 testZoneUId = wsResponse.Data.ZoneUId_FromAlert;
                         if (dicFireZones.ContainsKey(testZoneUId))
                         {
@@ -768,10 +768,10 @@ namespace PriviRo.ViewModels
                             MessagingCenter.Send(this, App.MSG_WS_ZONE_RESPONSE, wsResponse);
                         }
                         break;
-                    case WSDataCategory.ResetCounters: // reset counters
+                    case WSDataCategory.EVSTATUS: // reset counters
                         MessagingCenter.Send(this, App.MSG_WS_SYSTEM_RESPONSE, wsResponse);
                         break;
-                    case WSDataCategory.AlarmWarningOutput:
+                    case WSDataCategory.ACTIVE_OUT:
                         if (SellaNexHelper.IsDevice(bit))
                         {
                             UInt64 pointUId = wsResponse.Data.PointUId_FromAlert;
@@ -781,7 +781,7 @@ namespace PriviRo.ViewModels
                                 MessagingCenter.Send(this, App.MSG_WS_POINT_RESPONSE, wsResponse);
                             }
                         }
-                        else if (bit == FireItem.Timer)
+                        else if (bit == FireItem.TIMER)
                         {
                             UInt64 timerUId = wsResponse.Data.TimerUId_FromAlert;
                             if (dicFireTimers.ContainsKey(timerUId))
@@ -791,13 +791,13 @@ namespace PriviRo.ViewModels
                             }
                         }
                         break;
-                    case WSDataCategory.NetworkConnect:
+                    case WSDataCategory.OK:
                         if (dicFireSystems.ContainsKey(wsResponse.Data.Device_Id))
                         {
-                            dicFireSystems[wsResponse.Data.Device_Id].NetworkStatus = 1;
+                            dicFireSystems[wsResponse.Data.Device_Id].NetworkStatus = 4;
                             if (sysVM != null)
                             {
-                                sysVM.NetworkStatus = 1;
+                                sysVM.NetworkStatus = 4;
                                 Device.BeginInvokeOnMainThread(() =>
                                 {
                                     if (Systems.Contains(sysVM))
@@ -815,13 +815,13 @@ namespace PriviRo.ViewModels
                             }
                         }
                         break;
-                    case WSDataCategory.NetworkDisconnect:
+                    case WSDataCategory.UNREACH:
                         if (dicFireSystems.ContainsKey(wsResponse.Data.Device_Id))
                         {
                             dicFireSystems[wsResponse.Data.Device_Id].NetworkStatus = 1;
                             if (sysVM != null)
                             {
-                                sysVM.NetworkStatus = 4;
+                                sysVM.NetworkStatus = 1;
                                 Device.BeginInvokeOnMainThread(() =>
                                 {
                                     if (Systems.Contains(sysVM))
@@ -842,11 +842,11 @@ namespace PriviRo.ViewModels
                         break;
                 }
             }
-            else if (wsResponse.Type == WSResponseType.Completed)
+            else if (wsResponse.Type == WSResponseType.EVENT)
             {
                 switch (cat)
                 {
-                    case WSDataCategory.RequestChecksums:
+                    case WSDataCategory.STATUS:
                         if (wsResponse.Data.InnerData.Loops != null)
                         {
                             MessagingCenter.Send(this, App.MSG_WS_LOOP_RESPONSE, wsResponse);
@@ -878,12 +878,12 @@ namespace PriviRo.ViewModels
                             MessagingCenter.Send(this, App.MSG_WS_EXTING_RESPONSE, wsResponse);
                         }
                         break;
-                    case WSDataCategory.GetFirmwareVer:
-                        if (wsResponse.Data.Type == WSDataType.Final && wsResponse.Data.IsRestore && dicFireSystems.ContainsKey(wsResponse.Data.Device_Id))
+                    case WSDataCategory.RELOAD:
+                        if (wsResponse.Data.Type == WSDataType.UPDATE && wsResponse.Data.IsRestore && dicFireSystems.ContainsKey(wsResponse.Data.Device_Id))
                         {
                             Task.Run(async () =>
                             {
-                                (ReplyHeader rh, FireSystem[] fss) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.Panel | FireDeviceFilter.Loop | FireDeviceFilter.DataEvents, new uint[] { wsResponse.Data.Device_Id });
+                                (ReplyHeader rh, FireSystem[] fss) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.INFO_PANELS | FireDeviceFilter.INFO_LOOPS | FireDeviceFilter.INFO_COUNTERS, new uint[] { wsResponse.Data.Device_Id });
                                 if (rh.Successful && sysVM != null)
                                 {
                                     var oldFS = dicFireSystems[wsResponse.Data.Device_Id];

@@ -76,7 +76,7 @@ namespace PriviRo.ViewModels
           return;
         }
         IsBusy = true;
-        (ReplyHeader reply, bool rtn) = await App.API.FireSetObjectStatusAsync(systemId, panelId, FireItem.TIMER, timerId, FireObjectOperation.EXCLUDE, (!s.HasValue?Bypassed:!s.Value)?FireObjectValue.OFF:FireObjectValue.ON);
+        (ReplyHeader reply, bool rtn) = await App.API.FireSetObjectStatusAsync(systemId, panelId, FireItem.TIMER, timerId, FireObjectOperation.EXCLUSION, (!s.HasValue?Bypassed:!s.Value)?FireObjectValue.INCLUDE:FireObjectValue.EXCLUDE);
         if (!reply.Successful) OnVMMessage?.Invoke(ViewMessage.ERROR, reply.ErrMsg);
         else if (!rtn) OnVMMessage?.Invoke(ViewMessage.ERROR, "OperationFailed"._());
         if (!reply.Successful || !rtn) IsBusy = false;
@@ -89,7 +89,7 @@ namespace PriviRo.ViewModels
           return;
         }
         IsBusy = true;
-        (ReplyHeader reply, bool rtn) = await App.API.FireSetObjectStatusAsync(systemId, panelId, FireItem.TIMER, timerId, FireObjectOperation.ACTIVATION, (!s.HasValue?OutputOn:!s.Value)?FireObjectValue.OFF:FireObjectValue.ON);
+        (ReplyHeader reply, bool rtn) = await App.API.FireSetObjectStatusAsync(systemId, panelId, FireItem.TIMER, timerId, FireObjectOperation.ACTIVATION, (!s.HasValue?OutputOn:!s.Value)?FireObjectValue.INACTIVATE:FireObjectValue.ACTIVATE);
         if (!reply.Successful)
         {
           OnVMMessage?.Invoke(ViewMessage.ERROR, reply.ErrMsg);

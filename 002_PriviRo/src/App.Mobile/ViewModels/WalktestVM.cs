@@ -65,7 +65,7 @@ namespace PriviRo.ViewModels
       int totalTestedCount = 0;
       foreach (FireZoneVM zone in selectedZones)
       {
-        List<FirePoint> points = zone.Points.Where(point => point.IOType != PointIOType.INPUT && point.ParentItemType == FireItem.OUTPUT).ToList(); // EXCLUDE INPUTS
+        List<FirePoint> points = zone.Points.Where(point => point.IOType != PointIOType.INPUT && point.ParentItemType == FireItem.IFM4R).ToList(); // EXCLUDE INPUTS
         if (points.Count < 1) continue;
         totalTestedCount += points.Count;
         List<WalktestFirePointVM> wtFirePointVMs = new List<WalktestFirePointVM>();
@@ -105,7 +105,7 @@ namespace PriviRo.ViewModels
             //Insert point in original control group
             if (targetGroup != null) targetGroup.Add(selectedPoint);
             //If no control group exists re-create it 
-            else GroupedPoints.Insert(GroupedPoints.Count - 1, new GroupedObservableCollection<WalktestFirePointVM>(selectedPoint.ParentZone, new List<WalktestFirePointVM> { selectedPoint }));
+            else GroupedPoints.Insert(GroupedPoints.Count - (GroupedPoints.Contains(completedGroup) ? 1 : 0), new GroupedObservableCollection<WalktestFirePointVM>(selectedPoint.ParentZone, new List<WalktestFirePointVM> { selectedPoint }));
           });
         }
       });
@@ -120,7 +120,7 @@ namespace PriviRo.ViewModels
       {
         if (response.Data.Device_Id != ParentPanel.ParentSystem.Id) return;
         //Update status of tested points on WS alarms
-        if (response.Type == WSResponseType.Alert)
+        if (response.Type == WSResponseType.ALERT)
         {
           if (response.Data.Payload.Panel != ParentPanel.Id) return;
 
@@ -191,7 +191,7 @@ namespace PriviRo.ViewModels
       double progressStep = 1.0 / pointsToBeTested;
       WalktestLoadingProgress = 0;
 
-      await App.API.RequestPollAsync(ParentPanel.ParentSystem.Id, PollType.INPUTS, ParentPanel.Id, FireItem.PANEL);
+      await App.API.RequestPollAsync(ParentPanel.ParentSystem.Id, PollType.FIRE_OBJECT_UPDATE, ParentPanel.Id, FireItem.PANEL);
       foreach (FireZoneVM zone in zones)
       {
         await zone.SetTestAsync(true);
@@ -213,7 +213,7 @@ namespace PriviRo.ViewModels
       {
         if (response.Data.Device_Id != ParentPanel.ParentSystem.Id) return;
         //Check if zone was put off test by external factors
-        if (response.Type == WSResponseType.Alert)
+        if (response.Type == WSResponseType.ALERT)
         {
           if (response.Data.Payload.Panel != ParentPanel.Id) return;
 

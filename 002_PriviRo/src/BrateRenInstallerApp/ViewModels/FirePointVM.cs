@@ -417,11 +417,11 @@ namespace PriviRo.ViewModels
 
             (systemId, panelId, _, _) = point.HierarchyIds;
             pointAddress = point.Address;
-            PointItemType = point.ParentItemType == FireItem.LOOP ? FireItem.SENSOR2 : point.ParentItemType;
+            PointItemType = point.ParentItemType == FireItem.LOOP ? FireItem.POINT : point.ParentItemType;
 
             _scale.unit = "";
 
-            if (PointItemType != FireItem.SENSOR2)
+            if (PointItemType != FireItem.POINT)
                 HasRealtime = false;
 
             #endregion VM Init
@@ -443,8 +443,8 @@ namespace PriviRo.ViewModels
                         panelId,
                         PointItemType,
                         pointAddress,
-                        FireObjectOperation.BYPASSED,
-                        (s.HasValue ? !s.Value : Bypassed) ? FireObjectValue.DISABLED : FireObjectValue.ENABLED);
+                        FireObjectOperation.EXCLUSION,
+                        (s.HasValue ? !s.Value : Bypassed) ? FireObjectValue.INCLUDE : FireObjectValue.EXCLUDE);
 
                     var result = fret.Item1;
                     bool r = fret.Item2;
@@ -472,23 +472,23 @@ namespace PriviRo.ViewModels
 
                     bool prevOutput = OutputOn;
 
-                    var fret = PointItemType == FireItem.SENSOR2 ?
+                    var fret = PointItemType == FireItem.POINT ?
                             await App.API.FireSetObjectStatusAsync(systemId,
                             panelId,
                             PointItemType,
                             pointAddress,
-                            FireObjectOperation.OUTPUT,
+                            FireObjectOperation.ACTIVATION,
                             (s.HasValue ? !s.Value : OutputOn) ?
-                            FireObjectValue.RELEASED :
-                            FireObjectValue.ACTIVATED)
+                            FireObjectValue.INACTIVATE :
+                            FireObjectValue.ACTIVATE)
                             : await App.API.FireSetObjectStatusAsync(systemId,
                             panelId,
                             PointItemType,
                             pointAddress,
-                            FireObjectOperation.OUTPUT,
+                            FireObjectOperation.ACTIVATION,
                             (s.HasValue ? !s.Value : OutputOn) ?
-                            FireObjectValue.DISABLED :
-                            FireObjectValue.ENABLED);
+                            FireObjectValue.INACTIVATE :
+                            FireObjectValue.ACTIVATE);
 
                     var result = fret.Item1;
                     bool r = fret.Item2;
@@ -553,8 +553,8 @@ namespace PriviRo.ViewModels
                         panelId,
                         PointItemType,
                         pointAddress,
-                        FireObjectOperation.LED,
-                        (s.HasValue ? !s.Value : RT_LedOn) ? FireObjectValue.DISABLED : FireObjectValue.ENABLED);
+                        FireObjectOperation.LED_ACTIVATION,
+                        (s.HasValue ? !s.Value : RT_LedOn) ? FireObjectValue.RELEASE : FireObjectValue.PATTERN_1);
 
                     var result = rtSetRes.Item1;
                     var r = rtSetRes.Item2;
@@ -653,7 +653,7 @@ namespace PriviRo.ViewModels
                         IsBusy = true;
 
                         var fRes = await App.API.GetDevicesExtendedAsync(
-                            FireDeviceFilter.POINT,
+                            FireDeviceFilter.INFO_POINTS,
                             new[] { systemId },
                             null, null, null,
                             new[] { UId });
@@ -730,23 +730,23 @@ namespace PriviRo.ViewModels
 
                     IsBusy = true;
 
-                    var fRes = PointItemType == FireItem.SENSOR2 ?
+                    var fRes = PointItemType == FireItem.POINT ?
                             await App.API.FireSetObjectStatusAsync(systemId,
                             panelId,
                             PointItemType,
                             pointAddress,
-                            FireObjectOperation.OUTPUT,
+                            FireObjectOperation.ACTIVATION,
                             OutputOn ?
-                            FireObjectValue.RELEASED :
-                            FireObjectValue.ACTIVATED)
+                            FireObjectValue.INACTIVATE :
+                            FireObjectValue.ACTIVATE)
                             : await App.API.FireSetObjectStatusAsync(systemId,
                             panelId,
                             PointItemType,
                             pointAddress,
-                            FireObjectOperation.OUTPUT,
+                            FireObjectOperation.ACTIVATION,
                             OutputOn ?
-                            FireObjectValue.DISABLED :
-                            FireObjectValue.ENABLED);
+                            FireObjectValue.INACTIVATE :
+                            FireObjectValue.ACTIVATE);
 
                     var result = fRes.Item1;
                     bool r = fRes.Item2;
@@ -777,8 +777,8 @@ namespace PriviRo.ViewModels
                         panelId,
                         PointItemType,
                         pointAddress,
-                        FireObjectOperation.BYPASSED,
-                        Bypassed ? FireObjectValue.DISABLED : FireObjectValue.ENABLED);
+                        FireObjectOperation.EXCLUSION,
+                        Bypassed ? FireObjectValue.INCLUDE : FireObjectValue.EXCLUDE);
 
                     var result = fRes.Item1;
                     bool r = fRes.Item2;
@@ -804,8 +804,8 @@ namespace PriviRo.ViewModels
                         panelId,
                         PointItemType,
                         pointAddress,
-                        FireObjectOperation.LED,
-                        RT_LedOn ? FireObjectValue.DISABLED : FireObjectValue.ENABLED);
+                        FireObjectOperation.LED_ACTIVATION,
+                        RT_LedOn ? FireObjectValue.RELEASE : FireObjectValue.PATTERN_1);
 
                     var result = fRes.Item1;
                     bool r = fRes.Item2;
@@ -837,8 +837,8 @@ namespace PriviRo.ViewModels
                         panelId,
                         PointItemType,
                         pointAddress,
-                        FireObjectOperation.ZONE,
-                        RT_ZoneDisabled ? FireObjectValue.DISABLED : FireObjectValue.ENABLED);
+                        FireObjectOperation.PARENT_ZONE_EXCLUSION,
+                        RT_ZoneDisabled ? FireObjectValue.INCLUDE : FireObjectValue.EXCLUDE);
 
                     var result = fRes.Item1;
                     bool r = fRes.Item2;

@@ -7,7 +7,6 @@ using System.Linq;
 using SellaNex.Data;
 using PriviRo.Helpers;
 using SellaNex;
-using PriviRo.Resources;
 
 namespace PriviRo.Views
 {
@@ -23,12 +22,12 @@ namespace PriviRo.Views
             {
                 IsBusy = true;
 
-                var (header, systems) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.Unbound);
+                var (header, systems) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.INFO_DEVICE);
 
                 if (header.Successful)
                 {
                     Systems.Clear();
-                    systems.Where(sys => sys.CustomerId == 0).ToList().ForEach(sys =>
+                    systems.Where(sys => (sys.CustomerId ?? 0) == 0).ToList().ForEach(sys =>
                     {
                         Systems.Add(new ViewModels.FireSystemVM(sys));
                     });

@@ -163,28 +163,27 @@ namespace PriviRo.ViewModels
                 IsBusy = true;
                 OnPropertyChanged("CanOperate");
 
-                var eventClass = EventClass.All;
+                var eventClass = EventClass.ALL;
                 if (!AlarmsFiltered && !FaultsFiltered && !TestsFiltered
                 && !CloudFiltered && !CalendarFiltered)
-                    eventClass = EventClass.All;
+                    eventClass = EventClass.ALL;
                 else if (AlarmsFiltered)
-                    eventClass = EventClass.Alarms;
+                    eventClass = EventClass.ALARMS_SABOTAGE;
                 else if (FaultsFiltered)
-                    eventClass = EventClass.Faults;
+                    eventClass = EventClass.FAULTS;
                 else if (CloudFiltered)
-                    eventClass = EventClass.Cloud;
+                    eventClass = EventClass.CLOUD;
                 else if (CalendarFiltered)
-                    eventClass = EventClass.Calendar;
+                    eventClass = EventClass.CALENDAR;
                 else
-                    eventClass = EventClass.Zero;
+                    eventClass = EventClass.MISC;
 
                 var res = await App.API.GetFireDeviceEventsAsync(systemId,
                     false,
-                    signable:  (SignableFiltered || ToBeSignedFiltered) ? Tristate.True : Tristate.All,
-                    signed : ToBeSignedFiltered ? Tristate.False : Tristate.All,
+                    signable:  (SignableFiltered || ToBeSignedFiltered) ? Tristate.TRUE : Tristate.UNDEFINED,
+                    signed : ToBeSignedFiltered ? Tristate.FALSE : Tristate.UNDEFINED,
                     limit: limitEvents,
-                    cssClasses: eventClass,
-                    specialTest: Tristate.All
+                    eventClass: eventClass
                     );
 
                 var reply = res.Item1;
@@ -210,23 +209,23 @@ namespace PriviRo.ViewModels
                     IsBusy = true;
                     OnPropertyChanged("CanOperate");
 
-                    var eventClass = EventClass.All;
+                    var eventClass = EventClass.ALL;
                     if (!AlarmsFiltered && !FaultsFiltered && !TestsFiltered)
-                        eventClass = EventClass.All;
+                        eventClass = EventClass.ALL;
                     else if (AlarmsFiltered)
-                        eventClass = EventClass.Alarms;
+                        eventClass = EventClass.ALARMS_SABOTAGE;
                     else if (FaultsFiltered)
-                        eventClass = EventClass.Faults;
+                        eventClass = EventClass.FAULTS;
                     else
-                        eventClass = EventClass.Zero;
+                        eventClass = EventClass.MISC;
 
                     var res = await App.API.GetFireDeviceEventsAsync(systemId,
                         false,
-                        nextId,
-                        signable: (SignableFiltered || ToBeSignedFiltered) ? Tristate.True : Tristate.All,
-                        signed: ToBeSignedFiltered ? Tristate.False : Tristate.All,
+                        startId: nextId,
+                        signable: (SignableFiltered || ToBeSignedFiltered) ? Tristate.TRUE : Tristate.UNDEFINED,
+                        signed: ToBeSignedFiltered ? Tristate.FALSE : Tristate.UNDEFINED,
                         limit: limitEvents,
-                        cssClasses: eventClass);
+                        eventClass: eventClass);
 
                     var reply = res.Item1;
                     var fetched = res.Item2;

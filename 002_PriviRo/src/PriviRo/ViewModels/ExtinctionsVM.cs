@@ -100,23 +100,23 @@ namespace PriviRo.ViewModels
 										Modules?.FirstOrDefault(t => t.UId == extingUId)?.Invalidate();
 										if (response.Data.Payload.Point == (uint)AlertPoint.BackOnline)
 										{
-											EventComplete?.Invoke(FireObjectOperation.Rearmed);
+											EventComplete?.Invoke(FireObjectOperation.EXTINCTION);
 										}
 										else
 										if (response.Data.Payload.Point == (uint)AlertPoint.Fault)
 										{
-											EventComplete?.Invoke(FireObjectOperation.Fault);
+											EventComplete?.Invoke(FireObjectOperation.EXTINCTION_MANUAL);
 										}
 										else
 										if (response.Data.Payload.Point == (uint)AlertPoint.Alarm)
 										{
-											EventComplete?.Invoke(FireObjectOperation.Alarm);
+											EventComplete?.Invoke(FireObjectOperation.EXTINCTION_AUTO);
 										}
 									}
 								}
 							}
 							else
-							if ((response.Type == WSResponseType.INFO) && response.Data.PanelUId == ParentPanel.UId)
+							if ((response.Type == WSResponseType.EVENT) && response.Data.PanelUId == ParentPanel.UId)
 							{
 								if (!polling || response.Data.InnerData.Extinguishers.Length >= 1)
 								{
@@ -138,7 +138,7 @@ namespace PriviRo.ViewModels
 				else
 				{
 					//Update all, fetch from cloud all extinguishers and check if is new, active
-					var systems = (await App.API.GetDevicesExtendedAsync(FireDeviceFilter.EXTINGUISHERS, new uint[] { ParentPanel.ParentSystem.Id })).Item2;
+					var systems = (await App.API.GetDevicesExtendedAsync(FireDeviceFilter.INFO_EXTINGUISHERS, new uint[] { ParentPanel.ParentSystem.Id })).Item2;
 					if (systems?.FirstOrDefault(vm => vm.Id == ParentPanel.ParentSystem.Id)?.Panels?.FirstOrDefault(p => p.Id == ParentPanel.Id) != null
 						&& systems.First(vm => vm.Id == ParentPanel.ParentSystem.Id).Panels.First(p => p.Id == ParentPanel.Id).Extinguishers != null)
 					{
@@ -186,7 +186,7 @@ namespace PriviRo.ViewModels
 				polling = true;
 
 				//request poll from extinguishers, reset busy state on timer after
-				await App.API.RequestPollAsync(ParentPanel.ParentSystem.Id, PollType.ALL_DEVICES_OF_THE_PANEL, ParentPanel.Id, FireItem.EXTINGUISHERS);
+				await App.API.RequestPollAsync(ParentPanel.ParentSystem.Id, PollType.FIRE_OBJECT_UPDATE, ParentPanel.Id, FireItem.EXTINCTION);
 
 				TimeSpan pollTimeout = TimeSpan.FromSeconds(App.WAITPOLLBEFORECANCEL);
 

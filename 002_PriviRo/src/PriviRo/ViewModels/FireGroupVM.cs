@@ -91,10 +91,10 @@ namespace PriviRo.ViewModels
 				var (op, result) = await App.API.FireSetObjectStatusAsync(
 					systemId,
 					panelId,
-					FireItem.Group,
+					FireItem.GROUP,
 					groupId,
-					FireObjectOperation.Bypass,
-					s.GetValueOrDefault(!Bypassed) ? FireObjectValue.Bypassed : FireObjectValue.Normal);
+					FireObjectOperation.EXCLUSION,
+					s.GetValueOrDefault(!Bypassed) ? FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE);
 
 				if (!op.Successful)
 				{
@@ -124,10 +124,10 @@ namespace PriviRo.ViewModels
 				var (op, result) = await App.API.FireSetObjectStatusAsync(
 								systemId,
 								panelId,
-								FireItem.Group,
+								FireItem.GROUP,
 								groupId,
-								FireObjectOperation.Output,
-								s.GetValueOrDefault(AlarmStatus != 0) ? FireObjectValue.Reset : FireObjectValue.Activated);
+								FireObjectOperation.ACTIVATION,
+								s.GetValueOrDefault(AlarmStatus != 0) ? FireObjectValue.INACTIVATE : FireObjectValue.ACTIVATE);
 				if (!op.Successful)
 				{
 					OnVMMessage(ViewMessage.ERROR, op.ErrMsg);

@@ -61,7 +61,7 @@ namespace PriviRo.ViewModels
 					async (sender, response) => {
 						if (response.Data.Device_Id != ParentPanel.ParentSystem.Id)
 							return;
-						if (response.Type == WSResponseType.Alert && !polling)
+						if (response.Type == WSResponseType.ALERT && !polling)
 						{
 							if (response.Data.Payload.Panel != ParentPanel.Id)
 								return;
@@ -73,7 +73,7 @@ namespace PriviRo.ViewModels
 
 							Loops?.FirstOrDefault((loop) => loop.UId == uid)?.Invalidate();
 						}
-						else if (response.Type == WSResponseType.Poll &&
+						else if (response.Type == WSResponseType.EVENT &&
 							response.Data.PanelUId == ParentPanel.UId &&
 							((polling && response.Data.InnerData.Loops.Length < 1) || ((DateTime.Now - lastAlert).TotalSeconds > App.WAIT_AFTER_ALERT && response.Data.InnerData.Loops.Intersect(Loops.Select((loop) => loop.UId)).Any())))
 						{
@@ -86,7 +86,7 @@ namespace PriviRo.ViewModels
 				else
 				{
 					var (_, systems) = await App.API.GetDevicesExtendedAsync(
-						FireDeviceFilter.Panel,
+						FireDeviceFilter.INFO_LOOPS,
 						new uint[] { ParentPanel.ParentSystem.Id }
 						);
 
@@ -135,7 +135,7 @@ namespace PriviRo.ViewModels
 			{
 				IsBusy = true;
 				polling = true;
-				await App.API.RequestPollAsync(ParentPanel.ParentSystem.Id, PollType.FireDevicesByPanelByItem, ParentPanel.Id, FireItem.Loop);
+				await App.API.RequestPollAsync(ParentPanel.ParentSystem.Id, PollType.FIRE_OBJECT_UPDATE, ParentPanel.Id, FireItem.LOOP);
 				Device.StartTimer(TimeSpan.FromSeconds(App.WAITPOLLBEFORECANCEL), () =>
 				{
 					if (polling) return IsBusy = polling = false;

@@ -21,9 +21,9 @@ namespace PriviRo.ViewModels
         {
             get
             {
-                if (model.ObjectType == FireItem.Dialer)
+                if (model.ObjectType == FireItem.DIALER)
                 {
-                    if (model.Category == EventCategory.PERIPHERAL_DIALER_EXCHANGE)
+                    if (model.Category == WSDataCategory.SET_DATETIME)
                     {
                         var ev = new System.DateTime(1970, 1, 1, 0, 0, 0);
                         ev = ev.AddSeconds((long)model.EventDate.Value.Subtract(new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds + long.Parse(model.Data));
@@ -111,7 +111,7 @@ namespace PriviRo.ViewModels
             }
         }
 
-        public FireItem ObjectType { get { return model.IsDialer ? FireItem.DialerNumber : model.ObjectType; } set { model.ObjectType = value; OnPropertyChanged(nameof(ObjectType)); } }
+        public FireItem ObjectType { get { return model.IsDialer ? FireItem.DIALER : model.ObjectType; } set { model.ObjectType = value; OnPropertyChanged(nameof(ObjectType)); } }
         public ulong? ObjectId { get { return model.ObjectId; } set { model.ObjectId = value; OnPropertyChanged(nameof(ObjectId)); } }
 
         public ObservableCollection<string> DetailPathSegments
@@ -178,8 +178,8 @@ namespace PriviRo.ViewModels
             get
             {
                 return model.ObjectId != null &&
-                    ((model.ObjectType == FireItem.Dialer) ? model.IsDialer :
-                    (model.ObjectType != FireItem.EventCategory) ? true : false);
+                    ((model.ObjectType == FireItem.DIALER) ? model.IsDialer :
+                    (model.ObjectType != FireItem.UNDEFINED) ? true : false);
             }
         }
 
@@ -190,10 +190,7 @@ namespace PriviRo.ViewModels
                 if (model.ObjectId != null && (SystemsVM.Instance.FireSystemVMById(DeviceId)?.HasMaps ?? false))
                 {
                     return SellaNexHelper.IsDevice(model.ObjectType) || 
-                        model.ObjectType == FireItem.ZoneHeat || 
-                        model.ObjectType == FireItem.ZoneLight || 
-                        model.ObjectType == FireItem.ZoneSmoke || 
-                        model.ObjectType == FireItem.ZoneMulti || 
+                        model.ObjectType == FireItem.ZONE || 
                         model.ObjectType == FireItem.InventoryItem;
                 }
 
@@ -209,12 +206,12 @@ namespace PriviRo.ViewModels
                 if (model.ObjectId == null) return false;
                 if (SellaNexHelper.IsDevice(model.ObjectType))
                 {
-                    var point = (FirePoint)SystemsVM.Instance.FireSystemVMById(DeviceId)?.GetSystemEntityByUId(FireItem.Point, model.ObjectId.Value);
+                    var point = (FirePoint)SystemsVM.Instance.FireSystemVMById(DeviceId)?.GetSystemEntityByUId(FireItem.POINT, model.ObjectId.Value);
                     return (point == null) ? true : point.HasCamera;
                 }
-                else if (model.ObjectType == FireItem.ZoneSmoke)
+                else if (model.ObjectType == FireItem.ZONE)
                 {
-                    var zone = (FireZone)SystemsVM.Instance.FireSystemVMById(DeviceId)?.GetSystemEntityByUId(FireItem.ZoneSmoke, model.ObjectId.Value);
+                    var zone = (FireZone)SystemsVM.Instance.FireSystemVMById(DeviceId)?.GetSystemEntityByUId(FireItem.ZONE, model.ObjectId.Value);
                     return (zone == null) ? true : zone.HasCamera;
                 }
 

@@ -55,14 +55,14 @@ namespace PriviRo.ViewModels
 
         public ActiveEventsLVM(uint[] systemIds, FireEventGroup eventGroup)
         {
-            Title = (eventGroup == FireEventGroup.FireAlarms) ? LocalizationWorker._("Alarm", true, false, false, false) : 
-                (eventGroup == FireEventGroup.Bypasses) ? LocalizationWorker._("Bypass", true, false, false, false) : 
-                (eventGroup == FireEventGroup.EarlyWarnings) ? LocalizationWorker._("EarlyWarning", true, false, false, false) : 
-                (eventGroup == FireEventGroup.Faults) ? LocalizationWorker._("Fault", true, false, false, false) : 
-                (eventGroup == FireEventGroup.Gas) ? LocalizationWorker._("Gas", true, false, false, false) : 
-                (eventGroup == FireEventGroup.Monitors) ? LocalizationWorker._("Monitor", true, false, false, false) : 
-                (eventGroup == FireEventGroup.SupervisoryEvents) ? LocalizationWorker._("Supervisory", true, false, false, false) : 
-                (eventGroup == FireEventGroup.Tests) ? LocalizationWorker._("Test", true, false, false, false) :
+            Title = (eventGroup == FireEventGroup.ALARM) ? LocalizationWorker._("Alarm", true, false, false, false) : 
+                (eventGroup == FireEventGroup.DISABLE) ? LocalizationWorker._("Bypass", true, false, false, false) : 
+                (eventGroup == FireEventGroup.EARLYWARNING) ? LocalizationWorker._("EarlyWarning", true, false, false, false) : 
+                (eventGroup == FireEventGroup.FAULT) ? LocalizationWorker._("Fault", true, false, false, false) : 
+                (eventGroup == FireEventGroup.GAS) ? LocalizationWorker._("Gas", true, false, false, false) : 
+                (eventGroup == FireEventGroup.INFO) ? LocalizationWorker._("Monitor", true, false, false, false) : 
+                (eventGroup == FireEventGroup.SUPERVISORY) ? LocalizationWorker._("Supervisory", true, false, false, false) : 
+                (eventGroup == FireEventGroup.TEST) ? LocalizationWorker._("Test", true, false, false, false) :
                 LocalizationWorker._("Other", false, false, false, false);
 
             RefreshCommand = new AsyncCommand(async () =>
@@ -88,7 +88,7 @@ namespace PriviRo.ViewModels
             FetchAllCommand = new AsyncCommand(async () =>
             {
                 IsBusy = true;
-                var res = await App.API.GetFireDeviceEventsAsync(systemIds, true, null, null, null, true, EventClass.All, eventGroup, Tristate.All, Tristate.All, Tristate.All, limitEvents);
+                var res = await App.API.GetFireDeviceEventsAsync(systemIds, true, null, null, null, true, EventClass.ALL, eventGroup, Tristate.UNDEFINED, Tristate.UNDEFINED, Tristate.UNDEFINED, limitEvents);
                 Events.Clear();
                 if (res.Item1.Successful && res.Item2 != null && res.Item2.Length > 0)
                 {
@@ -106,7 +106,7 @@ namespace PriviRo.ViewModels
                 lastLoadMore = DateTime.Now;
 
                 IsBusy = true;
-                var res = await App.API.GetFireDeviceEventsAsync(systemIds, true, null, null, nextId, true, EventClass.All, eventGroup, Tristate.All, Tristate.All, Tristate.All, limitEvents);
+                var res = await App.API.GetFireDeviceEventsAsync(systemIds, true, null, null, nextId, true, EventClass.ALL, eventGroup, Tristate.UNDEFINED, Tristate.UNDEFINED, Tristate.UNDEFINED, limitEvents);
                 if (res.Item1.Successful && res.Item2 != null && res.Item2.Length > 0)
                 {
                     nextId = res.Item2.Last().Id - 1;

@@ -29,8 +29,8 @@ namespace PriviRo.ViewModels
             }
         }
         public FireItemState CurrentState { get => extinguisher.CurrentState; }
-        public string CurrentStateLabel { get => CurrentState == FireItemState.Ok ? LocalizationWorker._("Ok") : TalmenexConverterHelpers.StatusToLabel(CurrentState); }
-        public Color CurrentStateColor { get => CurrentState == FireItemState.Ok ? Color.Green : TalmenexConverterHelpers.StatusToColor(CurrentState); }
+        public string CurrentStateLabel { get => CurrentState == FireItemState.STANDBY ? LocalizationWorker._("Ok") : TalmenexConverterHelpers.StatusToLabel(CurrentState); }
+        public Color CurrentStateColor { get => CurrentState == FireItemState.STANDBY ? Color.Green : TalmenexConverterHelpers.StatusToColor(CurrentState); }
         public bool Fault { get => extinguisher.Fault; }
         public bool Extinction { get => (Status & 1) == 0; }
         public bool ManualExtinction { get => (Status & (1 << 2)) == 0; }
@@ -57,9 +57,9 @@ namespace PriviRo.ViewModels
                     }
                     this.IsBusy = true;
                     var (panelId, loopId, exId) = this.extinguisher.HierarchyIds;
-                    var (hdr, success) = await App.API.FireSetObjectStatusAsync(panelId, loopId, FireItem.Extinguisher, exId, FireObjectOperation.Excluded, !s.HasValue ? this.Extinction ?
-                            FireObjectValue.Disabled : FireObjectValue.Enabled : !s.Value ?
-                            FireObjectValue.Disabled : FireObjectValue.Enabled);
+                    var (hdr, success) = await App.API.FireSetObjectStatusAsync(panelId, loopId, FireItem.EXTINCTION, exId, FireObjectOperation.EXTINCTION, !s.HasValue ? this.Extinction ?
+                            FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE : !s.Value ?
+                            FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE);
                     if (!hdr.Successful)
                     {
                         OnVMMessage(ViewMessage.ERROR, hdr.ErrMsg);
@@ -84,9 +84,9 @@ namespace PriviRo.ViewModels
                     }
                     this.IsBusy = true;
                     var (panelId, loopId, exId) = this.extinguisher.HierarchyIds;
-                    var (hdr, success) = await App.API.FireSetObjectStatusAsync(panelId, loopId, FireItem.Extinguisher, exId, FireObjectOperation.ManualExcluded, !s.HasValue ?
-                        (this.ManualExtinction ? FireObjectValue.Disabled : FireObjectValue.Enabled) : !s.Value ?
-                        FireObjectValue.Disabled : FireObjectValue.Enabled);
+                    var (hdr, success) = await App.API.FireSetObjectStatusAsync(panelId, loopId, FireItem.EXTINCTION, exId, FireObjectOperation.EXTINCTION_MANUAL, !s.HasValue ?
+                        (this.ManualExtinction ? FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE) : !s.Value ?
+                        FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE);
                     if (!hdr.Successful)
                     {
                         OnVMMessage(ViewMessage.ERROR, hdr.ErrMsg);
@@ -112,9 +112,9 @@ namespace PriviRo.ViewModels
                     this.IsBusy = true;
                     OnPropertyChanged(nameof(IsBusy));
                     var (panelId, loopId, exId) = this.extinguisher.HierarchyIds;
-                    var (hdr, success) = await App.API.FireSetObjectStatusAsync(panelId, loopId, FireItem.Extinguisher, exId, FireObjectOperation.AutomaticExcluded, !s.HasValue ?
-                        (this.AutoExtinction ? FireObjectValue.Disabled : FireObjectValue.Enabled) : !s.Value ?
-                        FireObjectValue.Disabled : FireObjectValue.Enabled);
+                    var (hdr, success) = await App.API.FireSetObjectStatusAsync(panelId, loopId, FireItem.EXTINCTION, exId, FireObjectOperation.EXTINCTION_AUTO, !s.HasValue ?
+                        (this.AutoExtinction ? FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE) : !s.Value ?
+                        FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE);
                     if (!hdr.Successful)
                     {
                         OnVMMessage(ViewMessage.ERROR, hdr.ErrMsg);

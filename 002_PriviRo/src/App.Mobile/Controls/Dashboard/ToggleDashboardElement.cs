@@ -2,13 +2,13 @@ using System;
 using System.Drawing;
 using System.Windows.Input;
 
-using PriviRo.Controls.Dashboard;
+using static PriviRo.Controls.Dashboard;
 using PriviRo.Helpers;
 
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
-using Color = System.Drawing.Color;
+using Color = Xamarin.Forms.Color;
 
 namespace PriviRo.ViewModels
 {

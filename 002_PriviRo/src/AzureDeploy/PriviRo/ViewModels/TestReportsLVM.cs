@@ -33,13 +33,13 @@ namespace PriviRo.ViewModels {
 			"NoReportAvailable"._() :
 			fireSysVM.LastReportDate.Value.ToString();
 
-		public ICommand FetchAllCommand { get; private set; }
+		public AsyncCommand FetchAllCommand { get; private set; }
 		public ICommand DownloadChecklistCommand { get; private set; }
-		public ICommand DownloadTemplateCommand { get; private set; }
+		public AsyncCommand DownloadTemplateCommand { get; private set; }
 
 		public ICommand DownloadSystemReportPDFCommand { get; private set; }
 		public ICommand DownloadSystemReportXLSCommand { get; private set; }
-		public ICommand RequestReportCommand { get; private set; }
+		public AsyncCommand RequestReportCommand { get; private set; }
 
 		public Action<Stream, string> ChecklistDownloaded = (Stream download, string filename) => { };
 		public Action<Stream, string> TemplateDownloaded = (Stream download, string filename) => { };
@@ -63,7 +63,7 @@ namespace PriviRo.ViewModels {
 				Reports.Clear();
 				checklistsData.ToList().ForEach(report => Reports.Add(new TestReportVM(report)));
 
-				var (sysRes, systemData) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.DeviceId, new uint[] { fireSysVM.Id });
+				var (sysRes, systemData) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.INFO_DEVICE, new uint[] { fireSysVM.Id });
 				if (sysRes.Successful && systemData != null) {
 					fireSysVM.LastReportDate = systemData[0].LastReportDate;
 					OnPropertyChanged(nameof(HasSystemReport));

@@ -16,7 +16,7 @@ namespace PriviRo.ViewModels
         FireSystem system;
 
         public uint Id { get => system.Id; }
-        public uint CustomerId { get => (uint) system.CustomerId; set { system.CustomerId = value; OnPropertyChanged(nameof(CustomerId)); } }
+        public uint CustomerId { get => system.CustomerId ?? 0; set { system.CustomerId = value; OnPropertyChanged(nameof(CustomerId)); } }
 
         new public string Name { get => system.Name; }
 
@@ -139,11 +139,7 @@ namespace PriviRo.ViewModels
             switch (itemType)
             {
                 //points are of 'loop types', e.g. CO, heat, ...
-                case FireItem.Point:
-                case FireItem.COPnt:
-                case FireItem.HeatPnt:
-                case FireItem.ManualPnt:
-                case FireItem.MultiPnt:
+                case FireItem.POINT:
                     {
                         var (_, thisPanelId, loopTypeIdx, entity) = SellaNexHelper.DecomposePointUId(uid);
                         panelId = thisPanelId;
@@ -152,13 +148,13 @@ namespace PriviRo.ViewModels
                             return loop.Points?.FirstOrDefault((FirePoint point) => point.Id == entity);
                         else break;
                     }
-                case FireItem.Zone:
+                case FireItem.ZONE:
                     {
                         var (_, thisPanelId, entity) = SellaNexHelper.DecomposeZoneUId(uid);
                         panelId = thisPanelId;
                         return Panels?.FirstOrDefault((FirePanel panel) => panel.Id == panelId)?.Zones?.FirstOrDefault((FireZone zone) => zone.Id == entity);
                     }
-                case FireItem.Loop:
+                case FireItem.LOOP:
                     {
                         var (_, thisPanelId, entity) = SellaNexHelper.DecomposeLoopUId(uid);
                         panelId = thisPanelId;
@@ -220,7 +216,7 @@ namespace PriviRo.ViewModels
             ResetCommand = new AsyncCommand(async () =>
             {
                 IsBusy = true;
-                var (header, _) = await App.API.FireSaveEventAsync(Id, SaveEventType.SELF_RESET);
+                var (header, _) = await App.API.FireSaveEventAsync(Id, SaveEventType.RESET);
                 if (!header.Successful) OnVMMessage(ViewMessage.ERROR, header.ErrMsg);
                 else OnVMMessage(ViewMessage.SUCCESS, LocalizationWorker._("CommandSentToSystem"));
                 IsBusy = false;
@@ -229,7 +225,7 @@ namespace PriviRo.ViewModels
             SilenceCommand = new AsyncCommand(async () =>
             {
                 IsBusy = true;
-                var (header, _) = await App.API.FireSaveEventAsync(Id, SaveEventType.SILENCE);
+                var (header, _) = await App.API.FireSaveEventAsync(Id, SaveEventType.SILENCE_SIREN);
                 if (!header.Successful) OnVMMessage(ViewMessage.ERROR, header.ErrMsg);
                 else OnVMMessage(ViewMessage.SUCCESS, LocalizationWorker._("CommandSentToSystem"));
                 IsBusy = false;
@@ -238,7 +234,7 @@ namespace PriviRo.ViewModels
             ReleaseCommand = new AsyncCommand(async () =>
             {
                 IsBusy = true;
-                var (header, _) = await App.API.FireSaveEventAsync(Id, SaveEventType.RELEASE);
+                var (header, _) = await App.API.FireSaveEventAsync(Id, SaveEventType.RELEASE_SIREN);
                 if (!header.Successful) OnVMMessage(ViewMessage.ERROR, header.ErrMsg);
                 else OnVMMessage(ViewMessage.SUCCESS, LocalizationWorker._("CommandSentToSystem"));
                 IsBusy = false;

@@ -58,8 +58,8 @@ namespace PriviRo.ViewModels
 
                 IsBusy = true;
                 var pids = loop.HierarchyIds;
-                var (msg, res) = await App.API.FireSetObjectStatusAsync(pids.Item1, pids.Item2, SellaNex.FireItem.LOOP, this.Address, SellaNex.FireObjectOperation.CHANGE_OPERABLE, 
-                    (s == null ? this.Bypassed : !s.Value) ? SellaNex.FireObjectValue.OPERABLE : SellaNex.FireObjectValue.NOT_OPERABLE);
+                var (msg, res) = await App.API.FireSetObjectStatusAsync(pids.Item1, pids.Item2, SellaNex.FireItem.LOOP, this.Address, SellaNex.FireObjectOperation.EXCLUSION, 
+                    (s == null ? this.Bypassed : !s.Value) ? SellaNex.FireObjectValue.INCLUDE : SellaNex.FireObjectValue.EXCLUDE);
                 if (!msg.Successful)
                     OnVMMessage(ViewMessage.ERROR, msg.ErrMsg);
                 else if (!res)

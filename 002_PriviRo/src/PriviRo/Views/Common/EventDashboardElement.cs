@@ -1,4 +1,4 @@
-using PriviRo.Controls.Dashboard;
+using static PriviRo.Controls.Dashboard;
 using Xamarin.Forms;
 
 namespace PriviRo.Views
@@ -6,6 +6,7 @@ namespace PriviRo.Views
     public class EventDashboardElement : DashboardElement
     {
         protected int _amount;
+        protected Color _txtColor;
         public Color TxtColor
         {
             get => _txtColor;

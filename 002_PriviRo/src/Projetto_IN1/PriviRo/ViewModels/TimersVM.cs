@@ -67,7 +67,7 @@ namespace PriviRo.ViewModels
                     {
                         if(response.Data.Device_Id == ParentPanel.ParentSystem.Id)
                         {
-                            if (response.Type == WSResponseType.Alert && !polling)
+                            if (response.Type == WSResponseType.ALERT && !polling)
                             {
                                 if (response.Data.Payload.Panel == ParentPanel.Id)
                                 {
@@ -77,7 +77,7 @@ namespace PriviRo.ViewModels
                                     Timers?.FirstOrDefault(timer => timer.UId == uid)?.Invalidate();
                                 }
                             }
-                            else if(response.Type == WSResponseType.Update)
+                            else if(response.Type == WSResponseType.EVENT)
                             {
                                 if (response.Data.PanelUId == ParentPanel.UId)
                                 {
@@ -101,7 +101,7 @@ namespace PriviRo.ViewModels
 
                 FireSystem[] systems;
 
-                (_, systems) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.Timers, new uint[] { ParentPanel.ParentSystem.Id });
+                (_, systems) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.INFO_TIMERS, new uint[] { ParentPanel.ParentSystem.Id });
 
                 #endregion
 
@@ -146,7 +146,7 @@ namespace PriviRo.ViewModels
 
                 #region API CALL
                 polling = true;
-                _ = await App.API.RequestPollAsync(ParentPanel.ParentSystem.Id, PollType.Panel, ParentPanel.Id, FireItem.Timer);
+                _ = await App.API.RequestPollAsync(ParentPanel.ParentSystem.Id, PollType.FIRE_OBJECT_UPDATE, ParentPanel.Id, FireItem.TIMER);
 
 
                 Device.StartTimer(TimeSpan.FromSeconds(App.WAITPOLLBEFORECANCEL), () =>
@@ -178,7 +178,7 @@ namespace PriviRo.ViewModels
                 do
                 {
                     await Task.Delay(1000);
-                    (var resp, var systems) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.Timers, new uint[] { ParentPanel.ParentSystem.Id }, uIds: new ulong[] { t.UId });
+                    (var resp, var systems) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.INFO_TIMERS, new uint[] { ParentPanel.ParentSystem.Id }, timerUIds: new ulong[] { t.UId });
 
                     if (!resp.Successful)
                     {

@@ -106,9 +106,9 @@ namespace PriviRo.ViewModels
                 IsBusy = true;
                (ReplyHeader result, bool retValue) = await App.API.FireSetObjectStatusAsync(
                    (uint)systemId, (uint)panelId,
-                FireItem.Zone, (uint)zoneId,
-                FireObjectOperation.Exclude,
-                (bool)(s == null ? Bypassed : !(bool)s) ? FireObjectValue.Clear : FireObjectValue.Set
+                FireItem.ZONE, (uint)zoneId,
+                FireObjectOperation.EXCLUSION,
+                (bool)(s == null ? Bypassed : !(bool)s) ? FireObjectValue.INCLUDE : FireObjectValue.EXCLUDE
                ); // requests to switch zone bypass from cloud
 
                 if (!result.Successful)
@@ -145,8 +145,8 @@ namespace PriviRo.ViewModels
 
             (ReplyHeader result, bool retValue) = await App.API.FireSetObjectStatusAsync(
                     (uint)systemId, (uint)panelId,
-                    FireItem.Zone, (uint)zoneId,
-                    FireObjectOperation.Test, val ? FireObjectValue.Set : FireObjectValue.Reset
+                    FireItem.ZONE, (uint)zoneId,
+                    FireObjectOperation.TEST, val ? FireObjectValue.START_TEST : FireObjectValue.END_TEST
                 ); 
 
             if (!result.Successful)

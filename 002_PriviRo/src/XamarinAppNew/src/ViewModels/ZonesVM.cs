@@ -11,7 +11,6 @@ using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using SellaNex;
 using SellaNex.Data;
-using PriviRo.Views.ViewCells;
 using PriviRo.Controls;
 
 namespace PriviRo.ViewModels
@@ -123,7 +122,7 @@ namespace PriviRo.ViewModels
                         if (response.Data.Device_Id != ParentPanel.ParentSystem.Id)
                             return;
 
-                        if (response.Type == WSResponseType.ZoneStatus && !polling)
+                        if (response.Type == WSResponseType.ALERT && !polling)
                         {
                             if (response.Data.Payload.Panel != ParentPanel.Id) return;
 
@@ -135,7 +134,7 @@ namespace PriviRo.ViewModels
                             Zones?.FirstOrDefault(zone => zone.UId == uid)
                                 ?.Invalidate();
                         }
-                        else if ((response.Type == WSResponseType.Poll))
+                        else if ((response.Type == WSResponseType.EVENT))
                         {
                             if (response.Data.PanelUId != this.ParentPanel.UId) return;
                             if (!polling || (response.Data.InnerData.Zones.Length > 0))
@@ -157,7 +156,7 @@ namespace PriviRo.ViewModels
                 {
                     // Rinfresca lo stato dell'impianto
                     var data = (await App.API.GetDevicesExtendedAsync(
-                        FireDeviceFilter.PanelStatus,
+                        FireDeviceFilter.INFO_ZONES,
                         new uint[] { ParentPanel.ParentSystem.Id })).Item2;
 
                     var tempPanel = data?.FirstOrDefault(e => e.Id == ParentPanel.ParentSystem.Id)
@@ -231,7 +230,7 @@ namespace PriviRo.ViewModels
 
                 polling = true;
                 var _ = await App.API.RequestPollAsync(this.ParentPanel.ParentSystem.Id,
-                PollType.Zone, ParentPanel.Id, FireItem.Active);
+                PollType.FIRE_OBJECT_UPDATE, ParentPanel.Id, FireItem.ZONE);
 
                 Device.StartTimer(TimeSpan.FromSeconds(App.WAITPOLLBEFORECANCEL), () =>
                 {

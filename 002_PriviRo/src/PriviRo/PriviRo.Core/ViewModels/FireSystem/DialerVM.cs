@@ -78,8 +78,8 @@ namespace PriviRo.ViewModels
 				{
                     IsBusy = true;
                     polling = true;
-                    _ = await App.API.RequestPollAsync(ParentPanel.ParentSystem.Id, PollType.ZONE, ParentPanel.Id);
-                    _ = await App.API.RequestPollAsync(ParentPanel.ParentSystem.Id, PollType.FIRE, ParentPanel.Id, FireItem.DIALER_CTRL);
+                    _ = await App.API.RequestPollAsync(ParentPanel.ParentSystem.Id, PollType.STATUS_UPDATE, ParentPanel.Id);
+                    _ = await App.API.RequestPollAsync(ParentPanel.ParentSystem.Id, PollType.FIRE_OBJECT_UPDATE, ParentPanel.Id, FireItem.DIALER);
                     Device.StartTimer(TimeSpan.FromSeconds(App.WAITPOLLBEFORECANCEL), () => {
                         if (polling)
                         {
@@ -103,7 +103,7 @@ namespace PriviRo.ViewModels
                         OnVMMessage.Invoke(ViewMessage.ERROR, "SystemOpeNotEnabled"._());
                         return;
                     }
-                    var (reply, successful) = await App.API.FireSetObjectStatusAsync(ParentPanel.ParentSystem.Id, ParentPanel.Id, FireItem.DIALER_CTRL, 0, FireObjectOperation.CHANGE_STATE_EXCLUDED, (s == null ? (AlarmCalls ? FireObjectValue.ON : FireObjectValue.OFF) : (s.Value ? FireObjectValue.OFF : FireObjectValue.ON)));
+                    var (reply, successful) = await App.API.FireSetObjectStatusAsync(ParentPanel.ParentSystem.Id, ParentPanel.Id, FireItem.DIALER, 0, FireObjectOperation.CALLS_EXCLUSION, (s == null ? (AlarmCalls ? FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE) : (s.Value ? FireObjectValue.INCLUDE : FireObjectValue.EXCLUDE)));
                     if (!reply.Successful) { OnVMMessage.Invoke(ViewMessage.ERROR, reply.ErrMsg); }
                     if (!successful) { OnVMMessage.Invoke(ViewMessage.ERROR, "OperationFailed"._()); }
                     return;
@@ -118,7 +118,7 @@ namespace PriviRo.ViewModels
                         OnVMMessage.Invoke(ViewMessage.ERROR, "SystemOpeNotEnabled"._());
                         return;
                     }
-                    var (reply, successful) = await App.API.FireSetObjectStatusAsync(ParentPanel.ParentSystem.Id, ParentPanel.Id, FireItem.DIALER_CTRL, 1, FireObjectOperation.CHANGE_STATE_EXCLUDED, (s == null ? (FaultCalls ? FireObjectValue.ON : FireObjectValue.OFF) : (s.Value ? FireObjectValue.OFF : FireObjectValue.ON)));
+                    var (reply, successful) = await App.API.FireSetObjectStatusAsync(ParentPanel.ParentSystem.Id, ParentPanel.Id, FireItem.DIALER, 1, FireObjectOperation.CALLS_EXCLUSION, (s == null ? (FaultCalls ? FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE) : (s.Value ? FireObjectValue.INCLUDE : FireObjectValue.EXCLUDE)));
                     if (!reply.Successful) { OnVMMessage.Invoke(ViewMessage.ERROR, reply.ErrMsg); }
                     if (!successful) { OnVMMessage.Invoke(ViewMessage.ERROR, "OperationFailed"._()); }
                     return;
@@ -133,7 +133,7 @@ namespace PriviRo.ViewModels
                         OnVMMessage.Invoke(ViewMessage.ERROR, "SystemOpeNotEnabled"._());
                         return;
                     }
-                    var (reply, successful) = await App.API.FireSetObjectStatusAsync(ParentPanel.ParentSystem.Id, ParentPanel.Id, FireItem.DIALER_CTRL, 2, FireObjectOperation.CHANGE_STATE_EXCLUDED, (s == null ? (OtherCalls ? FireObjectValue.ON : FireObjectValue.OFF) : (s.Value ? FireObjectValue.OFF : FireObjectValue.ON)));
+                    var (reply, successful) = await App.API.FireSetObjectStatusAsync(ParentPanel.ParentSystem.Id, ParentPanel.Id, FireItem.DIALER, 2, FireObjectOperation.CALLS_EXCLUSION, (s == null ? (OtherCalls ? FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE) : (s.Value ? FireObjectValue.INCLUDE : FireObjectValue.EXCLUDE)));
                     if (!reply.Successful) { OnVMMessage.Invoke(ViewMessage.ERROR, reply.ErrMsg); }
                     if (!successful) { OnVMMessage.Invoke(ViewMessage.ERROR, "OperationFailed"._()); }
                     return;
@@ -144,7 +144,7 @@ namespace PriviRo.ViewModels
             StopAllCallsCommand = new AsyncCommand(
 				async delegate {
                     IsBusy = true;
-					var (reply, successful) = await App.API.FireSetObjectStatusAsync(ParentPanel.ParentSystem.Id, ParentPanel.Id, FireItem.DIALER_CTRL, 0, FireObjectOperation.CHANGE_STATE, FireObjectValue.STOP);
+					var (reply, successful) = await App.API.FireSetObjectStatusAsync(ParentPanel.ParentSystem.Id, ParentPanel.Id, FireItem.DIALER, 0, FireObjectOperation.STOP_CALLS, FireObjectValue.CALL_ALL);
 					if (reply.Successful & successful) { OnVMMessage.Invoke(ViewMessage.SUCCESS, "AllCallsStopped"._()); }
 					else if (!reply.Successful) { OnVMMessage.Invoke(ViewMessage.ERROR, reply.ErrMsg); }
 					else { OnVMMessage.Invoke(ViewMessage.ERROR, "CannotExecOpe"._()); }
@@ -171,7 +171,7 @@ namespace PriviRo.ViewModels
                     this, App.MSG_WS_DIALER_RESPONSE, (sender, response) =>
                     {
                         if (response.Data.Device_Id != ParentPanel!.ParentSystem.Id) { return; }
-                        if (response.Type == WSResponseType.DATAFEED && !polling)
+                        if (response.Type == WSResponseType.ALERT && !polling)
                         {
                             if (response.Data.Payload.IsAlarmDialer)
                             {
@@ -190,9 +190,9 @@ namespace PriviRo.ViewModels
                             }
                             OnPropertyChanged(nameof(Fault));
                             OnPropertyChanged(nameof(CurrentFaults));                        
-                            if (response.Data.IsFaultyCategory && !polling) { _ = Task.Run(async (Func<Task>)(async () => { await Task.Delay(2000); if (appeared) { await ((AsyncCommand)RequestPollCommand).ExecuteAsync(); } })); }
+                            if (response.Data.IsFaultyCategory && !polling) { _ = Task.Run((Func<Task>)(async () => { await Task.Delay(2000); if (appeared) { await ((AsyncCommand)RequestPollCommand).ExecuteAsync(); } })); }
                         }
-                        else if (response.Type == WSResponseType.POLLCOMPLETED && polling)
+                        else if (response.Type == WSResponseType.EVENT && polling)
                         {
                             polling = false;
                             AlarmCalls = ((ParentPanel!.DiallerCallDisabled & (Byte)DiallerCallSector.ALARM) == 0);

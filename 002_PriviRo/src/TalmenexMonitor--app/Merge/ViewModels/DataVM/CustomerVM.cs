@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using PriviRo.Helpers;
 using PriviRo.ViewModels.Foundation;
+using SellaNex;
 using SellaNex.Data;
 using Xamarin.Forms;
 
@@ -51,7 +52,7 @@ namespace PriviRo.ViewModels.DataVM
 
 		public async Task<bool> UpdateBoundSystems()
 		{
-			var x = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.CloudConnectedEnabled);
+			var x = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.INFO_DEVICE);
 			if(!x.Item1.Successful)
 				return false;
 			List<FireSystemVM> ls = new List<FireSystemVM>();

@@ -41,7 +41,7 @@ namespace PriviRo.ViewModels.DataVM
 					MediaFile photo = await CrossMedia.Current.PickPhotoAsync();
 					if (photo != null) {
 						await App.API.SetAvatarAsync(photo.GetStream());
-						var response = await App.API.GetAvatarAsync(ImageType.Avatar);
+						var response = await App.API.GetAvatarAsync(ImageType.THUMBNAIL);
 						var header = response.Item1;
 						Stream BinaryData = response.Item2;
 						if (header.Successful && BinaryData != null) {
@@ -70,23 +70,11 @@ namespace PriviRo.ViewModels.DataVM
 				ReplaceModel(u);
 				BackupModel(new User());
 				Avatar = null;
-				var response = await App.API.GetAvatarAsync(ImageType.Avatar);
+				var response = await App.API.GetAvatarAsync(ImageType.THUMBNAIL);
 				var header = response.Item1;
 				var BinaryData = response.Item2;
-				if (!header.Successful) {
-					var hh = await App.API.SetAvatarAsync(await new HttpClient().GetStreamAsync("https://assets.example/img/test-user-photo.png"));
-					if(!hh.Item1.Successful) {
-						LastError = ReplyHeader.ConstructReplyHeader(TalmenexAPI.MakeJObjectHeader(Consts.CANNOTCONNECT_STATUSCODE, "Avatar Error"));
-						return false;
-					}
-					response = await App.API.GetAvatarAsync(ImageType.Avatar);
-					header = response.Item1;
-					BinaryData = response.Item2;
-					if (!header.Successful) {
-						LastError = ReplyHeader.ConstructReplyHeader(TalmenexAPI.MakeJObjectHeader(Consts.CANNOTCONNECT_STATUSCODE, "Avatar Error"));
-						return false;
-					}
-				}
+				if (!header.Successful)
+					return true; // the user has no avatar yet
 				Avatar = ImageSource.FromStream(() => new MemoryStream(((MemoryStream)BinaryData).ToArray()));
                 return true;
 			} catch(Exception ex) { LastError = ReplyHeader.ConstructReplyHeader(TalmenexAPI.MakeJObjectHeader(Consts.CANNOTCONNECT_STATUSCODE, "Read Catch Error. " + ex.Message + " " + ex.InnerException)); return false; }

@@ -1,0 +1,13 @@
+// The project's ViewMessage (kinds of message a view model sends its page), written from its callers.
+namespace PriviRo.ViewModels
+{
+    public enum ViewMessage
+    {
+        ERROR,
+        WARNING,
+        INFO,
+        SUCCESS,
+        Message,
+        Work
+    }
+}
