@@ -129,9 +129,9 @@ namespace PriviRo.Views
                     App.API.Dispose();
 
                 if (serverPicker.SelectedIndex == 0)
-                    App.API = new TalmenexAPI(App.API_TEST_REST_URL, App.API_TEST_WS_URL, App.API_TEST_DATA_URL, App.API_TEST_PUSH_URL, CloudContext.Talmenex, "", APP_NAME, "", App.API_CLIENT_APP);
+                    App.API = new TalmenexAPI(App.API_TEST_REST_URL, App.API_TEST_WS_URL, App.API_TEST_DATA_URL, App.API_TEST_PUSH_URL, CloudContext.FIRE, "", APP_NAME, "", App.API_CLIENT_APP);
                 else
-                    App.API = new TalmenexAPI(App.API_PROD_REST_URL, App.API_PROD_WS_URL, App.API_PROD_DATA_URL, App.API_PROD_PUSH_URL, CloudContext.Talmenex, "", APP_NAME, "", App.API_CLIENT_APP);
+                    App.API = new TalmenexAPI(App.API_PROD_REST_URL, App.API_PROD_WS_URL, App.API_PROD_DATA_URL, App.API_PROD_PUSH_URL, CloudContext.FIRE, "", APP_NAME, "", App.API_CLIENT_APP);
                         
                 VersionTracking.Track(); // track current version so we can get from API the right push messages
 
@@ -157,7 +157,7 @@ namespace PriviRo.Views
 
                         if (!string.IsNullOrEmpty(currentToken))
                         {
-                            ReplyHeader pushReply = await App.API.ActivatePushAsync(currentToken, Device.RuntimePlatform == "Android" ? SellaNex.DeviceType.Android : SellaNex.DeviceType.Ios);
+                            ReplyHeader pushReply = await App.API.ActivatePushAsync(currentToken, Device.RuntimePlatform == "Android" ? SellaNex.DeviceType.ANDROID : SellaNex.DeviceType.IOS);
                             if (pushReply.Successful)
                                 await SecureStorage.SetAsync("pushToken", currentToken);
                             else

@@ -12,11 +12,6 @@ namespace PriviRo
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ShellInstaller : Shell
     {
-        public ShellInstaller()
-        {
-            InitializeComponent();
-        }
-
         private void InitializeComponent()
         {
             var resources = new ResourceDictionary();
@@ -62,10 +57,16 @@ namespace PriviRo
             if (route != null)
                 item.Route = route;
             item.Icon = icon;
-            item.FontFamily = (string)GetResource(fontFamilyKey);
+            item.FontFamily = (OnPlatform<string>)GetResource(fontFamilyKey);
             item.Items.Add(new ShellContent { ContentTemplate = new DataTemplate(pageType) });
             return item;
         }
+
+        private object LoadFlyoutHeaderTemplate() => new ab { parentValues = new object[] { this } }.LoadDataTemplate();
+
+        private object LoadItemTemplate() => CreateFlyoutItemView();
+
+        private object LoadMenuItemTemplate() => new ad { parentValues = new object[] { this } }.LoadDataTemplate();
 
         private static string Translate(string text, bool isPlural = false)
         {

@@ -1,10 +1,13 @@
-// Stand-in for Xamarin.Plugin.Calendar: the Calendar control as a property holder (its bindable properties as the
-// app sets and binds them), EventCollection (day -> that day's events), the day-title length enum and the
+// Stand-in for Xamarin.Plugin.Calendar: the Calendar control (its bindable properties as the app sets and binds them;
+// it shows a month header, the days of the shown month that have events, a day picker and the selected day's events
+// through EventTemplate), EventCollection (day -> that day's events, keyed by date), the day-title length enum and the
 // DateTimeEventArgs of a day handler.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
+using System.Windows.Input;
 using Xamarin.Forms;
 using Xamarin.Plugin.Calendar.Models;
 
@@ -26,6 +29,20 @@ namespace Xamarin.Plugin.Calendar.Models
 {
 	public class EventCollection : Dictionary<DateTime, ICollection>
 	{
+		sealed class DateOnly : IEqualityComparer<DateTime>
+		{
+			public bool Equals(DateTime x, DateTime y) => x.Date == y.Date;
+			public int GetHashCode(DateTime d) => d.Date.GetHashCode();
+		}
+
+		public EventCollection() : base(new DateOnly()) { }
+
+		// raised when days are added or removed, so the calendar shows the change
+		public event EventHandler CollectionChanged;
+
+		public new void Add(DateTime date, ICollection events) { base.Add(date, events); CollectionChanged?.Invoke(this, EventArgs.Empty); }
+		public new bool Remove(DateTime date) { bool r = base.Remove(date); CollectionChanged?.Invoke(this, EventArgs.Empty); return r; }
+		public new void Clear() { base.Clear(); CollectionChanged?.Invoke(this, EventArgs.Empty); }
 	}
 }
 
@@ -33,13 +50,15 @@ namespace Xamarin.Plugin.Calendar.Controls
 {
 	public class Calendar : ContentView
 	{
-		static BindableProperty P<T>(string name, object def = null, BindingMode mode = BindingMode.OneWay)
-			=> BindableProperty.Create(name, typeof(T), typeof(Calendar), def, mode);
+		static BindableProperty P<T>(string name, object def = null, BindingMode mode = BindingMode.OneWay, BindingPropertyChangedDelegate changed = null)
+			=> BindableProperty.Create(name, typeof(T), typeof(Calendar), def, mode, propertyChanged: changed);
+		static void Rebuild(BindableObject b, object o, object n) => ((Calendar)b).Build();
+		static void Reshow(BindableObject b, object o, object n) => ((Calendar)b).Refresh();
 
-		public static readonly BindableProperty EventsProperty = P<EventCollection>(nameof(Events));
-		public static readonly BindableProperty SelectedDateProperty = P<DateTime>(nameof(SelectedDate), DateTime.Today, BindingMode.TwoWay);
+		public static readonly BindableProperty EventsProperty = P<EventCollection>(nameof(Events), changed: (b, o, n) => ((Calendar)b).EventsChanged(o as EventCollection, n as EventCollection));
+		public static readonly BindableProperty SelectedDateProperty = P<DateTime>(nameof(SelectedDate), DateTime.Today, BindingMode.TwoWay, (b, o, n) => ((Calendar)b).ShowMonth((DateTime)n));
 		public static readonly BindableProperty DaysTitleMaximumLengthProperty = P<DaysTitleMaxLength>(nameof(DaysTitleMaximumLength), DaysTitleMaxLength.ThreeChars);
-		public static readonly BindableProperty CultureProperty = P<CultureInfo>(nameof(Culture), CultureInfo.CurrentCulture);
+		public static readonly BindableProperty CultureProperty = P<CultureInfo>(nameof(Culture), CultureInfo.CurrentCulture, changed: Reshow);
 		public static readonly BindableProperty MonthLabelColorProperty = P<Color>(nameof(MonthLabelColor));
 		public static readonly BindableProperty YearLabelColorProperty = P<Color>(nameof(YearLabelColor));
 		public static readonly BindableProperty SelectedDateColorProperty = P<Color>(nameof(SelectedDateColor));
@@ -54,9 +73,9 @@ namespace Xamarin.Plugin.Calendar.Controls
 		public static readonly BindableProperty EventIndicatorSelectedColorProperty = P<Color>(nameof(EventIndicatorSelectedColor));
 		public static readonly BindableProperty EventIndicatorTextColorProperty = P<Color>(nameof(EventIndicatorTextColor));
 		public static readonly BindableProperty EventIndicatorSelectedTextColorProperty = P<Color>(nameof(EventIndicatorSelectedTextColor));
-		public static readonly BindableProperty HeaderSectionTemplateProperty = P<DataTemplate>(nameof(HeaderSectionTemplate));
-		public static readonly BindableProperty FooterSectionTemplateProperty = P<DataTemplate>(nameof(FooterSectionTemplate));
-		public static readonly BindableProperty EventTemplateProperty = P<DataTemplate>(nameof(EventTemplate));
+		public static readonly BindableProperty HeaderSectionTemplateProperty = P<DataTemplate>(nameof(HeaderSectionTemplate), changed: Rebuild);
+		public static readonly BindableProperty FooterSectionTemplateProperty = P<DataTemplate>(nameof(FooterSectionTemplate), changed: Rebuild);
+		public static readonly BindableProperty EventTemplateProperty = P<DataTemplate>(nameof(EventTemplate), changed: Rebuild);
 
 		public EventCollection Events { get => (EventCollection)GetValue(EventsProperty); set => SetValue(EventsProperty, value); }
 		public DateTime SelectedDate { get => (DateTime)GetValue(SelectedDateProperty); set => SetValue(SelectedDateProperty, value); }
@@ -79,5 +98,80 @@ namespace Xamarin.Plugin.Calendar.Controls
 		public DataTemplate HeaderSectionTemplate { get => (DataTemplate)GetValue(HeaderSectionTemplateProperty); set => SetValue(HeaderSectionTemplateProperty, value); }
 		public DataTemplate FooterSectionTemplate { get => (DataTemplate)GetValue(FooterSectionTemplateProperty); set => SetValue(FooterSectionTemplateProperty, value); }
 		public DataTemplate EventTemplate { get => (DataTemplate)GetValue(EventTemplateProperty); set => SetValue(EventTemplateProperty, value); }
+
+		// the month shown (the header's arrows move it) and what the header binds
+		DateTime shown = DateTime.Today;
+		public ICommand PrevMonthCommand { get; }
+		public ICommand NextMonthCommand { get; }
+		public string MonthText => shown.ToString("MMMM", Culture ?? CultureInfo.CurrentCulture);
+		public int Year => shown.Year;
+		public bool ShowMonthPicker => true;
+
+		readonly StackLayout days = new StackLayout { Orientation = StackOrientation.Horizontal };
+		readonly DatePicker dayPicker = new DatePicker { StyleId = "calendarDay" };
+		readonly CollectionView dayEvents = new CollectionView { EmptyView = "no events" };
+
+		public Calendar()
+		{
+			PrevMonthCommand = new Command(() => ShowMonth(shown.AddMonths(-1)));
+			NextMonthCommand = new Command(() => ShowMonth(shown.AddMonths(1)));
+			dayPicker.SetBinding(DatePicker.DateProperty, new Binding(nameof(SelectedDate), BindingMode.TwoWay, source: this));
+			Build();
+		}
+
+		void Build()
+		{
+			var header = HeaderSectionTemplate?.CreateContent() as View ?? DefaultHeader();
+			header.BindingContext = this;
+			var page = new StackLayout { Children = { header, days, dayPicker, dayEvents } };
+			if (FooterSectionTemplate?.CreateContent() is View footer) { footer.BindingContext = this; page.Children.Add(footer); }
+			dayEvents.ItemTemplate = EventTemplate;
+			Content = page;
+			Refresh();
+		}
+
+		View DefaultHeader()
+		{
+			var month = new Label();
+			month.SetBinding(Label.TextProperty, nameof(MonthText));
+			var year = new Label();
+			year.SetBinding(Label.TextProperty, nameof(Year));
+			var prev = new Button { Text = "<" };
+			prev.SetBinding(Button.CommandProperty, nameof(PrevMonthCommand));
+			var next = new Button { Text = ">" };
+			next.SetBinding(Button.CommandProperty, nameof(NextMonthCommand));
+			return new StackLayout { Orientation = StackOrientation.Horizontal, Children = { prev, month, year, next } };
+		}
+
+		void ShowMonth(DateTime date)
+		{
+			shown = new DateTime(date.Year, date.Month, 1);
+			OnPropertyChanged(nameof(MonthText));
+			OnPropertyChanged(nameof(Year));
+			Refresh();
+		}
+
+		void EventsChanged(EventCollection o, EventCollection n)
+		{
+			if (o != null) o.CollectionChanged -= OnEventsChanged;
+			if (n != null) n.CollectionChanged += OnEventsChanged;
+			Refresh();
+		}
+
+		void OnEventsChanged(object sender, EventArgs e) => Refresh();
+
+		// the days of the shown month with events (a tap selects the day) and the selected day's events
+		void Refresh()
+		{
+			days.Children.Clear();
+			if (Events == null) { dayEvents.ItemsSource = null; return; }
+			days.Children.Add(new Label { Text = "events on:" });
+			foreach (var day in Events.Keys.Select(k => k.Date).Where(d => d.Year == shown.Year && d.Month == shown.Month).Distinct().OrderBy(d => d))
+			{
+				var date = day;
+				days.Children.Add(new Button { Text = day.Day.ToString(CultureInfo.InvariantCulture), Command = new Command(() => SelectedDate = date) });
+			}
+			dayEvents.ItemsSource = Events.TryGetValue(SelectedDate, out var list) ? list : null;
+		}
 	}
 }

@@ -21,6 +21,7 @@ namespace Xamarin.Forms
 	public interface IFontElement { }
 	public interface ITextElement { }
 
+	[ContentProperty("Text")]
 	public class Label : View, IFontElement, ITextElement
 	{
 		public static readonly BindableProperty TextProperty = Bp.Of<Label, string>(nameof(Text), null, BindingMode.OneWay, (b, o, n) => { var l = (Label)b; if (n != null && l.FormattedText != null) l.SetValue(FormattedTextProperty, null); });
@@ -59,6 +60,7 @@ namespace Xamarin.Forms
 		internal string ShownText => FormattedText != null ? string.Concat(FormattedText.Spans.Select(s => s.Text)) : Text;
 	}
 
+	[ContentProperty("Text")]
 	public class Span : GestureElement
 	{
 		public static readonly BindableProperty TextProperty = Bp.Of<Span, string>(nameof(Text), "");
@@ -140,11 +142,13 @@ namespace Xamarin.Forms
 			if (o != null) o.CanExecuteChanged -= OnCanExecute;
 			if (n != null) { n.CanExecuteChanged += OnCanExecute; OnCanExecute(n, EventArgs.Empty); }
 		}
-		void OnCanExecute(object s, EventArgs e) { var c = Command; if (c != null) IsEnabled = c.CanExecute(CommandParameter); }
+		// false while the Command says it can't run (the button shows disabled)
+		internal bool CanRun = true;
+		void OnCanExecute(object s, EventArgs e) { var c = Command; CanRun = c == null || c.CanExecute(CommandParameter); }
 		// What a tap on the button does.
 		public void SendClicked()
 		{
-			if (!IsEnabled) return;
+			if (!IsEnabled || !CanRun) return;
 			Pressed?.Invoke(this, EventArgs.Empty);
 			if (Command != null && Command.CanExecute(CommandParameter)) Command.Execute(CommandParameter);
 			Clicked?.Invoke(this, EventArgs.Empty);
@@ -444,38 +448,39 @@ namespace Xamarin.Forms
 			if (ItemsSource == null) return;
 			items.Clear();
 			foreach (var i in ItemsSource) items.Add(Display(i));
-			if (SelectedItem != null && ItemsSource.IndexOf(SelectedItem) is int ix && ix >= 0) SelectedIndex = ix;
+			if (SelectedItem != null && ItemsSource.IndexOf(SelectedItem) is int ix && ix >= 0 && ix != SelectedIndex) SelectedIndex = ix;
 			else ClampIndex();
 		}
+		// after the items changed: keep the index in range; the event only when the index changes
 		void ClampIndex()
 		{
 			int count = ItemsSource?.Count ?? items.Count;
-			if (SelectedIndex >= count) SelectedIndex = count - 1;
-			else OnIndexChanged();
+			int want = Math.Min(SelectedIndex, count - 1);
+			if (want != SelectedIndex) SelectedIndex = want;
+			else UpdateItem();
 		}
 		bool updating;
+		void UpdateItem()
+		{
+			int i = SelectedIndex;
+			updating = true;
+			try { SelectedItem = ItemsSource != null ? (i >= 0 && i < ItemsSource.Count ? ItemsSource[i] : null) : (i >= 0 && i < items.Count ? items[i] : null); }
+			finally { updating = false; }
+		}
 		void OnIndexChanged()
 		{
 			if (updating) return;
-			updating = true;
-			try
-			{
-				int i = SelectedIndex;
-				object item = null;
-				if (ItemsSource != null) item = i >= 0 && i < ItemsSource.Count ? ItemsSource[i] : null;
-				else item = i >= 0 && i < items.Count ? items[i] : null;
-				SelectedItem = item;
-			}
-			finally { updating = false; }
+			UpdateItem();
 			SelectedIndexChanged?.Invoke(this, EventArgs.Empty);
 		}
 		void OnItemChanged(object item)
 		{
 			if (updating) return;
+			int old = SelectedIndex;
 			updating = true;
 			try { SelectedIndex = item == null ? -1 : ItemsSource != null ? ItemsSource.IndexOf(item) : items.IndexOf(item.ToString()); }
 			finally { updating = false; }
-			SelectedIndexChanged?.Invoke(this, EventArgs.Empty);
+			if (SelectedIndex != old) SelectedIndexChanged?.Invoke(this, EventArgs.Empty);
 		}
 	}
 

@@ -39,7 +39,6 @@ namespace Xamarin.Forms
 		public static readonly BindableProperty AutomationIdProperty = BindableProperty.Create(nameof(AutomationId), typeof(string), typeof(Element), null);
 		public static readonly BindableProperty ClassIdProperty = BindableProperty.Create(nameof(ClassId), typeof(string), typeof(Element), null);
 		internal readonly List<Element> Logical = new List<Element>();
-		internal Dictionary<string, object> NameScope;
 		internal Dictionary<BindableProperty, string> DynamicResources;
 		Element parent;
 		IList<Effect> effects;
@@ -141,7 +140,7 @@ namespace Xamarin.Forms
 		public object FindByName(string name)
 		{
 			for (Element e = this; e != null; e = e.Parent)
-				if (e.NameScope != null) return e.NameScope.TryGetValue(name, out var o) ? o : null;
+				if (Internals.NameScope.GetNameScope(e) is INameScope ns) return ns.FindByName(name);
 			return null;
 		}
 		internal IEnumerable<Element> Descendants()
@@ -606,5 +605,33 @@ namespace Xamarin.Forms
 			Refreshing?.Invoke(this, EventArgs.Empty);
 			if (Command != null && Command.CanExecute(CommandParameter)) Command.Execute(CommandParameter);
 		}
+	}
+}
+
+namespace Xamarin.Forms.Internals
+{
+	public interface INameScope
+	{
+		object FindByName(string name);
+		void RegisterName(string name, object scopedElement);
+		void UnregisterName(string name);
+	}
+
+	// The names of one XAML document (or template instance); FindByName looks in the nearest one up the tree.
+	public class NameScope : INameScope
+	{
+		public static readonly BindableProperty NameScopeProperty = BindableProperty.CreateAttached("NameScope", typeof(INameScope), typeof(NameScope), null);
+		internal readonly Dictionary<string, object> Names;
+		public NameScope() : this(new Dictionary<string, object>()) { }
+		internal NameScope(Dictionary<string, object> names) { Names = names; }
+		public object FindByName(string name) => Names.TryGetValue(name, out var o) ? o : null;
+		public void RegisterName(string name, object scopedElement)
+		{
+			if (Names.ContainsKey(name)) throw new ArgumentException($"An element with the name \"{name}\" already exists in this NameScope");
+			Names[name] = scopedElement;
+		}
+		public void UnregisterName(string name) => Names.Remove(name);
+		public static INameScope GetNameScope(BindableObject bindable) => (INameScope)bindable.GetValue(NameScopeProperty);
+		public static void SetNameScope(BindableObject bindable, INameScope value) => bindable.SetValue(NameScopeProperty, value);
 	}
 }

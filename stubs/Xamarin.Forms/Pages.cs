@@ -185,6 +185,9 @@ namespace Xamarin.Forms
 				OnPropertyChanging();
 				var old = mainPage;
 				mainPage = value;
+				// a new main page starts a new navigation: the modal pages go
+				foreach (var m in Modal.Pages.ToList()) RemoveLogical(m);
+				Modal.Pages.Clear();
 				if (old != null) RemoveLogical(old);
 				AddLogical(value);
 				OnPropertyChanged();
@@ -337,7 +340,10 @@ namespace Xamarin.Forms
 		public static ImageSource GetTitleIconImageSource(BindableObject bindable) => (ImageSource)bindable.GetValue(TitleIconImageSourceProperty);
 		public static void SetTitleIconImageSource(BindableObject bindable, ImageSource value) => bindable.SetValue(TitleIconImageSourceProperty, value);
 	}
+}
 
+namespace Xamarin.Forms.Internals
+{
 	internal enum DialogKind { Alert, ActionSheet, Prompt }
 	// A pending alert / action sheet / prompt; the screen shows it and completes it on a tap.
 	public sealed class Dialog

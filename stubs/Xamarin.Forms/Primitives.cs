@@ -1,4 +1,4 @@
-// Stand-in for Xamarin.Forms value types: Color, Thickness, LayoutOptions, GridLength, Rectangle/Point/Size, Font, enums.
+// Stand-in for Xamarin.Forms value types: Color, Thickness, LayoutOptions, GridLength, Rectangle/Point/Size, Keyboard, Easing, enums.
 using System;
 using System.Globalization;
 

@@ -64,16 +64,25 @@ namespace Xamarin.Forms.Internals
 			return true;
 		}
 
-		// Types text into the Entry/Editor/SearchBar with that x:Name or placeholder; on a Picker chooses the item with that text, on a DatePicker/TimePicker sets the value.
+		// Types text into the Entry/Editor/SearchBar with that x:Name or placeholder (a Picker: x:Name or title), or into a shown prompt (a final "\n" presses the keyboard's enter); on a Picker chooses the item with that text, on a DatePicker/TimePicker sets the value.
 		public static bool Type(string name, string text)
 		{
+			// a pending prompt takes the typing
+			Dialog prompt;
+			lock (Dialog.Pending) prompt = Dialog.Pending.LastOrDefault();
+			if (prompt != null) { if (prompt.Kind != DialogKind.Prompt) return false; prompt.Input = text; return true; }
 			var nodes = Nodes(false).Where(n => n.Target is View).ToList();
 			var hit = nodes.FirstOrDefault(n => n.Name == name && Typable(n.Target))
-				?? nodes.FirstOrDefault(n => Typable(n.Target) && n.Target is InputView iv && iv.Placeholder == name);
+				?? nodes.FirstOrDefault(n => Typable(n.Target) && ((n.Target as InputView)?.Placeholder == name || (n.Target as Picker)?.Title == name));
 			if (hit == null) return false;
 			switch (hit.Target)
 			{
-				case InputView iv: iv.Focus(); iv.Text = text; iv.Unfocus(); break;
+				case InputView iv:
+					bool enter = text.EndsWith("\n");
+					iv.Focus(); iv.Text = enter ? text.TrimEnd('\n') : text;
+					if (enter && iv is Entry en) en.SendCompleted();
+					if (enter && iv is SearchBar sb) sb.OnSearchButtonPressed();
+					iv.Unfocus(); break;
 				case Picker p:
 					int idx = p.ItemsSource != null ? p.ItemsSource.Cast<object>().Select(p.Display).ToList().IndexOf(text) : p.Items.IndexOf(text);
 					if (idx < 0 && !int.TryParse(text, out idx)) return false;
@@ -103,7 +112,8 @@ namespace Xamarin.Forms.Internals
 		public static bool RunUntilIdle(TimeSpan max)
 		{
 			Attach();
-			var end = DateTime.UtcNow + max;
+			var start = DateTime.UtcNow;
+			var end = start + max;
 			var lastBusy = DateTime.UtcNow;
 			while (true)
 			{
@@ -111,7 +121,9 @@ namespace Xamarin.Forms.Internals
 				var now = DateTime.UtcNow;
 				if (ran > 0) lastBusy = now;
 				var quiet = now - lastBusy;
-				if (!Dispatcher.HasQueued && ((Dispatcher.Outstanding == 0 && quiet >= TimeSpan.FromMilliseconds(60)) || quiet >= TimeSpan.FromMilliseconds(1500))) return true;
+				// quiet: nothing queued, no new timer due within 2 s (for 5 s at most), and no async handler running (or 1.5 s without work, or 3 s in all)
+				if (!Dispatcher.HasQueued && !(now - start < TimeSpan.FromSeconds(5) && Dispatcher.FreshTimerWithin(TimeSpan.FromSeconds(2)))
+					&& (((Dispatcher.Outstanding == 0 || Dialog.Pending.Count > 0) && quiet >= TimeSpan.FromMilliseconds(60)) || quiet >= TimeSpan.FromMilliseconds(1500) || now - start >= TimeSpan.FromSeconds(3))) return true;
 				if (now >= end) return false;
 				var wait = TimeSpan.FromMilliseconds(20);
 				var nt = Dispatcher.NextTimer;
@@ -142,11 +154,15 @@ namespace Xamarin.Forms.Internals
 			var layers = new List<List<Node>>();
 			var main = new List<Node>();
 			foreach (var p in chain.Where(x => x is Shell || x is NavigationPage)) Chrome(p, main);
+			// flyout items not shown (flyout closed) stay tappable, after what the page shows
+			var hidden = main.Where(n => n.Line == null).ToList();
+			main.RemoveAll(n => n.Line == null);
 			if (page != null) PageNodes(page, 0, main);
+			main.AddRange(hidden);
 			layers.Add(main);
 			foreach (var o in overlays) { var l = new List<Node> { new Node { Line = "[popup " + o.GetType().Name + "]" } }; PageNodes(o, 1, l); layers.Add(l); }
 			if (all) { foreach (var l in layers) res.AddRange(l); lock (Dialog.Pending) foreach (var d in Dialog.Pending) res.AddRange(DialogNodes(d)); }
-			else for (int i = layers.Count - 1; i >= 0; i--) res.AddRange(layers[i]);
+			else res.AddRange(layers[layers.Count - 1]); // the top-most layer covers the ones below
 			return res;
 		}
 
@@ -183,7 +199,7 @@ namespace Xamarin.Forms.Internals
 						if (hv != null) ElementNodes(hv, 2, res);
 					}
 				}
-				foreach (var it in sh.Items.Where(i => i.IsVisible && i.FlyoutItemIsVisible))
+				foreach (var it in sh.Items.Where(i => i.IsVisible && i.FlyoutItemIsVisible && sh.FlyoutBehavior != FlyoutBehavior.Disabled))
 				{
 					var x = it;
 					Action tap = x is MenuShellItem m ? (Action)(() => { sh.FlyoutIsPresented = false; m.MenuItem.Activate(); }) : () => { sh.FlyoutIsPresented = false; sh.CurrentItem = x; };
@@ -219,7 +235,8 @@ namespace Xamarin.Forms.Internals
 			foreach (var t in page.ToolbarItems.Where(t => !(t.GetType().GetProperty("IsVisible")?.GetValue(t) is bool b) || b))
 			{
 				var ti = t;
-				res.Add(new Node { Depth = depth + 1, Line = "[toolbar " + (t.Text ?? t.IconImageSource?.ToString()) + "]" + Named(t), Name = NameOf(t), Text = t.Text, Tap = ti.Activate, Target = t });
+				var label = t.Text ?? Show(t.IconImageSource?.ToString());
+				res.Add(new Node { Depth = depth + 1, Line = "[toolbar " + label + "]" + Named(t), Name = NameOf(t), Text = label, Tap = ti.Activate, Target = t });
 			}
 			if (page is ContentPage cp && cp.Content != null) ElementNodes(cp.Content, depth + 1, res);
 			else foreach (var c in page.LogicalChildren.OfType<View>()) ElementNodes(c, depth + 1, res);
@@ -243,11 +260,13 @@ namespace Xamarin.Forms.Internals
 			var name = NameOf(e);
 			var taps = TapsOf(e);
 			string desc = Describe(e, out var text);
+			// an unnamed check box / switch answers to the text of the label beside it
+			if ((e is CheckBox || e is Switch) && text == null && e.Parent is Layout<View> pl) text = pl.Children.OfType<Label>().Select(l => l.ShownText).FirstOrDefault(t => !string.IsNullOrEmpty(t));
 			bool show = !(plain.Contains(e.GetType()) && name == null && taps == null && desc == null) && !(e is Label && string.IsNullOrEmpty(text) && name == null && taps == null);
 			int d = depth;
 			if (show)
 			{
-				var line = e.GetType().Name + Named(e) + (desc ?? "") + (e is VisualElement v && !v.IsEnabled ? " (disabled)" : "");
+				var line = e.GetType().Name + Named(e) + (desc ?? "") + (e is VisualElement v && (!v.IsEnabled || (e is Button bt && !bt.CanRun)) ? " (disabled)" : "");
 				res.Add(new Node { Depth = depth, Line = line, Name = name, Text = text, Target = e, Tap = taps });
 				d++;
 			}
@@ -260,7 +279,11 @@ namespace Xamarin.Forms.Internals
 				foreach (var items in new[] { sw.LeftItems, sw.RightItems, sw.TopItems, sw.BottomItems })
 					foreach (var si in items)
 					{
-						if (si is SwipeItemView siv) { res.Add(new Node { Depth = d, Line = "[swipe view]" + Named(siv), Name = NameOf(siv), Tap = siv.OnInvoked, Target = siv }); ElementNodes(siv.Content ?? (Element)siv, d + 1, res); }
+						if (si is SwipeItemView siv && siv.IsVisible)
+						{
+							var st = siv.Descendants().OfType<Label>().Select(l => l.ShownText).FirstOrDefault(t => !string.IsNullOrEmpty(t));
+							res.Add(new Node { Depth = d, Line = "[swipe" + Q(st) + "]" + Named(siv), Name = NameOf(siv), Text = st, Tap = siv.OnInvoked, Target = siv });
+						}
 					}
 				if (sw.Content != null) ElementNodes(sw.Content, d, res);
 				return;
@@ -308,6 +331,16 @@ namespace Xamarin.Forms.Internals
 			if (footer is View fv) ElementNodes(fv, d, res); else if (footer != null) res.Add(new Node { Depth = d, Line = "footer" + Q(footer.ToString()) });
 		}
 
+		// A tap on a picker shows its items as a dialog; the tapped item is selected.
+		static async void OpenPicker(Picker p)
+		{
+			if (!p.IsEnabled) return;
+			var names = p.ItemsSource != null ? p.ItemsSource.Cast<object>().Select(p.Display).ToList() : p.Items.ToList();
+			var chosen = await Dialog.Show(DialogKind.ActionSheet, p.Title, null, null, "Cancel", null, names.ToArray());
+			int i = names.IndexOf(chosen);
+			if (i >= 0) p.SelectedIndex = i;
+		}
+
 		static void Fire(IEnumerable<IGestureRecognizer> gs, View sender)
 		{
 			foreach (var g in gs.OfType<TapGestureRecognizer>().ToList()) g.SendTapped(sender);
@@ -318,8 +351,18 @@ namespace Xamarin.Forms.Internals
 		{
 			for (var x = e; x != null && !(x is Page); x = x.Parent)
 			{
+				// an input-transparent view passes the tap to what lies under it (an earlier view in the same cell)
+				if (x is View tv && tv.InputTransparent && x.Parent is Layout<View> under)
+				{
+					var below = under.Children.Take(under.Children.IndexOf(tv)).Reverse().FirstOrDefault(c => c.IsVisible && Grid.GetRow(c) == Grid.GetRow(tv) && Grid.GetColumn(c) == Grid.GetColumn(tv) && OwnTap(c) != null);
+					if (below != null) return OwnTap(below);
+					continue;
+				}
 				var own = OwnTap(x);
 				if (own != null) return own;
+				// a label beside the only check box / switch of its layout toggles it
+				if (x.Parent is Layout<View> pl && pl.Children.Count <= 3 && pl.Children.Count(c => c is CheckBox || c is Switch) == 1 && !(x is CheckBox || x is Switch))
+					return OwnTap(pl.Children.First(c => c is CheckBox || c is Switch));
 				if (x is VisualElement v && !v.IsEnabled) return null;
 				if (x.Parent is ItemsView) return null;
 			}
@@ -336,6 +379,7 @@ namespace Xamarin.Forms.Internals
 				case Switch sw: return () => { if (sw.IsEnabled) sw.IsToggled = !sw.IsToggled; };
 				case RefreshView rv: return () => rv.IsRefreshing = true;
 				case InputView iv: return () => iv.Focus();
+				case Picker pk: return () => OpenPicker(pk);
 			}
 			if (x is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) return () => { if (v.IsEnabled) Fire(v.GestureRecognizers, v); };
 			return null;
@@ -348,7 +392,7 @@ namespace Xamarin.Forms.Internals
 			{
 				case Label l: text = l.ShownText; return Q(text);
 				case Button b: text = b.Text; return Q(text);
-				case ImageButton ib: return " " + ib.Source;
+				case ImageButton ib: text = Show(ib.Source?.ToString()); return text == null ? null : " " + text;
 				case Entry en: text = en.Text; return " text" + Q(en.IsPassword && en.Text != null ? new string('*', en.Text.Length) : en.Text ?? "") + (en.Placeholder != null ? " placeholder" + Q(en.Placeholder) : "");
 				case InputView iv: text = iv.Text; return " text" + Q(iv.Text ?? "") + (iv.Placeholder != null ? " placeholder" + Q(iv.Placeholder) : "");
 				case Switch sw: return sw.IsToggled ? " on" : " off";
@@ -358,7 +402,7 @@ namespace Xamarin.Forms.Internals
 				case TimePicker tp: return " " + tp.Time;
 				case ProgressBar pb: return " " + pb.Progress.ToString("P0", CultureInfo.InvariantCulture);
 				case ActivityIndicator ai: return ai.IsRunning ? " (running)" : " (idle)";
-				case Image im: return im.Source == null ? null : " " + im.Source;
+				case Image im: text = Show(im.Source?.ToString()); return text == null ? null : " " + text;
 				case WebView wv: return " " + wv.Source;
 				case RefreshView rv: return rv.IsRefreshing ? " (refreshing)" : null;
 				case Maps.Map m: return " pins: " + string.Join(", ", m.Pins.Select(p => p.Label + " @" + p.Position));

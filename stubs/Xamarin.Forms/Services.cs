@@ -169,7 +169,7 @@ namespace Xamarin.Forms.Internals
 	// The single main-thread queue: Device.BeginInvokeOnMainThread/StartTimer post here; the host or a test pumps it (Screen.RunUntilIdle).
 	public static class Dispatcher
 	{
-		sealed class Timer { public DateTime Due; public TimeSpan Interval; public Func<bool> Callback; }
+		sealed class Timer { public DateTime Due; public TimeSpan Interval; public Func<bool> Callback; public bool Fired; }
 		static readonly Queue<Action> queue = new Queue<Action>();
 		static readonly List<Timer> timers = new List<Timer>();
 		static int mainThreadId = -1;
@@ -202,7 +202,7 @@ namespace Xamarin.Forms.Internals
 			lock (Gate) { timers.Add(new Timer { Due = DateTime.UtcNow + interval, Interval = interval, Callback = cb }); Monitor.PulseAll(Gate); }
 		}
 
-		// Runs every queued action and due timer once; returns how many ran.
+		// Runs every queued action and due timer once; returns how many ran (repeats of periodic timers not counted).
 		public static int RunPending()
 		{
 			int n = 0;
@@ -221,8 +221,8 @@ namespace Xamarin.Forms.Internals
 			{
 				bool again = false;
 				Run(() => again = t.Callback());
-				n++;
-				lock (Gate) { if (again) t.Due = DateTime.UtcNow + t.Interval; else timers.Remove(t); }
+				if (!t.Fired) n++;
+				lock (Gate) { t.Fired = true; if (again) t.Due = DateTime.UtcNow + t.Interval; else timers.Remove(t); }
 			}
 			return n;
 		}
@@ -232,6 +232,8 @@ namespace Xamarin.Forms.Internals
 			get { lock (Gate) return timers.Count == 0 ? (TimeSpan?)null : timers.Min(t => t.Due) - DateTime.UtcNow; }
 		}
 		internal static bool HasQueued { get { lock (Gate) return queue.Count > 0; } }
+		// a timer that has not fired yet (one-shot work such as a delayed load) is due within the span
+		internal static bool FreshTimerWithin(TimeSpan span) { var now = DateTime.UtcNow; lock (Gate) return timers.Any(t => !t.Fired && t.Due - now <= span); }
 
 		// Waits (up to the given time) until something is queued.
 		internal static void Wait(TimeSpan t)

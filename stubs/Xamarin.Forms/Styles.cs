@@ -1,4 +1,4 @@
-// Stand-in for Xamarin.Forms resources, styles, triggers, behaviors, effects, gestures and templates.
+// Stand-in for Xamarin.Forms resources, styles, triggers, effects, gestures and data templates.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -83,10 +83,14 @@ namespace Xamarin.Forms
 		internal virtual IList<Setter> SetterList => null;
 		internal virtual void AttachTo(VisualElement target) { }
 
+		// Per element and property: the value under the triggers and the active triggers' values (last applied on top).
+		sealed class Layers { public bool BaseSet; public object Base; public readonly List<(State by, object value)> On = new List<(State, object)>(); }
+		static readonly System.Runtime.CompilerServices.ConditionalWeakTable<BindableObject, Dictionary<BindableProperty, Layers>> layers = new System.Runtime.CompilerServices.ConditionalWeakTable<BindableObject, Dictionary<BindableProperty, Layers>>();
+
 		internal sealed class State
 		{
 			readonly TriggerBase trigger; readonly VisualElement target;
-			readonly Dictionary<BindableProperty, (bool set, object value)> saved = new Dictionary<BindableProperty, (bool, object)>();
+			readonly List<(BindableObject el, BindableProperty p)> applied = new List<(BindableObject, BindableProperty)>();
 			bool active;
 			public State(TriggerBase t, VisualElement e) { trigger = t; target = e; }
 			public void Update(bool on)
@@ -99,14 +103,24 @@ namespace Xamarin.Forms
 					{
 						var el = s.TargetName != null ? target.FindByName(s.TargetName) as BindableObject : target;
 						if (el == null || s.Property == null) continue;
-						if (el == target && !saved.ContainsKey(s.Property)) saved[s.Property] = (el.IsSet(s.Property), el.GetValue(s.Property));
+						var map = layers.GetOrCreateValue(el);
+						if (!map.TryGetValue(s.Property, out var l)) map[s.Property] = l = new Layers { BaseSet = el.IsSet(s.Property), Base = el.GetValue(s.Property) };
+						l.On.Add((this, s.Value));
+						applied.Add((el, s.Property));
 						el.SetValue(s.Property, s.Value);
 					}
 				}
 				else
 				{
-					foreach (var kv in saved) { if (kv.Value.set) target.SetValue(kv.Key, kv.Value.value); else target.ClearValue(kv.Key); }
-					saved.Clear();
+					foreach (var (el, p) in applied)
+					{
+						var map = layers.GetOrCreateValue(el);
+						if (!map.TryGetValue(p, out var l)) continue;
+						l.On.RemoveAll(x => x.by == this);
+						if (l.On.Count > 0) el.SetValue(p, l.On[l.On.Count - 1].value);
+						else { map.Remove(p); if (l.BaseSet) el.SetValue(p, l.Base); else el.ClearValue(p); }
+					}
+					applied.Clear();
 				}
 			}
 		}

@@ -65,7 +65,7 @@ namespace Xamarin.Forms.Xaml
 			var doc = XDocument.Parse(xaml, LoadOptions.SetLineInfo);
 			var ctx = new Ctx { Root = root, Assembly = asm };
 			ctx.Scopes.Add(new Dictionary<string, object>());
-			if (root is Element re) re.NameScope = ctx.Scopes[0];
+			if (root is Element re) Internals.NameScope.SetNameScope(re, new Internals.NameScope(ctx.Scopes[0]));
 			var b = new Builder(ctx);
 			b.Fill(root, doc.Root, new List<object>());
 			b.RunDeferred();
@@ -247,7 +247,7 @@ namespace Xamarin.Forms.Xaml
 				c.Scopes.Add(scope);
 				var b = new Builder(c);
 				var o = b.Create(content, snapshot);
-				if (o is Element e) e.NameScope = scope;
+				if (o is Element e) Internals.NameScope.SetNameScope(e, new Internals.NameScope(scope));
 				if (o != null && o.GetType().IsClass && !(o is string)) b.Fill(o, content, snapshot);
 				b.RunDeferred();
 				return o;

@@ -72,6 +72,9 @@ namespace Xamarin.Forms.Xaml
 		public XamlCompilationAttribute(XamlCompilationOptions xamlCompilationOptions) { XamlCompilationOptions = xamlCompilationOptions; }
 		public XamlCompilationOptions XamlCompilationOptions { get; set; }
 	}
+	[AttributeUsage(AttributeTargets.Class, Inherited = false)]
+	public sealed class XamlFilePathAttribute : Attribute { public XamlFilePathAttribute(string filePath = "") { FilePath = filePath; } public string FilePath { get; } }
+
 	public class XamlParseException : Exception
 	{
 		public XamlParseException(string message) : base(message) { }

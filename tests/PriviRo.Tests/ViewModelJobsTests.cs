@@ -11,6 +11,7 @@ using Xamarin.Forms.Internals;
 using Xunit;
 
 // The view models as the pages drive them, against the cloud stand-in started in-process.
+[Collection("App")]
 public class ViewModelJobsTests : IDisposable
 {
 	readonly CloudServer.Server server = new CloudServer.Server();

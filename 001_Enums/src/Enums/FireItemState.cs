@@ -17,6 +17,9 @@ namespace SellaNex
         PRE_EXTINGUISH = 12,
         EXTINGUISH = 13,
         NIGHT = 14,
+        SUPERVISED = 15,
+        READY = 16,
+        EXPIRED = 17,
         UNDEFINED = 255
     }
 

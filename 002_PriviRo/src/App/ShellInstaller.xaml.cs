@@ -2,23 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using SellaNex;
-using PriviRo.Common;
-using PriviRo.Db;
 using PriviRo.Extensions;
-using PriviRo.Pages;
-using PriviRo.Pages.Admin;
-using PriviRo.Pages.Admin.Tables;
-using PriviRo.Pages.Boss;
-using PriviRo.Pages.Firefighter;
-using PriviRo.Pages.Trainer;
-using PriviRo.Properties;
 using Newtonsoft.Json;
 using SkiaSharp;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ItemTapp = System.Func<object, RepeteadTappedEventArgs, System.Threading.Tasks.Task>;
 using LinkApp = System.Action<string>;
-using TappApp = System.Action<object, RepeteadTappedEventArgs>;
 using IParameters = System.Collections.Generic.IDictionary<string, string>;
 using PriviRo.Controls;
 using Rg.Plugins.Popup.Extensions;
@@ -39,6 +28,7 @@ namespace PriviRo
         public ShellInstaller()
         {
             InitializeComponent();
+            Routing.RegisterRoute("MapWindow", typeof(Views.MapPage));
             Device.BeginInvokeOnMainThread(() =>
             {
                 ViewModel = new ViewModels.ShellVM()

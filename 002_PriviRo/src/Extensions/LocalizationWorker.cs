@@ -64,6 +64,9 @@ namespace PriviRo.Extensions
             return result;
         }
 
+        // the plain form, for callers that import the class with "using static" (extension methods aren't found by simple name)
+        public static string _(string text) => _(text, false);
+
         public static string LocalizeEx(this string text) => _(text);
     }
 }

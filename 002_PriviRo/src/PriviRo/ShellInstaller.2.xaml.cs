@@ -1,18 +1,10 @@
-using api = Talmenex.Static;
-
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace PriviRo
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class ShellInstaller : Shell
 	{
-		public ShellInstaller ()
-		{
-			InitializeComponent();
-		}
-
 		private View CreateFlyoutItemView()
 		{
 			var grid = new Grid();

@@ -7,6 +7,8 @@ namespace PriviRo
     {
         private sealed partial class ad
         {
+            internal object[] parentValues;
+
             internal object LoadDataTemplate()
             {
                 var grid = new Grid();
@@ -17,7 +19,7 @@ namespace PriviRo
                 var iconLabel = new Label();
                 Grid.SetColumn(iconLabel, 0);
                 iconLabel.TextColor = (Color)FindResource("ContrastTxtColor");
-                iconLabel.FontFamily = (string)FindResource("MaterialFontFamily");
+                iconLabel.FontFamily = (OnPlatform<string>)FindResource("MaterialFontFamily");
                 iconLabel.SetBinding(Label.TextProperty, "Icon");
                 iconLabel.FontSize = 24;
                 iconLabel.VerticalTextAlignment = TextAlignment.Center;

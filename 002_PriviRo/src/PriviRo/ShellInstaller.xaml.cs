@@ -8,6 +8,8 @@ namespace PriviRo
   {
     private sealed partial class ab
     {
+      internal object[] parentValues;
+
       internal object LoadDataTemplate()
       {
         var header = new Grid
@@ -63,7 +65,7 @@ namespace PriviRo
         placeholderIcon.Source = new FontImageSource
         {
           Size = 30d,
-          FontFamily = (string)Resource("MaterialFontFamily"),
+          FontFamily = (OnPlatform<string>)Resource("MaterialFontFamily"),
           Glyph = "\uF004",
           Color = (Color)Resource("ContrastTxtColor")
         };

@@ -7,6 +7,8 @@ namespace PriviRo.Views
 {
     public partial class CalendarPage : ContentPage
     {
+        CalendarPage ThisCalendarPage;
+
         private void InitializeComponent()
         {
             ThisCalendarPage = this;
@@ -16,7 +18,7 @@ namespace PriviRo.Views
             BackgroundColor = (Color)Application.Current.Resources["NavbarBgColor"];
 
             FontImageSource icon = new FontImageSource{
-                FontFamily = (string)Application.Current.Resources["MaterialFontFamily"],
+                FontFamily = (OnPlatform<string>)Application.Current.Resources["MaterialFontFamily"],
                 Glyph = "\uF450"
             };
             ToolbarItem refreshBtm = new ToolbarItem{
@@ -25,6 +27,13 @@ namespace PriviRo.Views
             refreshBtm.SetBinding(MenuItem.CommandProperty, "RefreshCommand");
 
             ToolbarItems.Add(refreshBtm);
+
+            ToolbarItem addBtm = new ToolbarItem{
+                IconImageSource = new FontImageSource{ FontFamily = icon.FontFamily, Glyph = "\uF415" }
+            };
+            addBtm.SetBinding(MenuItem.CommandProperty, "AddCommand");
+
+            ToolbarItems.Add(addBtm);
 
             Calendar calendar = new Calendar {
                 VerticalOptions = LayoutOptions.FillAndExpand,
@@ -45,15 +54,8 @@ namespace PriviRo.Views
                 SelectedDayTextColor = (Color)Application.Current.Resources["ContrastTxtColor"],
                 EventIndicatorSelectedTextColor = (Color)Application.Current.Resources["ContrastTxtColor"],
 
-                HeaderSectionTemplate = new DataTemplate(() => {
-                    return CreateHeaderSectionTemplate();
-                }),
-
-                FooterSectionTemplate = new DataTemplate(() =>{
-                    return CreateFooterSectionTemplate();
-                }),
                 EventTemplate = new DataTemplate(() => {
-                    return CreateEventTemplate();
+                    return LoadDataTemplate().CreateContent();
                 })
             };
             calendar.SetBinding(Calendar.EventsProperty, "Events");

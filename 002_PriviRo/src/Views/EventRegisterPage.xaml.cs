@@ -272,7 +272,8 @@ namespace PriviRo.Views
         {
             if (Resources != null && Resources.TryGetValue(key, out object value))
                 return value;
-            return Application.Current.Resources[key];
+            var appValue = Application.Current.Resources[key];
+            return appValue is OnPlatform<string> onPlatform ? (string)onPlatform : appValue;
         }
     }
 }

@@ -27,7 +27,7 @@ namespace PriviRo.Views
             PathSegments = path;
 
             TimedBypassCommand = new AsyncCommand<FireLoopVM>(
-                    async (loop) => { await Navigation.PushPopupAsync(new TimedOperationPopup(ViewModel.ParentPanel.ParentSystem.Id, ViewModel.ParentPanel.Id, FireItem.PointBypass, loop.Address)); }
+                    async (loop) => { await Navigation.PushPopupAsync(new TimedOperationPopup(ViewModel.ParentPanel.ParentSystem.Id, ViewModel.ParentPanel.Id, FireItem.LOOP, loop.Address)); }
             );
 
             SelectedCommand = new AsyncCommand(

@@ -1,4 +1,6 @@
+using PriviRo.Helpers;
 using PriviRo.ViewModels;
+using SellaNex.Data;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -66,6 +68,35 @@ namespace PriviRo.Views
 
         private readonly List<SimpleFireSystemVM> unfilteredSystems;
 
+        public NewCalendarEventPage(DateTime start, DateTime end, FireSystem[] systems, Customer[] customers, EventModel ev)
+        {
+            AddCommand = new AsyncCommand(SaveCalendarAsync);
+            CancelCommand = new AsyncCommand(async () => await Navigation.PopModalAsync());
+
+            unfilteredSystems = systems.Select(s => new SimpleFireSystemVM(s)).ToList();
+            Customers = new ObservableCollection<SimpleCustomerVM>(customers.Select(c => new SimpleCustomerVM(c)));
+            Systems = new ObservableCollection<SimpleFireSystemVM>();
+
+            ev.StartDate = start;
+            ev.StartTime = start.TimeOfDay;
+            ev.EndDate = end;
+            ev.EndTime = end.TimeOfDay;
+
+            InitializeComponent();
+            ViewModel = ev;
+
+            int notification = ev.Notification;
+            SelectedCustomer = Customers.FirstOrDefault(c => c.Id == ev.SystemCustomer?.Id);
+            SelectedSystem = Systems.FirstOrDefault(s => s.Id == ev.System?.Id);
+            if (notification > 0)
+            {
+                int unit = notification % 1440 == 0 ? 2 : notification % 60 == 0 ? 1 : 0;
+                chkNotification.IsChecked = true;
+                pkrNotificationTimeType.SelectedIndex = unit;
+                txtNotificationTime.Text = (notification / (unit == 2 ? 1440 : unit == 1 ? 60 : 1)).ToString();
+            }
+        }
+
         private void ChangeNotificationValue()
         {
             int isValueSet;
@@ -114,8 +145,6 @@ namespace PriviRo.Views
 
         private void chkNotification_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
-            ChangeNotificationValue();
-
             txtNotificationTime.TextChanged -= txtNotificationTime_TextChanged;
             pkrNotificationTimeType.SelectedIndexChanged -= pkrNotificationTimeType_SelectedIndexChanged;
 
@@ -132,6 +161,8 @@ namespace PriviRo.Views
 
             txtNotificationTime.TextChanged += txtNotificationTime_TextChanged;
             pkrNotificationTimeType.SelectedIndexChanged += pkrNotificationTimeType_SelectedIndexChanged;
+
+            ChangeNotificationValue();
         }
 
         private void CustomerPicker_SelectedIndexChanged(object sender, EventArgs e)

@@ -42,12 +42,12 @@ namespace PriviRo.Views
                 // Create Event
                 EventType eventCode = pickEventType.SelectedIndex switch
                 {
-                    0 => EventType.WRD_EVENT_CUSTOM,
-                    1 => EventType.WRD_EVENT_TRAINING,
-                    2 => EventType.WRD_EVENT_NONCOMPLIANT,
-                    3 => EventType.WRD_EVENT_EVACTEST,
-                    4 => EventType.WRD_EVENT_CLOUDMAINTENANCE,
-                    _ => EventType.WRD_EVENT_CUSTOM,
+                    0 => EventType.CUSTOM,
+                    1 => EventType.TRAINING,
+                    2 => EventType.NONCOMPLIANCE,
+                    3 => EventType.EVACUATIONTEST,
+                    4 => EventType.CLOUDMAINTENANCE,
+                    _ => EventType.CUSTOM,
                 };
                 var reply = await App.API.CreateCustomDeviceEventAsync(systemVM.Id, 
                     eventCode, 

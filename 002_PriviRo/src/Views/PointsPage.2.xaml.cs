@@ -6,7 +6,6 @@ using Rg.Plugins.Popup.Extensions;
 
 namespace PriviRo.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PointsPage : ContentPage
     {
         public PointsPage()

@@ -1,5 +1,5 @@
 using SellaNex;
-using PriviRo.Controls.Dashboard;
+using static PriviRo.Controls.Dashboard;
 using PriviRo.Extensions;
 using PriviRo.ViewModels;
 using Rg.Plugins.Popup.Extensions;
@@ -57,7 +57,7 @@ namespace PriviRo.Views
 
         async Task onMaintenancePress()
         {
-            await Navigation.PushPopupAsync(new EventsPeekPopup(EventClass.MAINTENANCE, (uint)ViewModel.MaintenanceCounter, 10, ViewModel.Id)
+            await Navigation.PushPopupAsync(new EventsPeekPopup(EventClass.CALENDAR, (uint)ViewModel.MaintenanceCounter, 10, ViewModel.Id)
             {
                 PopupWithResetAppeared = () => Device.BeginInvokeOnMainThread(UpdateCounters)
             });

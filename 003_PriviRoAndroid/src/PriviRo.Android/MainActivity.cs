@@ -5,7 +5,6 @@ using Android.Content.PM;
 using Android.OS;
 using Android.Runtime;
 using SellaNex;
-using PriviRo.Persistence;
 using PriviRo.Service;
 using Java.Lang;
 using Plugin.CurrentActivity;
@@ -24,8 +23,8 @@ namespace PriviRo.Droid {
         protected override void OnCreate(Bundle savedInstanceState) {
             CurrentInstance = this;
 
-            TabLayoutResource = Resource.Layout.tabs;
-            ToolbarResource = Resource.Layout.toolbar;
+            TabLayoutResource = Resource.Layout.Tabbar;
+            ToolbarResource = Resource.Layout.Toolbar;
 
             SetTheme(Resource.Style.MainTheme);
 
@@ -50,8 +49,8 @@ namespace PriviRo.Droid {
                 }
 
                 NotificationDetail info = new NotificationDetail {
-                    Class = Intent.GetStringExtra("eventClass") == "Maintenance" ? EventClass.Maintenance : EventClass.Event,
-                    Group = FireEventGroup.Anomaly,
+                    Class = Intent.GetStringExtra("eventClass") == "Maintenance" ? EventClass.CALENDAR : EventClass.MISC,
+                    Group = FireEventGroup.FAULT,
                     Id = (ulong)Intent.GetLongExtra("systemId", 0),
                     Category = Intent.GetStringExtra("eventCategory")
                 };
@@ -121,8 +120,8 @@ namespace PriviRo.Droid {
 
             if (systemId > 0) {
                 NotificationDetail info = new NotificationDetail {
-                    Class = eventClass == "Maintenance" ? EventClass.Maintenance : EventClass.Event,
-                    Group = FireEventGroup.Anomaly,
+                    Class = eventClass == "Maintenance" ? EventClass.CALENDAR : EventClass.MISC,
+                    Group = FireEventGroup.FAULT,
                     Id = (ulong)systemId,
                     Category = eventCategory
                 };

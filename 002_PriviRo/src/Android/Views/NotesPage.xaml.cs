@@ -59,10 +59,11 @@ namespace PriviRo.Views
             PathSegments = path;
             activeEvent = ev;
             InitializeComponent();
+            cvItems.ItemTemplate = new DataTemplate(new NoteTemplateLoader().LoadDataTemplate);
             ViewModel = new NotesLVM(activeEvent.DeviceId, activeEvent.Id);
             ViewModel.OnVMMessage += async (ViewMessage msgType, string msg) =>
             {
-                if (msgType == ViewMessage.Work)
+                if (msgType == ViewMessage.SUCCESS)
                 {
                     await DisplayAlert("Info"._(), "NoteAdded"._(), "Ok"._());
                     await Navigation.PopAsync();

@@ -1,3 +1,4 @@
+using System.Linq;
 using PriviRo.Controls;
 using PriviRo.Converters;
 using PriviRo.Extensions;
@@ -9,6 +10,9 @@ namespace PriviRo.Views
 {
     public partial class PointsPage : ContentPage
     {
+        private PointsPage ThisPointsPage;
+        private CollectionView cvItems;
+
         private void InitializeComponent()
         {
             object StaticResource(string key) =>
@@ -45,7 +49,7 @@ namespace PriviRo.Views
             breadcrumb.SetBinding(Breadcrumb.SegmentsProperty, new Binding("PathSegments", source: this));
             breadcrumb.TextColor = (Color)StaticResource("SecondaryTxtColor");
             breadcrumb.SetValue(Breadcrumb.SeparatorProperty, "\uF337");
-            breadcrumb.SeparatorFontFamily = (string)StaticResource("MaterialFontFamily");
+            breadcrumb.SeparatorFontFamily = (OnPlatform<string>)StaticResource("MaterialFontFamily");
             mainStack.Children.Add(breadcrumb);
 
             var headerGrid = new Grid
@@ -77,7 +81,7 @@ namespace PriviRo.Views
             {
                 Text = "\uF159",
                 HorizontalTextAlignment = TextAlignment.Center,
-                FontFamily = (string)StaticResource("MaterialFontFamily"),
+                FontFamily = (OnPlatform<string>)StaticResource("MaterialFontFamily"),
                 TextColor = (Color)StaticResource("ContrastTxtColor"),
                 Margin = new Thickness(0, 0, 5, 0),
                 FontSize = 18
@@ -89,7 +93,7 @@ namespace PriviRo.Views
             {
                 Text = "\uF335",
                 HorizontalTextAlignment = TextAlignment.Center,
-                FontFamily = (string)StaticResource("MaterialFontFamily"),
+                FontFamily = (OnPlatform<string>)StaticResource("MaterialFontFamily"),
                 TextColor = (Color)StaticResource("ContrastTxtColor"),
                 Margin = new Thickness(0, 0, 0, 0),
                 FontSize = 18
@@ -101,7 +105,7 @@ namespace PriviRo.Views
 
             var refreshView = new RefreshView
             {
-                RefreshColor = (Color)StaticResource("RefreshViewColor")
+                RefreshColor = (OnPlatform<Color>)StaticResource("RefreshViewColor")
             };
             refreshView.SetBinding(RefreshView.CommandProperty, "RequestPollCommand");
             refreshView.SetBinding(VisualElement.IsEnabledProperty, new Binding("IsBusy", converter: (IValueConverter)StaticResource("InvertBool")));
@@ -154,6 +158,30 @@ namespace PriviRo.Views
             rootGrid.Children.Add(loadingView);
 
             Content = rootGrid;
+        }
+
+        // The point row is the content of PointsPage.xaml; its resources are the page's.
+        private sealed class PointTemplateLoader
+        {
+            internal object[] parentValues;
+            internal PointsPage root;
+
+            internal object LoadDataTemplate()
+            {
+                var holder = new ContentPage { Resources = root.Resources };
+                holder.LoadFromXaml(ReadXaml("PointsPage.xaml"));
+                var row = holder.Content;
+                holder.Content = null;
+                return row;
+            }
+        }
+
+        private static string ReadXaml(string fileName)
+        {
+            var assembly = typeof(PointsPage).Assembly;
+            var name = assembly.GetManifestResourceNames().First(n => n == fileName || n.EndsWith("." + fileName));
+            using (var reader = new System.IO.StreamReader(assembly.GetManifestResourceStream(name)))
+                return reader.ReadToEnd();
         }
     }
 }

@@ -53,7 +53,7 @@ namespace PriviRo.ViewModels
                 if (App.API != null && App.API.Initialized)
                 {
                     await App.API.WSCloseConnection();
-                    await App.API.DeactivatePushAsync(DependencyService.Get<IPushNotification>().GetToken(), Device.RuntimePlatform == Device.Android ? SellaNex.DeviceType.Android : SellaNex.DeviceType.Apple);
+                    await App.API.DeactivatePushAsync(DependencyService.Get<IPushNotification>().GetToken(), Device.RuntimePlatform == Device.Android ? SellaNex.DeviceType.ANDROID : SellaNex.DeviceType.IOS);
                     await App.API.UnregisterClientAsync();
                 }
 
@@ -121,16 +121,16 @@ namespace PriviRo.ViewModels
                 }
                 if (!valid || !oldAvatarTimestamp2.HasValue || (App.CurrentUser.AvatarTimestamp.HasValue && oldAvatarTimestamp2 != App.CurrentUser.AvatarTimestamp) || !File.Exists(fileName))
                 {
-                    (ReplyHeader header, Stream binaryData) = await App.API.GetAvatarAsync(ImageType.USER);
+                    (ReplyHeader header, Stream binaryData) = await App.API.GetAvatarAsync(ImageType.THUMBNAIL);
 
                     if (header.Successful)
                     {
                         try { await File.WriteAllBytesAsync(fileName, ((MemoryStream)binaryData).ToArray()); } catch (IOException) { }
                         Avatar = ImageSource.FromStream(() => binaryData);
                         var response = await App.API.GetUserInfoAsync();
-                        if (response.response.Successful && response.user.AvatarTimestamp.HasValue)
+                        if (response.replyHeader.Successful && response.User.AvatarTimestamp.HasValue)
                         {
-                            await SecureStorage.SetAsync("avatarts", App.CurrentUser.Id.ToString() + "|" + response.user.AvatarTimestamp.Value.ToString("O"));
+                            await SecureStorage.SetAsync("avatarts", App.CurrentUser.Id.ToString() + "|" + response.User.AvatarTimestamp.Value.ToString("O"));
                         }
                     }
                     else
@@ -166,11 +166,11 @@ namespace PriviRo.ViewModels
                 {
                     APIStatusColor = newstatus switch
                     {
-                        APIStatus.INITIALIZATION => Color.Purple,
-                        APIStatus.NO_CONNECTIVITY => Color.Red,
-                        APIStatus.CONNECTED_BUT_UNTRUSTED => Color.Orange,
-                        APIStatus.RESTRICTED => Color.Yellow,
-                        APIStatus.CONNECTED => Color.Green,
+                        APIStatus.UNINITIALIZED => Color.Purple,
+                        APIStatus.REST_AND_WS_FAULT => Color.Red,
+                        APIStatus.ONLY_REST_FAULT => Color.Orange,
+                        APIStatus.ONLY_WS_FAULT => Color.Yellow,
+                        APIStatus.OK => Color.Green,
                         _ => Color.Black
                     };
                 }
@@ -216,6 +216,7 @@ namespace PriviRo.ViewModels
 
         public string Version => App.Version;
 
+        private Color _apiStatusColor;
         public Color APIStatusColor
         {
             get => _apiStatusColor;
@@ -250,7 +251,7 @@ namespace PriviRo.ViewModels
                             }
                         }
                     }
-                    if (App.API.LastStatus == APIStatus.INITIALIZATION)
+                    if (App.API.LastStatus == APIStatus.UNINITIALIZED)
                     {
                         (LogoutCommand as AsyncCommand)?.ExecuteAsync();
                     }

@@ -2,8 +2,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using PriviRo.Extensions;
-using PriviRo.Types;
-using PriviRo.Extras;
 
 namespace PriviRo.Views
 {

@@ -80,6 +80,7 @@ namespace PriviRo.Views
 			}, null, null, false);
 
 			InitializeComponent();
+			cvItems.ItemTemplate = new DataTemplate(CreateCustomerItemView);
 
 			ViewModel = vm;
 
@@ -101,7 +102,7 @@ namespace PriviRo.Views
 					{
 						if (ViewModel.DeleteSelectedOperation?.LastError != null)
 						{
-							await DisplayAlert(Extensions.LocalizationWorker._("Error"), ViewModel.DeleteSelectedOperation.LastError.ErrMsg, Extensions.LocalizationWorker._("Ok"));
+							await DisplayAlert(Extensions.LocalizationWorker._("Error"), ((SellaNex.ReplyHeader)ViewModel.DeleteSelectedOperation.LastError).ErrMsg, Extensions.LocalizationWorker._("Ok"));
 						}
 						else
 						{
@@ -124,7 +125,7 @@ namespace PriviRo.Views
 					{
 						if (ViewModel.UpdateSelectedOperation?.LastError != null)
 						{
-							await DisplayAlert(Extensions.LocalizationWorker._("Error"), ViewModel.UpdateSelectedOperation.LastError.ErrMsg, Extensions.LocalizationWorker._("Ok"));
+							await DisplayAlert(Extensions.LocalizationWorker._("Error"), ((SellaNex.ReplyHeader)ViewModel.UpdateSelectedOperation.LastError).ErrMsg, Extensions.LocalizationWorker._("Ok"));
 						}
 						else
 						{
@@ -147,7 +148,7 @@ namespace PriviRo.Views
 					{
 						if (ViewModel.CreateOperation?.LastError != null)
 						{
-							await DisplayAlert(Extensions.LocalizationWorker._("Error"), ViewModel.CreateOperation.LastError.ErrMsg, Extensions.LocalizationWorker._("Ok"));
+							await DisplayAlert(Extensions.LocalizationWorker._("Error"), ((SellaNex.ReplyHeader)ViewModel.CreateOperation.LastError).ErrMsg, Extensions.LocalizationWorker._("Ok"));
 						}
 						else
 						{

@@ -112,7 +112,7 @@ namespace PriviRo.Views
                 });
             }
 
-            if (type == ViewMessage.INFO)
+            if (type == ViewMessage.SUCCESS)
             {
                 Device.BeginInvokeOnMainThread(async () =>
                 {

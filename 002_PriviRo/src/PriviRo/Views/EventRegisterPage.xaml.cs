@@ -103,37 +103,37 @@ namespace PriviRo.Views
                     else
                         DisplayAlert("Error".@_(), "UnreachablePoint".@_(), "Ok".@_());
                 }
-                else if (e.ObjectType == FireObjectType.Loop) {
+                else if (e.ObjectType == FireItem.LOOP) {
                     if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
                         Navigation.PushAsync(new LoopsPage(e.DetailPathSegments, new LoopsVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)), new List<ulong>() { e.ObjectId.Value })));
                     else
                         DisplayAlert("Error".@_(), "UnreachableLoop".@_(), "Ok".@_());
                 }
-                else if (e.ObjectType == FireObjectType.Zone) {
+                else if (e.ObjectType == FireItem.ZONE) {
                     if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
                         Navigation.PushAsync(new ZonesPage(e.DetailPathSegments, new ZonesVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)), false, new List<ulong>() { e.ObjectId.Value })));
                     else 
                         DisplayAlert("Error".@_(), "UnreachableZone".@_(), "Ok".@_());
                 }
-                else if(e.ObjectType == FireObjectType.Group) {
+                else if(e.ObjectType == FireItem.GROUP) {
                     if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
                         Navigation.PushAsync(new GroupsPage(e.PathSegments, new GroupsVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)), new List<ulong>() { e.ObjectId.Value })));
                     else
                         DisplayAlert("Error".@_(), "UnreachableGroup".@_(), "Ok".@_());
                 }
-                else if (e.ObjectType == FireObjectType.Timer) {
+                else if (e.ObjectType == FireItem.TIMER) {
                     if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
                         Navigation.PushAsync(new TimersPage(e.PathSegments, new TimersVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)), new List<ulong>() { e.ObjectId.Value })));
                     else
                         DisplayAlert("Error".@_(), "UnreachableTimer".@_(), "Ok".@_());
                 }
-                else if (e.ObjectType == FireObjectType.Dialer) {
+                else if (e.ObjectType == FireItem.DIALER) {
                     if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
                         Navigation.PushAsync(new DialersPage(e.PathSegments, new DialerVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)))));
                     else
                         DisplayAlert("Error".@_(), "UnreachableDialer".@_(), "Ok".@_());
                 }
-                else if (e.ObjectType == FireObjectType.ExtinguishingModule) {
+                else if (e.ObjectType == FireItem.EXTINCTION) {
                     if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
                         Navigation.PushAsync(new ExtinctionsPage(e.PathSegments, new ExtinctionsVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)), e.ObjectId.Value)));
                     else
@@ -148,7 +148,7 @@ namespace PriviRo.Views
                     await DisplayAlert("Error".@_(), "UnreachablePoint".@_(), "Ok".@_());
                     return;
                 }
-                await Navigation.PushPopupAsync(new SnapshotPopup(e.DeviceId, e.ObjectId.Value, e.ObjectType == FireObjectType.Zone));
+                await Navigation.PushPopupAsync(new SnapshotPopup(e.DeviceId, e.ObjectId.Value, e.ObjectType == FireItem.ZONE));
             });
 
             OpenMapCommand = new AsyncCommand<ActiveEventVM>(async (ActiveEventVM e) => {
@@ -242,6 +242,7 @@ namespace PriviRo.Views
             }, (object o) => !IsBusy);
 
             InitializeComponent();
+            cvItems.ItemTemplate = new DataTemplate(CreateEventItemView);
 
             MessagingCenter.Subscribe<SystemsPage, WSData>(this, App.MSG_WS_ALERTEVENT_EVENTREGISTER, async (sender, data) => {
                 if (data.Device_Id == systemVM.Id) {

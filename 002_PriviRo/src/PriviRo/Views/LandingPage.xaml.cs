@@ -42,13 +42,11 @@ namespace PriviRo.Views
                 APIText += Environment.NewLine + (
                     App.API.ActivatePush(
                         DependencyService.Get<IPushNotification>().GetToken(),
-                        (Device.RuntimePlatform == Device.Android) ? DeviceType.Android : DeviceType.iOS
+                        (Device.RuntimePlatform == Device.Android) ? DeviceType.ANDROID : DeviceType.IOS
                     ).Successful ? "Push Registered" : "Push NOT Registered");
                 App.API.WSOpenConnection();
 
                 OnPropertyChanged("APIText");
-
-                App.API.OnWSResponse += API_OnWSResponse;
 
                 Task.Run(async () =>
                 {
@@ -76,33 +74,6 @@ namespace PriviRo.Views
             else
             {
                 APIText = "API Uninitialized!";
-            }
-        }
-
-        private void API_OnWSResponse(WSResponse wsResponse)
-        {
-            WSDataType type = wsResponse.Data.Type;
-            WSDataCategory category = wsResponse.Data.Category;
-
-            if (wsResponse.Type == WSResponseType.DATA)
-            {
-                if (type == WSDataType.RESPONSE)
-                {
-                    if (category == WSDataCategory.CUSTOMER)
-                        MessagingCenter.Send<LandingPage, WSData>(this, App.MSG_WS_CUSTOMER_EVENT_RESPONSE, wsResponse.Data);
-                    else if (category == WSDataCategory.EVENTS)
-                        MessagingCenter.Send<LandingPage, WSData>(this, App.MSG_WS_ALERTEVENT_EVENTREGISTER, wsResponse.Data);
-                }
-            }
-            else if (wsResponse.Type == WSResponseType.REPLY)
-            {
-                if (type == WSDataType.REPLY)
-                {
-                    if (category == WSDataCategory.TEST_START_ALARM)
-                        MessagingCenter.Send<LandingPage, WSData>(this, App.MSG_WS_TEST_START_ALERT_RESPONSE, wsResponse.Data);
-                    else if (category == WSDataCategory.COMPLETE_ACTIVATION)
-                        MessagingCenter.Send<LandingPage, WSData>(this, App.MSG_WS_OUTPUT_ACT_TEST_ALERT_RESPONSE, wsResponse.Data);
-                }
             }
         }
 

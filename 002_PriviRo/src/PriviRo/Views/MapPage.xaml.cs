@@ -53,7 +53,7 @@ namespace PriviRo.Views
                             map.MoveToRegion(new MapSpan(new Position(location.Latitude, location.Longitude), 0.01f, 0.01f));
                         }
 
-                        var res = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.Simple | FireDeviceFilter.WithCoordinates);
+                        var res = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.INFO_DEVICE | FireDeviceFilter.INFO_COUNTERS);
                         var reply = res.Item1;
                         var systems = res.Item2;
 

@@ -71,7 +71,7 @@ namespace PriviRo.Views
 					TextColor = FindResource<Color>("SecondaryTxtColor"),
 					HorizontalOptions = LayoutOptions.End
 				};
-				timeLabel.SetBinding(Label.TextProperty, new Binding("Timestamp", converter: FindResource<IValueConverter>("DateToShortStr")));
+				timeLabel.SetBinding(Label.TextProperty, new Binding("Timestamp", converter: new PriviRo.Converters.DateToShortDateStrConverter()));
 				stack.Children.Add(timeLabel);
 
 				frame.Content = stack;

@@ -1,5 +1,4 @@
 using PriviRo.Extensions;
-using PriviRo.Services;
 using PriviRo.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

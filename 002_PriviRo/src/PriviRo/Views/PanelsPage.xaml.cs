@@ -1,5 +1,5 @@
 using SellaNex.Data;
-using PriviRo.Controls.Dashboard;
+using static PriviRo.Controls.Dashboard;
 using PriviRo.Extensions;
 using PriviRo.Helpers;
 using PriviRo.ViewModels;

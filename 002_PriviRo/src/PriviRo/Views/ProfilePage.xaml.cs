@@ -6,9 +6,5 @@ namespace PriviRo.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ProfilePage : ContentPage
     {
-        public ProfilePage()
-        {
-            InitializeComponent();
-        }
     }
 }

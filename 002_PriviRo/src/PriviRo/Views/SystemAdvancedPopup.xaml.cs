@@ -106,7 +106,7 @@ namespace PriviRo.Views
 
             ReloadConfigurationCommand = new AsyncCommand(async () =>
             {
-                var reload = await App.API.RequestPollAsync(systemVM.Id, SellaNex.PollType.Reload, null, null);
+                var reload = await App.API.RequestPollAsync(systemVM.Id, SellaNex.PollType.CONFIGURATION, null, null);
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     if (reload.Successful)

@@ -8,6 +8,8 @@ namespace PriviRo.Views
 {
 	public partial class SystemDetailPage : ContentPage
 	{
+		private SystemDetailPage ThisSystemDetailPage;
+
 		private void InitializeComponent()
 		{
 			var greaterThanZero = new GreaterThanZeroConverter();
@@ -194,9 +196,9 @@ namespace PriviRo.Views
 
 		private T FindStaticResource<T>(string key)
 		{
-			if (Resources != null && Resources.TryGetValue(key, out object value))
-				return (T)value;
-			return (T)Application.Current.Resources[key];
+			if (Resources == null || !Resources.TryGetValue(key, out object value))
+				value = Application.Current.Resources[key];
+			return value is OnPlatform<T> onPlatform ? (T)onPlatform : (T)value;
 		}
 
 		private static string TranslateText(string key)

@@ -10,11 +10,9 @@ using Xamarin.Essentials;
 
 using Microsoft.AppCenter.Crashes;
 
-using PriviRo.Controls.Dashboard;
-using PriviRo.E;
+using static PriviRo.Controls.Dashboard;
 using PriviRo.Extensions;
 using PriviRo.Helpers;
-using PriviRo.Services;
 using PriviRo.ViewModels;
 
 using SellaNex;
@@ -51,7 +49,7 @@ namespace PriviRo.Views {
                 return true;
             if (currentPage.Navigation.NavigationStack[currentPage.Navigation.NavigationStack.Count - 1] == currentPage) {
                 if (currentSystemId == response.Data.Device_Id) {
-                    if (response.Data.Category == WSDataCategory.INVALID_CONNECTION) {
+                    if (response.Data.Category == WSDataCategory.UNREACH) {
                         Device.BeginInvokeOnMainThread(async () => {
                             await currentPage.DisplayAlert("Networking".@_(), "SystemDown".@_(), "Ok".@_());
                             await currentPage.Navigation.PopToRootAsync();
@@ -156,42 +154,42 @@ namespace PriviRo.Views {
 
                 FireEventGroup feg = e.Tag switch
                 {
-                    STR_0 => FireEventGroup.Alarms,
-                    STR_1 => FireEventGroup.Faults,
-                    STR_2 => FireEventGroup.Bypass,
-                    STR_3 => FireEventGroup.EarlyWarnings,
-                    STR_4 => FireEventGroup.Monitor,
-                    STR_5 => FireEventGroup.Supervisory,
-                    STR_6 => FireEventGroup.Test,
-                    STR_7 => FireEventGroup.Gas,
-                    _ => FireEventGroup.All
+                    STR_0 => FireEventGroup.ALARM,
+                    STR_1 => FireEventGroup.FAULT,
+                    STR_2 => FireEventGroup.DISABLE,
+                    STR_3 => FireEventGroup.EARLYWARNING,
+                    STR_4 => FireEventGroup.INFO,
+                    STR_5 => FireEventGroup.SUPERVISORY,
+                    STR_6 => FireEventGroup.TEST,
+                    STR_7 => FireEventGroup.GAS,
+                    _ => FireEventGroup.ALL
                 };
 
                 await Navigation.PushAsync(new ActiveEventsPage(new ActiveEventsLVM(ViewModel.CurrentSystemsIds, feg)));
             });
 
             PeekAlarmEventsCommand = new AsyncCommand(async () => {
-                await Navigation.PushPopupAsync(new EventsPeekPopup(SellaNex.EventClass.Alarms, (uint)ViewModel.AlarmCounter));
+                await Navigation.PushPopupAsync(new EventsPeekPopup(SellaNex.EventClass.ALARMS_SABOTAGE, (uint)ViewModel.AlarmCounter));
             });
 
             PeekFaultEventsCommand = new AsyncCommand(async () => {
-                await Navigation.PushPopupAsync(new EventsPeekPopup(SellaNex.EventClass.Faults, (uint)ViewModel.FaultCounter));
+                await Navigation.PushPopupAsync(new EventsPeekPopup(SellaNex.EventClass.FAULTS, (uint)ViewModel.FaultCounter));
             });
 
             PeekTestEventsCommand = new AsyncCommand(async () => {
-                await Navigation.PushPopupAsync(new EventsPeekPopup(SellaNex.EventClass.Test, (uint)ViewModel.TestCounter));
+                await Navigation.PushPopupAsync(new EventsPeekPopup(SellaNex.EventClass.MISC, (uint)ViewModel.TestCounter));
             });
 
             PeekCloudEventsCommand = new AsyncCommand(async () => {
                 await Navigation.PushPopupAsync(
-                    new EventsPeekPopup(SellaNex.EventClass.CloudReport, (uint)ViewModel.CloudCounter) {
+                    new EventsPeekPopup(SellaNex.EventClass.CLOUD, (uint)ViewModel.CloudCounter) {
                         PopupWithResetAppeared = async () => await ViewModel.UpdateBadges()
                     });
             });
 
             PeekMaintenanceEventsCommand = new AsyncCommand(async () => {
                 await Navigation.PushPopupAsync(
-                    new EventsPeekPopup(SellaNex.EventClass.Maintenance, (uint)ViewModel.MaintenanceCounter) {
+                    new EventsPeekPopup(SellaNex.EventClass.CALENDAR, (uint)ViewModel.MaintenanceCounter) {
                         PopupWithResetAppeared = async () => await ViewModel.UpdateBadges()
                     });
             });
@@ -270,47 +268,44 @@ namespace PriviRo.Views {
         }
 
         void API_OnWSResponse(WSResponse wsResponse) {
-            if (wsResponse.Type == WSResponseType.None)
+            if (wsResponse.Type == WSResponseType.UNKNOWN)
                 return;
-            if (wsResponse.Data.Type == WSDataType.None && wsResponse.Data.EventDate.Date == DateTime.MinValue.Date)
+            if (wsResponse.Data.Type == WSDataType.UNKOWN && wsResponse.Data.EventDate.Date == DateTime.MinValue.Date)
                 return;
             var type = wsResponse.Data.Type;
             var category = wsResponse.Data.Category;
-            if (wsResponse.Type == WSResponseType.Ack) {
-                if (type == WSDataType.Error) {
-                    if (category == WSDataCategory.LOG_ASSOC_INSTALLER_TO_CUSTOMER) {
+            if (wsResponse.Type == WSResponseType.EVENT) {
+                if (type == WSDataType.CLIENT) {
+                    if (category == WSDataCategory.BINDINSTALLER) {
                         MessagingCenter.Send(this, App.MSG_WS_CUSTOMER_EVENT_RESPONSE, wsResponse.Data);
                         return;
                     }
-                    if (category == WSDataCategory.LOG_REPORT) {
+                    if (category == WSDataCategory.NOTIFY) {
                         MessagingCenter.Send(this, App.MSG_WS_ALERTEVENT_EVENTREGISTER, wsResponse.Data);
                         return;
                     }
                 }
-                else if (type == WSDataType.System) {
-                    if (category == WSDataCategory.UPDATE_CFG_SYSTEM ||
-                        category == WSDataCategory.UPDATE_CFG_SC || //cfg di sistema da aggiornare
-                        category == WSDataCategory.UPDATE_CFG_ALL) {//cfg di sistemada aggiornare
+                else if (type == WSDataType.UPDATE) {
+                    if (category == WSDataCategory.RELOAD ||
+                        category == WSDataCategory.CHANGE || //cfg di sistema da aggiornare
+                        category == WSDataCategory.ENROLL) {//cfg di sistemada aggiornare
                         MessagingCenter.Send(this, App.MSG_WS_CUSTOMER_EVENT_RESPONSE, wsResponse.Data);
                         return;
                     }
                 }
             }
-            else if (wsResponse.Type == WSResponseType.Notification) {
-                if (type == WSDataType.Teleassistence) {
+            else if (wsResponse.Type == WSResponseType.ALERT) {
+                if (type == WSDataType.USER) {
                     if (category == WSDataCategory.TEST_START) {//Test
                         MessagingCenter.Send(this, App.MSG_WS_TEST_START_ALERT_RESPONSE, wsResponse.Data);
                         return;
                     }
-                    if (category == WSDataCategory.OT_ACT_TEST) {//OutputTest
+                    if (category == WSDataCategory.OUTPUT_ACT_TEST) {//OutputTest
                         MessagingCenter.Send(this, App.MSG_WS_OUTPUT_ACT_TEST_ALERT_RESPONSE, wsResponse.Data);
                         return;
                     }
-                    if (   category == WSDataCategory.ZN_MAN_INHIBIT //Bypass Manuale
-                        || category == WSDataCategory.ZN_MAN_DISINHIBIT
-                        || category == WSDataCategory.OT_MAN_INHIBIT
-                        || category == WSDataCategory.OT_MAN_DISINHIBIT
-                        || category == WSDataCategory.DVC_MAN_SILENT) {
+                    if (   category == WSDataCategory.DISABLE //Bypass Manuale
+                        || category == WSDataCategory.SILENCE) {
                         MessagingCenter.Send(this, App.MSG_WS_ALERTEVENT_EVENTREGISTER, wsResponse.Data);
                         return;
                     }
@@ -525,7 +520,7 @@ namespace PriviRo.Views {
             if (appeared) {
                 var notification = InboundNotification;
                 if (notification != null) {
-                    if (notification.Value.Class == SellaNex.EventClass.Maintenance) {
+                    if (notification.Value.Class == SellaNex.EventClass.CALENDAR) {
                         if (!notification.Value.Category.Equals("NOTIFYREP") && App.CurrentUser.IsInstaller) {
                             await Shell.Current.GoToAsync("//" + App.CALENDAR_ROUTE);
                             return;

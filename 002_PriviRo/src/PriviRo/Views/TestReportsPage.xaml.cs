@@ -1,8 +1,4 @@
-using PriviRo.Constants;
-using PriviRo.Data;
-using PriviRo.Services;
 using PriviRo.ViewModels;
-using PriviRo.ViewModels.Reports;
 using SellaNex.Data;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
@@ -13,25 +9,8 @@ using Xamarin.Forms.Xaml;
 
 namespace PriviRo.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class TestReportsPage : ContentPage
     {
-        public TestReportsPage ThisTestReportsPage => this;
-
-        public TestReportsPage()
-        {
-            InitializeComponent();
-            BindingContextChanged += (s, e) =>
-            {
-                (BindingContext as TestReportsPageViewModel).DocumentsAndTemplates.CollectionChanged += DocumentsAndTemplates_CollectionChanged;
-            };
-        }
-
-        private void DocumentsAndTemplates_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
-        {
-
-        }
-
         private object FindResource(string key)
         {
             if (Resources != null && Resources.TryGetValue(key, out var value))
@@ -92,7 +71,7 @@ namespace PriviRo.Views
                 VerticalOptions = LayoutOptions.Center,
                 Padding = new Thickness(0),
                 Margin = new Thickness(5, 0, 5, 0),
-                FontFamily = (string)FindResource("MaterialFontFamily"),
+                FontFamily = (OnPlatform<string>)FindResource("MaterialFontFamily"),
                 Text = "\uF1DA",
                 FontSize = 30
             };

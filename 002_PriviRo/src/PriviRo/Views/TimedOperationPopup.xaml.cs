@@ -37,7 +37,7 @@ namespace PriviRo.Views {
 
                 // Do any timed operation
                 if (timeout > 0) {
-                    await App.API.FireSetObjectStatusAsync(systemId, panelId, item, address, FireObjectOperation.Bypass, FireObjectValue.On, timeout);
+                    await App.API.FireSetObjectStatusAsync(systemId, panelId, item, address, FireObjectOperation.EXCLUSION, FireObjectValue.EXCLUDE, timeout);
                 }
 
                 // Move away the timed popup

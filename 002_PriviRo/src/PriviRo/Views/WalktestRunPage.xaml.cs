@@ -4,14 +4,8 @@ using Xamarin.Forms.Xaml;
 
 namespace PriviRo.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class WalktestRunPage : ContentPage
     {
-        public WalktestRunPage()
-        {
-            InitializeComponent();
-        }
-
         private object CreateWalktestItemView()
         {
             var invertBool = (IValueConverter)FindStaticResource("InvertBool");
@@ -24,7 +18,7 @@ namespace PriviRo.Views
                 HorizontalTextAlignment = TextAlignment.Center,
                 Text = glyph,
                 TextColor = contrastTxtColor,
-                FontFamily = (string)FindStaticResource("MaterialFontFamily"),
+                FontFamily = (OnPlatform<string>)FindStaticResource("MaterialFontFamily"),
                 FontSize = 18
             };
 
@@ -80,7 +74,7 @@ namespace PriviRo.Views
                 VerticalTextAlignment = TextAlignment.End,
                 HorizontalTextAlignment = TextAlignment.Center,
                 FontSize = 30,
-                FontFamily = (string)FindStaticResource("TalmenexFontFamily"),
+                FontFamily = (OnPlatform<string>)FindStaticResource("TalmenexFontFamily"),
                 TextColor = (Color)FindStaticResource("AlternativeTxtColor")
             };
             typeIcon.SetBinding(Label.TextProperty, new Binding("Type", converter: (IValueConverter)FindStaticResource("PointToIcon")));

@@ -9,7 +9,6 @@ using Xamarin.Forms.Xaml;
 
 namespace PriviRo.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ZonesPage : ContentPage
     {
         private ZonesPage ThisZonesPage;
@@ -47,7 +46,7 @@ namespace PriviRo.Views
             breadcrumb.SetBinding(Breadcrumb.SegmentsProperty, new Binding("PathSegments", source: ThisZonesPage));
             breadcrumb.TextColor = (Color)FindResource("SecondaryTxtColor");
             breadcrumb.SetValue(Breadcrumb.SeparatorProperty, "\uF337");
-            breadcrumb.SeparatorFontFamily = (string)FindResource("MaterialFontFamily");
+            breadcrumb.SeparatorFontFamily = (OnPlatform<string>)FindResource("MaterialFontFamily");
             mainLayout.Children.Add(breadcrumb);
 
             var headerGrid = new Grid
@@ -73,7 +72,7 @@ namespace PriviRo.Views
             {
                 Text = "\uF159",
                 HorizontalTextAlignment = TextAlignment.Center,
-                FontFamily = (string)FindResource("MaterialFontFamily"),
+                FontFamily = (OnPlatform<string>)FindResource("MaterialFontFamily"),
                 TextColor = (Color)FindResource("ContrastTxtColor"),
                 Margin = new Thickness(0, 0, 5, 0),
                 FontSize = 18
@@ -85,7 +84,7 @@ namespace PriviRo.Views
             {
                 Text = "\uF755",
                 HorizontalTextAlignment = TextAlignment.Center,
-                FontFamily = (string)FindResource("MaterialFontFamily"),
+                FontFamily = (OnPlatform<string>)FindResource("MaterialFontFamily"),
                 TextColor = (Color)FindResource("ContrastTxtColor"),
                 Margin = new Thickness(0),
                 FontSize = 18
@@ -97,7 +96,7 @@ namespace PriviRo.Views
 
             var refreshView = new RefreshView
             {
-                RefreshColor = (Color)FindResource("RefreshViewColor")
+                RefreshColor = (OnPlatform<Color>)FindResource("RefreshViewColor")
             };
             refreshView.SetBinding(RefreshView.CommandProperty, new Binding("RequestPollCommand"));
             refreshView.SetBinding(IsEnabledProperty, new Binding("IsBusy", converter: (IValueConverter)FindResource("InvertBool")));
@@ -145,6 +144,23 @@ namespace PriviRo.Views
             rootGrid.Children.Add(loadingOverlay);
 
             Content = rootGrid;
+        }
+
+        // The zone row is the DataTemplate "LoadDataTemplate" kept in ZonesPage.xaml; it is loaded into this page
+        // (so that its x:Reference ThisZonesPage is this page and its resources are this page's).
+        private object CreateZoneItemTemplate()
+        {
+            if (!Resources.ContainsKey("LoadDataTemplate"))
+                this.LoadFromXaml(ReadXaml("ZonesPage.xaml"));
+            return ((DataTemplate)Resources["LoadDataTemplate"]).CreateContent();
+        }
+
+        private static string ReadXaml(string fileName)
+        {
+            var assembly = typeof(ZonesPage).Assembly;
+            var name = assembly.GetManifestResourceNames().First(n => n == fileName || n.EndsWith("." + fileName));
+            using (var reader = new System.IO.StreamReader(assembly.GetManifestResourceStream(name)))
+                return reader.ReadToEnd();
         }
 
         private static string Translate(string text, bool isPlural = false)

@@ -18,27 +18,6 @@ namespace PriviRo
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class App : Application
     {
-        public static TalmenexAPI API;
-        public static User CurrentUser;
-
-        public const string APP_NAME = "PriviRo";
-
-        public static string ClientId
-        {
-            get
-            {
-                return $"{APP_NAME}-{DependencyService.Get<IDeviceId>().GetIdentifier()}";
-            }
-        }
-
-        public static string Version
-        {
-            get
-            {
-                return $"v{VersionTracking.CurrentVersion} (b{VersionTracking.CurrentBuild})";
-            }
-        }
-
         public static async Task HandleNotification(NotificationDetail notification)
         {
             try

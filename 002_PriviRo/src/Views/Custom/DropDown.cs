@@ -18,6 +18,30 @@ namespace PriviRo.Views
             SelectedValue = ItemsLookup[Items[SelectedIndex]];
         }
 
+        private readonly System.Collections.Generic.Dictionary<string, string> ItemsLookup = new System.Collections.Generic.Dictionary<string, string>();
+
+        // Rebuilds Items (and the text -> value lookup) from the bound collection
+        private void RefreshItems()
+        {
+            Items.Clear();
+            ItemsLookup.Clear();
+            if (!string.IsNullOrEmpty(DefaultText))
+            {
+                Items.Add(DefaultText);
+                ItemsLookup[DefaultText] = "";
+            }
+            if (BindingContext is ObservableCollection<object> collection)
+                foreach (var item in collection)
+                {
+                    string text = MemberText(item, DisplayMember);
+                    Items.Add(text);
+                    ItemsLookup[text] = MemberText(item, ValueMember);
+                }
+        }
+
+        private static string MemberText(object item, string member) =>
+            (string.IsNullOrEmpty(member) ? item : item?.GetType().GetProperty(member)?.GetValue(item))?.ToString() ?? "";
+
         #region BindableProperties
         public static readonly BindableProperty SpecialFontFamilyProperty =
             BindableProperty.Create(nameof(SpecialFontFamily), typeof(string), typeof(DropDown),

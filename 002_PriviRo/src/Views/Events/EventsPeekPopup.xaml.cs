@@ -27,11 +27,11 @@ namespace PriviRo.Views
 
         public int MoreEventsCount { get; private set; }
 
-        public bool IsCalendar => this.eventClass == EventClass.Calendar;
+        public bool IsCalendar => this.eventClass == EventClass.CALENDAR;
 
         public Action PopupWithResetAppeared { get; set; } = () => { };
 
-        public EventsPeekPopup(EventClass evtClass, uint count, uint maxCount, uint? systemId = null)
+        public EventsPeekPopup(EventClass evtClass, uint count, uint maxCount = 10, uint? systemId = null)
         {
             this.eventClass = evtClass;
 
@@ -61,9 +61,9 @@ namespace PriviRo.Views
                    EventRegisterPage.EventFilter filter;
                    switch (this.eventClass)
                    {
-                       case EventClass.Alarm: filter = EventRegisterPage.EventFilter.ALARMS; break;
-                       case EventClass.Fault: filter = EventRegisterPage.EventFilter.FAULTS; break;
-                       case EventClass.Test: filter = EventRegisterPage.EventFilter.TESTS; break;
+                       case EventClass.ALARMS_SABOTAGE: filter = EventRegisterPage.EventFilter.ALARMS; break;
+                       case EventClass.FAULTS: filter = EventRegisterPage.EventFilter.FAULTS; break;
+                       case EventClass.MISC: filter = EventRegisterPage.EventFilter.TESTS; break;
                        default: filter = EventRegisterPage.EventFilter.ALL; break;
                    }
 
@@ -96,41 +96,41 @@ namespace PriviRo.Views
 
             switch (evtClass)
             {
-                case EventClass.Alarm:
-                    this.ViewModel = new EventsLVM(count: eventsCount)
+                case EventClass.ALARMS_SABOTAGE:
+                    this.ViewModel = new EventsLVM(systemId, eventsCount)
                     {
                         AlarmsFiltered = true,
                         ToBeSignedFiltered = true
                     };
                     break;
-                case EventClass.Fault:
-                    this.ViewModel = new EventsLVM(count: eventsCount)
+                case EventClass.FAULTS:
+                    this.ViewModel = new EventsLVM(systemId, eventsCount)
                     {
                         FaultsFiltered = true,
                         ToBeSignedFiltered = true
                     };
                     break;
-                case EventClass.Test:
-                    this.ViewModel = new EventsLVM(count: eventsCount)
+                case EventClass.MISC:
+                    this.ViewModel = new EventsLVM(systemId, eventsCount)
                     {
                         TestsFiltered = true,
                         ToBeSignedFiltered = true
                     };
                     break;
-                case EventClass.Web:
-                    this.ViewModel = new EventsLVM(count: eventsCount)
+                case EventClass.CLOUD:
+                    this.ViewModel = new EventsLVM(systemId, eventsCount)
                     {
                         CloudFiltered = true
                     };
                     break;
-                case EventClass.Calendar:
-                    this.ViewModel = new EventsLVM(count: eventsCount)
+                case EventClass.CALENDAR:
+                    this.ViewModel = new EventsLVM(systemId, eventsCount)
                     {
                         CalendarFiltered = true
                     };
                     break;
                 default:
-                    this.ViewModel = new EventsLVM(count: eventsCount)
+                    this.ViewModel = new EventsLVM(systemId, eventsCount)
                     {
                         ToBeSignedFiltered = true
                     };
@@ -153,28 +153,28 @@ namespace PriviRo.Views
                         await ((AsyncCommand)this.ViewModel.FetchAllCommand).ExecuteAsync();
                     });
 
-                    if (this.eventClass == EventClass.Web)
+                    if (this.eventClass == EventClass.CLOUD)
                     {
                         if (systemId == null)
                         {
-                            await App.API.ResetCountersAsync(eventClass: EventClass.Web);
+                            await App.API.ResetCountersAsync(eventClass: EventClass.CLOUD);
                         }
                         else
                         {
-                            await App.API.ResetCountersAsync(systemId, eventClass: EventClass.Web);
+                            await App.API.ResetCountersAsync(systemId, eventClass: EventClass.CLOUD);
                         }
 
                         this.PopupWithResetAppeared?.Invoke();
                     }
-                    else if (this.eventClass == EventClass.Calendar)
+                    else if (this.eventClass == EventClass.CALENDAR)
                     {
                         if (systemId == null)
                         {
-                            await App.API.ResetCountersAsync(eventClass: EventClass.Calendar);
+                            await App.API.ResetCountersAsync(eventClass: EventClass.CALENDAR);
                         }
                         else
                         {
-                            await App.API.ResetCountersAsync(systemId, eventClass: EventClass.Calendar);
+                            await App.API.ResetCountersAsync(systemId, eventClass: EventClass.CALENDAR);
                         }
 
                         this.PopupWithResetAppeared?.Invoke();

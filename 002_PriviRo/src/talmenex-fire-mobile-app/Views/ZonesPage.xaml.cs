@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 
 using SellaNex;
 using SellaNex.Data;
-using SellaNex.Server;
 
 using PriviRo.ViewModels;
 using PriviRo.Helpers;
@@ -38,7 +37,7 @@ namespace PriviRo.Views
 
             TimedBypassCommand = new AsyncCommand<FireZoneVM>(async (zone) =>
             {
-                await Navigation.PushPopupAsync(new TimedOperationPopup(ViewModel.ParentPanel.ParentSystem.Id, ViewModel.ParentPanel.Id, FireItem.ZON, zone.Id));
+                await Navigation.PushPopupAsync(new TimedOperationPopup(ViewModel.ParentPanel.ParentSystem.Id, ViewModel.ParentPanel.Id, FireItem.ZONE, zone.Id));
             });
 
             SelectedCommand = new AsyncCommand(async () =>
@@ -67,14 +66,14 @@ namespace PriviRo.Views
             {
                 if (!zone.CanMapJump)
                     return;
-                await Navigation.PushAsync(new SystemMapPage(ViewModel.ParentPanel.ParentSystem, zone.UId, FireItem.ZON));
+                await Navigation.PushAsync(new SystemMapPage(ViewModel.ParentPanel.ParentSystem, zone.UId, FireItem.ZONE, true));
             });
 
             RequestSnapshotCommand = new AsyncCommand<FireZoneVM>(async (zone) =>
             {
                 if (!zone.HasCamera)
                     return;
-                await Navigation.PushPopupAsync(new SnapshotPopup(ViewModel.ParentPanel.ParentSystem.Id, zone.UId));
+                await Navigation.PushPopupAsync(new SnapshotPopup(ViewModel.ParentPanel.ParentSystem.Id, zone.UId, true));
             });
 
             InitializeComponent();

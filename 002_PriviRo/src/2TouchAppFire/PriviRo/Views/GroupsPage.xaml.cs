@@ -21,7 +21,7 @@ namespace PriviRo.Views
         public GroupsPage(ObservableCollection<string> path, GroupsVM vm)
         {
             PathSegments = path;
-            TimedBypassCommand = new AsyncCommand<FireGroupVM>(async (FireGroupVM group) => { await Navigation.PushPopupAsync(new TimedOperationPopup(ViewModel.ParentPanel.ParentSystem.Id, ViewModel.ParentPanel.Id, FireItem.FIRE_VI_COMMON_GROUP_BYPASSED, group.Id)); });
+            TimedBypassCommand = new AsyncCommand<FireGroupVM>(async (FireGroupVM group) => { await Navigation.PushPopupAsync(new TimedOperationPopup(ViewModel.ParentPanel.ParentSystem.Id, ViewModel.ParentPanel.Id, FireItem.GROUP, group.Id)); });
             InitializeComponent();
 
             ViewModel = vm;

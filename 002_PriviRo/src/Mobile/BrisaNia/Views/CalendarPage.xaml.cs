@@ -77,7 +77,7 @@ namespace PriviRo.Views
                     FontAttributes = FontAttributes.None,
                     Text = "\uF1C0",
                     FontSize = 24,
-                    FontFamily = (string)App.Current.Resources["MaterialFontFamily"]
+                    FontFamily = (OnPlatform<string>)App.Current.Resources["MaterialFontFamily"]
                 };
                 Grid.SetColumn(removeEvent, 2);
                 Grid.SetRowSpan(removeEvent, 3);

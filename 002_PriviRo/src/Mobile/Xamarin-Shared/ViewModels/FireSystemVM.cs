@@ -305,7 +305,7 @@ namespace PriviRo.ViewModels
 
         new public uint Id { get => model.Id; set { model.Id = value; OnPropertyChanged(nameof(Id)); } }
         new public string Name { get => model.Name; set { model.Name = value; OnPropertyChanged(nameof(Name)); } }
-        public uint CustomerId { get => (uint) model.CustomerId; set { model.CustomerId = value; OnPropertyChanged(nameof(CustomerId)); } }
+        public uint CustomerId { get => model.CustomerId.GetValueOrDefault(); set { model.CustomerId = value; OnPropertyChanged(nameof(CustomerId)); } }
 
         public SimpleFireSystemVM(FireSystem sys)
         {

@@ -7,13 +7,11 @@ using PriviRo.ViewModels;
 using PriviRo.Helpers;
 using SellaNex;
 using System.Collections.Generic;
-using PriviRoLib;
 using System.ComponentModel;
 using System.Windows.Input;
 
 namespace PriviRo.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ActiveEventsPage : ContentPage
     {
         public ActiveEventsLVM ViewModel { get => BindingContext as ActiveEventsLVM; set => BindingContext = value; }
@@ -51,7 +49,7 @@ namespace PriviRo.Views
                         );
                 else
                 {
-                    if (e.ObjectType.IsDevice())
+                    if (SellaNexHelper.IsDevice(e.ObjectType))
                     {
                         var point = SystemsVM.Instance.GetFirePoint(e.ObjectId.Value);
                         if (point != null)
@@ -64,27 +62,27 @@ namespace PriviRo.Views
                                 "Ok".@_()
                                 );
                     }
-                    else if (e.ObjectType == ChangedObjTypePacket.ObjectType.Loop)
+                    else if (e.ObjectType == FireItem.LOOP)
                         await Navigation.PushAsync(new LoopsPage(e.DetailPathSegments,
                             new LoopsVM(new FirePanelVM(fp, new FireSystemVM(fs)), new List<ulong> { e.ObjectId.Value }))
                         );
-                    else if (e.ObjectType == ChangedObjTypePacket.ObjectType.Zone)
+                    else if (e.ObjectType == FireItem.ZONE)
                         await Navigation.PushAsync(new ZonesPage(e.DetailPathSegments,
                             new ZonesVM(new FirePanelVM(fp, new FireSystemVM(fs)), false, new List<ulong> { e.ObjectId.Value }))
                         );
-                    else if (e.ObjectType == ChangedObjTypePacket.ObjectType.Group)
+                    else if (e.ObjectType == FireItem.GROUP)
                         await Navigation.PushAsync(new GroupsPage(e.PathSegments,
                             new GroupsVM(new FirePanelVM(fp, new FireSystemVM(fs)), new List<ulong> { e.ObjectId.Value }))
                         );
-                    else if (e.ObjectType == ChangedObjTypePacket.ObjectType.Timer)
+                    else if (e.ObjectType == FireItem.TIMER)
                         await Navigation.PushAsync(new TimersPage(e.PathSegments,
                             new TimersVM(new FirePanelVM(fp, new FireSystemVM(fs)), new List<ulong> { e.ObjectId.Value }))
                         );
-                    else if (e.ObjectType == ChangedObjTypePacket.ObjectType.TelephoneDialer)
+                    else if (e.ObjectType == FireItem.DIALER)
                         await Navigation.PushAsync(new DialersPage(e.PathSegments,
                             new DialerVM(new FirePanelVM(fp, new FireSystemVM(fs))))
                         );
-                    else if (e.ObjectType == ChangedObjTypePacket.ObjectType.Extinction)
+                    else if (e.ObjectType == FireItem.EXTINCTION)
                         await Navigation.PushAsync(new ExtinctionsPage(e.PathSegments,
                             new ExtinctionsVM(new FirePanelVM(fp, new FireSystemVM(fs)), e.ObjectId.Value))
                         );
@@ -116,7 +114,7 @@ namespace PriviRo.Views
 
                 var fs = SystemsVM.Instance.GetFireSystem(e.DeviceId);
                 var fp = SystemsVM.Instance.GetFirePanel(SellaNexHelper.ComposePanelUId(e.DeviceId, e.PanelId.Value));
-                await Navigation.PushAsync(new SystemMapPage(new FireSystemVM(fs), e.ObjectId.Value, e.ObjectType));
+                await Navigation.PushAsync(new SystemMapPage(new FireSystemVM(fs), e.ObjectId.Value, e.ObjectType, false));
             }
             );
 
@@ -135,7 +133,7 @@ namespace PriviRo.Views
                     return;
                 }
 
-                await Navigation.PushPopupAsync(new SnapshotPopup(e.DeviceId, e.ObjectId.Value, e.ObjectType == ChangedObjTypePacket.ObjectType.Zone));
+                await Navigation.PushPopupAsync(new SnapshotPopup(e.DeviceId, e.ObjectId.Value, e.ObjectType == FireItem.ZONE));
             }
             );
 
@@ -159,6 +157,8 @@ namespace PriviRo.Views
 
 			ViewModel = activeElemLVM;
             InitializeComponent();
+            cvItems.ItemTemplate = new DataTemplate(CreateEventItemView);
+            ViewModel.Events.CollectionChanged += (s, a) => OnPropertyChanged(nameof(CollectionViewHeight));
 		}
 
         DateTime LastWSCheck = DateTime.MinValue;

@@ -108,7 +108,7 @@ namespace PriviRo.Views
                 (ReplyHeader responseHeader, CalendarEvent[] calendarData) = await App.API.GetCalendarEventsAsync();
                 if (responseHeader.Successful)
                 {
-                    (ReplyHeader deviceResponseHeader, FireSystem[] deviceData) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.CurrentNext);
+                    (ReplyHeader deviceResponseHeader, FireSystem[] deviceData) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.INFO_DEVICE);
 
                     if (deviceResponseHeader.Successful)
                     {
@@ -145,7 +145,7 @@ namespace PriviRo.Views
                                     (Events[currentDate] as List<EventModel>).Add(new EventModel(ev, removed)
                                     {
                                         System = new SimpleFireSystemVM(system),
-                                        SystemCustomer = new SimpleCustomerVM(customer)
+                                        SystemCustomer = customer == null ? null : new SimpleCustomerVM(customer)
                                     });
                                 }
                             }
@@ -163,7 +163,7 @@ namespace PriviRo.Views
                 }
                 else
                 {
-                    await DisplayAlert(LocalizationWorker._("Error"), LocalizationWorker._("CannotFetchData.") + " " + responseHeader.ErrMsg, LocalizationWorker._("Ok"));
+                    await DisplayAlert(LocalizationWorker._("Error"), LocalizationWorker._("CannotFetchData") + " " + responseHeader.ErrMsg, LocalizationWorker._("Ok"));
                 }
                 IsBusy = false;
             }

@@ -102,7 +102,7 @@ namespace PriviRo.Views
                 Source = new FontImageSource
                 {
                     Size = 30,
-                    FontFamily = (string)FindResource("MaterialFontFamily"),
+                    FontFamily = (OnPlatform<string>)FindResource("MaterialFontFamily"),
                     Glyph = "\uF338",
                     Color = (Color)FindResource("ContrastTxtColor")
                 }
@@ -130,7 +130,7 @@ namespace PriviRo.Views
             badge.BadgeColor = (Color)FindResource(colorKey);
             badge.BadgeBorderColor = (Color)FindResource("GridBgColor");
             badge.BadgeLineColor = (Color)FindResource("ContrastTxtColor");
-            badge.BadgeFontFamily = (string)FindResource("TalmenexFontFamily");
+            badge.BadgeFontFamily = (OnPlatform<string>)FindResource("TalmenexFontFamily");
             badge.BadgeInactiveColor = (Color)FindResource("ContrastTxtColor");
             return badge;
         }

@@ -1,5 +1,5 @@
 using SellaNex.Data;
-using PriviRo.Controls.Dashboard;
+using static PriviRo.Controls.Dashboard;
 using PriviRo.DependencyServices;
 using PriviRo.Extensions;
 using PriviRo.Helpers;
@@ -59,6 +59,30 @@ namespace PriviRo.Views
         public ICommand OpenAdvancedCommand { get; private set; }
 
         public ICommand OpenSystemCommands { get; private set; }
+
+        public SystemDetailPage(FireSystemVM system)
+        {
+            PathSegments = new ObservableCollection<string> { system.Name };
+            Elements = new ObservableCollection<DashboardElement>
+            {
+                new DashboardElement { Title = LocalizationWorker._(NAVIG_TESTREPORTS), Tag = "TILE_TESTS", Image = "\uF219" },
+                new DashboardElement { Title = LocalizationWorker._(NAVIG_EVENTREGISTER), Tag = "TILE_EVENTS", Image = "\uF279" },
+                new DashboardElement { Title = LocalizationWorker._("_TREE"), Tag = "TILE_TREE", Image = "\uF645" },
+                new DashboardElement { Title = LocalizationWorker._(NAVIG_MAPS), Tag = "TILE_MAPS", Image = "\uF34D" }
+            };
+            SelectedCommand = new AsyncCommand<DashboardElement>(onTileTapped);
+            OpenAlarmEventsCommand = new AsyncCommand(onVMSourceEvents);
+            OpenFaultEventsCommand = new AsyncCommand(onVMFaultEvents);
+            OpenTestEventsCommand = new AsyncCommand(onVMReports);
+            OpenCalendarCommand = new AsyncCommand(onMaintenancePress);
+            OpenAdvancedCommand = new AsyncCommand(() => onAdvancedSys(ViewModel));
+            OpenSystemCommands = new AsyncCommand(() => OnCommands(ViewModel));
+
+            InitializeComponent();
+
+            ViewModel = system;
+            system.OnVMMessage += showGenericMessage;
+        }
 
         bool wsEventWatching = false;
         bool wsDirty = false;

@@ -2,12 +2,9 @@ using System;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Windows.Input;
-using SellaNex.Core;
 using SellaNex.Data;
-using PriviRo.Core;
 using PriviRo.Extensions;
 using PriviRo.Helpers;
-using PriviRo.Helpers.Reject;
 using PriviRo.ViewModels;
 using Plugin.Permissions;
 using Plugin.Permissions.Abstractions;
@@ -116,6 +113,7 @@ namespace PriviRo.Views
 			});
 
 			InitializeComponent();
+			cvItems.ItemTemplate = new DataTemplate(CreateDocumentItemView);
 
 			ViewModel = new TestReportsLVM(systemVM);
 			ViewModel.ChecklistDownloaded += async (Stream download, string filename) =>
@@ -200,7 +198,7 @@ namespace PriviRo.Views
 			};
 			ViewModel.OnVMMessage += (ViewMessage type, string message) =>
 			{
-				if (type == ViewMessage.Message)
+				if (type == ViewMessage.SUCCESS)
 				{
 
 					Device.BeginInvokeOnMainThread(async () =>

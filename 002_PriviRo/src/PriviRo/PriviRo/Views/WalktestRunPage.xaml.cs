@@ -1,7 +1,6 @@
 using PriviRo.Extensions;
 using PriviRo.Helpers;
 using PriviRo.Models;
-using PriviRo.Services;
 using PriviRo.ViewModels;
 using SellaNex;
 using SellaNex.Data;
@@ -56,6 +55,8 @@ namespace PriviRo.Views
             });
             
             InitializeComponent();
+            cvPoints.ItemTemplate = new DataTemplate(CreateWalktestItemView);
+            cvPoints.GroupHeaderTemplate = CreateTitleTemplate();
 
             MessagingCenter.Subscribe<SystemsPage, WSData>(this, App.MSG_WS_TEST_START_ALERT_RESPONSE, (sender, data) =>
             {

@@ -118,7 +118,7 @@ namespace PriviRo.Views
             {
                 if (!result) 
                 {
-                    await DisplayAlert("Error"._(), ViewModel.LastError.ErrMsg, "Ok"._());
+                    await DisplayAlert("Error"._(), ((SellaNex.ReplyHeader)ViewModel.LastError).ErrMsg, "Ok"._());
                     ViewModel.Restore();
                 }
             };

@@ -223,7 +223,7 @@ namespace PriviRo.Views
         private readonly string mapFolder;
         private readonly List<SKBitmap> backgroundBitmap = new List<SKBitmap>();
         private readonly FireSystemVM fireSystem;
-        private readonly FireItem sourceObjectType = FireItem.UNKNOWN;
+        private readonly FireItem sourceObjectType = FireItem.UNDEFINED;
         private readonly UInt64? targetObjectUId;
         private readonly Boolean inhibitJumps;
         private string lastErrMsg;
@@ -232,15 +232,15 @@ namespace PriviRo.Views
         {
             { FireItem.TIMER, new List<string> { "128_1", "128_2", "128_3" } },
             { FireItem.ZONE, new List<string> { "1129_1", "1129_2", "1129_3", "1129_4", "1129_5", "1129_6", "1129_7" } },
-            { FireItem.RELAY_KEY, new List<string> { "130_1", "130_2", "130_3", "130_4", "130_5" } },
-            { FireItem.TRIGGER_INPUT, new List<string> { "131_1", "131_2", "131_3" } },
+            { FireItem.GROUP, new List<string> { "130_1", "130_2", "130_3", "130_4", "130_5" } },
+            { FireItem.LOOP, new List<string> { "131_1", "131_2", "131_3" } },
             { FireItem.POINT, new List<string> { "132_1", "132_2", "132_3", "132_4", "132_5", "132_6", "132_7" } },
-            { FireItem.EXIT, new List<string> { "133_1", "133_2", "133_3", "133_4", "133_5", "133_6", "133_7" } },
-            { FireItem.ANALOGIC_OUTPUT, new List<string> { "134_1", "134_2", "134_3" } },
-            { FireItem.EXIT_CIE, new List<string> { "135_1", "135_2", "135_3", "135_4", "135_5", "135_6", "135_7" } },
-            { FireItem.ALARM_SOUNDER, new List<string> { "136_1", "136_2", "136_3", "136_4", "136_5" } },
-            { FireItem.GENERIC_SHAPE, new List<string> { "137_1", "137_2", "137_3", "137_4", "137_5", "137_6", "137_7" } },
-            { FireItem.EXTINGUISHER, new List<string> { "139_1", "139_2", "139_3", "139_4", "139_5", "139_6", "139_7","139_8","139_9" } }
+            { FireItem.IFM4IO, new List<string> { "133_1", "133_2", "133_3", "133_4", "133_5", "133_6", "133_7" } },
+            { FireItem.IFM4R, new List<string> { "134_1", "134_2", "134_3" } },
+            { FireItem.PSU, new List<string> { "135_1", "135_2", "135_3", "135_4", "135_5", "135_6", "135_7" } },
+            { FireItem.IFM16IO, new List<string> { "136_1", "136_2", "136_3", "136_4", "136_5" } },
+            { FireItem.PANEL, new List<string> { "137_1", "137_2", "137_3", "137_4", "137_5", "137_6", "137_7" } },
+            { FireItem.EXTINCTION, new List<string> { "139_1", "139_2", "139_3", "139_4", "139_5", "139_6", "139_7","139_8","139_9" } }
         };
         private readonly Dictionary<ulong, FirePanelVM> cachedFirePanelVMs = new Dictionary<ulong, FirePanelVM>();
         #endregion
@@ -250,7 +250,7 @@ namespace PriviRo.Views
         {
             PageTitle = "SystemMaps"._();
             fireSystem = systemVM;
-            mapFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "maps_" + fireSystem.Id.ToString().Reverse().Truncate(10, addEllipses: false).Reverse());
+            mapFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "maps_" + string.Concat(string.Concat(fireSystem.Id.ToString().Reverse()).Truncate(10, addEllipses: false).Reverse()));
 
             #region Commands initialization
             RequestPollCommand = new AsyncCommand(async () =>
@@ -264,12 +264,12 @@ namespace PriviRo.Views
                 foreach (FirePanel panel in fireSystem.Panels)
                 {
                     MapLoadingProgress += progressStep;
-                    await App.API.RequestPollAsync(fireSystem.Id, SellaNex.PollType.POLL_BY_FIREITEM, panel.Id, FireItem.SYSTEM);
+                    await App.API.RequestPollAsync(fireSystem.Id, SellaNex.PollType.FIRE_OBJECT_UPDATE, panel.Id, FireItem.PANEL);
                     MapLoadingProgress += progressStep;
                     await Task.Delay(6500);
                 }
 
-                var (replyHeader, devices) = App.API.GetDevicesExtended(FireDeviceFilter.LOOPED_DEVICES, new uint[] { fireSystem.Id });
+                var (replyHeader, devices) = App.API.GetDevicesExtended(FireDeviceFilter.INFO_LOOPS | FireDeviceFilter.INFO_POINTS, new uint[] { fireSystem.Id });
 
                 if (replyHeader.Successful && devices != null && devices[0] != null)
                 {
@@ -428,7 +428,7 @@ namespace PriviRo.Views
         }
 
 
-        public SystemMapPage(FireSystemVM systemVM, ulong targetUId, FireItem sourceType, bool inhibitJumps) : this(systemVM)
+        public SystemMapPage(FireSystemVM systemVM, ulong targetUId, FireItem sourceType, bool inhibitJumps = false) : this(systemVM)
         {
             targetObjectUId = targetUId;
             sourceObjectType = sourceType;
@@ -462,7 +462,7 @@ namespace PriviRo.Views
                     {
                         return;
                     }
-                    if (response.Type == SellaNex.Data.WSResponseType.CONTENT_UPDATE && objectsListDict.ContainsKey(response.Data.PointUId_FromAlert))
+                    if (response.Type == SellaNex.Data.WSResponseType.ALERT && objectsListDict.ContainsKey(response.Data.PointUId_FromAlert))
                     {
                         foreach (var listedObject in objectsListDict[response.Data.PointUId_FromAlert])
                         {
@@ -473,7 +473,7 @@ namespace PriviRo.Views
 
                         mapElement.RedrawCanvas();
                     }
-                    else if (response.Type == SellaNex.Data.WSResponseType.POLL_RESPONSE)
+                    else if (response.Type == SellaNex.Data.WSResponseType.EVENT)
                     {
                         if (response.Data.InnerData.Points != null)
                         {
@@ -492,7 +492,7 @@ namespace PriviRo.Views
                     {
                         return;
                     }
-                    if (response.Type == SellaNex.Data.WSResponseType.CONTENT_UPDATE && objectsListDict.ContainsKey(response.Data.TimerUId_FromAlert))
+                    if (response.Type == SellaNex.Data.WSResponseType.ALERT && objectsListDict.ContainsKey(response.Data.TimerUId_FromAlert))
                     {
                         foreach (var listedObject in objectsListDict[response.Data.TimerUId_FromAlert])
                         {
@@ -511,7 +511,7 @@ namespace PriviRo.Views
                     {
                         return;
                     }
-                    if (response.Type == SellaNex.Data.WSResponseType.CONTENT_UPDATE && objectsListDict.ContainsKey(response.Data.ZoneUId_FromAlert))
+                    if (response.Type == SellaNex.Data.WSResponseType.ALERT && objectsListDict.ContainsKey(response.Data.ZoneUId_FromAlert))
                     {
                         foreach (var listedObject in objectsListDict[response.Data.ZoneUId_FromAlert])
                         {
@@ -530,7 +530,7 @@ namespace PriviRo.Views
                     {
                         return;
                     }
-                    if (response.Type == SellaNex.Data.WSResponseType.CONTENT_UPDATE && objectsListDict.ContainsKey(response.Data.GroupUId_FromAlert))
+                    if (response.Type == SellaNex.Data.WSResponseType.ALERT && objectsListDict.ContainsKey(response.Data.GroupUId_FromAlert))
                     {
                         foreach (var listedObject in objectsListDict[response.Data.GroupUId_FromAlert])
                         {
@@ -549,7 +549,7 @@ namespace PriviRo.Views
                     {
                         return;
                     }
-                    if (response.Type == SellaNex.Data.WSResponseType.CONTENT_UPDATE && objectsListDict.ContainsKey(response.Data.LoopUId_FromAlert))
+                    if (response.Type == SellaNex.Data.WSResponseType.ALERT && objectsListDict.ContainsKey(response.Data.LoopUId_FromAlert))
                     {
                         foreach (var listedObject in objectsListDict[response.Data.LoopUId_FromAlert])
                         {
@@ -568,7 +568,7 @@ namespace PriviRo.Views
                     {
                         return;
                     }
-                    if (response.Type == SellaNex.Data.WSResponseType.CONTENT_UPDATE && objectsListDict.ContainsKey(response.Data.ExtinguisherUId_FromAlert))
+                    if (response.Type == SellaNex.Data.WSResponseType.ALERT && objectsListDict.ContainsKey(response.Data.ExtinguisherUId_FromAlert))
                     {
                         foreach (var listedObject in objectsListDict[response.Data.ExtinguisherUId_FromAlert])
                         {
@@ -641,7 +641,7 @@ namespace PriviRo.Views
 
                                 await Navigation.PushAsync(new ZonesPage(
                                         new ObservableCollection<string> { fireSystem.Name, panelVM.Name },
-                                        new ZonesVM(panelVM, addedViaMap: false, new List<UInt64> { drawnObject.UId }))
+                                        new ZonesVM(panelVM, showAllPointsZone: false, new List<UInt64> { drawnObject.UId }))
                                 );
                             });
                         }
@@ -709,25 +709,25 @@ namespace PriviRo.Views
                                     {
                                         await Navigation.PushAsync(new ZonesPage(
                                                 new ObservableCollection<string> { fireSystem.Name, panelVM.Name },
-                                                new ZonesVM(panelVM, addedViaMap: false, new List<UInt64> { mapObject.UId }))
+                                                new ZonesVM(panelVM, showAllPointsZone: false, new List<UInt64> { mapObject.UId }))
                                         );
                                     }
                                 }
-                                else if (mapObject.FireItemType == FireItem.RELAY_KEY)
+                                else if (mapObject.FireItemType == FireItem.GROUP)
                                 {
                                     await Navigation.PushAsync(new GroupsPage(
                                             new ObservableCollection<string> { fireSystem.Name, panelVM.Name },
                                             new GroupsVM(panelVM, new List<UInt64> { mapObject.UId }))
                                     );
                                 }
-                                else if (mapObject.FireItemType == FireItem.TRIGGER_INPUT)
+                                else if (mapObject.FireItemType == FireItem.LOOP)
                                 {
                                     await Navigation.PushAsync(new LoopsPage(
                                              new ObservableCollection<string> { fireSystem.Name, panelVM.Name },
                                              new LoopsVM(panelVM, new List<UInt64> { mapObject.UId }))
                                      );
                                 }
-                                else if (mapObject.FireItemType == FireItem.EXTINGUISHER)
+                                else if (mapObject.FireItemType == FireItem.EXTINCTION)
                                 {
                                     await Navigation.PushAsync(new ExtinctionsPage(
                                             new ObservableCollection<string> { fireSystem.Name, panelVM.Name },
@@ -829,7 +829,7 @@ namespace PriviRo.Views
                                         await DisplayAlert($"{"Error"._()} (2.3)", "EntityNotHandled"._(), "Ok"._());
                                     }
                                 }
-                                else if (mapButton.FireItemType == FireItem.RELAY_KEY)
+                                else if (mapButton.FireItemType == FireItem.GROUP)
                                 {
                                     ulong deviceUId = SellaNexHelper.ComposeGroupUId(fireSystem.Id, panelVM.Id, (UInt32)mapButton.Counter);
                                     if (fireGroupsDic.ContainsKey(deviceUId))
@@ -849,7 +849,7 @@ namespace PriviRo.Views
                                         await DisplayAlert($"{"Error"._()} (2.4)", "EntityNotHandled"._(), "Ok"._());
                                     }
                                 }
-                                else if (mapButton.FireItemType == FireItem.TRIGGER_INPUT)
+                                else if (mapButton.FireItemType == FireItem.LOOP)
                                 {
                                     ulong deviceUId = SellaNexHelper.ComposeLoopUId(fireSystem.Id, panelVM.Id, (UInt32)mapButton.Loop);
                                     if (fireLoopsDic.ContainsKey(deviceUId))
@@ -942,9 +942,9 @@ namespace PriviRo.Views
                     {
                         case FireItemState.SUPERVISED:
                             return 0;
-                        case FireItemState.ACTIVATED:
+                        case FireItemState.OUTPUT_ON:
                             return 1;
-                        case FireItemState.NORMAL:
+                        case FireItemState.STANDBY:
                             return 2;
                         default:
                             return -1;
@@ -956,43 +956,43 @@ namespace PriviRo.Views
                             return 0;
                         case FireItemState.FAULT:
                             return 1;
-                        case FireItemState.MAINTENANCE:
+                        case FireItemState.TEST:
                             return 2;
-                        case FireItemState.PREALARM:
+                        case FireItemState.PRE_ALARM:
                             return 3;
                         case FireItemState.SUPERVISED:
                             return 4;
-                        case FireItemState.DISABLED:
+                        case FireItemState.BYPASSED:
                             return 5;
-                        case FireItemState.NORMAL:
+                        case FireItemState.STANDBY:
                             return 6;
                         default:
                             return -1;
                     }
-                case FireItem.RELAY_KEY:
+                case FireItem.GROUP:
                     switch (state)
                     {
                         case FireItemState.ALARM:
                             return 0;
                         case FireItemState.FAULT:
                             return 1;
-                        case FireItemState.MAINTENANCE:
+                        case FireItemState.TEST:
                             return 2;
                         case FireItemState.SUPERVISED:
                             return 3;
-                        case FireItemState.NORMAL:
+                        case FireItemState.STANDBY:
                             return 4;
                         default:
                             return -1;
                     }
-                case FireItem.TRIGGER_INPUT:
+                case FireItem.LOOP:
                     switch (state)
                     {
-                        case FireItemState.PREALARM:
+                        case FireItemState.PRE_ALARM:
                             return 0;
                         case FireItemState.SUPERVISED:
                             return 1;
-                        case FireItemState.NORMAL:
+                        case FireItemState.STANDBY:
                             return 2;
                         default:
                             return -1;
@@ -1004,72 +1004,72 @@ namespace PriviRo.Views
                             return 0;
                         case FireItemState.FAULT:
                             return 1;
-                        case FireItemState.MAINTENANCE:
+                        case FireItemState.TEST:
                             return 2;
-                        case FireItemState.PREALARM:
+                        case FireItemState.PRE_ALARM:
                             return 3;
                         case FireItemState.SUPERVISED:
                             return 4;
-                        case FireItemState.ACTIVATED:
+                        case FireItemState.OUTPUT_ON:
                             return 5;
-                        case FireItemState.NORMAL:
+                        case FireItemState.STANDBY:
                             return 6;
                         default:
                             return -1;
                     }
-                case FireItem.EXIT:
+                case FireItem.IFM4IO:
                     switch (state)
                     {
                         case FireItemState.ALARM:
                             return 0;
                         case FireItemState.FAULT:
                             return 1;
-                        case FireItemState.MAINTENANCE:
+                        case FireItemState.TEST:
                             return 2;
-                        case FireItemState.PREALARM:
+                        case FireItemState.PRE_ALARM:
                             return 3;
                         case FireItemState.SUPERVISED:
                             return 4;
-                        case FireItemState.ACTIVATED:
+                        case FireItemState.OUTPUT_ON:
                             return 5;
-                        case FireItemState.NORMAL:
+                        case FireItemState.STANDBY:
                             return 6;
                         default:
                             return -1;
                     }
-                case FireItem.ANALOGIC_OUTPUT:
+                case FireItem.IFM4R:
                     switch (state)
                     {
                         case FireItemState.SUPERVISED:
                             return 0;
-                        case FireItemState.ACTIVATED:
+                        case FireItemState.OUTPUT_ON:
                             return 1;
-                        case FireItemState.NORMAL:
+                        case FireItemState.STANDBY:
                             return 2;
                         default:
                             return -1;
                     }
-                case FireItem.EXIT_CIE:
+                case FireItem.PSU:
                     switch (state)
                     {
                         case FireItemState.ALARM:
                             return 0;
                         case FireItemState.FAULT:
                             return 1;
-                        case FireItemState.MAINTENANCE:
+                        case FireItemState.TEST:
                             return 2;
-                        case FireItemState.PREALARM:
+                        case FireItemState.PRE_ALARM:
                             return 3;
                         case FireItemState.SUPERVISED:
                             return 4;
-                        case FireItemState.ACTIVATED:
+                        case FireItemState.OUTPUT_ON:
                             return 5;
-                        case FireItemState.NORMAL:
+                        case FireItemState.STANDBY:
                             return 6;
                         default:
                             return -1;
                     }
-                case FireItem.ALARM_SOUNDER:
+                case FireItem.IFM16IO:
                     switch (state)
                     {
                         case FireItemState.ALARM:
@@ -1078,53 +1078,53 @@ namespace PriviRo.Views
                             return 1;
                         case FireItemState.SUPERVISED:
                             return 2;
-                        case FireItemState.ACTIVATED:
+                        case FireItemState.OUTPUT_ON:
                             return 3;
-                        case FireItemState.NORMAL:
+                        case FireItemState.STANDBY:
                             return 4;
                         default:
                             return -1;
                     }
-                case FireItem.GENERIC_SHAPE:
+                case FireItem.PANEL:
                     switch (state)
                     {
                         case FireItemState.ALARM:
                             return 0;
                         case FireItemState.FAULT:
                             return 1;
-                        case FireItemState.MAINTENANCE:
+                        case FireItemState.TEST:
                             return 2;
-                        case FireItemState.PREALARM:
+                        case FireItemState.PRE_ALARM:
                             return 3;
                         case FireItemState.SUPERVISED:
                             return 4;
-                        case FireItemState.WARNING:
+                        case FireItemState.EARLY_WARNING:
                             return 5;
-                        case FireItemState.NORMAL:
+                        case FireItemState.STANDBY:
                             return 6;
                         default:
                             return -1;
                     }
-                case FireItem.EXTINGUISHER:
+                case FireItem.EXTINCTION:
                     switch (state)
                     {
                         case FireItemState.READY:
                             return 0;
-                        case FireItemState.ACTIVE:
+                        case FireItemState.OUTPUT_ON:
                             return 1;
-                        case FireItemState.PREALARM:
+                        case FireItemState.PRE_ALARM:
                             return 2;
-                        case FireItemState.PROBLEM:
+                        case FireItemState.FAULT:
                             return 3;
                         case FireItemState.EXPIRED:
                             return 4;
                         case FireItemState.SUPERVISED:
                             return 5;
-                        case FireItemState.DISCHARGE_IN_PROGRESS:
+                        case FireItemState.PRE_EXTINGUISH:
                             return 6;
-                        case FireItemState.DISCHARGED:
+                        case FireItemState.EXTINGUISH:
                             return 7;
-                        case FireItemState.NORMAL:
+                        case FireItemState.STANDBY:
                             return 8;
                         default:
                             return -1;
@@ -1337,7 +1337,7 @@ namespace PriviRo.Views
                                                         Loop = int.Parse(mo.Descendants("loop").First().Value),
                                                         Panel = int.Parse(mo.Descendants("panel").First().Value),
                                                         LinkMap = (mo.Descendants("linkmap").Count() == 1 ? int.Parse(mo.Descendants("linkmap").First().Value) : -1)
-                                                    }).Where(a => a.FireItemType != FireItem.GENERIC_SHAPE).ToList(),
+                                                    }).Where(a => a.FireItemType != FireItem.PANEL).ToList(),
                                        #endregion
 
                                        #region MapLinks
@@ -1522,7 +1522,7 @@ namespace PriviRo.Views
                 #endregion
 
                 Regex defaultIconFromUrl = new Regex("/img/def_point/(.*)/(.*)\\.");
-                FireItemState state = FireItemState.UNKNOWN;
+                FireItemState state = FireItemState.UNDEFINED;
 
                 #region Drawables
                 if (drawablesZLayered.Count < 1)
@@ -1579,7 +1579,7 @@ namespace PriviRo.Views
                                     o.UId = deviceUID;
                                     state = zone.CurrentState;
                                 }
-                                else if (o.FireItemType == FireItem.RELAY_KEY)
+                                else if (o.FireItemType == FireItem.GROUP)
                                 {
                                     ulong deviceUID = SellaNexHelper.ComposeGroupUId(fireSystem.Id, panel.Id, (UInt32)o.Counter);
                                     var group = SystemsVM.Instance.GetFireGroup(deviceUID);
@@ -1591,7 +1591,7 @@ namespace PriviRo.Views
                                     o.UId = deviceUID;
                                     state = group.CurrentState;
                                 }
-                                else if (o.FireItemType == FireItem.TRIGGER_INPUT)
+                                else if (o.FireItemType == FireItem.LOOP)
                                 {
                                     ulong deviceUID = SellaNexHelper.ComposeLoopUId(fireSystem.Id, panel.Id, (UInt32)o.Loop);
                                     var loop = SystemsVM.Instance.GetFireLoop(deviceUID);
@@ -1603,7 +1603,7 @@ namespace PriviRo.Views
                                     o.UId = deviceUID;
                                     state = loop.CurrentState;
                                 }
-                                else if (o.FireItemType == FireItem.EXTINGUISHER)
+                                else if (o.FireItemType == FireItem.EXTINCTION)
                                 {
                                     ulong deviceUID = SellaNexHelper.ComposeExtinguisherUId(fireSystem.Id, panel.Id, (UInt32)(o.Counter + 96));
                                     var extinguisher = SystemsVM.Instance.GetFireExtinguisher(deviceUID);

@@ -4,7 +4,6 @@ using PriviRo.ViewModels;
 
 namespace PriviRo.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]    
     public partial class WalktestRunPage : ContentPage
     {
         public WalktestRunPage()

@@ -7,14 +7,8 @@ using Xamarin.Forms.Xaml;
 
 namespace PriviRo.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class WalktestRunPage : ContentPage
     {
-        public WalktestRunPage()
-        {
-            InitializeComponent();
-        }
-
         private DataTemplate CreateTitleTemplate()
         {
             return new DataTemplate(() =>

@@ -39,10 +39,10 @@ namespace PriviRo.Views
                             App.API_TEST_WS_URL,
                             App.API_TEST_DATA_URL,
                             App.API_TEST_PUSH_URL,
-                            CloudContext.User,
-                            App.API_KEY_TEST,
-                            App.API_ID,
-                            App.API_SECRET,
+                            CloudContext.FIRE,
+                            "",
+                            App.APP_NAME,
+                            "",
                             App.API_CLIENT_APP);
                     }
                     else
@@ -52,10 +52,10 @@ namespace PriviRo.Views
                             App.API_PROD_WS_URL,
                             App.API_PROD_DATA_URL,
                             App.API_PROD_PUSH_URL,
-                            CloudContext.User,
-                            App.API_KEY_PROD,
-                            App.API_ID,
-                            App.API_SECRET,
+                            CloudContext.FIRE,
+                            "",
+                            App.APP_NAME,
+                            "",
                             App.API_CLIENT_APP);
                     }
 
@@ -93,7 +93,7 @@ namespace PriviRo.Views
                                     var resultPush = await App.API.ActivatePushAsync(
                                         currPushToken,
                                         Device.RuntimePlatform == Device.Android
-                                            ? DeviceType.Android : DeviceType.iOS);
+                                            ? DeviceType.ANDROID : DeviceType.IOS);
 
                                     if (resultPush.Successful)
                                     {
@@ -104,7 +104,7 @@ namespace PriviRo.Views
                                     {
                                         await DisplayAlert(
                                             W._("Warning"),
-                                            $"Push Notifications: {header.ErrMsg}",
+                                            $"Push Notifications: {resultPush.ErrMsg}",
                                             W._("Ok"));
                                     }
                                 }
@@ -161,7 +161,7 @@ namespace PriviRo.Views
 
                                 await App.API.DeactivatePushAsync(currPushToken,
                                     Device.RuntimePlatform == Device.Android
-                                        ? DeviceType.Android : DeviceType.iOS);
+                                        ? DeviceType.ANDROID : DeviceType.IOS);
                             }
 
                             // remove saved session token

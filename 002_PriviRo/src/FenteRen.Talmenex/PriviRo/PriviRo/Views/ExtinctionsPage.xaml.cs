@@ -90,10 +90,10 @@ namespace PriviRo.Views
                     case FireObjectOperation.EXTINCTION:
                         ((ToggleDashboardElement)Elements[0]).IsBusy = false;
                         break;
-                    case FireObjectOperation.MANUALEXTINCTION:
+                    case FireObjectOperation.EXTINCTION_MANUAL:
                         ((ToggleDashboardElement)Elements[1]).IsBusy = false;
                         break;
-                    case FireObjectOperation.AUTOEXTINCTION:
+                    case FireObjectOperation.EXTINCTION_AUTO:
                         ((ToggleDashboardElement)Elements[2]).IsBusy = false;
                         break;
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using SellaNex;
 using PriviRo.Helpers;
-using PriviRo.Services;
 using PriviRo.ViewModels;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
@@ -120,7 +119,7 @@ namespace PriviRo.Views
             IsBusy = true;
             canRefresh = false;
 
-            var (header, binaryData) = isZone ? await App.API.RequestSnapshotAsync(systemId, zoneId: entityUId) : await App.API.RequestSnapshotAsync(systemId, pointId: entityUId);
+            var (header, binaryData) = isZone ? await App.API.RequestSnapshotAsync(systemId, zoneUId: entityUId) : await App.API.RequestSnapshotAsync(systemId, pointUId: entityUId);
             if (header.Successful)
             {
                 Snapshot = ImageSource.FromStream(() => binaryData);
@@ -132,7 +131,7 @@ namespace PriviRo.Views
                 {
                     IsRealTimeRunning = false;
 
-                    if (header.StatusCode == ErrorCode.NoAssociatedCamera)
+                    if (header.StatusCode == ErrorCode.DEVNOONVIF)
                         DisplayAlert("Error"._(), "NoAssociatedCamera"._(), "Ok"._());
                     else
                         DisplayAlert("Error"._(), header.ErrMsg, "Ok"._());

@@ -35,6 +35,7 @@ namespace PriviRo.Controls
         private SKCanvas canvas;
         private SKPaint paintLines, paintChart, paintTxtNumbers, paintTxtLabel, paintDataPoint, paintDataArea;
         private SKRect chartCanvas, textRect;
+        private SKFont fontTxtNumbers, fontTxtLabel;
         private SKSize contentPadding, scaledContentPadding, canvasSize, screenCanvasRatio;
         private SKPoint labelPosition;
 
@@ -116,18 +117,15 @@ namespace PriviRo.Controls
 
             paintTxtNumbers = new SKPaint
             {
-                Color = ChartColor.ToSKColor(),
-                TextSize = baseTxtNumbersSize * ratioMean,
-                TextAlign = SKTextAlign.Right
+                Color = ChartColor.ToSKColor()
             };
+            fontTxtNumbers = new SKFont { Size = baseTxtNumbersSize * ratioMean };
 
             paintTxtLabel = new SKPaint
             {
-                Color = LabelColor.ToSKColor(),
-                TextSize = baseTxtLabelSize * ratioMean,
-                TextAlign = SKTextAlign.Center,
-                Typeface = SKTypeface.FromFamilyName("Arial", SKFontStyleWeight.ExtraBold, SKFontStyleWidth.Normal, SKFontStyleSlant.Upright)
+                Color = LabelColor.ToSKColor()
             };
+            fontTxtLabel = new SKFont(SKTypeface.FromFamilyName("Arial", SKFontStyleWeight.ExtraBold, SKFontStyleWidth.Normal, SKFontStyleSlant.Upright), baseTxtLabelSize * ratioMean);
 
             var color = DataColor.ToSKColor();
             paintDataPoint = new SKPaint
@@ -149,13 +147,13 @@ namespace PriviRo.Controls
                 decimalPlaces += "." + "".PadRight(ToDecimalPlace, '0');
             }
 
-            maxNumberTxtMeasure = ComputeMaxNumberTxtMeasure(paintTxtNumbers);
+            maxNumberTxtMeasure = ComputeMaxNumberTxtMeasure(fontTxtNumbers);
 
             canPaint = true;
             canvasView.InvalidateSurface();
         }
 
-        private float ComputeMaxNumberTxtMeasure(SKPaint measurePaint)
+        private float ComputeMaxNumberTxtMeasure(SKFont measurePaint)
         {
             float result = 0;
             for (int i = 0; i < ChartSteps + 1; i++)
@@ -172,14 +170,14 @@ namespace PriviRo.Controls
 
         private void SetUpCanvas()
         {
-            paintTxtLabel.TextSize = baseTxtLabelSize * ratioMean;
-            paintTxtNumbers.TextSize = baseTxtNumbersSize * ratioMean;
+            fontTxtLabel.Size = baseTxtLabelSize * ratioMean;
+            fontTxtNumbers.Size = baseTxtNumbersSize * ratioMean;
             pointRadius = basePointRadius * ratioMean;
             scaledContentPadding.Width = contentPadding.Width * ratioMean;
             scaledContentPadding.Height = contentPadding.Height * ratioMean;
             scaledLabelSpacing = labelSpacing * ratioMean;
             scaledLineSpacing = lineSpacing * ratioMean;
-            maxNumberTxtMeasure = ComputeMaxNumberTxtMeasure(paintTxtNumbers);
+            maxNumberTxtMeasure = ComputeMaxNumberTxtMeasure(fontTxtNumbers);
         }
 
         private void DrawChartSkeleton()
@@ -189,11 +187,11 @@ namespace PriviRo.Controls
             // label save state to flip and rotate canvas
             using (new SKAutoCanvasRestore(canvas))
             {
-                paintTxtLabel.MeasureText(ChartLabel, ref textRect);
+                fontTxtLabel.MeasureText(ChartLabel, out textRect);
                 labelPosition.X = scaledContentPadding.Width + textRect.Height;
                 labelPosition.Y = canvasSize.Height / 2 - textRect.MidY;
                 canvas.RotateDegrees(-90, labelPosition.X, labelPosition.Y);
-                canvas.DrawText(ChartLabel, labelPosition, paintTxtLabel);
+                canvas.DrawText(ChartLabel, labelPosition, SKTextAlign.Center, fontTxtLabel, paintTxtLabel);
             }
 
             // step chart pattern
@@ -207,8 +205,8 @@ namespace PriviRo.Controls
                 var y = chartCanvas.Top + yStep * i;
                 canvas.DrawLine(chartCanvas.Left, y, chartCanvas.Right, y, paintLines);
                 var txt = ((chartSteps - i) * ((MaxValue - MinValue) / chartSteps) + MinValue).ToString(decimalPlaces);
-                paintTxtNumbers.MeasureText(txt, ref textRect);
-                canvas.DrawText(txt, chartCanvas.Left - scaledLineSpacing, y - textRect.MidY, paintTxtNumbers);
+                fontTxtNumbers.MeasureText(txt, out textRect);
+                canvas.DrawText(txt, chartCanvas.Left - scaledLineSpacing, y - textRect.MidY, SKTextAlign.Right, fontTxtNumbers, paintTxtNumbers);
             }
         }
 

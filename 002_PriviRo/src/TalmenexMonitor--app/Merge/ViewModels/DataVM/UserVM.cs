@@ -67,7 +67,7 @@ namespace PriviRo.ViewModels.DataVM
 					LastError = ReplyHeader.ConstructReplyHeader(TalmenexAPI.MakeJObjectHeader(Consts.CANNOTCONNECT_STATUSCODE, "Read Error"));
 					return false;
 				}
-				ReplaceModel(u);
+				ReplaceModel(u, true);
 				BackupModel(new User());
 				Avatar = null;
 				var response = await App.API.GetAvatarAsync(ImageType.THUMBNAIL);

@@ -71,17 +71,17 @@ namespace PriviRo.Views {
                 FontFamily = FindResource<string>("TalmenexFontFamily"),
                 TextColor = FindResource<Color>("SecondaryTxtColor")
             };
-            icon.Triggers.Add(ObjectTypeIcon(FireItem.Panel, "\uE823"));
-            icon.Triggers.Add(ObjectTypeIcon(FireItem.Loop, "\uE928"));
-            icon.Triggers.Add(ObjectTypeIcon(FireItem.Zone, "\uE912"));
-            icon.Triggers.Add(ObjectTypeIcon(FireItem.Detector, "\uE91A"));
-            icon.Triggers.Add(ObjectTypeIcon(FireItem.Module, "\uE91A"));
-            icon.Triggers.Add(ObjectTypeIcon(FireItem.SubZone, "\uE912"));
-            icon.Triggers.Add(ObjectTypeIcon(FireItem.Input, "\uE915"));
-            icon.Triggers.Add(ObjectTypeIcon(FireItem.Output, "\uE920"));
-            icon.Triggers.Add(ObjectTypeIcon(FireItem.Sounder, "\uE916"));
-            icon.Triggers.Add(ObjectTypeIcon(FireItem.PowerSupply, "\uE90B"));
-            icon.Triggers.Add(ObjectTypeIcon(FireItem.Network, "\uE910"));
+            icon.Triggers.Add(ObjectTypeIcon(FireItem.TIMER, "\uE823"));
+            icon.Triggers.Add(ObjectTypeIcon(FireItem.ZONE, "\uE928"));
+            icon.Triggers.Add(ObjectTypeIcon(FireItem.GROUP, "\uE912"));
+            icon.Triggers.Add(ObjectTypeIcon(FireItem.LOOP, "\uE91A"));
+            icon.Triggers.Add(ObjectTypeIcon(FireItem.POINT, "\uE91A"));
+            icon.Triggers.Add(ObjectTypeIcon(FireItem.IFM4IO, "\uE912"));
+            icon.Triggers.Add(ObjectTypeIcon(FireItem.IFM4R, "\uE915"));
+            icon.Triggers.Add(ObjectTypeIcon(FireItem.PSU, "\uE920"));
+            icon.Triggers.Add(ObjectTypeIcon(FireItem.IFM16IO, "\uE916"));
+            icon.Triggers.Add(ObjectTypeIcon(FireItem.DIALER, "\uE90B"));
+            icon.Triggers.Add(ObjectTypeIcon(FireItem.EXTINCTION, "\uE910"));
             Grid.SetColumn(icon, 1);
             Grid.SetRowSpan(icon, 2);
             header.Children.Add(icon);
@@ -196,7 +196,8 @@ namespace PriviRo.Views {
         {
             if (Resources != null && Resources.TryGetValue(key, out var value))
                 return (T)value;
-            return (T)Application.Current.Resources[key];
+            var appValue = Application.Current.Resources[key];
+            return appValue is OnPlatform<T> onPlatform ? (T)onPlatform : (T)appValue;
         }
     }
 }

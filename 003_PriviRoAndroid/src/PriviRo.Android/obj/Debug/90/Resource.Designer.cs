@@ -436,6 +436,25 @@ namespace PriviRo.Droid
 			}
 		}
 		
+		public class Style
+		{
+			
+			// aapt resource value: 0x7f0f0000
+			public const int MainTheme = 2131689472;
+			
+			// aapt resource value: 0x7f0f0001
+			public const int MainTheme_Splash = 2131689473;
+			
+			static Style()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Style()
+			{
+			}
+		}
+		
 		public class String
 		{
 			
