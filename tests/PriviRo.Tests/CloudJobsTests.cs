@@ -171,7 +171,7 @@ namespace PriviRo.Tests
 			Assert.True((await api.RequestPollAsync(101, PollType.STATUS_UPDATE, 1, FireItem.POINT)).Successful);
 			var data = (await poll).Data;
 			Assert.Equal(SellaNexHelper.ComposePanelUId(101, 1), data.PanelUId);
-			Assert.Equal(4, data.InnerData.Points.Length);
+			Assert.Equal(6, data.InnerData.Points.Length);
 			Assert.Empty(data.InnerData.Zones);
 			Assert.Equal(ErrorCode.RPCCONNERROR, api.RequestPoll(102, PollType.STATUS_UPDATE).StatusCode);
 			api.Dispose();
