@@ -1,6 +1,6 @@
 // Stand-in for Android, the host: launches MainActivity as Android would (intent extras from the command line,
 // name=value), prints the screen outline, then reads the user's touches from standard input, one a line:
-// tap <x:Name or visible text> | type <x:Name> <text> | back | quit. After each it prints the screen again, and
+// tap <x:Name or visible text> | type <x:Name or "placeholder"> <text> | back | quit. After each it prints the screen again, and
 // again whenever another page, popup or alert comes up by itself while it waits for the next line.
 using System;
 using System.Collections.Concurrent;
@@ -49,7 +49,10 @@ namespace AndroidHost
 						if (!Screen.Tap(rest)) Console.WriteLine("! nothing to tap: " + rest);
 						break;
 					case "type":
-						string[] nt = rest.Split(' ', 2);
+						// the target may be quoted when it has spaces: type "First name" Carla
+						string[] nt = rest.StartsWith("\"") && rest.IndexOf('"', 1) > 0
+							? new[] { rest.Substring(1, rest.IndexOf('"', 1) - 1), rest.Substring(rest.IndexOf('"', 1) + 1).Trim() }
+							: rest.Split(' ', 2);
 						if (!Screen.Type(nt[0], nt.Length > 1 ? nt[1] : "")) Console.WriteLine("! nothing to type into: " + nt[0]);
 						break;
 					case "back":
