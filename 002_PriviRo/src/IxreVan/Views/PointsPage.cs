@@ -1,4 +1,3 @@
-using System.Linq;
 using PriviRo.Controls;
 using PriviRo.Converters;
 using PriviRo.Extensions;
@@ -169,19 +168,11 @@ namespace PriviRo.Views
             internal object LoadDataTemplate()
             {
                 var holder = new ContentPage { Resources = root.Resources };
-                holder.LoadFromXaml(ReadXaml("PointsPage.xaml"));
+                holder.LoadFromXaml(ZonesPage.ReadXaml("PointsPage.xaml"));
                 var row = holder.Content;
                 holder.Content = null;
                 return row;
             }
-        }
-
-        private static string ReadXaml(string fileName)
-        {
-            var assembly = typeof(PointsPage).Assembly;
-            var name = assembly.GetManifestResourceNames().First(n => n == fileName || n.EndsWith("." + fileName));
-            using (var reader = new System.IO.StreamReader(assembly.GetManifestResourceStream(name)))
-                return reader.ReadToEnd();
         }
     }
 }

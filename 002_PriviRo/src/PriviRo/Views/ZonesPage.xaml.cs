@@ -155,7 +155,8 @@ namespace PriviRo.Views
             return ((DataTemplate)Resources["LoadDataTemplate"]).CreateContent();
         }
 
-        private static string ReadXaml(string fileName)
+        // the text of an embedded .xaml that has no x:Class (a row template)
+        internal static string ReadXaml(string fileName)
         {
             var assembly = typeof(ZonesPage).Assembly;
             var name = assembly.GetManifestResourceNames().First(n => n == fileName || n.EndsWith("." + fileName));
