@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
 namespace CloudServer
@@ -96,6 +97,15 @@ namespace CloudServer
 					if (I(p, "Info") == 0x1000) // the client's privacy-revision request: the revision rides in the high half of Status
 						return new Reply { Json = Head((int)Root["privacyRevision"] << 16, "") };
 					return Ok(Tree(u, p));
+				case "GetFireDevices": // the older list of the user's fire systems, as FireDevice reads it
+					return Ok(new JArray(Visible(u).Select(x => {
+						var d = Out(x, true);
+						d["CmdVersion"] = (string)x["CmdVersion"];
+						d["PanelGateway"] = x["PanelGwId"];
+						d["PanelGatewayName"] = Kids(x, "Panels").FirstOrDefault(g => g["Id"].Equals(x["PanelGwId"]))?["Name"];
+						return d;
+					})));
+				case "GetDevices": return Ok(new JArray(Visible(u, "intrusionDevices").Select(x => Out(x)))); // the user's intrusion panels
 				case "GetDeviceUsers": {
 					var sys = Sys(u, Req(p, "DeviceId"));
 					return Ok(new JArray(Users.Cast<JObject>().Where(x => Visible(x).Contains(sys)).Select(x => new JObject {
@@ -118,7 +128,7 @@ namespace CloudServer
 					var pt = Item(Points(panel), PointUId(panel, Req(p, "Address")));
 					if (method == "FireReadPointScale")
 						return Ok(Root["pointScale"][(string)pt["Scale"]]?.DeepClone() ?? throw new Fail(BADPARAMETER, "The point has no scale"));
-					var zone = Kids(panel, "Zones").FirstOrDefault(z => (ulong)z["Id"] == (ulong)panel["Id"] * 10000ul + (ulong)Math.Max(0, (int)pt["ZoneId"]));
+					var zone = ZoneOf(panel, pt);
 					return Ok(new JObject { ["PAV"] = pt["_PAV"] ?? 0, ["Active"] = (int)pt["AlarmStatus"] > 0 || Flag(pt["OutputOn"]), ["On"] = Flag(pt["OutputOn"]),
 						["Disabled"] = Flag(pt["Bypassed"]), ["ZoneDisabled"] = Flag(zone?["Bypassed"]), ["LEDOn"] = leds.ContainsKey((ulong)pt["Id"]),
 						["Alarm"] = (int)pt["AlarmStatus"] == 3, ["EarlyWarning"] = (int)pt["AlarmStatus"] == 1, ["Fault"] = Flag(pt["FaultStatus"]), ["Dirt"] = pt["_Dirt"] ?? 0 });
@@ -148,7 +158,13 @@ namespace CloudServer
 						Push((uint)x["Id"], "ALERT", "UPDATE", "EVSTATUS", false, 0, 0, 0, 0);
 					return Ok();
 				}
-				case "FireSetObjectStatus": return Ok(SetObjectStatus(Online(Sys(u, Req(p, "DeviceId"))), p));
+				case "FireSetObjectStatus": {
+					var sys = Online(Sys(u, Req(p, "DeviceId")));
+					bool done = SetObjectStatus(sys, p);
+					if (done)
+						TimedBypass(sys, p);
+					return Ok(done);
+				}
 				case "FireSaveEvent": return Ok(SaveEvent(Online(Sys(u, Req(p, "DeviceId"))), (int)Req(p, "EventId")));
 				case "FireSetCoil": {
 					var sys = Online(Sys(u, Req(p, "DeviceId")));
@@ -159,7 +175,12 @@ namespace CloudServer
 					Alert(sys, (JObject)sys["Panels"][0], "ACTIVE_OUT", false, 240, (uint)coil, 0);
 					return Ok();
 				}
-				case "RequestReport": Online(Sys(u, Req(p, "DeviceId")))["LastReportDate"] = Now(); return Ok();
+				case "RequestReport": { // the panel sends its report, which the pages hear of
+					var sys = Online(Sys(u, Req(p, "DeviceId")));
+					sys["LastReportDate"] = Now();
+					Push((uint)sys["Id"], "EVENT", "CLIENT", "NOTIFY", false, 0, 0, 0, 0);
+					return Ok();
+				}
 				case "SetDeviceInfo": {
 					var sys = Sys(u, Req(p, "DeviceId"));
 					foreach (string f in new[] { "Name", "Language", "Address", "Lat", "Lng" }.Where(f => V(p, f) != null))
@@ -185,11 +206,8 @@ namespace CloudServer
 					var sys = Sys(u, Req(p, "DeviceId"));
 					if (!customCategories.TryGetValue((int)Req(p, "EventType"), out string cat))
 						throw new Fail(BADPARAMETER, "Unknown event type");
-					var e = new JObject { ["Id"] = Events.Max(x => (ulong)x["Id"]) + 1, ["DeviceId"] = sys["Id"], ["EventDate"] = Now(), ["Type"] = "USER", ["Category"] = cat,
-						["Description"] = S(p, "Text"), ["Class"] = 4, ["Group"] = 8, ["External"] = 1, ["Panel"] = null, ["Block"] = null, ["Point"] = null, ["Zone"] = null,
-						["ObjectType"] = null, ["ObjectId"] = null, ["Signed"] = Flag(V(p, "Signed")), ["Active"] = 0 };
-					Events.Add(e);
-					sys["counter_4"] = (uint)sys["counter_4"] + 1;
+					var e = AddEvent(sys, "USER", cat, S(p, "Text"), 4, 8, false);
+					e["Signed"] = Flag(V(p, "Signed"));
 					if (S(p, "Note") is string note)
 						AddNote(e, u, note, Flag(V(p, "Signed")));
 					Push((uint)sys["Id"], "ALERT", "USER", cat, false, 0, 0, 0, 0, "", (ulong)e["Id"]);
@@ -248,6 +266,7 @@ namespace CloudServer
 					var sys = Sys(u, Req(p, "DeviceId"));
 					uint c = Req(p, "CustomerId");
 					sys["CustomerId"] = c == 0 ? null : Customer(u, c)["CustomerId"];
+					Push((uint)sys["Id"], "EVENT", "CLIENT", "BINDINSTALLER", c == 0, 0, 0, 0, 0);
 					return Ok();
 				}
 				case "GetCalendarEvents": {
@@ -312,6 +331,7 @@ namespace CloudServer
 					uint id = Checklists.Select(x => (uint)x["Id"]).DefaultIfEmpty(80u).Max() + 1;
 					Checklists.Add(new JObject { ["Id"] = id, ["DeviceId"] = sys["Id"], ["CreatedAt"] = Now(), ["StartDate"] = p["FromDate"], ["EndDate"] = p["ToDate"], ["Description"] = S(p, "Description") });
 					checklistFiles[id] = files.Select((f, i) => (string.IsNullOrEmpty(f.Name) ? "file" + i : f.Name, f.Data)).ToList();
+					Push((uint)sys["Id"], "EVENT", "CLIENT", "NOTIFY", false, 0, 0, 0, 0);
 					return Ok(id);
 				}
 				case "GetMaintenanceReport": {
@@ -350,6 +370,20 @@ namespace CloudServer
 				e["Signed"] = true;
 		}
 
+		// A new event in the system's register (of a point, when given); its class counts as new
+		JObject AddEvent(JObject sys, string type, string category, string text, int cls, int group, bool active, JObject panel = null, JObject pt = null)
+		{
+			var (item, block) = pt == null ? (0u, 0u) : Where((ulong)pt["Id"]);
+			var e = new JObject { ["Id"] = Events.Max(x => (ulong)x["Id"]) + 1, ["DeviceId"] = sys["Id"], ["EventDate"] = Now(), ["Type"] = type, ["Category"] = category,
+				["Description"] = text, ["Class"] = cls, ["Register"] = 1, ["Group"] = group, ["Data"] = "", ["External"] = 0, ["Cluster"] = sys["ClusterId"],
+				["Panel"] = panel == null ? null : Local(panel), ["Block"] = pt == null ? null : block, ["Point"] = pt == null ? null : (ulong)pt["Id"] % 1000,
+				["Zone"] = pt == null || (int)pt["ZoneId"] < 0 ? null : (int)pt["ZoneId"], ["ObjectType"] = pt == null ? null : item, ["ObjectId"] = pt?["Id"],
+				["Signed"] = false, ["Active"] = active ? 1 : 0 };
+			Events.Add(e);
+			sys["counter_" + cls] = (uint)sys["counter_" + cls] + 1;
+			return e;
+		}
+
 		// Events of the systems asked for (DeviceId, DeviceIds or all visible), by date, start id, class and group
 		IEnumerable<JObject> FilterEvents(JObject u, JObject p)
 		{
@@ -372,7 +406,6 @@ namespace CloudServer
 			var cust = Customers.Cast<JObject>().FirstOrDefault(c => (uint)c["CustomerId"] == ((uint?)sys["CustomerId"] ?? 0));
 			r["EventLocalDate"] = r["EventLocalDate"] ?? e["EventDate"];
 			r["AlertCategory"] = e["Category"];
-			r["Register"] = 1; r["Data"] = ""; r["Cluster"] = 0;
 			r["HasNotes"] = HasNotes(e);
 			r["DeviceName"] = sys["Name"];
 			foreach (string f in new[] { "Company", "Firstname", "Lastname", "Phone", "Mobile" })
@@ -380,15 +413,17 @@ namespace CloudServer
 			var panel = e["Panel"]?.Type == JTokenType.Integer ? sys["Panels"].Cast<JObject>().FirstOrDefault(x => Local(x) == (uint)e["Panel"]) : null;
 			if (panel != null) {
 				r["PanelName"] = panel["Name"];
-				var loop = Kids(panel, "Loops").FirstOrDefault(l => (ulong)l["Id"] % 100000 == (uint)e["Block"]);
+				var pt = Points(panel).FirstOrDefault(x => x["Id"].Equals(e["ObjectId"]));
+				var loop = Kids(panel, "Loops").FirstOrDefault(l => pt != null ? Kids(l, "Points").Contains(pt) : (ulong)l["Id"] % 100000 == (uint)e["Block"]);
 				r["BlockName"] = loop?["Name"] ?? ((uint)e["Block"] == 244 ? "Zones" : null);
-				r["PointName"] = loop == null ? null : Kids(loop, "Points").FirstOrDefault(x => (ulong)x["Id"] % 1000 == (uint)e["Point"])?["Name"];
+				r["PointName"] = pt?["Name"];
 				r["ZoneName"] = Kids(panel, "Zones").FirstOrDefault(z => (ulong)z["Id"] % 10000 == (uint)e["Zone"])?["Name"];
 			}
 			return r;
 		}
 
-		// GetDevicesExtended: systems keyed by id, their panels and objects keyed by UId, as the Info bits ask, narrowed by the id filters
+		// GetDevicesExtended: systems keyed by id, their panels and objects keyed by UId, as the Info bits ask, narrowed by the id filters;
+		// a kind that a panel (or loop) has none of is left out
 		JObject Tree(JObject u, JObject p)
 		{
 			int info = I(p, "Info") ?? 0x803;
@@ -412,17 +447,17 @@ namespace CloudServer
 						var po = Out(panel, true);
 						bool hit = false;
 						foreach (var (kind, bit) in new[] { ("Zones", 0x4), ("Groups", 0x20), ("Timers", 0x40), ("Extinguishers", 0x80) })
-							if (Has(bit)) {
+							if (Has(bit) && Kids(panel, kind).Any()) {
 								var items = Kids(panel, kind).Where(i => Pass(kind, i)).ToList();
 								hit |= f[kind] != null && items.Count > 0;
 								po[kind] = Keyed(items, i => Out(i, true));
 							}
-						if (Has(0x8 | 0x10)) {
+						if (Has(0x8 | 0x10) && Kids(panel, "Loops").Any()) {
 							var loops = Kids(panel, "Loops").Where(l => f["Loops"] != null ? Pass("Loops", l) : f["Points"] != null ? Has(0x10) && Kids(l, "Points").Any(PointPass) : !narrowed).ToList();
 							hit |= (f["Loops"] != null || f["Points"] != null) && loops.Count > 0;
 							po["Loops"] = Keyed(loops, l => {
 								var lo = Out(l, true);
-								if (Has(0x10))
+								if (Has(0x10) && Kids(l, "Points").Any())
 									lo["Points"] = Keyed(Kids(l, "Points").Where(PointPass), x => Out(x, true));
 								return lo;
 							});
@@ -466,7 +501,8 @@ namespace CloudServer
 			uint addr = Req(p, "Address"), op = Req(p, "Operation");
 			int value = I(p, "Value") ?? throw new Fail(MISSINGPARAMETER, "Missing parameter Value");
 			bool on = value == 1;
-			switch (Req(p, "Item")) {
+			uint item = Req(p, "Item");
+			switch (item) {
 				case 129: { // zone: 0 exclusion, 1 test
 					var z = Item(Kids(panel, "Zones"), pu * 10000 + addr);
 					if (op > 1) return false;
@@ -474,12 +510,17 @@ namespace CloudServer
 					Alert(sys, panel, op == 0 ? "DISABLE" : "TEST", !on, 244, 0, addr);
 					return true;
 				}
-				case 132: { // point: 0 exclusion, 1 output, 2 LED, 3 parent zone exclusion
-					var pt = Item(Points(panel), PointUId(panel, addr));
-					uint loop = addr >> 8, zone = (uint)Math.Max(0, (int)pt["ZoneId"]);
+				case 132: case 133: case 134: case 135: case 136: { // point of a loop or an IFM module: 0 exclusion, 1 output, 2 LED, 3 parent zone exclusion
+					var pt = Item(Points(panel), PointUId(panel, addr, item));
+					uint block = Where((ulong)pt["Id"]).Block, zone = (uint)Math.Max(0, (int)pt["ZoneId"]);
 					switch (op) {
-						case 0: pt["Bypassed"] = on ? 1 : 0; Alert(sys, panel, "DISABLE", !on, loop, addr & 0xFF, zone); return true;
-						case 1: pt["OutputOn"] = on ? 1 : 0; Alert(sys, panel, "ACTIVE_OUT", !on, loop, addr & 0xFF, zone); return true;
+						case 0: pt["Bypassed"] = on ? 1 : 0; Alert(sys, panel, "DISABLE", !on, block, addr & 0xFF, zone); return true;
+						case 1:
+							pt["OutputOn"] = on ? 1 : 0;
+							Alert(sys, panel, "ACTIVE_OUT", !on, block, addr & 0xFF, zone);
+							if (on && Flag(ZoneOf(panel, pt)?["Test"]))
+								Walked(sys, panel, pt, "OUTPUT_ACT_TEST");
+							return true;
 						case 2: if (value >= 1 && value <= 3) leds[(ulong)pt["Id"]] = value; else leds.Remove((ulong)pt["Id"]); return true;
 						case 3:
 							Item(Kids(panel, "Zones"), pu * 10000 + zone)["Bypassed"] = on ? 1 : 0;
@@ -532,6 +573,28 @@ namespace CloudServer
 			throw new Fail(BADPARAMETER, "Unknown item");
 		}
 
+		// A timed bypass (Option, in minutes) is lifted when it runs out, unless the object's bypass was changed in the meantime
+		void TimedBypass(JObject sys, JObject p)
+		{
+			if (Req(p, "Operation") != 0 || Req(p, "Item") == 138) // the dialer's operation 0 stops calls
+				return;
+			string key = $"{sys["Id"]}/{p["PanelId"]}/{p["Item"]}/{p["Address"]}";
+			var stamp = new object();
+			timedBypasses.Remove(key);
+			if (I(p, "Value") != 1 || !(I(p, "Option") is int minutes && minutes > 0))
+				return;
+			timedBypasses[key] = stamp;
+			var include = (JObject)p.DeepClone();
+			include["Value"] = 0;
+			Task.Delay(TimeSpan.FromMinutes(minutes)).ContinueWith(_ => {
+				lock (this)
+					if (timedBypasses.TryGetValue(key, out var s) && s == stamp) {
+						timedBypasses.Remove(key);
+						SetObjectStatus(sys, include);
+					}
+			});
+		}
+
 		// FireSaveEvent: reset, silence or release of the whole system
 		bool SaveEvent(JObject sys, int eventId)
 		{
@@ -553,28 +616,57 @@ namespace CloudServer
 			throw new Fail(BADPARAMETER, "Unknown event " + eventId);
 		}
 
-		// The plant maps of a system: map.xml with its background and an object per zone and loop point of the first panel
+		// The image of each state of an object on a plant map, in the order of SystemMapPage.GetIconIndex, by FireItem, and their colours
+		static readonly Dictionary<uint, string> mapStates = new Dictionary<uint, string> {
+			[128] = "supervised on standby", [129] = "alarm fault test prealarm supervised bypassed standby", [130] = "alarm fault test supervised standby",
+			[131] = "prealarm supervised standby", [132] = "alarm fault test prealarm supervised on standby", [133] = "alarm fault test prealarm supervised on standby",
+			[134] = "supervised on standby", [135] = "alarm fault test prealarm supervised on standby", [136] = "alarm fault supervised on standby",
+			[139] = "ready on prealarm fault expired supervised preextinguish extinguish standby" };
+		static readonly Dictionary<string, int> stateColors = new Dictionary<string, int> {
+			["alarm"] = 0xE02020, ["fault"] = 0xF0C000, ["test"] = 0x2060E0, ["prealarm"] = 0xF08000, ["supervised"] = 0x9040C0, ["bypassed"] = 0x808080,
+			["standby"] = 0x30A030, ["on"] = 0x20C0C0, ["ready"] = 0x80D080, ["expired"] = 0x805020, ["preextinguish"] = 0xF06060, ["extinguish"] = 0xA00000 };
+
+		// The plant maps of a system, built from the store: map.xml and its images. Layer 0 holds the zones, groups, timers and extinguishers
+		// of every panel, layer 1 the loops and every point; a link on each leads to the other, and two buttons on layer 1 switch its first output.
 		byte[] Maps(JObject sys)
 		{
 			if ((ulong)sys["MapChecksum"] == 0)
 				throw new Fail(DEVNOMAPS, "The system has no maps");
-			var panel = (JObject)sys["Panels"][0];
-			var objs = new StringBuilder();
-			int n = 0;
-			string Obj(int type, string label, ulong counter, ulong loop) =>
-				$"<mapobject><id>{++n}</id><type>{type}</type><label>{System.Security.SecurityElement.Escape(label)}</label><counter>{counter}</counter><camera></camera><preset></preset>" +
-				$"<classe>0</classe><img>/img/maps/icon.png</img><pos>{20 + n % 6 * 40},{20 + n / 6 * 40}</pos><size>16,16</size><loop>{loop}</loop><panel>{Local(panel)}</panel></mapobject>";
-			foreach (var z in Kids(panel, "Zones"))
-				objs.Append(Obj(129, (string)z["Name"], (ulong)z["Id"] % 10000, 0));
-			foreach (var l in Kids(panel, "Loops"))
-				foreach (var x in Kids(l, "Points"))
-					objs.Append(Obj(132, (string)x["Name"], (ulong)x["Id"] % 1000 - 1, (ulong)l["Id"] % 100000));
-			string xml = $"<?xml version=\"1.0\" encoding=\"utf-8\"?><maps swversion=\"1\"><map><id>1</id><label>{System.Security.SecurityElement.Escape((string)sys["Name"])}</label>" +
-				$"<img>/img/maps/plant.png</img>{objs}</map></maps>";
+			string Esc(JToken t) => System.Security.SecurityElement.Escape((string)t);
+			var layers = new[] { new StringBuilder(), new StringBuilder() };
+			int[] count = { 0, 0 };
+			string Place(int layer) => $"<pos>{20 + count[layer] % 8 * 40},{20 + count[layer]++ / 8 * 40}</pos><size>24,24</size>";
+			void Obj(int layer, uint type, JObject o, ulong counter, ulong loop, JObject panel) =>
+				layers[layer].Append($"<mapobject><id>{count[layer]}</id><type>{type}</type><label>{Esc(o["Name"])}</label><counter>{counter}</counter><camera></camera><preset></preset>" +
+					$"<classe>0</classe><img>{string.Join("|#|", mapStates[type].Split(' ').Select(st => "/img/maps/" + st + ".png"))}</img>{Place(layer)}<loop>{loop}</loop><panel>{Local(panel)}</panel></mapobject>");
+			string buttons = "";
+			foreach (var panel in Kids(sys, "Panels")) {
+				foreach (var (kind, type, modulo) in new[] { ("Zones", 129u, 10000ul), ("Groups", 130u, 1000ul), ("Timers", 128u, 100ul), ("Extinguishers", 139u, 100ul) })
+					foreach (var o in Kids(panel, kind))
+						Obj(0, type, o, (ulong)o["Id"] % modulo, 0, panel);
+				foreach (var l in Kids(panel, "Loops")) {
+					ulong loopTypeIdx = (ulong)l["Id"] % 100000, idx = loopTypeIdx % 100;
+					if (loopTypeIdx < 100)
+						Obj(1, 131, l, 0, idx, panel);
+					foreach (var pt in Kids(l, "Points")) {
+						uint item = Where((ulong)pt["Id"]).Item;
+						ulong id = (ulong)pt["Id"] % 1000, counter = item == 132 ? id - 1 : idx * (item == 136 ? 16u : item == 135 ? 3u : 4u) + id; // as SellaNexHelper.ComposePointUIdByFireItem reads them
+						Obj(1, item, pt, counter, idx, panel);
+						if (buttons == "" && IO(pt).Out)
+							foreach (var (action, y) in new[] { (3, 180), (4, 210) })
+								buttons += $"<button><action>{action}</action><type>{item}</type><label>{Esc(pt["Name"])} {(action == 3 ? "on" : "off")}</label><counter>{counter}</counter>" +
+									$"<img></img><pos>20,{y}</pos><size>60,24</size><loop>{idx}</loop><panel>{Local(panel)}</panel></button>";
+					}
+				}
+			}
+			string Layer(int id, string label, string img, string body) => $"<map><id>{id}</id><label>{Esc(label)}</label><img>/img/maps/{img}</img>{layers[id]}{body}" +
+				$"<maplink><counter>{1 - id}</counter><img></img><pos>320,200</pos><size>32,32</size></maplink></map>";
+			string xml = $"<?xml version=\"1.0\" encoding=\"utf-8\"?><maps swversion=\"1\">{Layer(0, (string)sys["Name"], "plant.png", "")}{Layer(1, sys["Name"] + " - loops", "loops.png", buttons)}</maps>";
 			return Files.Zip(new[] {
 				("map.xml", Encoding.UTF8.GetBytes(xml)),
-				("plant.png", Files.Png(280, 200, (x, y) => x % 40 == 0 || y % 40 == 0 ? 0xB0B0B0 : 0xF4F4F4)),
-				("icon.png", Files.Png(16, 16, (x, y) => (x - 8) * (x - 8) + (y - 8) * (y - 8) < 40 ? 0xD03030 : 0xFFFFFF)) });
+				("plant.png", Files.Png(360, 240, (x, y) => x % 40 == 0 || y % 40 == 0 ? 0xB0B0B0 : 0xF4F4F4)),
+				("loops.png", Files.Png(360, 240, (x, y) => x % 40 == 0 || y % 40 == 0 ? 0x90A0C0 : 0xF0F4FA)) }
+				.Concat(stateColors.Select(c => (c.Key + ".png", Files.Png(24, 24, (x, y) => (x - 12) * (x - 12) + (y - 12) * (y - 12) < 100 ? c.Value : 0xFFFFFF)))));
 		}
 
 		// The panel's files, reached through the cloud

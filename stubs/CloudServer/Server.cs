@@ -1,5 +1,6 @@
 // Stand-in for the fire cloud (the SellaNex/Talmenex cloud behind SellaNex.TalmenexAPI): its endpoints on 127.0.0.1.
-// REST at /rest and DATA at /data (the ?req= envelope, dispatched on Method), PUSH at /push/<method>, WebSocket at /ws.
+// REST at /rest and DATA at /data (the ?req= envelope, dispatched on Method), PUSH at /push/<method>, WebSocket at /ws;
+// /panel/<what> lets a user play a fire panel's part (form posts, see Panel.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,6 +29,8 @@ namespace CloudServer
 		public Store Store { get; }
 		public string BaseUrl { get; private set; }
 		public int Port { get; private set; }
+		/// <summary>Cancelled when the host stops (Ctrl+C, SIGTERM or Dispose)</summary>
+		public CancellationToken Stopping => app.Lifetime.ApplicationStopping;
 
 		WebApplication app;
 		readonly List<Client> clients = new List<Client>();
@@ -68,6 +71,8 @@ namespace CloudServer
 				await Push(ctx, path.Substring(6));
 			else if (path == "/ws")
 				await WebSocket(ctx);
+			else if (path.StartsWith("/panel/") && ctx.Request.Method == "POST")
+				await Panel(ctx, path.Substring(7));
 			else if (path == "/privacy" || path == "/terms") {
 				ctx.Response.ContentType = "text/html; charset=utf-8";
 				await ctx.Response.WriteAsync($"<html><body><h1>{(path == "/terms" ? "Terms of service" : "Privacy policy")}</h1><p>Revision {Store.Root["privacyRevision"]}</p></body></html>");
@@ -130,6 +135,16 @@ namespace CloudServer
 			}
 			ctx.Response.ContentType = "application/json";
 			await ctx.Response.WriteAsync(new JObject { ["status"] = status, ["errmsg"] = msg }.ToString(Formatting.None));
+		}
+
+		// A panel's report: form fields system, point, restore; answered in plain text
+		async Task Panel(HttpContext ctx, string what)
+		{
+			var form = ctx.Request.HasFormContentType ? await ctx.Request.ReadFormAsync() : null;
+			string error = Store.PanelReport(what, k => form?[k].ToString() ?? "");
+			ctx.Response.StatusCode = error == null ? 200 : 400;
+			ctx.Response.ContentType = "text/plain";
+			await ctx.Response.WriteAsync((error ?? "ok") + "\n");
 		}
 
 		// WebSocket: the envelope's token opens it; the client's "@" keep-alives are read and dropped

@@ -48,6 +48,7 @@ namespace CloudServer
 		readonly Dictionary<string, uint> jwts = new Dictionary<string, uint>();
 		readonly Dictionary<string, byte[]> avatars = new Dictionary<string, byte[]>();
 		readonly Dictionary<ulong, int> leds = new Dictionary<ulong, int>();
+		readonly Dictionary<string, object> timedBypasses = new Dictionary<string, object>();
 		readonly Dictionary<uint, List<(string Name, byte[] Data)>> checklistFiles = new Dictionary<uint, List<(string, byte[])>>();
 		readonly Dictionary<uint, SortedDictionary<string, (byte[] Data, string Date)>> ftp = new Dictionary<uint, SortedDictionary<string, (byte[], string)>>();
 		uint nextSession = 1;
@@ -100,7 +101,8 @@ namespace CloudServer
 
 		JObject User(uint id) => Users.Cast<JObject>().First(u => (uint)u["Id"] == id);
 
-		IEnumerable<JObject> Visible(JObject u) => Systems.Cast<JObject>().Where(s => (int)u["Role_Id"] == INSTALLER ?
+		// The systems (or the devices of another list of the seed) that a user sees: an installer those it controls, a user those bound to it
+		IEnumerable<JObject> Visible(JObject u, string list = "systems") => ((Root[list] as JArray) ?? new JArray()).Cast<JObject>().Where(s => (int)u["Role_Id"] == INSTALLER ?
 			(int)s["ControlledBy"] == (int)u["Id"] : (u["_Devices"] as JArray)?.Any(d => (uint)d == (uint)s["Id"]) == true);
 
 		// Params
@@ -133,7 +135,23 @@ namespace CloudServer
 		static IEnumerable<JObject> Kids(JObject o, string kind) => (o[kind] as JArray)?.Cast<JObject>() ?? Enumerable.Empty<JObject>();
 		static IEnumerable<JObject> Points(JObject panel) => Kids(panel, "Loops").SelectMany(l => Kids(l, "Points"));
 		static JObject Item(IEnumerable<JObject> items, ulong uid) => items.FirstOrDefault(i => (ulong)i["Id"] == uid) ?? throw new Fail(BADPARAMETER, "Unknown object " + uid);
-		static ulong PointUId(JObject panel, uint address) => (ulong)panel["Id"] * 100000000ul + (address >> 8) * 1000ul + (address & 0xFF);
+		// A point's UId from its item (132 on a loop, 133-136 on an IFM module) and address (module or loop index << 8, then the point)
+		static JObject ZoneOf(JObject panel, JObject pt) => (int)pt["ZoneId"] < 0 ? null : Kids(panel, "Zones").FirstOrDefault(z => (ulong)z["Id"] == (ulong)panel["Id"] * 10000 + (ulong)(int)pt["ZoneId"]);
+		static ulong PointUId(JObject panel, uint address, uint item = 132) => (ulong)panel["Id"] * 100000000ul + ((item == 132 ? 0 : item) * 100 + (address >> 8)) * 1000ul + (address & 0xFF);
+		static readonly Dictionary<uint, uint> ifmBlocks = new Dictionary<uint, uint> { [133] = 32, [134] = 128, [135] = 64, [136] = 168 };
+		/// <summary>A point's item and the Block that its alerts carry</summary>
+		static (uint Item, uint Block) Where(ulong pointUId)
+		{
+			uint loopTypeIdx = (uint)(pointUId / 1000 % 100000), type = loopTypeIdx / 100, idx = loopTypeIdx % 100;
+			return type == 0 ? (132, idx) : (type, ifmBlocks[type] + idx);
+		}
+		/// <summary>Whether a point reads an input and drives an output, by its PointType</summary>
+		static (bool In, bool Out) IO(JObject pt)
+		{
+			int t = (int)pt["Type"];
+			bool none = t == 25 || t == 26 || t == 255, output = t == 3 || t == 5 || t == 21 || t == 23, input = t == 1 || t == 2 || t == 6 || t == 20 || t == 24 || t == 27;
+			return (!none && !output, !none && !input);
+		}
 		static uint Local(JObject panel) => (uint)((ulong)panel["Id"] % 1000);
 		static bool Flag(JToken t) => t != null && (t.Type == JTokenType.Boolean ? (bool)t : (int)t != 0);
 

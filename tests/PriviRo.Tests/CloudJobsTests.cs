@@ -171,7 +171,7 @@ namespace PriviRo.Tests
 			Assert.True((await api.RequestPollAsync(101, PollType.STATUS_UPDATE, 1, FireItem.POINT)).Successful);
 			var data = (await poll).Data;
 			Assert.Equal(SellaNexHelper.ComposePanelUId(101, 1), data.PanelUId);
-			Assert.Equal(6, data.InnerData.Points.Length);
+			Assert.Equal(7, data.InnerData.Points.Length);
 			Assert.Empty(data.InnerData.Zones);
 			Assert.Equal(ErrorCode.RPCCONNERROR, api.RequestPoll(102, PollType.STATUS_UPDATE).StatusCode);
 			api.Dispose();
@@ -274,11 +274,18 @@ namespace PriviRo.Tests
 		}
 
 		[Fact]
-		public async Task UnknownMethodIsRefused()
+		public async Task DeviceListsAnswerTheUsersDevices()
 		{
-#pragma warning disable CS0618 // the obsolete call is one the cloud no longer answers
-			Assert.Equal(ErrorCode.BADMETHOD, (await cloud.Api().GetFireDevicesAsync()).replyHeader.StatusCode);
+#pragma warning disable CS0618 // FireDevice is the older form of FireSystem, still offered to the library's callers
+			var (header, fire) = await cloud.Api().GetFireDevicesAsync();
+			Assert.True(header.Successful, header.ErrMsg);
+			Assert.Equal(new uint[] { 101, 102 }, fire.Select(d => d.Id).OrderBy(i => i));
+			Assert.Equal(("Main panel", "4"), (fire.First(d => d.Id == 101).PanelGatewayName, fire.First(d => d.Id == 101).CmdVersion));
+			Assert.Equal(101u, Assert.Single(cloud.Api("supervisor", "supervisor123").FireDevices.devices).Id);
 #pragma warning restore CS0618
+			var (intrusionHeader, intrusion) = await cloud.Api().GetDevicesAsync();
+			Assert.True(intrusionHeader.Successful, intrusionHeader.ErrMsg);
+			Assert.Empty(intrusion);
 		}
 
 		static byte[] Bytes(Stream s) => ((MemoryStream)s).ToArray();
