@@ -27,15 +27,13 @@ namespace CloudServer
 				if ((int)sys["NetworkStatus"] != 4)
 					return "The system is not connected";
 				var zone = ZoneOf(panel, pt);
-				var (_, block) = Where((ulong)pt["Id"]);
-				uint system = (uint)sys["Id"], point = (uint)((ulong)pt["Id"] % 1000), zoneId = (uint)Math.Max(0, (int)pt["ZoneId"]);
 				switch (what) {
 					case "alarm": { // until the system is reset
 						pt["AlarmStatus"] = 3;
 						if (zone != null)
 							zone["AlarmStatus"] = 3;
 						var e = AddEvent(sys, "STD", "ALARM", "Fire alarm - " + pt["Name"], 1, 0, true, panel, pt);
-						Push(system, "ALERT", "STD", "ALARM", false, Local(panel), block, point, zoneId, "", (ulong)e["Id"]);
+						PointAlert(sys, panel, pt, "STD", "ALARM", false, (ulong)e["Id"]);
 						return null;
 					}
 					case "fault": {
@@ -49,7 +47,7 @@ namespace CloudServer
 								old["Active"] = 0;
 						else
 							eventId = (ulong)AddEvent(sys, "STD", "FAULT", "Fault - " + pt["Name"], 2, 1, true, panel, pt)["Id"];
-						Push(system, "ALERT", "STD", "FAULT", restore, Local(panel), block, point, zoneId, "", eventId);
+						PointAlert(sys, panel, pt, "STD", "FAULT", restore, eventId);
 						return null;
 					}
 					case "walk": { // a detector's input and a point's output report themselves as tested
@@ -71,7 +69,12 @@ namespace CloudServer
 		void Walked(JObject sys, JObject panel, JObject pt, string category)
 		{
 			var e = AddEvent(sys, "USER", category, "Walk test - " + pt["Name"], 0, 4, false, panel, pt);
-			Push((uint)sys["Id"], "ALERT", "USER", category, false, Local(panel), Where((ulong)pt["Id"]).Block, (uint)((ulong)pt["Id"] % 1000), (uint)Math.Max(0, (int)pt["ZoneId"]), "", (ulong)e["Id"]);
+			PointAlert(sys, panel, pt, "USER", category, false, (ulong)e["Id"]);
 		}
+
+		// An alert about a point, addressed as the app's WSPayload reads it
+		void PointAlert(JObject sys, JObject panel, JObject pt, string dataType, string category, bool restore, ulong eventId) =>
+			Push((uint)sys["Id"], "ALERT", dataType, category, restore, Local(panel), Where((ulong)pt["Id"]).Block, (uint)((ulong)pt["Id"] % 1000),
+				(uint)Math.Max(0, (int)pt["ZoneId"]), "", eventId);
 	}
 }

@@ -113,6 +113,8 @@ public class CloudPushTests : IDisposable
 		zones.Zones.Single(z => z.Name == "Zone 1 Offices").SelectedForWalktest = true;
 		var walktest = new WalktestVM(panel, zones.Zones.Where(z => z.SelectedForWalktest).ToList());
 		new WalktestRunPage(walktest); // hears the walked points from SystemsPage
+		string warning = null;
+		walktest.OnVMMessage += (type, message) => warning = message;
 		Await(walktest.RunTestsAsync()); // as the page starts it: the zone goes in test
 		var point = walktest.GroupedPoints.Single().Single();
 
@@ -123,5 +125,6 @@ public class CloudPushTests : IDisposable
 
 		Await(((AsyncCommand<WalktestFirePointVM>)walktest.OutputOffCommand).ExecuteAsync(point));
 		Until(() => walktest.TestComplete);
+		Assert.Null(warning); // the output of the module's point went off
 	}
 }
