@@ -1,6 +1,6 @@
 // Stand-in for Android, the host: launches MainActivity as Android would (intent extras from the command line,
 // name=value), prints the screen outline, then reads the user's touches from standard input, one a line:
-// tap <x:Name or visible text> | type <x:Name or "placeholder"> <text> | back | quit. After each it prints the screen again, and
+// tap <x:Name or visible text> | type <x:Name or "placeholder"> <text> | network none|internet | back | quit. After each it prints the screen again, and
 // again whenever another page, popup or alert comes up by itself while it waits for the next line.
 using System;
 using System.Collections.Concurrent;
@@ -59,8 +59,12 @@ namespace AndroidHost
 						activity.OnBackPressed();
 						if (activity.IsFinishing) { Console.WriteLine("(the app closed)"); return 0; }
 						break;
+					case "network":
+						// the phone's network goes down (none) or comes back (internet)
+						Xamarin.Essentials.Connectivity.NetworkAccess = rest == "none" ? Xamarin.Essentials.NetworkAccess.None : Xamarin.Essentials.NetworkAccess.Internet;
+						break;
 					default:
-						Console.WriteLine("! commands: tap <name or text> | type <name> <text> | back | quit");
+						Console.WriteLine("! commands: tap <name or text> | type <name> <text> | network none|internet | back | quit");
 						break;
 				}
 				Show();

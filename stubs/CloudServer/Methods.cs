@@ -327,6 +327,7 @@ namespace CloudServer
 				case "FtpListDir": case "FtpMakeDir": case "FtpDeleteDir": case "FtpRename": case "FtpShellCmd":
 					return Ftp(method, Online(Sys(u, Req(p, "DeviceId"))), p);
 			}
+			if (Agenda(method, p, uid) is Reply agenda) return agenda;
 			throw new Fail(BADMETHOD, "Unknown method " + method);
 		}
 

@@ -1,7 +1,7 @@
 // Stand-in for Xamarin.Plugin.Calendar: the Calendar control (its bindable properties as the app sets and binds them;
 // it shows a month header, the days of the shown month that have events, a day picker and the selected day's events
-// through EventTemplate), EventCollection (day -> that day's events, keyed by date), the day-title length enum and the
-// DateTimeEventArgs of a day handler.
+// through EventTemplate; a tap on a day goes to OnDateClicked and DayClicked), EventCollection (day -> that day's events,
+// keyed by date), the day-title length enum and the DateTimeEventArgs of a day handler.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,6 +9,7 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Input;
 using Xamarin.Forms;
+using Xamarin.Plugin.Calendar.DateArguments;
 using Xamarin.Plugin.Calendar.Models;
 
 namespace Xamarin.Plugin.Calendar
@@ -169,9 +170,21 @@ namespace Xamarin.Plugin.Calendar.Controls
 			foreach (var day in Events.Keys.Select(k => k.Date).Where(d => d.Year == shown.Year && d.Month == shown.Month).Distinct().OrderBy(d => d))
 			{
 				var date = day;
-				days.Children.Add(new Button { Text = day.Day.ToString(CultureInfo.InvariantCulture), Command = new Command(() => SelectedDate = date) });
+				days.Children.Add(new Button { Text = day.Day.ToString(CultureInfo.InvariantCulture), Command = new Command(() => DayTapped(date)) });
 			}
 			dayEvents.ItemsSource = Events.TryGetValue(SelectedDate, out var list) ? list : null;
+		}
+
+		// what the agenda (CalendarPage.2) calls: the date shown, the day-tap callback that moves it (else a tap selects the day), the day-tap event and a redraw
+		public DateTime Date { get => SelectedDate; set => SelectedDate = value; }
+		public Action<DateTime> OnDateClicked { get; set; }
+		public event EventHandler<DateTimeEventArgs> DayClicked;
+		public void RefreshView() => Refresh();
+
+		void DayTapped(DateTime date)
+		{
+			if (OnDateClicked != null) OnDateClicked(date); else SelectedDate = date;
+			DayClicked?.Invoke(this, new DateTimeEventArgs(date));
 		}
 	}
 }

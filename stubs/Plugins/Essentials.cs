@@ -1,7 +1,8 @@
 // Stand-in for Xamarin.Essentials: the members the app calls. SecureStorage lives in one JSON file under
 // FileSystem.AppDataDirectory (read fresh on each call, so a second start sees the first one's session);
 // Browser/Launcher/Email/PhoneDialer open nothing and record the address on the screen; pickers answer from a
-// file handed in (FilePicker.PickedFilePath), else as cancelled.
+// file handed in (FilePicker.PickedFilePath), else as cancelled; Connectivity answers Internet until the network is cut
+// (the host's "network none", or a test).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -124,10 +125,10 @@ namespace Xamarin.Essentials
 
 	public static class Connectivity
 	{
-		public static NetworkAccess NetworkAccess => NetworkAccess.Internet;
-#pragma warning disable CS0067 // the network never changes here
+		// Internet, unless the host or a test cuts the network
+		static NetworkAccess access = NetworkAccess.Internet;
+		public static NetworkAccess NetworkAccess { get => access; set { access = value; ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs(value)); } }
 		public static event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
-#pragma warning restore CS0067
 	}
 
 	public static class MainThread

@@ -1018,6 +1018,43 @@ namespace SellaNex {
 			return await FetchData<uint>("SetCalendarEvent", JObject.FromObject(calendarEvent));
 		}
 
+		// The agenda's schedules and tasks (CalendarPage's agenda): T is the app's schedule or task, sent and read as it is
+		public async Task<(ReplyHeader replyHeader, T[] schedules)> GetSchedulesAsync<T>(DateTime fromDate, DateTime toDate)
+		{
+			return await FetchDataArray<T>("GetSchedules", AgendaDates(fromDate, toDate));
+		}
+
+		public async Task<(ReplyHeader replyHeader, string scheduleId)> SetScheduleAsync(object schedule)
+		{
+			return await FetchData<string>("SetSchedule", JObject.FromObject(schedule), true);
+		}
+
+		public async Task<ReplyHeader> DeleteScheduleAsync(string scheduleId)
+		{
+			(ReplyHeader replyHeader, _) = await FetchJData("DeleteSchedule", new JObject { { "Id", scheduleId } });
+
+			return replyHeader;
+		}
+
+		public async Task<(ReplyHeader replyHeader, T[] tasks)> GetTasksAsync<T>(DateTime fromDate, DateTime toDate)
+		{
+			return await FetchDataArray<T>("GetTasks", AgendaDates(fromDate, toDate));
+		}
+
+		public async Task<(ReplyHeader replyHeader, string taskId)> SetTaskAsync(object task)
+		{
+			return await FetchData<string>("SetTask", JObject.FromObject(task), true);
+		}
+
+		private JObject AgendaDates(DateTime fromDate, DateTime toDate)
+		{
+			return new JObject
+			{
+				{ "StartDate", fromDate.ToString("O") },
+				{ "EndDate", toDate.ToString("O") }
+			};
+		}
+
 		public (ReplyHeader replyHeader, SoundPref[] preferences) SoundPrefs
 		{
 			get

@@ -8,10 +8,11 @@ using System.Windows.Input;
 
 using PriviRo.Extensions;
 using PriviRo.Helpers;
-using PriviRo.Popup;
 using PriviRo.ViewModels;
 
 using Newtonsoft.Json;
+
+using Acr.UserDialogs;
 
 using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Services;
@@ -25,11 +26,9 @@ using Xamarin.Forms.Xaml;
 using Xamarin.Plugin.Calendar;
 using Xamarin.Plugin.Calendar.DateArguments;
 using Xamarin.Plugin.Calendar.Models;
-using Xamarin.Plugin.Calendar.ViewModels;
 
 namespace PriviRo.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class CalendarPage : ContentPage
     {
         #region Animations
@@ -104,13 +103,6 @@ namespace PriviRo.Views
 
         #endregion
 
-        public CalendarPage()
-        {
-            InitializeComponent();
-
-            BindingContext = BaseViewModel.CalendarioLoadInfo;
-        }
-
         private async Task<(bool successMessage, List<ScheduleRenderTalmenex> listSchedulesRegisteredTemp, List<Opportunity>listTasksBrateRen)> CalendarioLoadInfo(bool loadMessageShow)
         {
             bool successMessage = false;
@@ -126,6 +118,8 @@ namespace PriviRo.Views
                 {
                     using (UserDialogs.Instance.Loading())
                     {
+                        listSchedulesRegisteredTemp = BaseViewModel.listSchedulesRegistered = await BaseViewModel.SellaNex.Event().ListarEventosPorData(DateTime.Now.Date.AddDays(-90), DateTime.Now.Date.AddDays(1461));
+
                         var loadTarefas = await BaseViewModel.SellaNex.Task().ListarTarefa(DateTime.Now.Date.AddDays(-90), DateTime.Now.Date.AddDays(1461));
 
                         listTasksBrateRen = loadTarefas.ToList();
@@ -153,7 +147,7 @@ namespace PriviRo.Views
             return (successMessage, listSchedulesRegisteredTemp, listTasksBrateRen);
         }
 
-        protected override async void OnAppearing()
+        private async void OnAppearingAgenda()
         {
             try
             {
@@ -258,9 +252,6 @@ namespace PriviRo.Views
             {
                 System.Diagnostics.Debug.WriteLine("ERRO: Calendario-OnAppearing[" + ex.ToString() + "]");
             }
-
-            base.OnAppearing();
-
         }
 
         private async void OnDetallAppearingClicked(object sender, EventArgs e)
@@ -285,6 +276,7 @@ namespace PriviRo.Views
             bool showSwitches = false;
 
             frm_Choice.IsVisible = true;
+            form_Choice.IsVisible = true;
 
             BaseViewModel.CalendarioLoadInfo.IsEnabledChoiceEvent = false;
 

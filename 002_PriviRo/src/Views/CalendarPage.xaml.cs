@@ -54,6 +54,10 @@ namespace PriviRo.Views
                 SelectedDayTextColor = (Color)Application.Current.Resources["ContrastTxtColor"],
                 EventIndicatorSelectedTextColor = (Color)Application.Current.Resources["ContrastTxtColor"],
 
+                HeaderSectionTemplate = new DataTemplate(() => {
+                    return LoadMonthHeaderTemplate();
+                }),
+
                 EventTemplate = new DataTemplate(() => {
                     return LoadDataTemplate().CreateContent();
                 })
@@ -72,6 +76,7 @@ namespace PriviRo.Views
 
             Grid myGrid = new Grid();
             myGrid.Children.Add(myFrame);
+            myGrid.Children.Add(CreateAgendaView(), 0, 1);
             
             //Loading Page Indicator:
             ContentView loadingPageIndicator = new ContentView();

@@ -172,6 +172,7 @@ namespace PriviRo.Views
             InitializeComponent();
             Events = new EventCollection();
             ViewModel = this;
+            m_calendario.BindingContext = BaseViewModel.CalendarioLoadInfo;
 
             MessagingCenter.Subscribe<NewCalendarEventPage, EventModel>(this, App.MSG_CHANGED_EVENTMODEL, (sender, model) =>
             {
@@ -209,6 +210,7 @@ namespace PriviRo.Views
                 SetCalendarEvent(changedModel);
                 changedModel = null;
             }
+            OnAppearingAgenda();
         }
 
         protected override void OnDisappearing()

@@ -1,0 +1,61 @@
+using System;
+using System.Threading.Tasks;
+using PriviRo;
+using SellaNex;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xunit;
+
+// Pages on the screen stand-in: the installer logged in against the cloud stand-in started in-process, and a root page to push them on.
+[Collection("App")]
+public abstract class AppPageTests : IDisposable
+{
+	readonly CloudServer.Server server = new CloudServer.Server();
+	protected readonly ContentPage root = new ContentPage { Title = "root" };
+
+	protected AppPageTests(string dataFolder)
+	{
+		server.Start();
+		Xamarin.Essentials.FileSystem.AppDataDirectory = System.IO.Directory.CreateTempSubdirectory(dataFolder).FullName;
+		Screen.Attach();
+		var api = new TalmenexAPI(server.BaseUrl + "/rest", "ws" + server.BaseUrl.Substring(4) + "/ws", server.BaseUrl + "/data", server.BaseUrl + "/push",
+			CloudContext.FIRE, "", App.APP_NAME, "", App.API_CLIENT_APP);
+		Assert.True(Wait(api.InitAPIAsync("installer", "installer123", "PriviRo-test", "test", "test device", App.API_CLIENT_APP, "1.0", "Android 14")).Item2);
+		App.API = api;
+		App.CurrentUser = Wait(api.GetUserInfoAsync()).Item2;
+		new App().MainPage = new NavigationPage(root);
+		CloseDialogsAndPopups();
+	}
+
+	// what other tests or the app's start left on the screen
+	static void CloseDialogsAndPopups()
+	{
+		Pump(0.2);
+		while (Screen.Outline().Contains("[alert]") && Screen.Tap("Ok")) { }
+		Wait(Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAllAsync());
+	}
+
+	public virtual void Dispose()
+	{
+		CloseDialogsAndPopups();
+		App.API?.Dispose();
+		App.API = null;
+		Wait(Task.Run(server.Dispose)); // the client's closing work runs on the screen thread
+	}
+
+	protected static void Pump(double seconds)
+	{
+		var end = DateTime.UtcNow.AddSeconds(seconds);
+		while (DateTime.UtcNow < end)
+			Screen.RunUntilIdle(end - DateTime.UtcNow);
+	}
+	protected static void Until(Func<bool> condition)
+	{
+		var end = DateTime.UtcNow.AddSeconds(10);
+		while (!condition() && DateTime.UtcNow < end)
+			Pump(0.1);
+		Assert.True(condition(), "timed out");
+	}
+	protected static T Wait<T>(Task<T> t) { Wait((Task)t); return t.Result; }
+	protected static void Wait(Task t) { while (!t.IsCompleted) Pump(0.1); t.GetAwaiter().GetResult(); }
+}
