@@ -86,6 +86,7 @@ public class AgendaTests : AppPageTests
 		var task = Tasks().Single(t => t.Title == "Order batteries");
 		Assert.Equal((DateTime.Parse(day).AddHours(15.5), 4, "Panel spares", false), (task.Date, task.Rating, task.Description, task.Done));
 		Assert.Contains($"Button \"{DateTime.Parse(day).Day}\"", Agenda());
+		Assert.DoesNotContain("#frm_Choice", Agenda());
 	}
 
 	[Fact]

@@ -425,6 +425,8 @@ namespace PriviRo.Views
                 await Task.Delay(100);
 
                 frm_TaskPlus.IsVisible = false;
+
+                return;
             }
 
             if (frm_TaskPlus.IsVisible == false)
