@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using PriviRo;
 using SellaNex;
@@ -31,7 +32,8 @@ public abstract class AppPageTests : IDisposable
 	static void CloseDialogsAndPopups()
 	{
 		Pump(0.2);
-		while (Screen.Outline().Contains("[alert]") && Screen.Tap("Ok")) { }
+		foreach (var dialog in Dialog.Pending.ToArray())
+			dialog.Choose(dialog.AllButtons().Last());
 		Wait(Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAllAsync());
 	}
 
