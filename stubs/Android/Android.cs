@@ -154,9 +154,9 @@ namespace Android.Provider
 		{
 			public const string AndroidId = "android_id";
 
-			// The device's id: PRIVIRO_DEVICE_ID when set, else one made from this machine's name.
+			// The device's id: PRIVIRO_DEVICE_ID when set, else one made from this machine's name (the same at each start).
 			public static string GetString(Android.Content.ContentResolver resolver, string name) =>
-				Environment.GetEnvironmentVariable("PRIVIRO_DEVICE_ID") ?? ((uint)Environment.MachineName.GetHashCode()).ToString("x8");
+				Environment.GetEnvironmentVariable("PRIVIRO_DEVICE_ID") ?? Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Environment.MachineName))).Substring(0, 16).ToLowerInvariant();
 		}
 	}
 }

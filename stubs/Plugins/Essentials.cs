@@ -1,7 +1,7 @@
 // Stand-in for Xamarin.Essentials: the members the app calls. SecureStorage lives in one JSON file under
 // FileSystem.AppDataDirectory (read fresh on each call, so a second start sees the first one's session);
-// Browser/Launcher/Email/PhoneDialer open nothing and record the address on the screen; pickers answer from a
-// file handed in (FilePicker.PickedFilePath), else as cancelled.
+// Browser/Launcher/Email/PhoneDialer open nothing and record the address on the screen; the picker answers with the
+// file handed in for the next pick (FilePicker.PickedFilePath), else as cancelled; Geolocation answers the position handed in.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -210,9 +210,14 @@ namespace Xamarin.Essentials
 
 	public static class FilePicker
 	{
-		// Settable by the host or a test: the file the user picks; null means the user cancels.
+		// Settable by the host or a test: the file the user picks next (one pick); null means the user cancels.
 		public static string PickedFilePath { get; set; }
-		public static Task<FileResult> PickAsync() => Task.FromResult(string.IsNullOrEmpty(PickedFilePath) ? null : new FileResult(PickedFilePath));
+		public static Task<FileResult> PickAsync()
+		{
+			var path = PickedFilePath;
+			PickedFilePath = null;
+			return Task.FromResult(string.IsNullOrEmpty(path) ? null : new FileResult(path));
+		}
 	}
 
 	// Only brought in by `using static`; the app asks Plugin.Permissions instead.

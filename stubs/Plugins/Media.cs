@@ -1,4 +1,4 @@
-// Stand-in for Plugin.Media: picking a photo answers with the file the host or a test hands in
+// Stand-in for Plugin.Media: picking a photo answers with the file the host or a test hands in for the next pick
 // (CrossMedia.PickedPhotoPath), else as cancelled (null).
 using System.IO;
 using System.Threading.Tasks;
@@ -18,13 +18,17 @@ namespace Plugin.Media
 {
 	public class MediaImplementation
 	{
-		public Task<MediaFile> PickPhotoAsync() =>
-			Task.FromResult(string.IsNullOrEmpty(CrossMedia.PickedPhotoPath) ? null : new MediaFile(CrossMedia.PickedPhotoPath));
+		public Task<MediaFile> PickPhotoAsync()
+		{
+			var path = CrossMedia.PickedPhotoPath;
+			CrossMedia.PickedPhotoPath = null;
+			return Task.FromResult(string.IsNullOrEmpty(path) ? null : new MediaFile(path));
+		}
 	}
 
 	public static class CrossMedia
 	{
-		// Settable by the host or a test: the photo the user picks; null means the user cancels.
+		// Settable by the host or a test: the photo the user picks next (one pick); null means the user cancels.
 		public static string PickedPhotoPath { get; set; }
 		public static MediaImplementation Current { get; } = new MediaImplementation();
 	}

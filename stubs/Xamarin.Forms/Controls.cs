@@ -408,7 +408,8 @@ namespace Xamarin.Forms
 		public static readonly BindableProperty ItemsSourceProperty = Bp.Of<Picker, IList>(nameof(ItemsSource), null, BindingMode.OneWay, (b, o, n) => ((Picker)b).OnSourceChanged((IList)o, (IList)n));
 		readonly ObservableCollection<string> items = new ObservableCollection<string>();
 		BindingBase display;
-		public Picker() { items.CollectionChanged += (s, e) => { if (ItemsSource == null) ClampIndex(); }; }
+		// an index set before its items keeps its value when they come (SelectedIndex="1" before <Picker.Items>)
+		public Picker() { items.CollectionChanged += (s, e) => { if (ItemsSource != null) return; if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add) UpdateItem(); else ClampIndex(); }; }
 		public string Title { get => (string)GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
 		public Color TitleColor { get => (Color)GetValue(TitleColorProperty); set => SetValue(TitleColorProperty, value); }
 		public Color TextColor { get => (Color)GetValue(TextColorProperty); set => SetValue(TextColorProperty, value); }

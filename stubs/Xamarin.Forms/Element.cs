@@ -599,6 +599,12 @@ namespace Xamarin.Forms
 		public object CommandParameter { get => GetValue(CommandParameterProperty); set => SetValue(CommandParameterProperty, value); }
 		public Color RefreshColor { get => (Color)GetValue(RefreshColorProperty); set => SetValue(RefreshColorProperty, value); }
 		public event EventHandler Refreshing;
+		// as Forms does: a refresh view turned off stops refreshing
+		protected override void OnPropertyChanged(string propertyName = null)
+		{
+			base.OnPropertyChanged(propertyName);
+			if (propertyName == IsEnabledProperty.PropertyName && !IsEnabled) IsRefreshing = false;
+		}
 		void OnIsRefreshing(bool on)
 		{
 			if (!on) return;

@@ -116,7 +116,21 @@ namespace Xamarin.Forms.Maps
 		public static readonly BindableProperty HasZoomEnabledProperty = BindableProperty.Create(nameof(HasZoomEnabled), typeof(bool), typeof(Map), true);
 		public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(System.Collections.IEnumerable), typeof(Map), null);
 		public static readonly BindableProperty ItemTemplateProperty = BindableProperty.Create(nameof(ItemTemplate), typeof(DataTemplate), typeof(Map), null);
-		public Map() { var pins = new ObservableCollection<Pin>(); pins.CollectionChanged += (s, e) => { if (e.NewItems != null) foreach (Pin p in e.NewItems) AddLogical(p); if (e.OldItems != null) foreach (Pin p in e.OldItems) RemoveLogical(p); }; Pins = pins; }
+		public Map() { var pins = new ObservableCollection<Pin>(); pins.CollectionChanged += (s, e) => { if (e.NewItems != null) foreach (Pin p in e.NewItems) AddLogical(p); if (e.OldItems != null) foreach (Pin p in e.OldItems) RemoveLogical(p); }; Pins = pins; JoinCustomRenderer(); }
+		// The custom renderer's part: a map type with an `Action UpdatePins` gets it joined to a redraw of the markers,
+		// each showing its pin type's own fields (as the custom info window does).
+		internal readonly Dictionary<Pin, string> Markers = new Dictionary<Pin, string>();
+		void JoinCustomRenderer()
+		{
+			var update = GetType().GetProperty("UpdatePins");
+			if (update?.PropertyType != typeof(Action) || !update.CanWrite) return;
+			update.SetValue(this, (Action)(() =>
+			{
+				Markers.Clear();
+				foreach (var p in Pins)
+					Markers[p] = string.Join(" ", p.GetType().GetProperties().Where(f => f.DeclaringType != typeof(Pin) && typeof(Pin).IsAssignableFrom(f.DeclaringType)).Select(f => f.Name + "=" + f.GetValue(p)));
+			}));
+		}
 		public Map(MapSpan region) : this() { LastMoveToRegion = region; }
 		public IList<Pin> Pins { get; }
 		public IList<MapElement> MapElements { get; } = new ObservableCollection<MapElement>();

@@ -1,4 +1,4 @@
-// Stand-in for the Xamarin.Forms renderer: a text outline of what is shown, taps and typing, and the main-thread pump.
+// Stand-in for the Xamarin.Forms renderer: a text outline of what is shown, taps, typing and scrolling, and the main-thread pump.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,6 +13,8 @@ namespace Xamarin.Forms.Internals
 	{
 		// Providers of overlay pages shown above the current page (the popup stand-in registers one).
 		public static readonly List<Func<IEnumerable<Page>>> OverlayProviders = new List<Func<IEnumerable<Page>>>();
+		// Describers of the library views the outline shows (the SkiaSharp canvas registers one): their text after the kind, or null.
+		public static readonly List<Func<Element, string>> Describers = new List<Func<Element, string>>();
 		static readonly List<string> records = new List<string>();
 
 		// Records an external action (browser, e-mail, ...) so the outline shows it.
@@ -52,28 +54,60 @@ namespace Xamarin.Forms.Internals
 			return sb.ToString();
 		}
 
-		// Taps the element with that x:Name or visible text (top-most layer first); false when nothing matches.
+		// Taps the element with that x:Name, visible text or kind ("@N target": the N-th match; top-most layer first); false when nothing matches.
 		public static bool Tap(string target)
 		{
-			var nodes = Nodes(false).Where(n => n.Tap != null).ToList();
-			var hit = nodes.FirstOrDefault(n => n.Name == target)
-				?? nodes.FirstOrDefault(n => n.Text == target || Show(n.Text) == target)
-				?? nodes.FirstOrDefault(n => string.Equals(n.Text?.Trim(), target.Trim(), StringComparison.OrdinalIgnoreCase));
+			var hit = Pick(Nodes(false).Where(n => n.Tap != null), target, n => n.Text);
 			if (hit == null) return false;
 			hit.Tap();
 			return true;
 		}
 
-		// Types text into the Entry/Editor/SearchBar with that x:Name or placeholder (a Picker: x:Name or title), or into a shown prompt (a final "\n" presses the keyboard's enter); on a Picker chooses the item with that text, on a DatePicker/TimePicker sets the value.
+		// The shown element with that x:Name, visible text or kind ("@N target": the N-th) among those that can (top-most layer); null when none.
+		public static Element Find(string target, Func<Element, bool> can) =>
+			Pick(Nodes(false).Where(n => n.Target is Element e && can(e)), target, n => n.Text)?.Target as Element;
+
+		// Matches in outline order: by x:Name, else by text (as shown, then ignoring case), else by kind as the outline prints it.
+		static Node Pick(IEnumerable<Node> nodes, string target, Func<Node, string> textOf)
+		{
+			int nth = 1;
+			var at = System.Text.RegularExpressions.Regex.Match(target, @"^@(\d+)\s+(.+)$");
+			if (at.Success) { nth = int.Parse(at.Groups[1].Value); target = at.Groups[2].Value; }
+			var list = nodes.ToList();
+			var ways = new Func<Node, bool>[]
+			{
+				n => n.Name == target,
+				n => textOf(n) == target || Show(textOf(n)) == target,
+				n => string.Equals(textOf(n)?.Trim(), target.Trim(), StringComparison.OrdinalIgnoreCase),
+				n => n.Target?.GetType().Name == target,
+			};
+			foreach (var way in ways)
+			{
+				var hits = list.Where(way).ToList();
+				if (hits.Count > 0) return hits.ElementAtOrDefault(nth - 1);
+			}
+			return null;
+		}
+
+		// Scrolls the list with that x:Name or kind ("@N target": the N-th) to its end, raising what reaching the end raises
+		// (Scrolled, and RemainingItemsThresholdReached when it has a threshold); false when there is none.
+		public static bool Scroll(string target)
+		{
+			if (!(Find(target, e => e is ItemsView) is ItemsView list)) return false;
+			int last = list.RealizedItems().Count - 1;
+			list.SendScrolled(new ItemsViewScrolledEventArgs { LastVisibleItemIndex = last });
+			if (list.RemainingItemsThreshold >= 0) list.SendRemainingItemsThresholdReached();
+			return true;
+		}
+
+		// Types text into the Entry/Editor/SearchBar with that x:Name, placeholder or kind (a Picker: x:Name or title; "@N target": the N-th), or into a shown prompt (a final "\n" presses the keyboard's enter); on a Picker chooses the item with that text, on a DatePicker/TimePicker sets the value.
 		public static bool Type(string name, string text)
 		{
 			// a pending prompt takes the typing
 			Dialog prompt;
 			lock (Dialog.Pending) prompt = Dialog.Pending.LastOrDefault();
 			if (prompt != null) { if (prompt.Kind != DialogKind.Prompt) return false; prompt.Input = text; return true; }
-			var nodes = Nodes(false).Where(n => n.Target is View).ToList();
-			var hit = nodes.FirstOrDefault(n => n.Name == name && Typable(n.Target))
-				?? nodes.FirstOrDefault(n => Typable(n.Target) && ((n.Target as InputView)?.Placeholder == name || (n.Target as Picker)?.Title == name));
+			var hit = Pick(Nodes(false).Where(n => n.Target is View && Typable(n.Target)), name, n => (n.Target as InputView)?.Placeholder ?? (n.Target as Picker)?.Title);
 			if (hit == null) return false;
 			switch (hit.Target)
 			{
@@ -349,13 +383,15 @@ namespace Xamarin.Forms.Internals
 		// What a tap on the element does: its own action, else the nearest tappable ancestor's.
 		static Action TapsOf(Element e)
 		{
+			// what an input-transparent layout holds lets touches through too (unless it doesn't cascade)
+			for (var a = e.Parent; a != null && !(a is Page); a = a.Parent) if (a is Layout l && l.InputTransparent && l.CascadeInputTransparent) e = a;
 			for (var x = e; x != null && !(x is Page); x = x.Parent)
 			{
-				// an input-transparent view passes the tap to what lies under it (an earlier view in the same cell)
+				// an input-transparent view passes the tap to what lies under it (an earlier view in the same cell, or its content)
 				if (x is View tv && tv.InputTransparent && x.Parent is Layout<View> under)
 				{
-					var below = under.Children.Take(under.Children.IndexOf(tv)).Reverse().FirstOrDefault(c => c.IsVisible && Grid.GetRow(c) == Grid.GetRow(tv) && Grid.GetColumn(c) == Grid.GetColumn(tv) && OwnTap(c) != null);
-					if (below != null) return OwnTap(below);
+					var below = under.Children.Take(under.Children.IndexOf(tv)).Reverse().Where(c => c.IsVisible && Grid.GetRow(c) == Grid.GetRow(tv) && Grid.GetColumn(c) == Grid.GetColumn(tv)).Select(TapUnder).FirstOrDefault(t => t != null);
+					if (below != null) return below;
 					continue;
 				}
 				var own = OwnTap(x);
@@ -369,6 +405,8 @@ namespace Xamarin.Forms.Internals
 			return null;
 		}
 
+		static Action TapUnder(Element x) => x is VisualElement v && (!v.IsVisible || !v.IsEnabled) ? null : OwnTap(x) ?? Children(x).Select(TapUnder).FirstOrDefault(t => t != null);
+
 		static Action OwnTap(Element x)
 		{
 			switch (x)
@@ -377,7 +415,7 @@ namespace Xamarin.Forms.Internals
 				case ImageButton ib: return ib.SendClicked;
 				case CheckBox cb: return () => { if (cb.IsEnabled) cb.IsChecked = !cb.IsChecked; };
 				case Switch sw: return () => { if (sw.IsEnabled) sw.IsToggled = !sw.IsToggled; };
-				case RefreshView rv: return () => rv.IsRefreshing = true;
+				case RefreshView rv: return () => { if (rv.IsEnabled) rv.IsRefreshing = true; };
 				case InputView iv: return () => iv.Focus();
 				case Picker pk: return () => OpenPicker(pk);
 			}
@@ -405,9 +443,9 @@ namespace Xamarin.Forms.Internals
 				case Image im: text = Show(im.Source?.ToString()); return text == null ? null : " " + text;
 				case WebView wv: return " " + wv.Source;
 				case RefreshView rv: return rv.IsRefreshing ? " (refreshing)" : null;
-				case Maps.Map m: return " pins: " + string.Join(", ", m.Pins.Select(p => p.Label + " @" + p.Position));
+				case Maps.Map m: return " pins: " + string.Join(", ", m.Pins.Select(p => p.Label + " @" + p.Position + (m.Markers.TryGetValue(p, out var own) ? " " + own : "")));
 			}
-			return null;
+			return Describers.Select(d => d(e)).FirstOrDefault(t => t != null);
 		}
 	}
 }

@@ -1,4 +1,4 @@
-// The project's effects (PriviRo.Effects): RoutingEffects whose platform parts are not here; kept, not run.
+// The project's effects (PriviRo.Effects): RoutingEffects; their platform parts (long press, touch) are played by the host (stubs/AndroidHost).
 using System;
 using System.Windows.Input;
 using Xamarin.Forms;
@@ -65,6 +65,9 @@ namespace PriviRo.Effects
         public TouchEffect() : base("PriviRo.TouchEffect") { }
 
         public event TouchActionEventHandler TouchAction;
+
+        // The platform effect reports each touch through this.
+        public void OnTouchAction(Element element, TouchActionEventArgs args) => TouchAction?.Invoke(element, args);
 
         public bool Capture { set; get; }
     }
