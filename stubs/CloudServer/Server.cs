@@ -72,6 +72,8 @@ namespace CloudServer
 				ctx.Response.ContentType = "text/html; charset=utf-8";
 				await ctx.Response.WriteAsync($"<html><body><h1>{(path == "/terms" ? "Terms of service" : "Privacy policy")}</h1><p>Revision {Store.Root["privacyRevision"]}</p></body></html>");
 			}
+			else if (path == "/img/test-user-photo.png") // the default user photo: a blank placeholder
+				await ctx.Response.Body.WriteAsync(Files.Png(64, 64, (x, y) => 0xE0E0E0));
 			else
 				ctx.Response.StatusCode = 404;
 		}

@@ -110,7 +110,7 @@ namespace PriviRo
         public static readonly float WAIT_AFTER_ALERT = 6; // in seconds
 
         // PRIVIRO_CLOUD_URL (e.g. http://127.0.0.1:5055), when set, replaces the cloud addresses above
-        static String CloudUrl(String path, String fallback)
+        internal static String CloudUrl(String path, String fallback)
         {
             var baseUrl = Environment.GetEnvironmentVariable("PRIVIRO_CLOUD_URL")?.TrimEnd('/');
             if (string.IsNullOrEmpty(baseUrl))

@@ -1,10 +1,8 @@
-using PriviRo.Controls;
 using PriviRo.Converters;
 using PriviRo.Extensions;
 using Rg.Plugins.Popup.Animations;
 using Rg.Plugins.Popup.Enums;
 using Rg.Plugins.Popup.Pages;
-using SellaNex;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
@@ -177,6 +175,7 @@ namespace PriviRo.Views
             this.Content = rootLayout;
         }
 
+        // The event row is the DataTemplate of the list in EventsPeekPopup.xaml; its resources are the popup's.
         private sealed class dm
         {
             internal object[] parentValues;
@@ -184,79 +183,9 @@ namespace PriviRo.Views
 
             internal object LoadDataTemplate()
             {
-                var itemGrid = new Grid();
-                itemGrid.BackgroundColor = (Color)GetStaticResource("GridBgColor");
-                itemGrid.RowSpacing = 0.0;
-                itemGrid.Padding = new Thickness(5.0, 5.0, 5.0, 5.0);
-                itemGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                itemGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-
-                var detailGrid = new Grid();
-                detailGrid.Margin = new Thickness(0.0);
-                detailGrid.Padding = new Thickness(0.0);
-                detailGrid.RowSpacing = 0.0;
-                detailGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
-                detailGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(35.0) });
-                detailGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                detailGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                detailGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-
-                var descriptionLabel = new Label();
-                descriptionLabel.SetBinding(Label.TextProperty, new Binding("Description"));
-                descriptionLabel.LineBreakMode = LineBreakMode.TailTruncation;
-                descriptionLabel.FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label));
-                descriptionLabel.TextColor = (Color)GetStaticResource("ContrastTxtColor");
-                detailGrid.Children.Add(descriptionLabel, 0, 0);
-
-                var pathCrumb = new Breadcrumb();
-                pathCrumb.HorizontalOptions = LayoutOptions.Start;
-                pathCrumb.SetBinding(Breadcrumb.SegmentsProperty, new Binding("PathSegments"));
-                pathCrumb.TextColor = (Color)GetStaticResource("SecondaryTxtColor");
-                pathCrumb.Separator = "\uf337";
-                pathCrumb.SeparatorFontFamily = (string)GetStaticResource("MaterialFontFamily");
-                detailGrid.Children.Add(pathCrumb, 0, 1);
-
-                var endPathLabel = new Label();
-                endPathLabel.SetBinding(Label.TextProperty, new Binding("EndPathLabel"));
-                endPathLabel.TextColor = (Color)GetStaticResource("AlternativeTxtColor");
-                detailGrid.Children.Add(endPathLabel, 0, 2);
-
-                var objectTypeLabel = new Label();
-                objectTypeLabel.Text = " ";
-                objectTypeLabel.FontFamily = (string)GetStaticResource("TalmenexFontFamily");
-                objectTypeLabel.FontSize = 30.0;
-                objectTypeLabel.VerticalTextAlignment = TextAlignment.Center;
-                objectTypeLabel.HorizontalTextAlignment = TextAlignment.Center;
-                objectTypeLabel.TextColor = (Color)GetStaticResource("SecondaryTxtColor");
-                var glyphs = new (FireItem, string)[] { (FireItem.TIMER, "\ue823"), (FireItem.ZONE, "\ue928"), (FireItem.GROUP, "\ue912"), (FireItem.LOOP, "\ue91a"),
-                    (FireItem.POINT, "\ue91a"), (FireItem.IFM4IO, "\ue912"), (FireItem.IFM4R, "\ue915"), (FireItem.PSU, "\ue920"),
-                    (FireItem.IFM16IO, "\ue916"), (FireItem.DIALER, "\ue90b"), (FireItem.EXTINCTION, "\ue910") };
-                foreach (var (objectType, glyph) in glyphs)
-                {
-                    var objectTypeTrigger = new DataTrigger(typeof(Label)) { Binding = new Binding("ObjectType"), Value = objectType };
-                    objectTypeTrigger.Setters.Add(new Setter { Property = Label.TextProperty, Value = glyph });
-                    objectTypeLabel.Triggers.Add(objectTypeTrigger);
-                }
-                Grid.SetRowSpan(objectTypeLabel, 3);
-                detailGrid.Children.Add(objectTypeLabel, 1, 0);
-                itemGrid.Children.Add(detailGrid, 0, 0);
-
-                var detailPathCrumb = new Breadcrumb();
-                detailPathCrumb.HorizontalOptions = LayoutOptions.End;
-                detailPathCrumb.SetBinding(Breadcrumb.SegmentsProperty, new Binding("DetailPathSegments"));
-                detailPathCrumb.TextColor = (Color)GetStaticResource("SecondaryTxtColor");
-                detailPathCrumb.Separator = "\uf337";
-                detailPathCrumb.SeparatorFontFamily = (string)GetStaticResource("MaterialFontFamily");
-                itemGrid.Children.Add(detailPathCrumb, 0, 1);
-
-                var timestampLabel = new Label();
-                timestampLabel.SetBinding(Label.TextProperty, new Binding("Timestamp"));
-                timestampLabel.LineBreakMode = LineBreakMode.TailTruncation;
-                timestampLabel.HorizontalOptions = LayoutOptions.End;
-                timestampLabel.TextColor = (Color)GetStaticResource("AlternativeTxtColor");
-                itemGrid.Children.Add(timestampLabel, 0, 2);
-
-                return itemGrid;
+                var holder = new PopupPage { Resources = root.Resources };
+                holder.LoadFromXaml(ZonesPage.ReadXaml("EventsPeekPopup.xaml"));
+                return ((CollectionView)((StackLayout)holder.Content).Children[0]).ItemTemplate.CreateContent();
             }
         }
 

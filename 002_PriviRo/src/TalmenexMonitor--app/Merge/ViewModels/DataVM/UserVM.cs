@@ -73,8 +73,20 @@ namespace PriviRo.ViewModels.DataVM
 				var response = await App.API.GetAvatarAsync(ImageType.THUMBNAIL);
 				var header = response.Item1;
 				var BinaryData = response.Item2;
-				if (!header.Successful)
-					return true; // the user has no avatar yet
+				if (!header.Successful) {
+					var hh = await App.API.SetAvatarAsync(await new HttpClient().GetStreamAsync(App.CloudUrl("/img/test-user-photo.png", "https://assets.example/img/test-user-photo.png")));
+					if(!hh.Item1.Successful) {
+						LastError = ReplyHeader.ConstructReplyHeader(TalmenexAPI.MakeJObjectHeader(Consts.CANNOTCONNECT_STATUSCODE, "Avatar Error"));
+						return false;
+					}
+					response = await App.API.GetAvatarAsync(ImageType.THUMBNAIL);
+					header = response.Item1;
+					BinaryData = response.Item2;
+					if (!header.Successful) {
+						LastError = ReplyHeader.ConstructReplyHeader(TalmenexAPI.MakeJObjectHeader(Consts.CANNOTCONNECT_STATUSCODE, "Avatar Error"));
+						return false;
+					}
+				}
 				Avatar = ImageSource.FromStream(() => new MemoryStream(((MemoryStream)BinaryData).ToArray()));
                 return true;
 			} catch(Exception ex) { LastError = ReplyHeader.ConstructReplyHeader(TalmenexAPI.MakeJObjectHeader(Consts.CANNOTCONNECT_STATUSCODE, "Read Catch Error. " + ex.Message + " " + ex.InnerException)); return false; }
