@@ -38,7 +38,7 @@ public class EventsPagesTests : IDisposable
 	}
 
 	// what other tests or the app's start left on the screen
-	static void CloseDialogsAndPopups()
+	internal static void CloseDialogsAndPopups()
 	{
 		Pump(0.2);
 		while (Screen.Outline().Contains("[alert]") && Screen.Tap("Ok")) { }
@@ -53,21 +53,21 @@ public class EventsPagesTests : IDisposable
 		Wait(Task.Run(server.Dispose)); // the client's closing work runs on the screen thread
 	}
 
-	static void Pump(double seconds)
+	internal static void Pump(double seconds)
 	{
 		var end = DateTime.UtcNow.AddSeconds(seconds);
 		while (DateTime.UtcNow < end)
 			Screen.RunUntilIdle(end - DateTime.UtcNow);
 	}
-	static void Until(Func<bool> condition)
+	internal static void Until(Func<bool> condition)
 	{
 		var end = DateTime.UtcNow.AddSeconds(10);
 		while (!condition() && DateTime.UtcNow < end)
 			Pump(0.1);
 		Assert.True(condition(), "timed out");
 	}
-	static T Wait<T>(Task<T> t) { Wait((Task)t); return t.Result; }
-	static void Wait(Task t) { while (!t.IsCompleted) Pump(0.1); t.GetAwaiter().GetResult(); }
+	internal static T Wait<T>(Task<T> t) { Wait((Task)t); return t.Result; }
+	internal static void Wait(Task t) { while (!t.IsCompleted) Pump(0.1); t.GetAwaiter().GetResult(); }
 
 	EventRegisterPage OpenRegister()
 	{
@@ -77,7 +77,7 @@ public class EventsPagesTests : IDisposable
 		return page;
 	}
 
-	static string[] Rows(Page page) => page.FindByName<CollectionView>("cvItems").ItemsSource.Cast<ActiveEventVM>().Select(e => e.Description).ToArray();
+	internal static string[] Rows(Page page) => page.FindByName<CollectionView>("cvItems").ItemsSource.Cast<ActiveEventVM>().Select(e => e.Description).ToArray();
 
 	[Fact]
 	public void ActiveEventsOfTheSystemAreListedAndARowOpensItsPoint()

@@ -76,7 +76,7 @@ namespace PriviRo.ViewModels
                     Systems.Add(AllSystemsSystem);
                     _selectedSystem = Systems.Last();
                     var query = from system in unfilteredSystems
-                                where (system.CustomerId == value.Id)
+                                where (value == AllCustomersCustomer ? system.CustomerId != 0 : system.CustomerId == value.Id)
                                 orderby system.NetworkStatus
                                 select system;
                     var query_list = query.ThenBy(s => s.Name).ToList();
@@ -835,6 +835,7 @@ namespace PriviRo.ViewModels
                                         }
                                     }
                                 });
+                                MessagingCenter.Send(this, App.MSG_WS_SYSTEM_RESPONSE, wsResponse);
                             }
                         }
                         break;
@@ -934,8 +935,8 @@ namespace PriviRo.ViewModels
                 }
             }
 
-            WSInvalidated = true;
             WSSystemsInvalidated[wsResponse.Data.Device_Id] = true;
+            WSInvalidated = true;
             if (sysVM != null) sysVM.CountersInvalidated = true;
         }
         #endregion

@@ -81,7 +81,7 @@ namespace PriviRo.Views
         {
             if (type == ViewMessage.ERROR)
                 await DisplayAlert(LocalizationWorker._("Error"), $"{LocalizationWorker._("CannotConcludeOpe")} {msg}", LocalizationWorker._("Ok"));
-            else if (type == ViewMessage.INFO)
+            else if (type == ViewMessage.INFO || type == ViewMessage.SUCCESS)
                 await DisplayAlert(LocalizationWorker._("Info"), msg, LocalizationWorker._("Ok"));
         }
     }

@@ -65,7 +65,7 @@ namespace PriviRo.ViewModels
       int totalTestedCount = 0;
       foreach (FireZoneVM zone in selectedZones)
       {
-        List<FirePoint> points = zone.Points.Where(point => point.IOType != PointIOType.INPUT && point.ParentItemType == FireItem.IFM4R).ToList(); // EXCLUDE INPUTS
+        List<FirePoint> points = zone.Points.Where(point => point.IOType != PointIOType.INPUT && point.ParentItemType == FireItem.LOOP).ToList(); // EXCLUDE INPUTS
         if (points.Count < 1) continue;
         totalTestedCount += points.Count;
         List<WalktestFirePointVM> wtFirePointVMs = new List<WalktestFirePointVM>();
@@ -94,6 +94,7 @@ namespace PriviRo.ViewModels
         {
           selectedPoint.TestDone = false;
           selectedPoint.OutputReset = false;
+          TestComplete = false;
 
           GroupedObservableCollection<WalktestFirePointVM> targetGroup = GroupedPoints.FirstOrDefault(group => group.Title.Equals(selectedPoint.ParentZone));
           GroupedObservableCollection<WalktestFirePointVM> completedGroup = GroupedPoints.FirstOrDefault(group => group.Title.Equals(COMPLETED));

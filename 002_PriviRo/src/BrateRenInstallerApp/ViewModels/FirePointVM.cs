@@ -100,12 +100,12 @@ namespace PriviRo.ViewModels
                         segments[0] = compUId[compUId.Length - 3].ToString();
                         segments[1] = compUId[compUId.Length - 2].ToString();
 
-                        int v = int.Parse(compUId[compUId.Length - 1].ToString()) + (ParentItemType == FireItem.LOOP ? 0 : 1);
+                        int v = int.Parse(compUId[compUId.Length - 1].ToString());
 
                         segments[2] = v.ToString();
                     }
 
-                    int segmentsValue = int.Parse(segments[0] + segments[1] + segments[2]);
+                    int segmentsValue = int.Parse(segments[0] + segments[1] + segments[2]) + (ParentItemType == FireItem.LOOP ? 0 : 1);
                     path[4] = segmentsValue.ToString("000");
                 }
 

@@ -107,7 +107,7 @@ namespace PriviRo.ViewModels
                 if (CloudFiltered) {
                     TestsFiltered = CalendarFiltered = FaultsFiltered = AlarmsFiltered = false;
                 }
-                await Task.FromResult(true);
+                await ((AsyncCommand)FetchAllCommand).ExecuteAsync();
             });
             FilterCalendarCommand = new AsyncCommand(async () => {
                 if (IsMultiSelect)
@@ -116,7 +116,7 @@ namespace PriviRo.ViewModels
                 if (CalendarFiltered) {
                     TestsFiltered = CloudFiltered = FaultsFiltered = AlarmsFiltered = false;
                 }
-                await Task.FromResult(true);
+                await ((AsyncCommand)FetchAllCommand).ExecuteAsync();
             });
             FilterSignableCommand = new AsyncCommand(async () => {
                 if (IsMultiSelect)
@@ -210,12 +210,17 @@ namespace PriviRo.ViewModels
                     OnPropertyChanged("CanOperate");
 
                     var eventClass = EventClass.ALL;
-                    if (!AlarmsFiltered && !FaultsFiltered && !TestsFiltered)
+                    if (!AlarmsFiltered && !FaultsFiltered && !TestsFiltered
+                    && !CloudFiltered && !CalendarFiltered)
                         eventClass = EventClass.ALL;
                     else if (AlarmsFiltered)
                         eventClass = EventClass.ALARMS_SABOTAGE;
                     else if (FaultsFiltered)
                         eventClass = EventClass.FAULTS;
+                    else if (CloudFiltered)
+                        eventClass = EventClass.CLOUD;
+                    else if (CalendarFiltered)
+                        eventClass = EventClass.CALENDAR;
                     else
                         eventClass = EventClass.MISC;
 

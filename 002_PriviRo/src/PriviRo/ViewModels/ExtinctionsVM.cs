@@ -33,6 +33,7 @@ namespace PriviRo.ViewModels
 			{
 				_selectedItem = value;
 				OnPropertyChanged(nameof(SelectedItem));
+				if (value != null) EventComplete?.Invoke();
 			}
 		}
 

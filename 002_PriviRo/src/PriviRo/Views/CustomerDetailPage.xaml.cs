@@ -84,13 +84,13 @@ namespace PriviRo.Views
 
 			ViewModel = vm;
 
-			ViewModel.DeleteSelectedOperation.PreCommand += async () =>
+			askDelete = async () =>
 			{
 				return await DisplayAlert(Extensions.LocalizationWorker._("Delete") + "?", Extensions.LocalizationWorker._("Delete") + "?", Extensions.LocalizationWorker._("Yes"), Extensions.LocalizationWorker._("No"));
 			};
 
 			//Main successful delete
-			ViewModel.DeleteSelectedOperation.PostCommand += async result =>
+			deleted = async result =>
 			{
 				if (result)
 				{
@@ -102,7 +102,7 @@ namespace PriviRo.Views
 					{
 						if (ViewModel.DeleteSelectedOperation?.LastError != null)
 						{
-							await DisplayAlert(Extensions.LocalizationWorker._("Error"), ((SellaNex.ReplyHeader)ViewModel.DeleteSelectedOperation.LastError).ErrMsg, Extensions.LocalizationWorker._("Ok"));
+							await DisplayAlert(Extensions.LocalizationWorker._("Error"), (ViewModel.DeleteSelectedOperation.LastError as SellaNex.ReplyHeader?)?.ErrMsg, Extensions.LocalizationWorker._("Ok"));
 						}
 						else
 						{
@@ -113,7 +113,7 @@ namespace PriviRo.Views
 			};
 
 			//Main successful update
-			ViewModel.UpdateSelectedOperation.PostCommand += async result =>
+			updated = async result =>
 			{
 				if (result)
 				{
@@ -125,7 +125,7 @@ namespace PriviRo.Views
 					{
 						if (ViewModel.UpdateSelectedOperation?.LastError != null)
 						{
-							await DisplayAlert(Extensions.LocalizationWorker._("Error"), ((SellaNex.ReplyHeader)ViewModel.UpdateSelectedOperation.LastError).ErrMsg, Extensions.LocalizationWorker._("Ok"));
+							await DisplayAlert(Extensions.LocalizationWorker._("Error"), (ViewModel.UpdateSelectedOperation.LastError as SellaNex.ReplyHeader?)?.ErrMsg, Extensions.LocalizationWorker._("Ok"));
 						}
 						else
 						{
@@ -136,7 +136,7 @@ namespace PriviRo.Views
 			};
 
 			//Main successful create
-			ViewModel.CreateOperation.PostCommand += async result =>
+			created = async result =>
 			{
 				if (result)
 				{
@@ -148,7 +148,7 @@ namespace PriviRo.Views
 					{
 						if (ViewModel.CreateOperation?.LastError != null)
 						{
-							await DisplayAlert(Extensions.LocalizationWorker._("Error"), ((SellaNex.ReplyHeader)ViewModel.CreateOperation.LastError).ErrMsg, Extensions.LocalizationWorker._("Ok"));
+							await DisplayAlert(Extensions.LocalizationWorker._("Error"), (ViewModel.CreateOperation.LastError as SellaNex.ReplyHeader?)?.ErrMsg, Extensions.LocalizationWorker._("Ok"));
 						}
 						else
 						{
@@ -158,11 +158,15 @@ namespace PriviRo.Views
 				}
 			};
 
-			ViewModel.OnVMMessage += async (type, msg) =>
+			showMessage = async (type, msg) =>
 			{
 				if (type == ViewMessage.ERROR)
 				{
 					await DisplayAlert(Extensions.LocalizationWorker._("Error"), msg, Extensions.LocalizationWorker._("Ok"));
+				}
+				else if (type == ViewMessage.SUCCESS)
+				{
+					await DisplayAlert(Extensions.LocalizationWorker._("Info"), msg, Extensions.LocalizationWorker._("Ok"));
 				}
 			};
 
@@ -176,16 +180,29 @@ namespace PriviRo.Views
 		}
 
 		private bool pageShowing = false;
+		CompositeOperation.Operation askDelete;
+		CompositeOperation.ConditionalOperation deleted, updated, created;
+		Action<ViewMessage, string> showMessage;
 
 		protected override void OnAppearing()
 		{
 			base.OnAppearing();
 			pageShowing = true;
+			ViewModel.DeleteSelectedOperation.PreCommand += askDelete;
+			ViewModel.DeleteSelectedOperation.PostCommand += deleted;
+			ViewModel.UpdateSelectedOperation.PostCommand += updated;
+			ViewModel.CreateOperation.PostCommand += created;
+			ViewModel.OnVMMessage += showMessage;
 		}
 
 		protected override void OnDisappearing()
 		{
 			base.OnDisappearing();
+			ViewModel.DeleteSelectedOperation.PreCommand -= askDelete;
+			ViewModel.DeleteSelectedOperation.PostCommand -= deleted;
+			ViewModel.UpdateSelectedOperation.PostCommand -= updated;
+			ViewModel.CreateOperation.PostCommand -= created;
+			ViewModel.OnVMMessage -= showMessage;
 
 			ViewModel.ActiveElement.Close();
 

@@ -85,15 +85,19 @@ namespace PriviRo.Views
             busyIndicator.SetBinding(ActivityIndicator.IsRunningProperty, "IsBusy");
             busyIndicator.SetBinding(VisualElement.IsVisibleProperty, "IsBusy");
 
+            var refreshView = new RefreshView { Content = mainLayout };
+            refreshView.SetBinding(RefreshView.IsRefreshingProperty, "IsRefreshing");
+            refreshView.SetBinding(RefreshView.CommandProperty, "FetchAll");
+
             var rootGrid = new Grid();
-            rootGrid.Children.Add(mainLayout);
+            rootGrid.Children.Add(refreshView);
             rootGrid.Children.Add(busyIndicator);
             Content = rootGrid;
         }
 
         private Picker CreateSystemsPicker()
         {
-            var picker = new Picker { Title = "System", ItemDisplayBinding = new Binding("Name") };
+            var picker = new Picker { Title = "System", ItemDisplayBinding = new Binding("OnlineString") };
             Grid.SetRow(picker, 1);
             picker.SetBinding(Picker.ItemsSourceProperty, "Systems");
             picker.SetBinding(Picker.SelectedItemProperty, "SelectedSystem");

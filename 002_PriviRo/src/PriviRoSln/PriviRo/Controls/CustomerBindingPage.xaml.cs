@@ -42,6 +42,8 @@ namespace PriviRo.Views
 
                     await Navigation.PopAsync();
                 }
+                else
+                    ViewModel.ClearSelected();
             };
         }
 

@@ -100,6 +100,7 @@ namespace PriviRo.Views
                 
                 Device.StartTimer(TimeSpan.FromSeconds(1), () =>
                     {
+                        if (OTP != data.OTP) return false;
                         ETA = data.Expire.Value - DateTime.Now;
                         if (ETA <= TimeSpan.Zero)
                         {

@@ -1,0 +1,253 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using PriviRo;
+using PriviRo.Controls;
+using PriviRo.Extensions;
+using PriviRo.Helpers;
+using PriviRo.ViewModels;
+using PriviRo.Views;
+using Rg.Plugins.Popup.Services;
+using SellaNex;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xunit;
+using static EventsPagesTests;
+
+// Slips seen on the screen (systems, events, devices, customers, enroll, walk test) and the first-commit peek row
+// and default avatar, through the pages and view models as the app joins them, against the cloud stand-in in-process.
+[Collection("App")]
+public class AppSlipsTests : IDisposable
+{
+	readonly CloudServer.Server server = new CloudServer.Server();
+	readonly ContentPage root = new ContentPage { Title = "root" };
+
+	public AppSlipsTests()
+	{
+		server.Start();
+		Xamarin.Essentials.FileSystem.AppDataDirectory = System.IO.Directory.CreateTempSubdirectory("slips-tests").FullName;
+		Screen.Attach();
+	}
+
+	public void Dispose()
+	{
+		CloseDialogsAndPopups();
+		App.API?.Dispose();
+		App.API = null;
+		Wait(System.Threading.Tasks.Task.Run(server.Dispose));
+	}
+
+	// LoginPage's sign-in; the WebSocket opened as SystemsPage opens it (or by the SystemsPage shown)
+	void LogIn(string user, bool openWebSocket = true)
+	{
+		var api = new TalmenexAPI(server.BaseUrl + "/rest", "ws" + server.BaseUrl.Substring(4) + "/ws", server.BaseUrl + "/data", server.BaseUrl + "/push",
+			CloudContext.FIRE, "", App.APP_NAME, "", App.API_CLIENT_APP);
+		Assert.True(Wait(api.InitAPIAsync(user, user + "123", "PriviRo-test", "test", "test device", App.API_CLIENT_APP, "1.0", "Android 14")).Item2);
+		App.API = api;
+		App.CurrentUser = Wait(api.GetUserInfoAsync()).Item2;
+		Assert.True(!openWebSocket || Wait(api.WSOpenConnection()));
+		new App().MainPage = new NavigationPage(root);
+		CloseDialogsAndPopups();
+	}
+
+	SystemsPage OpenSystemsPage()
+	{
+		DependencyService.Register<PriviRo.Droid.PushNotification>(); // as the Android head brings it
+		var page = new SystemsPage();
+		Application.Current.MainPage = new NavigationPage(page);
+		Until(() => page.ViewModel.Systems.Count > 1);
+		CloseDialogsAndPopups();
+		return page;
+	}
+
+	static FireSystemVM LoadedSystem(uint id)
+	{
+		var systems = new SystemsVM();
+		Wait(((AsyncCommand)systems.FetchAll).ExecuteAsync());
+		Wait(systems.FireSystemVMById(id).LoadSystemData());
+		return systems.FireSystemVMById(id);
+	}
+
+	static T Open<T>(string tapped) where T : Page
+	{
+		Assert.True(Screen.Tap(tapped), Screen.Outline());
+		Until(() => Screen.CurrentPage is T);
+		Pump(1);
+		return (T)Screen.CurrentPage;
+	}
+
+	static IEnumerable<Element> Tree(Element e) => e.LogicalChildren.SelectMany(Tree).Prepend(e);
+	static bool Shown(string text) => Screen.Outline().Contains(text);
+
+	[Fact]
+	public void SystemsPagePullsShowsOfflineAndAllCustomersSystemsAndItsDetailShowsCommandsAndTheReachLoss()
+	{
+		LogIn("installer", false);
+		var page = OpenSystemsPage();
+		var acme = server.Store.Root.SelectToken("$.customers[?(@.Company == 'Acme Srl')].CustomerId");
+		server.Store.Root.SelectToken("$.systems[?(@.Id == 102)]")["CustomerId"] = acme.DeepClone(); // bound with no message to the app
+		Tree(page).OfType<RefreshView>().Single().IsRefreshing = true; // the pull
+		Until(() => page.ViewModel.Systems.Any(s => s.Id == 102));
+		Assert.True(Screen.Tap("System"));
+		Until(() => Shown($"[Warehouse South {"SystemOfflineTag"._()}]"));
+		Screen.Tap("Cancel");
+
+		page.ViewModel.SelectedCustomer = SystemsVM.AllCustomersCustomer;
+		Assert.Equal(new[] { "Plant North", "Warehouse South" }, page.ViewModel.Systems.Where(s => s != SystemsVM.AllSystemsSystem).Select(s => s.Name).OrderBy(n => n));
+
+		page.ViewModel.SelectedSystem = page.ViewModel.FireSystemVMById(101);
+		Until(() => page.NextBtnVisible);
+		var detail = Open<SystemDetailPage>("Next");
+		detail.ViewModel.ResetCommand.Execute(null);
+		Until(() => Shown($"[alert] {"Info"._()}: {"CommandSentToSystem"._()}"));
+		Screen.Tap("Ok");
+		server.Store.SetOnline(101, false);
+		Until(() => Shown("SystemDown"._()));
+		Screen.Tap("Ok");
+		Until(() => Screen.CurrentPage == page);
+	}
+
+	[Fact]
+	public void RegisterOffersTheUpdateOnTheFirstAlertAndCloudAndCalendarFiltersFetchAndPageTheirClass()
+	{
+		LogIn("installer");
+		var page = new EventRegisterPage(new ObservableCollection<string> { "Plant North" }, LoadedSystem(101));
+		Wait(root.Navigation.PushAsync(page));
+		Pump(1.5);
+		server.Store.SetOnline(101, true); // an alert of the system on the WebSocket
+		Until(() => page.NeedToUpdate);
+
+		for (int i = 0; i < 52; i++)
+			Wait(App.API.CreateCustomDeviceEventAsync(101, EventType.TRAINING, "drill " + i));
+		Assert.True(Screen.Tap("Calendar"._()));
+		Until(() => Rows(page).SequenceEqual(new[] { "Maintenance due - Quarterly maintenance" }));
+		Assert.True(Screen.Tap("Cloud"._()));
+		Until(() => Rows(page).Length == 50);
+		page.FindByName<CollectionView>("cvItems").SendRemainingItemsThresholdReached();
+		Pump(1);
+		Assert.Equal(53, Rows(page).Length);
+		Assert.Equal("Quarterly check done", Rows(page).Last());
+	}
+
+	[Fact]
+	public void PointDetailChartsTheHistoryAndNumbersModulePointsAndAnotherExtinguisherShowsItsState()
+	{
+		LogIn("installer");
+		server.Store.Root.SelectToken("$..Points[?(@.Name == 'Relay bell')]")["Id"] = 10100113401019; // module point 19
+		((JArray)server.Store.Root.SelectToken("$.systems[?(@.Id == 101)].Panels[0].Extinguishers")).Add(new JObject { ["Id"] = 10100101, ["Name"] = "Kitchen gas", ["Status"] = 7 });
+		var system = LoadedSystem(101);
+		Wait(root.Navigation.PushAsync(new PanelsPage(new ObservableCollection<string> { system.Name }, new PanelsVM(system))));
+		Pump(1);
+		Open<ZonesPage>("Zones");
+		Open<PointsPage>("Zone 1 Offices");
+		var point = Open<PointDetailPage>("Smoke office");
+		Assert.Same(point.ViewModel.PAVHistory, Tree(point).OfType<SkiaChart>().Single(c => c.IsVisible).DataPoints);
+		Screen.Back();
+		Open<PointDetailPage>("Relay bell");
+		Assert.Contains("IFM4R/02/020", Screen.Outline());
+
+		Screen.Back(); Screen.Back(); Screen.Back();
+		var extinctions = Open<ExtinctionsPage>("Extinctions");
+		Assert.True(Screen.Type("ExtinctionModule"._(), "Kitchen gas"));
+		Assert.All(extinctions.Elements, e => Assert.False(((ToggleDashboardElement)e).IsToggled));
+	}
+
+	[Fact]
+	public void CustomerDetailAsksOnceShowsTheUnbindAndTheEditedRowAndBindingAsksAgainAfterNo()
+	{
+		LogIn("installer");
+		var list = new CustomersListPage();
+		Wait(root.Navigation.PushAsync(list));
+		Until(() => Shown("Acme Srl - Carla Rossi"));
+		for (int i = 0; i < 3; i++)
+		{
+			Open<CustomerDetailPage>("Acme Srl - Carla Rossi");
+			Screen.Back();
+			Until(() => Screen.CurrentPage == list);
+		}
+		var detail = Open<CustomerDetailPage>("Acme Srl - Carla Rossi");
+		Assert.True(Screen.Tap("Edit"._()));
+		detail.ViewModel.ActiveElement.Company = "Acme Spa";
+		Assert.True(Screen.Tap("Save"._()));
+		Until(() => Screen.CurrentPage == list);
+		Assert.Contains("Acme Spa - Carla Rossi", Screen.Outline());
+
+		detail = Open<CustomerDetailPage>("Acme Spa - Carla Rossi");
+		Assert.True(Screen.Tap("Delete"._()));
+		Pump(0.5);
+		Assert.Single(Screen.Outline().Split('\n'), l => l.StartsWith("[alert]"));
+		Assert.True(Screen.Tap("No"._()));
+		Pump(0.5);
+		CloseDialogsAndPopups();
+		Assert.Same(detail, Screen.CurrentPage);
+
+		var plant = detail.ViewModel.ActiveElement.BoundSystems.Single();
+		detail.UnbindCommand.Execute(plant);
+		Pump(0.3);
+		Assert.True(Screen.Tap("Yes"._()));
+		Until(() => Shown($"[alert] {"Info"._()}: {"SystemUnbound"._()}"));
+		Screen.Tap("Ok");
+
+		Wait(root.Navigation.PushAsync(new UserBindingPage(plant)));
+		Until(() => Shown("Acme Spa - Carla Rossi"));
+		for (int i = 0; i < 2; i++)
+		{
+			Assert.True(Screen.Tap("Acme Spa - Carla Rossi"));
+			Until(() => Shown("AskToBind"._()));
+			Screen.Tap("No"._());
+			Pump(0.3);
+		}
+	}
+
+	[Fact]
+	public void RefreshedOtpCountsDownAlone()
+	{
+		LogIn("supervisor");
+		var page = new EnrollSupervisorPage();
+		Wait(root.Navigation.PushAsync(page));
+		Until(() => page.HasOTP);
+		Pump(1.2);
+		Wait(((AsyncCommand)page.RefreshCommand).ExecuteAsync());
+		var expiries = new HashSet<long>();
+		page.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(page.ETA)) expiries.Add((long)Math.Round((DateTime.Now + page.ETA).TimeOfDay.TotalSeconds)); };
+		Pump(3.5);
+		Assert.Single(expiries);
+	}
+
+	[Fact]
+	public void WalkTestListsTheLoopSirensAndUntestingUndoesTheCompletion()
+	{
+		LogIn("installer");
+		var panel = new PanelsVM(LoadedSystem(101)).SelectedItem;
+		var zones = new ZonesVM(panel, false);
+		Wait(((AsyncCommand)zones.FetchAll).ExecuteAsync());
+		var walktest = new WalktestVM(panel, zones.Zones.Where(z => z.Name == "Zone 1 Offices").ToList());
+		var outputs = walktest.GroupedPoints.SelectMany(g => g).ToList();
+		Assert.Contains(outputs, p => p.Name == "Siren hall");
+
+		foreach (var p in outputs)
+			Wait(((AsyncCommand<WalktestFirePointVM>)walktest.TestedCommand).ExecuteAsync(p));
+		Until(() => walktest.TestComplete);
+		walktest.UntestCommand.Execute(outputs[0]);
+		Assert.False(walktest.TestComplete);
+	}
+
+	// Issue 11: the alarm badge's peek rows come from EventsPeekPopup.xaml; a user without an avatar gets the default photo
+	[Fact]
+	public void AlarmPeekListsTheAlarmEventsAndAUserWithoutAvatarGetsTheDefaultPhoto()
+	{
+		LogIn("supervisor", false);
+		var page = OpenSystemsPage();
+		page.PeekAlarmEventsCommand.Execute(null);
+		Until(() => Shown("Fire alarm - Smoke office"));
+		Assert.Equal(new[] { "Fire alarm - Smoke office" }, Rows(PopupNavigation.Instance.PopupStack.Last()));
+		CloseDialogsAndPopups();
+
+		var profile = new ProfilePage();
+		Wait(page.Navigation.PushAsync(profile));
+		Until(() => profile.ViewModel.Avatar != null);
+		Assert.True(Wait(App.API.GetAvatarAsync()).Item1.Successful);
+	}
+}
