@@ -29,7 +29,7 @@ public abstract class AppPageTests : IDisposable
 	}
 
 	// what other tests or the app's start left on the screen
-	static void CloseDialogsAndPopups()
+	internal static void CloseDialogsAndPopups()
 	{
 		Pump(0.2);
 		foreach (var dialog in Dialog.Pending.ToArray())
@@ -45,19 +45,19 @@ public abstract class AppPageTests : IDisposable
 		Wait(Task.Run(server.Dispose)); // the client's closing work runs on the screen thread
 	}
 
-	protected static void Pump(double seconds)
+	internal static void Pump(double seconds)
 	{
 		var end = DateTime.UtcNow.AddSeconds(seconds);
 		while (DateTime.UtcNow < end)
 			Screen.RunUntilIdle(end - DateTime.UtcNow);
 	}
-	protected static void Until(Func<bool> condition)
+	internal static void Until(Func<bool> condition)
 	{
 		var end = DateTime.UtcNow.AddSeconds(10);
 		while (!condition() && DateTime.UtcNow < end)
 			Pump(0.1);
 		Assert.True(condition(), "timed out");
 	}
-	protected static T Wait<T>(Task<T> t) { Wait((Task)t); return t.Result; }
-	protected static void Wait(Task t) { while (!t.IsCompleted) Pump(0.1); t.GetAwaiter().GetResult(); }
+	internal static T Wait<T>(Task<T> t) { Wait((Task)t); return t.Result; }
+	internal static void Wait(Task t) { while (!t.IsCompleted) Pump(0.1); t.GetAwaiter().GetResult(); }
 }

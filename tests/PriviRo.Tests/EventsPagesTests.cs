@@ -33,7 +33,7 @@ public class EventsPagesTests : AppPageTests
 		return page;
 	}
 
-	static string[] Rows(Page page) => page.FindByName<CollectionView>("cvItems").ItemsSource.Cast<ActiveEventVM>().Select(e => e.Description).ToArray();
+	internal static string[] Rows(Page page) => page.FindByName<CollectionView>("cvItems").ItemsSource.Cast<ActiveEventVM>().Select(e => e.Description).ToArray();
 
 	[Fact]
 	public void ActiveEventsOfTheSystemAreListedAndARowOpensItsPoint()
