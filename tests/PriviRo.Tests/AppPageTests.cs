@@ -19,13 +19,20 @@ public abstract class AppPageTests : IDisposable
 		server.Start();
 		Xamarin.Essentials.FileSystem.AppDataDirectory = System.IO.Directory.CreateTempSubdirectory(dataFolder).FullName;
 		Screen.Attach();
-		var api = new TalmenexAPI(server.BaseUrl + "/rest", "ws" + server.BaseUrl.Substring(4) + "/ws", server.BaseUrl + "/data", server.BaseUrl + "/push",
-			CloudContext.FIRE, "", App.APP_NAME, "", App.API_CLIENT_APP);
-		Assert.True(Wait(api.InitAPIAsync("installer", "installer123", "PriviRo-test", "test", "test device", App.API_CLIENT_APP, "1.0", "Android 14")).Item2);
-		App.API = api;
-		App.CurrentUser = Wait(api.GetUserInfoAsync()).Item2;
+		LogIn(server, "installer");
 		new App().MainPage = new NavigationPage(root);
 		CloseDialogsAndPopups();
+	}
+
+	// LoginPage's sign-in (password: the user name and 123) against the cloud stand-in; sets App.API and App.CurrentUser
+	internal static TalmenexAPI LogIn(CloudServer.Server server, string user)
+	{
+		var api = new TalmenexAPI(server.BaseUrl + "/rest", "ws" + server.BaseUrl.Substring(4) + "/ws", server.BaseUrl + "/data", server.BaseUrl + "/push",
+			CloudContext.FIRE, "", App.APP_NAME, "", App.API_CLIENT_APP);
+		Assert.True(Wait(api.InitAPIAsync(user, user + "123", "PriviRo-test", "test", "test device", App.API_CLIENT_APP, "1.0", "Android 14")).Item2);
+		App.API = api;
+		App.CurrentUser = Wait(api.GetUserInfoAsync()).Item2;
+		return api;
 	}
 
 	// what other tests or the app's start left on the screen

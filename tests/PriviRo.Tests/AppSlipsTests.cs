@@ -43,11 +43,7 @@ public class AppSlipsTests : IDisposable
 	// LoginPage's sign-in; the WebSocket opened as SystemsPage opens it (or by the SystemsPage shown)
 	void LogIn(string user, bool openWebSocket = true)
 	{
-		var api = new TalmenexAPI(server.BaseUrl + "/rest", "ws" + server.BaseUrl.Substring(4) + "/ws", server.BaseUrl + "/data", server.BaseUrl + "/push",
-			CloudContext.FIRE, "", App.APP_NAME, "", App.API_CLIENT_APP);
-		Assert.True(Wait(api.InitAPIAsync(user, user + "123", "PriviRo-test", "test", "test device", App.API_CLIENT_APP, "1.0", "Android 14")).Item2);
-		App.API = api;
-		App.CurrentUser = Wait(api.GetUserInfoAsync()).Item2;
+		var api = AppPageTests.LogIn(server, user);
 		Assert.True(!openWebSocket || Wait(api.WSOpenConnection()));
 		new App().MainPage = new NavigationPage(root);
 		CloseDialogsAndPopups();

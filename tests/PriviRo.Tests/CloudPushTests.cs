@@ -55,11 +55,7 @@ public class CloudPushTests : IDisposable
 		Screen.Attach();
 		var app = new App();
 		Application.Current = app;
-		var api = new TalmenexAPI(server.BaseUrl + "/rest", "ws" + server.BaseUrl.Substring(4) + "/ws", server.BaseUrl + "/data", server.BaseUrl + "/push",
-			CloudContext.FIRE, "", App.APP_NAME, "", App.API_CLIENT_APP);
-		Assert.True(Await(api.InitAPIAsync("installer", "installer123", "PriviRo-test", "test", "test device", App.API_CLIENT_APP, "1.0", "Android 14")).Item2);
-		App.API = api;
-		App.CurrentUser = Await(api.GetUserInfoAsync()).Item2;
+		var api = AppPageTests.LogIn(server, "installer");
 		app.MainPage = nav = new NavigationPage(new SystemsPage());
 		Until(() => SystemsVM.Instance.FireSystemVMById(101) != null && api.IsWSCommunicationOk);
 		Await(Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAllAsync());

@@ -53,11 +53,7 @@ public class DevicePagesTests : IDisposable
 		Xamarin.Essentials.SecureStorage.SetAsync("notFirst", "true").Wait();
 		var app = new App();
 		Application.Current = app;
-		var api = new TalmenexAPI(server.BaseUrl + "/rest", "ws" + server.BaseUrl.Substring(4) + "/ws", server.BaseUrl + "/data", server.BaseUrl + "/push",
-			CloudContext.FIRE, "", App.APP_NAME, "", App.API_CLIENT_APP);
-		Assert.True(Await(api.InitAPIAsync("installer", "installer123", "PriviRo-test", "test", "test device", App.API_CLIENT_APP, "1.0", "Android 14")).Item2);
-		App.API = api;
-		App.CurrentUser = Await(api.GetUserInfoAsync()).Item2;
+		var api = AppPageTests.LogIn(server, "installer");
 		Assert.True(Await(api.WSOpenConnection()));
 		var systems = new SystemsVM();
 		Await(((AsyncCommand)systems.FetchAll).ExecuteAsync().ContinueWith(t => true));
