@@ -3,7 +3,8 @@
 // tap <target> | type <target> <text> | longpress <target> | touch <target> <x>,<y> | scroll <target> | pick <path> |
 // location <lat>,<lng> | intent name=value ... | network none|internet | back | quit. A target is an x:Name, a visible text or a kind as the outline
 // prints it ("quoted" when it has spaces and text follows), "@N target" the N-th match. After each it prints the screen
-// again, and again whenever another page, popup or alert comes up by itself while it waits for the next line.
+// again, and again whenever another page, popup or alert comes up by itself while it waits for the next line. A line typed
+// ahead is played no sooner than a second after the screen it acts on, as a person taps what they see (the app goes on meanwhile).
 // It also plays the Android head's platform effects (LongPressedEffect, TouchEffect) for longpress and touch.
 using System;
 using System.Collections.Concurrent;
@@ -23,6 +24,7 @@ namespace AndroidHost
 	public static class Program
 	{
 		static string shownPages;
+		static DateTime shownAt;
 
 		public static int Main(string[] args)
 		{
@@ -42,6 +44,7 @@ namespace AndroidHost
 					if (Pages() != shownPages) Show();
 					continue;
 				}
+				while (DateTime.UtcNow < shownAt.AddSeconds(1)) Screen.RunUntilIdle(shownAt.AddSeconds(1) - DateTime.UtcNow);
 				string[] parts = line.Trim().Split(' ', 2);
 				string rest = parts.Length > 1 ? parts[1].Trim() : "";
 				switch (parts[0])
@@ -156,6 +159,7 @@ namespace AndroidHost
 			Console.WriteLine("----------------------------------------");
 			Console.Write(outline);
 			Console.WriteLine("> ");
+			shownAt = DateTime.UtcNow;
 		}
 	}
 }
