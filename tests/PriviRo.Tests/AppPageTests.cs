@@ -58,13 +58,13 @@ public abstract class AppPageTests : IDisposable
 		while (DateTime.UtcNow < end)
 			Screen.RunUntilIdle(end - DateTime.UtcNow);
 	}
-	internal static void Until(Func<bool> condition)
+	internal static void Until(Func<bool> condition, double seconds = 10)
 	{
-		var end = DateTime.UtcNow.AddSeconds(10);
+		var end = DateTime.UtcNow.AddSeconds(seconds);
 		while (!condition() && DateTime.UtcNow < end)
 			Pump(0.1);
 		Assert.True(condition(), "timed out");
 	}
 	internal static T Wait<T>(Task<T> t) { Wait((Task)t); return t.Result; }
-	internal static void Wait(Task t) { while (!t.IsCompleted) Pump(0.1); t.GetAwaiter().GetResult(); }
+	internal static void Wait(Task t) { Until(() => t.IsCompleted); t.GetAwaiter().GetResult(); }
 }

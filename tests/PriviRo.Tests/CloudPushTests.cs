@@ -14,6 +14,7 @@ using SellaNex;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xunit;
+using static AppPageTests;
 
 // What the pages reload on and what the panels report: the cloud stand-in (in-process) pushes it on the WebSocket that
 // SystemsPage listens to and hands on to the other pages.
@@ -36,19 +37,6 @@ public class CloudPushTests : IDisposable
 		server.Dispose();
 	}
 
-	static void Until(Func<bool> condition)
-	{
-		var end = DateTime.UtcNow.AddSeconds(20);
-		while (!condition())
-		{
-			Assert.True(DateTime.UtcNow < end, "timed out");
-			Screen.RunUntilIdle(TimeSpan.FromMilliseconds(100));
-		}
-	}
-
-	static T Await<T>(Task<T> task) { Until(() => task.IsCompleted); return task.Result; }
-	static void Await(Task task) => Await(task.ContinueWith(t => { t.GetAwaiter().GetResult(); return true; }));
-
 	// Logs in as installer and shows SystemsPage, which opens the WebSocket; returns system 101.
 	FireSystemVM ShowSystems()
 	{
@@ -57,8 +45,8 @@ public class CloudPushTests : IDisposable
 		Application.Current = app;
 		var api = AppPageTests.LogIn(server, "installer");
 		app.MainPage = nav = new NavigationPage(new SystemsPage());
-		Until(() => SystemsVM.Instance.FireSystemVMById(101) != null && api.IsWSCommunicationOk);
-		Await(Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAllAsync());
+		Until(() => SystemsVM.Instance.FireSystemVMById(101) != null && api.IsWSCommunicationOk, 20);
+		Wait(Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAllAsync());
 		return SystemsVM.Instance.FireSystemVMById(101);
 	}
 
@@ -67,16 +55,16 @@ public class CloudPushTests : IDisposable
 	{
 		var system = ShowSystems();
 		var page = new TestReportsPage(new ObservableCollection<string> { system.Name }, system);
-		Await(nav.PushAsync(page));
-		Until(() => page.ViewModel.Reports.Count == 1);
+		Wait(nav.PushAsync(page));
+		Until(() => page.ViewModel.Reports.Count == 1, 20);
 		string before = page.ViewModel.LastSystemReportDateTime;
 
-		Await(page.ViewModel.RequestReportCommand.ExecuteAsync());
-		Until(() => page.ViewModel.LastSystemReportDateTime != before);
+		Wait(page.ViewModel.RequestReportCommand.ExecuteAsync());
+		Until(() => page.ViewModel.LastSystemReportDateTime != before, 20);
 
 		var upload = App.API.UploadDeviceCheckListAsync(101, DateTime.Today, DateTime.Today, "Sounders checked", new[] { ((Stream)new MemoryStream(new byte[] { 1 }), "sounders.jpg") });
-		Assert.True(Await(upload).Item1.Successful); // as NewTestReportPage sends it
-		Until(() => page.ViewModel.Reports.Any(r => r.Description == "Sounders checked"));
+		Assert.True(Wait(upload).Item1.Successful); // as NewTestReportPage sends it
+		Until(() => page.ViewModel.Reports.Any(r => r.Description == "Sounders checked"), 20);
 	}
 
 	[Fact]
@@ -84,43 +72,43 @@ public class CloudPushTests : IDisposable
 	{
 		ShowSystems();
 		var enroll = new EnrollInstallerPage();
-		Await(nav.PushAsync(enroll));
-		Until(() => enroll.ViewModel.Systems.Any(s => s.Id == 102));
+		Wait(nav.PushAsync(enroll));
+		Until(() => enroll.ViewModel.Systems.Any(s => s.Id == 102), 20);
 
-		Assert.True(Await(App.API.SetCustomerDeviceAsync(102, 31)).Successful); // as UserBindingPage binds the picked customer
-		Until(() => !enroll.ViewModel.Systems.Any(s => s.Id == 102));
+		Assert.True(Wait(App.API.SetCustomerDeviceAsync(102, 31)).Successful); // as UserBindingPage binds the picked customer
+		Until(() => !enroll.ViewModel.Systems.Any(s => s.Id == 102), 20);
 
 		var customers = new CustomersLVM();
-		Await(customers.FetchAllOperation.Execute());
+		Wait(customers.FetchAllOperation.Execute());
 		customers.ActiveElement = customers.Elements.Single(c => c.Id == 31);
-		Await(nav.PushAsync(new CustomerDetailPage(customers)));
-		Await(((AsyncCommand)customers.ActiveElement.BoundSystems.Single(s => s.Id == 102).UnbindCommand).ExecuteAsync());
-		Until(() => !customers.ActiveElement.BoundSystems.Any(s => s.Id == 102));
+		Wait(nav.PushAsync(new CustomerDetailPage(customers)));
+		Wait(((AsyncCommand)customers.ActiveElement.BoundSystems.Single(s => s.Id == 102).UnbindCommand).ExecuteAsync());
+		Until(() => !customers.ActiveElement.BoundSystems.Any(s => s.Id == 102), 20);
 	}
 
 	[Fact]
 	public void WalkTestMarksAWalkedPointTested()
 	{
 		var system = ShowSystems();
-		Await(system.LoadSystemData());
+		Wait(system.LoadSystemData());
 		var panel = new PanelsVM(system).SelectedItem;
 		var zones = new ZonesVM(panel, false);
-		Await(((AsyncCommand)zones.FetchAll).ExecuteAsync());
+		Wait(((AsyncCommand)zones.FetchAll).ExecuteAsync());
 		zones.Zones.Single(z => z.Name == "Zone 1 Offices").SelectedForWalktest = true;
 		var walktest = new WalktestVM(panel, zones.Zones.Where(z => z.SelectedForWalktest).ToList());
 		new WalktestRunPage(walktest); // hears the walked points from SystemsPage
 		string warning = null;
 		walktest.OnVMMessage += (type, message) => warning = message;
-		Await(walktest.RunTestsAsync()); // as the page starts it: the zone goes in test
+		Wait(walktest.RunTestsAsync()); // as the page starts it: the zone goes in test
 		var point = walktest.GroupedPoints.Single().Single();
 
 		using var http = new HttpClient();
 		var walked = new FormUrlEncodedContent(new Dictionary<string, string> { ["system"] = "101", ["point"] = point.UId.ToString() });
-		Assert.True(Await(http.PostAsync(server.BaseUrl + "/panel/walk", walked)).IsSuccessStatusCode);
-		Until(() => point.OutputTested);
+		Assert.True(Wait(http.PostAsync(server.BaseUrl + "/panel/walk", walked)).IsSuccessStatusCode);
+		Until(() => point.OutputTested, 20);
 
-		Await(((AsyncCommand<WalktestFirePointVM>)walktest.OutputOffCommand).ExecuteAsync(point));
-		Until(() => walktest.TestComplete);
+		Wait(((AsyncCommand<WalktestFirePointVM>)walktest.OutputOffCommand).ExecuteAsync(point));
+		Until(() => walktest.TestComplete, 20);
 		Assert.Null(warning); // the output of the module's point went off
 	}
 }

@@ -10,6 +10,7 @@ using SellaNex;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xunit;
+using static AppPageTests;
 
 // The device pages of a system (PanelsPage and the pages its tiles open) against the cloud stand-in:
 // each lists the seeded objects and a command reaches the cloud and comes back on the WebSocket.
@@ -34,17 +35,6 @@ public class DevicePagesTests : IDisposable
 		server.Dispose();
 	}
 
-	static void Until(Func<bool> condition, int timeoutMs = 10000)
-	{
-		var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-		while (!condition())
-		{
-			Assert.True(DateTime.UtcNow < end, "timed out");
-			Screen.RunUntilIdle(TimeSpan.FromMilliseconds(100));
-		}
-	}
-
-	static T Await<T>(Task<T> task) { Until(() => task.IsCompleted); return task.Result; }
 
 	// Logs in as installer, loads system 101 as SystemsPage/SystemDetailPage do and opens its PanelsPage (tile TILE_TREE).
 	void OpenPanels()
@@ -54,15 +44,15 @@ public class DevicePagesTests : IDisposable
 		var app = new App();
 		Application.Current = app;
 		var api = AppPageTests.LogIn(server, "installer");
-		Assert.True(Await(api.WSOpenConnection()));
+		Assert.True(Wait(api.WSOpenConnection()));
 		var systems = new SystemsVM();
-		Await(((AsyncCommand)systems.FetchAll).ExecuteAsync().ContinueWith(t => true));
+		Wait(((AsyncCommand)systems.FetchAll).ExecuteAsync().ContinueWith(t => true));
 		var system = systems.FireSystemVMById(101);
-		Await(system.LoadSystemData().ContinueWith(t => true));
+		Wait(system.LoadSystemData().ContinueWith(t => true));
 		nav = new NavigationPage(new PanelsPage(new ObservableCollection<string> { system.Name }, new PanelsVM(system)));
 		app.MainPage = nav;
 		Screen.RunUntilIdle(TimeSpan.FromSeconds(2));
-		Await(Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAllAsync().ContinueWith(t => true)); // LoginPage's privacy popup
+		Wait(Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAllAsync().ContinueWith(t => true)); // LoginPage's privacy popup
 	}
 
 	T OpenTile<T>(string title) where T : Page
