@@ -113,8 +113,9 @@ public class AgendaTests : AppPageTests
 	[Fact]
 	public void MonthButtonsMoveTheAgenda()
 	{
-		Touch("Meses", "btn_March");
-		Assert.Contains($"Label \"March {DateTime.Today.Year}\"", Agenda());
+		Touch($"@2 calendarDay={DateTime.Today.Year}-01-31", "Meses", "btn_February"); // the agenda's 31st: February's last day
+		Assert.Contains($"Label \"February {DateTime.Today.Year}\"", Agenda());
+		Assert.Contains("#calendarDay " + new DateTime(DateTime.Today.Year, 2, DateTime.DaysInMonth(DateTime.Today.Year, 2)).ToString("d"), Agenda());
 		Touch("Fechar meses");
 		Assert.DoesNotContain("#b_monthChoice", Agenda());
 	}

@@ -178,7 +178,7 @@ public class AppSlipsTests : IDisposable
 		Assert.Single(Screen.Outline().Split('\n'), l => l.StartsWith("[alert]"));
 		Assert.True(Screen.Tap("No"._()));
 		Pump(0.5);
-		CloseDialogsAndPopups();
+		Assert.DoesNotContain("[alert]", Screen.Outline()); // No closes the question and nothing else
 		Assert.Same(detail, Screen.CurrentPage);
 
 		var plant = detail.ViewModel.ActiveElement.BoundSystems.Single();
@@ -225,9 +225,15 @@ public class AppSlipsTests : IDisposable
 		var outputs = walktest.GroupedPoints.SelectMany(g => g).ToList();
 		Assert.Contains(outputs, p => p.Name == "Siren hall");
 
-		foreach (var p in outputs)
+		int completions = 0;
+		walktest.PropertyChanged += (s, e) => completions += e.PropertyName == nameof(walktest.TestComplete) && walktest.TestComplete ? 1 : 0;
+		Wait(((AsyncCommand<bool?>)outputs.Last().ChangeOutputCommand).ExecuteAsync(true));
+		Until(() => outputs.Last().OutputOn);
+		foreach (var p in outputs) // the last one's output is on: swiped as tested, it goes off and the point is moved once
 			Wait(((AsyncCommand<WalktestFirePointVM>)walktest.TestedCommand).ExecuteAsync(p));
 		Until(() => walktest.TestComplete);
+		Pump(0.5);
+		Assert.Equal(1, completions);
 		walktest.UntestCommand.Execute(outputs[0]);
 		Assert.False(walktest.TestComplete);
 	}

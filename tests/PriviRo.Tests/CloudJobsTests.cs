@@ -285,7 +285,8 @@ namespace PriviRo.Tests
 #pragma warning restore CS0618
 			var (intrusionHeader, intrusion) = await cloud.Api().GetDevicesAsync();
 			Assert.True(intrusionHeader.Successful, intrusionHeader.ErrMsg);
-			Assert.Empty(intrusion);
+			Assert.Equal(("Office intrusion", true), (Assert.Single(intrusion).Name, intrusion[0].Compliant));
+			Assert.Empty(cloud.Api("supervisor", "supervisor123").Devices.devices);
 		}
 
 		static byte[] Bytes(Stream s) => ((MemoryStream)s).ToArray();

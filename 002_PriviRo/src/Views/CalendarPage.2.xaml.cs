@@ -812,73 +812,73 @@ namespace PriviRo.Views
             if (MonthSelected == btn_Jamuary)
             {
                 btn_Jamuary.BackgroundColor = Color.LightGray;
-                calendar.Date = new DateTime(calendar.Date.Year, 1, calendar.Date.Day);
+                calendar.Date = calendar.Date.AddMonths(1 - calendar.Date.Month);
 
             }
             else if (MonthSelected == btn_February)
             {
                 btn_February.BackgroundColor = Color.LightGray;
-                calendar.Date = new DateTime(calendar.Date.Year, 2, calendar.Date.Day);
+                calendar.Date = calendar.Date.AddMonths(2 - calendar.Date.Month);
 
             }
             else if (MonthSelected == btn_March)
             {
                 btn_March.BackgroundColor = Color.LightGray;
-                calendar.Date = new DateTime(calendar.Date.Year, 3, calendar.Date.Day);
+                calendar.Date = calendar.Date.AddMonths(3 - calendar.Date.Month);
 
             }
             else if (MonthSelected == btn_April)
             {
                 btn_April.BackgroundColor = Color.LightGray;
-                calendar.Date = new DateTime(calendar.Date.Year, 4, calendar.Date.Day);
+                calendar.Date = calendar.Date.AddMonths(4 - calendar.Date.Month);
 
             }
             else if (MonthSelected == btn_May)
             {
                 btn_May.BackgroundColor = Color.LightGray;
-                calendar.Date = new DateTime(calendar.Date.Year, 5, calendar.Date.Day);
+                calendar.Date = calendar.Date.AddMonths(5 - calendar.Date.Month);
 
             }
             else if (MonthSelected == btn_June)
             {
                 btn_June.BackgroundColor = Color.LightGray;
-                calendar.Date = new DateTime(calendar.Date.Year, 6, calendar.Date.Day);
+                calendar.Date = calendar.Date.AddMonths(6 - calendar.Date.Month);
 
             }
             else if (MonthSelected == btn_July)
             {
                 btn_July.BackgroundColor = Color.LightGray;
-                calendar.Date = new DateTime(calendar.Date.Year, 7, calendar.Date.Day);
+                calendar.Date = calendar.Date.AddMonths(7 - calendar.Date.Month);
 
             }
             else if (MonthSelected == btn_August)
             {
                 btn_August.BackgroundColor = Color.LightGray;
-                calendar.Date = new DateTime(calendar.Date.Year, 8, calendar.Date.Day);
+                calendar.Date = calendar.Date.AddMonths(8 - calendar.Date.Month);
 
             }
             else if (MonthSelected == btn_September)
             {
                 btn_September.BackgroundColor = Color.LightGray;
-                calendar.Date = new DateTime(calendar.Date.Year, 9, calendar.Date.Day);
+                calendar.Date = calendar.Date.AddMonths(9 - calendar.Date.Month);
 
             }
             else if (MonthSelected == btn_October)
             {
                 btn_October.BackgroundColor = Color.LightGray;
-                calendar.Date = new DateTime(calendar.Date.Year, 10, calendar.Date.Day);
+                calendar.Date = calendar.Date.AddMonths(10 - calendar.Date.Month);
 
             }
             else if (MonthSelected == btn_November)
             {
                 btn_November.BackgroundColor = Color.LightGray;
-                calendar.Date = new DateTime(calendar.Date.Year, 11, calendar.Date.Day);
+                calendar.Date = calendar.Date.AddMonths(11 - calendar.Date.Month);
 
             }
             else if (MonthSelected == btn_December)
             {
                 btn_December.BackgroundColor = Color.LightGray;
-                calendar.Date = new DateTime(calendar.Date.Year, 12, calendar.Date.Day);
+                calendar.Date = calendar.Date.AddMonths(12 - calendar.Date.Month);
 
             }
         }

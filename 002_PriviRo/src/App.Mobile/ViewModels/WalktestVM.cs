@@ -144,6 +144,7 @@ namespace PriviRo.ViewModels
         //If no completed group exists, recreate it
         if (GroupedPoints.Count(group => group.Title == COMPLETED) < 1) GroupedPoints.Add(new GroupedObservableCollection<WalktestFirePointVM>(COMPLETED, new List<WalktestFirePointVM>()));
         GroupedObservableCollection<WalktestFirePointVM> destinationGroup = GroupedPoints.First(group => group.Title == COMPLETED);
+        if (destinationGroup.Contains(point)) return; //Already moved (by its output going off)
         GroupedObservableCollection<WalktestFirePointVM> source = null;
         foreach (var group in GroupedPoints)
         {

@@ -96,7 +96,7 @@ namespace PriviRo.Views
 				{
 					await Navigation.PopAsync();
 				}
-				else
+				else if (!string.Empty.Equals(ViewModel.DeleteSelectedOperation?.LastError)) // still empty: answered No, nothing was deleted
 				{
 					Device.BeginInvokeOnMainThread(async () =>
 					{
