@@ -7,19 +7,22 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xunit;
 
-// Pages on the screen stand-in: the installer logged in against the cloud stand-in started in-process, and a root page to push them on.
+// Pages on the screen stand-in: the cloud stand-in started in-process, the user (installer unless a test class signs in itself: null)
+// logged in against it, and a root page to push them on.
 [Collection("App")]
 public abstract class AppPageTests : IDisposable
 {
-	readonly CloudServer.Server server = new CloudServer.Server();
+	protected readonly CloudServer.Server server = new CloudServer.Server();
 	protected readonly ContentPage root = new ContentPage { Title = "root" };
 
-	protected AppPageTests(string dataFolder)
+	protected AppPageTests(string dataFolder, string user = "installer")
 	{
 		server.Start();
 		Xamarin.Essentials.FileSystem.AppDataDirectory = System.IO.Directory.CreateTempSubdirectory(dataFolder).FullName;
 		Screen.Attach();
-		LogIn(server, "installer");
+		if (user == null)
+			return;
+		LogIn(server, user);
 		new App().MainPage = new NavigationPage(root);
 		CloseDialogsAndPopups();
 	}

@@ -14,31 +14,14 @@ using SellaNex;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xunit;
-using static AppPageTests;
 using static EventsPagesTests;
 
 // Slips seen on the screen (systems, events, devices, customers, enroll, walk test) and the first-commit peek row
 // and default avatar, through the pages and view models as the app joins them, against the cloud stand-in in-process.
 [Collection("App")]
-public class AppSlipsTests : IDisposable
+public class AppSlipsTests : AppPageTests
 {
-	readonly CloudServer.Server server = new CloudServer.Server();
-	readonly ContentPage root = new ContentPage { Title = "root" };
-
-	public AppSlipsTests()
-	{
-		server.Start();
-		Xamarin.Essentials.FileSystem.AppDataDirectory = System.IO.Directory.CreateTempSubdirectory("slips-tests").FullName;
-		Screen.Attach();
-	}
-
-	public void Dispose()
-	{
-		CloseDialogsAndPopups();
-		App.API?.Dispose();
-		App.API = null;
-		Wait(System.Threading.Tasks.Task.Run(server.Dispose));
-	}
+	public AppSlipsTests() : base("slips-tests", null) { }
 
 	// LoginPage's sign-in; the WebSocket opened as SystemsPage opens it (or by the SystemsPage shown)
 	void LogIn(string user, bool openWebSocket = true)

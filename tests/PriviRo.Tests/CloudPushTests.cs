@@ -14,28 +14,15 @@ using SellaNex;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xunit;
-using static AppPageTests;
 
 // What the pages reload on and what the panels report: the cloud stand-in (in-process) pushes it on the WebSocket that
 // SystemsPage listens to and hands on to the other pages.
 [Collection("App")]
-public class CloudPushTests : IDisposable
+public class CloudPushTests : AppPageTests
 {
-	readonly CloudServer.Server server = new CloudServer.Server();
 	NavigationPage nav;
 
-	public CloudPushTests()
-	{
-		server.Start();
-		Xamarin.Essentials.FileSystem.AppDataDirectory = Directory.CreateTempSubdirectory("privi-push").FullName;
-	}
-
-	public void Dispose()
-	{
-		App.API?.Dispose();
-		App.API = null;
-		server.Dispose();
-	}
+	public CloudPushTests() : base("privi-push", null) { }
 
 	// Logs in as installer and shows SystemsPage, which opens the WebSocket; returns system 101.
 	FireSystemVM ShowSystems()

@@ -10,30 +10,15 @@ using SellaNex;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xunit;
-using static AppPageTests;
 
 // The device pages of a system (PanelsPage and the pages its tiles open) against the cloud stand-in:
 // each lists the seeded objects and a command reaches the cloud and comes back on the WebSocket.
 [Collection("App")]
-public class DevicePagesTests : IDisposable
+public class DevicePagesTests : AppPageTests
 {
-	readonly CloudServer.Server server = new CloudServer.Server();
 	NavigationPage nav;
 
-	public DevicePagesTests()
-	{
-		server.Start();
-		var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "privi-devices-" + Guid.NewGuid().ToString("N"));
-		System.IO.Directory.CreateDirectory(dir);
-		Xamarin.Essentials.FileSystem.AppDataDirectory = dir;
-	}
-
-	public void Dispose()
-	{
-		App.API?.Dispose();
-		App.API = null;
-		server.Dispose();
-	}
+	public DevicePagesTests() : base("privi-devices", null) { }
 
 
 	// Logs in as installer, loads system 101 as SystemsPage/SystemDetailPage do and opens its PanelsPage (tile TILE_TREE).
