@@ -32,7 +32,7 @@ namespace CloudServer
 		{
 			public uint Id, UserId;
 			public string Token, ClientId, ClientName, ClientInfo, Created;
-			public bool Expired;
+			public bool Expired, Dead;
 		}
 
 		public readonly JObject Root;
@@ -82,8 +82,8 @@ namespace CloudServer
 		static bool HasDate(JToken t) => !string.IsNullOrEmpty((string)t);
 		static byte[] Avatar(uint seed) => Files.Png(16, 16, (x, y) => (x - 8) * (x - 8) + (y - 6) * (y - 6) < 12 || (y > 11 && Math.Abs(x - 8) < 6) ? (int)(0x204080 + seed * 0x1F3D) & 0xFFFFFF : 0xF0F0F0);
 
-		/// <summary>Marks every session's token expired (the client must renew it)</summary>
-		public void ExpireTokens() { lock (this) foreach (var s in sessions.Values) s.Expired = true; }
+		/// <summary>Marks every session's token expired (the client must renew it; past renewal too when dead: the renewal is refused)</summary>
+		public void ExpireTokens(bool dead = false) { lock (this) foreach (var s in sessions.Values) { s.Expired = true; s.Dead = dead; } }
 
 		/// <summary>Brings a system's connection up or down, as the cloud sees it, and says so on the WebSocket</summary>
 		public void SetOnline(uint system, bool online)
@@ -165,6 +165,8 @@ namespace CloudServer
 					if (!sessions.TryGetValue(token ?? "", out var s))
 						throw new Fail(INVALIDTOKEN, "Invalid token");
 					if (method == "RenewToken") {
+						if (s.Dead)
+							throw new Fail(TOKENEXPIRED, "Token expired");
 						sessions.Remove(s.Token);
 						s.Token = Guid.NewGuid().ToString("N");
 						s.Expired = false;

@@ -76,6 +76,31 @@ namespace PriviRo.Tests
 			Assert.NotEqual(resumed.UserToken, again.UserToken);
 
 			Assert.False(cloud.NewApi().InitAPI("PriviRo-test", "unknown"));
+
+			cloud.Server.Store.ExpireTokens(dead: true); // the renewal itself is refused: the call fails once, not again and again
+			Assert.Equal(ErrorCode.TOKENEXPIRED, again.UserInfo.replyHeader.StatusCode);
+			Assert.False(again.Initialized);
+		}
+
+		[Fact]
+		public async Task ALongRequestKeepsItsOwnTimeoutWhileShortOnesRun()
+		{
+			var slow = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); // answers after 3 s, as a snapshot can
+			slow.Start();
+			_ = Task.Run(async () =>
+			{
+				using var client = await slow.AcceptTcpClientAsync();
+				var stream = client.GetStream();
+				await stream.ReadAsync(new byte[4096]);
+				await Task.Delay(3000);
+				await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+			});
+			var api = cloud.Api();
+			api.Timeout = 1;
+			var snapshot = api.HttpRequestAsync("http://127.0.0.1:" + ((System.Net.IPEndPoint)slow.LocalEndpoint).Port + "/", System.Net.Http.HttpMethod.Get, null, 10);
+			Assert.True(api.UserInfo.replyHeader.Successful);
+			Assert.True((await snapshot).IsSuccessStatusCode);
+			slow.Stop();
 		}
 
 		[Fact]
@@ -251,6 +276,9 @@ namespace PriviRo.Tests
 			Assert.True(api.FtpMakeDir(101, "/tmp").Item2);
 			Assert.True(api.FtpRename(101, "/tmp", "/spool").Item2);
 			Assert.Contains(api.FtpListDir(101, "/").Item2, f => f.Name == "spool" && f.Type == FTPObjectType.DIRECTORY);
+			var link = new FTPData { Type = FTPObjectType.SYMLINK }; // as the panel writes its entries: a letter
+			Assert.Equal(FTPObjectType.SYMLINK, link.Type);
+			Assert.Equal("L", (string)Newtonsoft.Json.Linq.JObject.FromObject(link)["Type"]);
 			Assert.True(api.FtpDeleteDir(101, "/spool").Item2);
 			Assert.Contains("model=FX-2", api.FtpShellCmd(101, "cat /cfg/panel.cfg").Item2);
 			Assert.Equal(ErrorCode.RPCCONNERROR, api.FtpListDir(102, "/").replyHeader.StatusCode);

@@ -46,7 +46,7 @@ namespace SellaNex.Data
             }
             set
             {
-                typeStr = value.ToString();
+                typeStr = value == FTPObjectType.DIRECTORY ? "D" : value == FTPObjectType.SYMLINK ? "L" : "F";
             }
         }
     }

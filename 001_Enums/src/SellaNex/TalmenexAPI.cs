@@ -144,7 +144,9 @@ namespace SellaNex {
 			if (RESTCancellationTokenSrc == null || RESTCancellationTokenSrc.IsCancellationRequested)
 				RESTCancellationTokenSrc = new CancellationTokenSource();
 
-			RESTCancellationTokenSrc.CancelAfter(TimeSpan.FromSeconds(alternativeTimeout < 0 ? Timeout : alternativeTimeout));
+			// Each request has its own timeout, linked to the shared source that Dispose cancels
+			using CancellationTokenSource requestTokenSrc = CancellationTokenSource.CreateLinkedTokenSource(RESTCancellationTokenSrc.Token);
+			requestTokenSrc.CancelAfter(TimeSpan.FromSeconds(alternativeTimeout < 0 ? Timeout : alternativeTimeout));
 
 			HttpRequestMessage httpRequest = new HttpRequestMessage(httpMethod, url)
 			{
@@ -152,7 +154,7 @@ namespace SellaNex {
 				Content = httpContent
 			};
 
-			return await httpClient.SendAsync(httpRequest, RESTCancellationTokenSrc.Token);
+			return await httpClient.SendAsync(httpRequest, requestTokenSrc.Token);
 		}
 
 		private MultipartFormDataContent GetMultipartFormDataContent(Stream stream, string fileName)
@@ -480,7 +482,7 @@ namespace SellaNex {
 			if (header.StatusCode == ErrorCode.TOKENEXPIRED)
 			{
 				// Try to renew
-				if (await RenewTokenAsync())
+				if (method != "RenewToken" && await RenewTokenAsync())
 					// Retry
 					return await FetchJData(method, parameters, raiseException, endPoint, isGet, httpContent);
 
