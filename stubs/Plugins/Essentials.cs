@@ -184,7 +184,8 @@ namespace Xamarin.Essentials
 
 	public static class PhoneDialer
 	{
-		public static void Open(string number) => Screen.Record("dial: " + number);
+		// as the platform's: an empty number is refused
+		public static void Open(string number) => Screen.Record("dial: " + (string.IsNullOrWhiteSpace(number) ? throw new ArgumentNullException(nameof(number)) : number));
 	}
 
 	public class Location

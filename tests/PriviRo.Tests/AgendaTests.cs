@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using PriviRo;
+using PriviRo.Extensions;
 using PriviRo.ViewModels;
 using PriviRo.Views;
 using Xamarin.Forms;
@@ -46,6 +47,15 @@ public class AgendaTests : AppPageTests
 		foreach (var day in new[] { 0, 1, 4 }.Select(d => DateTime.Today.AddDays(d)).Where(d => d.Month == DateTime.Today.Month))
 			Assert.Contains($"Button \"{day.Day}\"", agenda);
 		Assert.Contains($"Label #lbl_UserLogged \"Ina Staller - \"", agenda);
+
+		// a day clicked 60 days or more from the agenda's date reloads the lists: they keep their events
+		DateTime far = DateTime.Today.AddDays(90);
+		Touch($"@2 calendarDay={far:yyyy-MM-dd}");
+		for (int i = (far.Year - DateTime.Today.Year) * 12 + far.Month - DateTime.Today.Month; i > 0; i--)
+			Touch("@2 \uF04D");
+		string today = $"Button \"{DateTime.Today.Day}\"", outline = Screen.Outline();
+		Touch($"@{outline.Substring(0, outline.IndexOf("#m_calendario")).Split('\n').Count(l => l.Trim() == today) + 1} {DateTime.Today.Day}");
+		Assert.Contains("Label \"Site visit Acme\"", Agenda());
 	}
 
 	[Fact]
@@ -65,6 +75,18 @@ public class AgendaTests : AppPageTests
 		Assert.True(boiler.IsRecurring && !boiler.IsAllDay);
 		Assert.Equal((DateTime.Parse(day).AddHours(9), DateTime.Parse(day).AddHours(10.5)), (boiler.Start.DateTime, boiler.End.DateTime));
 		Assert.Contains("Label #lbl_listSchedulesSaved \"Yearly audit Boiler check \"", Agenda());
+	}
+
+	[Fact]
+	public void CalendarEventSavedWhileTheCalendarWaitsToRefreshIsSent()
+	{
+		var calendar = (CalendarPage)Screen.CurrentPage;
+		Until(() => !calendar.IsBusy); // its systems and customers read
+		Wait(((PriviRo.Helpers.AsyncCommand)calendar.AddCommand).ExecuteAsync());
+		Until(() => Screen.CurrentPage is NewCalendarEventPage);
+		MessagingCenter.Send<SystemsPage, SellaNex.Data.WSData>(null, App.MSG_WS_CUSTOMER_EVENT_RESPONSE, new SellaNex.Data.WSData()); // a bind on the cloud meanwhile
+		Touch("CustomerPicker=Acme Srl - Carla Rossi", "@2 Picker=Plant North", "Title=Sprinkler audit", "Description=Yearly check", "Save"._(), "Yes"._());
+		Until(() => Wait(App.API.GetCalendarEventsAsync()).Item2.Any(e => e.Title == "Sprinkler audit"));
 	}
 
 	[Fact]
@@ -103,6 +125,7 @@ public class AgendaTests : AppPageTests
 	{
 		Touch("Site visit Acme", "Editar", "lbl_EditSchedule", "entry_EditSchedule=Site visit Acme North", "record_desc_btn");
 		Assert.Equal("Site visit Acme North", Schedules().Single(s => s.Id == "s1").Title);
+		Assert.Equal("Site visit Acme North", Schedules().Single(s => s.Id == "s1").Description); // the edited description is sent
 
 		Touch("Excluir evento", "Fechar edição");
 		Pump(1);

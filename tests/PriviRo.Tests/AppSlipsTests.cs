@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using PriviRo;
 using PriviRo.Controls;
@@ -80,9 +81,14 @@ public class AppSlipsTests : AppPageTests
 
 		page.ViewModel.SelectedSystem = page.ViewModel.FireSystemVMById(101);
 		Until(() => page.NextBtnVisible);
+		Open<SystemDetailPage>("Next");
+		Screen.Back(); // a detail closed hears the system no more
+		Until(() => Screen.CurrentPage == page);
 		var detail = Open<SystemDetailPage>("Next");
 		detail.ViewModel.ResetCommand.Execute(null);
 		Until(() => Shown($"[alert] {"Info"._()}: {"CommandSentToSystem"._()}"));
+		Pump(0.5);
+		Assert.Single(Screen.Outline().Split('\n'), l => l.StartsWith("[alert]"));
 		Screen.Tap("Ok");
 		server.Store.SetOnline(101, false);
 		Until(() => Shown("SystemDown"._()));
@@ -163,6 +169,9 @@ public class AppSlipsTests : AppPageTests
 		Pump(0.5);
 		Assert.DoesNotContain("[alert]", Screen.Outline()); // No closes the question and nothing else
 		Assert.Same(detail, Screen.CurrentPage);
+		detail.MobileCallCommand.Execute(null); // Carla has no mobile number
+		Until(() => Shown($"[alert] {"Error"._()}: {"MobileNumber"._()}"));
+		Screen.Tap("Ok");
 
 		var plant = detail.ViewModel.ActiveElement.BoundSystems.Single();
 		detail.UnbindCommand.Execute(plant);
@@ -195,6 +204,14 @@ public class AppSlipsTests : AppPageTests
 		page.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(page.ETA)) expiries.Add((long)Math.Round((DateTime.Now + page.ETA).TimeOfDay.TotalSeconds)); };
 		Pump(3.5);
 		Assert.Single(expiries);
+
+		MessagingCenter.Send<SystemsPage, SellaNex.Data.WSData>(null, App.MSG_WS_CUSTOMER_EVENT_RESPONSE, new SellaNex.Data.WSData()); // a bind
+		Until(() => Shown($"[alert] {"Info"._()}: {"SystemAdded"._()}") && !page.HasOTP);
+		Screen.Tap("Ok");
+		Wait(root.Navigation.PopAsync()); // a page left hears the binds no more
+		MessagingCenter.Send<SystemsPage, SellaNex.Data.WSData>(null, App.MSG_WS_CUSTOMER_EVENT_RESPONSE, new SellaNex.Data.WSData());
+		Pump(0.5);
+		Assert.DoesNotContain("[alert]", Screen.Outline());
 	}
 
 	[Fact]
@@ -236,5 +253,46 @@ public class AppSlipsTests : AppPageTests
 		Wait(page.Navigation.PushAsync(profile));
 		Until(() => profile.ViewModel.Avatar != null);
 		Assert.True(Wait(App.API.GetAvatarAsync()).Item1.Successful);
+	}
+
+	[Fact]
+	public void MapPinsTheCustomersSystemsAndAFailedCallShowsItsError()
+	{
+		LogIn("installer", false);
+		var map = new MapPage();
+		Wait(root.Navigation.PushAsync(map));
+		Until(() => Shown("pins: Plant North @"));
+		server.Store.ExpireTokens(dead: true); // the renewal is refused: the client is no longer initialised
+		var reload = ((AsyncCommand<bool?>)map.ReloadCommand).ExecuteAsync(false);
+		Until(() => Shown($"[alert] {"Error"._()}: Error loading map"));
+		Screen.Tap("Ok");
+		Wait(reload);
+		Wait(((AsyncCommand<bool?>)map.ReloadCommand).ExecuteAsync(false)); // the next call throws
+		Until(() => Shown($"[alert] {"Error"._()}: API Not Initialized"));
+	}
+
+	[Fact]
+	public void PlantMapShowsItsFirstMapAndAFailedForcedDownloadLeavesWithItsError()
+	{
+		LogIn("installer", false);
+		var system = LoadedSystem(101);
+		var shell = new Shell();
+		shell.Items.Add(new ContentPage());
+		Application.Current.MainPage = shell;
+		var map = new SystemMapPage(system);
+		Wait(shell.Navigation.PushAsync(map));
+		Until(() => Shown("== SystemMapPage: Plant North =="));
+
+		Wait(Task.Run(server.Dispose)); // the cloud can't be reached: the download fails
+		int errors = Dispatcher.Errors.Count;
+		var forced = ((AsyncCommand)map.ForceDownloadCommand).ExecuteAsync();
+		Until(() => Shown("[alert]"));
+		Screen.Tap("Yes"._());
+		Until(() => Shown("SysMapLoadingError"._()));
+		Screen.Tap("Ok");
+		Wait(forced);
+		Pump(0.5);
+		Assert.Equal(errors, Dispatcher.Errors.Count);
+		Assert.NotSame(map, Screen.CurrentPage);
 	}
 }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using PriviRo;
+using PriviRo.Extensions;
 using PriviRo.Helpers;
 using PriviRo.ViewModels;
 using PriviRo.ViewModels.Lists;
@@ -97,5 +98,29 @@ public class CloudPushTests : AppPageTests
 		Wait(((AsyncCommand<WalktestFirePointVM>)walktest.OutputOffCommand).ExecuteAsync(point));
 		Until(() => walktest.TestComplete, 20);
 		Assert.Null(warning); // the output of the module's point went off
+	}
+
+	[Fact]
+	public void WalkTestPageLeavesAndReleasesWhenItsZoneIsPutOutOfTest()
+	{
+		var system = ShowSystems();
+		Wait(system.LoadSystemData());
+		var panel = new PanelsVM(system).SelectedItem;
+		var zones = new ZonesVM(panel, false);
+		Wait(((AsyncCommand)zones.FetchAll).ExecuteAsync());
+		var zone = zones.Zones.Single(z => z.Name == "Zone 1 Offices");
+		var walktest = new WalktestVM(panel, new List<FireZoneVM> { zone });
+		var shell = new Shell();
+		shell.Items.Add(new ContentPage());
+		Application.Current.MainPage = shell;
+		Wait(shell.Navigation.PushAsync(new WalktestRunPage(walktest)));
+		Until(() => walktest.WalktestStarted && Xamarin.Essentials.DeviceDisplay.KeepScreenOn, 20);
+
+		Assert.True(Wait(zone.SetTestAsync(false))); // put out of test from elsewhere
+		Until(() => Screen.Outline().Contains("ZonePutOutOfTest"._()), 20);
+		Screen.Tap("Ok");
+		Until(() => !(Screen.CurrentPage is WalktestRunPage));
+		Assert.False(Xamarin.Essentials.DeviceDisplay.KeepScreenOn);
+		Assert.Equal(FlyoutBehavior.Flyout, shell.FlyoutBehavior);
 	}
 }

@@ -67,6 +67,36 @@ public class ViewModelJobsTests : IDisposable
 		Assert.Equal(101u, vm.SelectedSystem.Id);
 		Assert.NotNull(vm.FireSystemVMById(102));
 		Assert.Single(vm.GetAllBoundSystems());
+
+		await vm.UpdateBadges();
+		int alarms = vm.AlarmCounter;
+		Assert.True(alarms > 0);
+		server.Dispose(); // the counts can't be read: the badges keep theirs
+		await vm.UpdateBadges();
+		Assert.Equal(alarms, vm.AlarmCounter);
+	}
+
+	[Fact]
+	public async Task TestReportsListTheChecklistsAndTemplatesAndAFailedListLeavesTheReports()
+	{
+		await LogIn("installer", "installer123");
+		var systems = new SystemsVM();
+		await ((AsyncCommand)systems.FetchAll).ExecuteAsync();
+		var reports = new TestReportsLVM(systems.FireSystemVMById(101));
+		await reports.FetchAllCommand.ExecuteAsync();
+		await Until(() => reports.Templates.Count == 2);
+		Assert.Equal("April checklist", reports.Reports.Single().Description);
+
+		string template = null;
+		reports.TemplateDownloaded += (download, filename) => template = filename;
+		reports.SelectedTemplate = "Checklist_yearly.docx";
+		await reports.DownloadTemplateCommand.ExecuteAsync();
+		Assert.Equal("Checklist_yearly.docx", template);
+
+		server.Dispose(); // the list can't be read
+		await reports.FetchAllCommand.ExecuteAsync();
+		Assert.False(reports.IsBusy);
+		Assert.Single(reports.Reports);
 	}
 
 	[Fact]
@@ -138,12 +168,15 @@ public class ViewModelJobsTests : IDisposable
 		customers.ActiveElement.Lastname = "Bianchi";
 		customers.ActiveElement.Company = "Bianchi Spa";
 		customers.ActiveElement.Email = "gino@bianchi.test";
-		await customers.CreateOperation.Execute();
+		Assert.False(await customers.CreateOperation.Execute()); // no error
 		Assert.NotEqual(0u, customers.ActiveElement.Id);
 
 		var again = new CustomersLVM();
 		await again.FetchAllOperation.Execute();
 		Assert.Contains(again.Elements, c => c.DisplayName == "Bianchi Spa - Gino Bianchi");
 		Assert.Contains(again.Elements, c => c.Company == "Acme Srl" && c.FirstBoundDevice == "Plant North");
+
+		Assert.False(await again.DeleteOperation.Execute(again.Elements.Single(c => c.Company == "Bianchi Spa"))); // the customer handed on
+		Assert.DoesNotContain(again.Elements, c => c.Company == "Bianchi Spa");
 	}
 }

@@ -61,12 +61,18 @@ namespace PriviRo.Controls
             GestureRecognizers.Add(pinch);
 
             var pan = new PanGestureRecognizer();
+            double startX = 0, startY = 0; // where the content was when the gesture began
             pan.PanUpdated += (s, e) =>
             {
+                if (Content != null && e.StatusType == GestureStatus.Started)
+                {
+                    startX = Content.TranslationX;
+                    startY = Content.TranslationY;
+                }
                 if (Content != null && e.StatusType == GestureStatus.Running && Content.Scale > 1)
                 {
-                    Content.TranslationX = e.TotalX;
-                    Content.TranslationY = e.TotalY;
+                    Content.TranslationX = startX + e.TotalX;
+                    Content.TranslationY = startY + e.TotalY;
                 }
             };
             GestureRecognizers.Add(pan);

@@ -522,6 +522,8 @@ namespace PriviRo.ViewModels
                     }
                 }
             }
+            else
+                return; // no counts read: the badges keep theirs
             TestCounter = tests;
             AlarmCounter = alarms;
             FaultCounter = faults;

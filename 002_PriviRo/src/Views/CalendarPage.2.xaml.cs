@@ -180,9 +180,6 @@ namespace PriviRo.Views
 
                         var (successMessage, listSchedulesRegisteredTemp, listTasksBrateRen) = await CalendarioLoadInfo(false);
 
-                        listSchedulesRegisteredTemp.Clear();
-                        listTasksBrateRen.Clear();
-
                         ResumoDoDia.UpdateResumo(listSchedulesRegisteredTemp, listTasksBrateRen, dT);
 
                         calendar.Events = new CalendarEvents();
@@ -1330,6 +1327,17 @@ namespace PriviRo.Views
                     return;
                 }
 
+                ScheduleRenderTalmenex schedule = new ScheduleRenderTalmenex
+                {
+                    Id = IdSchedule_ForEdit,
+                    Start = (DateTimeOffset)dat_InfoData.Date,
+                    End = (DateTimeOffset)dat_InfoData.Date,
+                    IsAllDay = allDaySchedulePlus_ForEdit ?? false,
+                    Title = lbl_EditSchedule.Text,
+                    IsPrivate = false,
+                    Description = DescScheduleForEdit,
+                };
+
                 if (lbl_DescriptionEditSchedule.IsVisible == true && entry_EditSchedule.IsVisible == true)
                 {
                     lbl_CheckEditSchedule.IsVisible = false;
@@ -1351,17 +1359,6 @@ namespace PriviRo.Views
 
                     ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, Data);
                 }
-
-                ScheduleRenderTalmenex schedule = new ScheduleRenderTalmenex
-                {
-                    Id = IdSchedule_ForEdit,
-                    Start = (DateTimeOffset)dat_InfoData.Date,
-                    End = (DateTimeOffset)dat_InfoData.Date,
-                    IsAllDay = allDaySchedulePlus_ForEdit ?? false,
-                    Title = lbl_EditSchedule.Text,
-                    IsPrivate = false,
-                    Description = DescScheduleForEdit,
-                };
 
                 await ResumoDoDia.EditSchedule(schedule);
 

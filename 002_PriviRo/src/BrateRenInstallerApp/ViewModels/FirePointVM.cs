@@ -639,6 +639,8 @@ namespace PriviRo.ViewModels
                                 PAVHistory.Enqueue(RealTime.PAV*Scale.factor);
                                 _pavHistoryTotalEnqueued++;
                             }
+                            else
+                                Invalidate(); // a single read ends a command's wait, as the non-realtime read does
                         }
                         else
                         {

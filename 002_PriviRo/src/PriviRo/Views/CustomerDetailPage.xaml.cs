@@ -52,12 +52,26 @@ namespace PriviRo.Views
 
 			PhoneCallCommand = new Command(() =>
 			{
-				PhoneDialer.Open(ViewModel.ActiveElement.Phone);
+				try
+				{
+					PhoneDialer.Open(ViewModel.ActiveElement.Phone);
+				}
+				catch (Exception ex) when (ex is ArgumentException || ex is FeatureNotSupportedException)
+				{
+					DisplayAlert(Extensions.LocalizationWorker._("Error"), Extensions.LocalizationWorker._(ex is ArgumentException ? "PhoneNumber" : "FeatureNotSupported"), Extensions.LocalizationWorker._("Ok"));
+				}
 			});
 
 			MobileCallCommand = new Command(() =>
 			{
-				PhoneDialer.Open(ViewModel.ActiveElement.Mobile);
+				try
+				{
+					PhoneDialer.Open(ViewModel.ActiveElement.Mobile);
+				}
+				catch (Exception ex) when (ex is ArgumentException || ex is FeatureNotSupportedException)
+				{
+					DisplayAlert(Extensions.LocalizationWorker._("Error"), Extensions.LocalizationWorker._(ex is ArgumentException ? "MobileNumber" : "FeatureNotSupported"), Extensions.LocalizationWorker._("Ok"));
+				}
 			});
 
 			SendEmailCommand = new AsyncCommand(async () =>
@@ -96,7 +110,7 @@ namespace PriviRo.Views
 				{
 					await Navigation.PopAsync();
 				}
-				else if (!string.Empty.Equals(ViewModel.DeleteSelectedOperation?.LastError)) // still empty: answered No, nothing was deleted
+				else if (ViewModel.DeleteSelectedOperation?.HasError == true) // no error when answered No: nothing was deleted
 				{
 					Device.BeginInvokeOnMainThread(async () =>
 					{

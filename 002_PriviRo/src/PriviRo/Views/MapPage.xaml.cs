@@ -46,7 +46,7 @@ namespace PriviRo.Views
                         location = await Geolocation.GetLastKnownLocationAsync();
                     }
 
-                    Device.BeginInvokeOnMainThread(async () =>
+                    await Device.InvokeOnMainThreadAsync(async () =>
                     {
                         if (withRecenter.HasValue && withRecenter.Value && location != null)
                         {

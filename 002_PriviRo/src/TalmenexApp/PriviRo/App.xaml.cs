@@ -77,7 +77,7 @@ namespace PriviRo
             Device.SetFlags(new List<string>{ "SwipeView_Experimental", "Brush_Experimental" });
 
             if (SecureStorage.GetAsync("lang").Result == null)
-                SecureStorage.SetAsync("lang", ((int)CurrLanguage).ToString());
+                SecureStorage.SetAsync("lang", ((int)CurrLanguage).ToString()).Wait();
 
             int langVal = int.Parse(SecureStorage.GetAsync("lang").Result, CultureInfo.InvariantCulture);
             if (Enum.IsDefined(typeof(Language), langVal))

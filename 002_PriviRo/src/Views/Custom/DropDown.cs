@@ -20,6 +20,8 @@ namespace PriviRo.Views
 
         private readonly System.Collections.Generic.Dictionary<string, string> ItemsLookup = new System.Collections.Generic.Dictionary<string, string>();
 
+        private void ItemsSource_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) => RefreshItems();
+
         // Rebuilds Items (and the text -> value lookup) from the bound collection
         private void RefreshItems()
         {
@@ -30,7 +32,7 @@ namespace PriviRo.Views
                 Items.Add(DefaultText);
                 ItemsLookup[DefaultText] = "";
             }
-            if (BindingContext is ObservableCollection<object> collection)
+            if (ItemsSource is ObservableCollection<object> collection)
                 foreach (var item in collection)
                 {
                     string text = MemberText(item, DisplayMember);
@@ -71,9 +73,11 @@ namespace PriviRo.Views
                     DropDown ddl = (b as DropDown);
                     ObservableCollection<object> collection = n as ObservableCollection<object>;
 
+                    if (o is ObservableCollection<object> old)
+                        old.CollectionChanged -= ddl.ItemsSource_CollectionChanged;
                     if (collection != null)
                     {
-                        ddl.BindingContext = collection;
+                        collection.CollectionChanged += ddl.ItemsSource_CollectionChanged; // the items follow the collection; the binding context stays the page's
 
                         ddl.RefreshItems();
                     }

@@ -60,8 +60,10 @@ namespace PriviRo.ViewModels {
 				}
 
 				var (reportsRes, checklistsData) = await App.API.ListDeviceCheckListsAsync(fireSysVM.Id);
-				Reports.Clear();
-				checklistsData.ToList().ForEach(report => Reports.Add(new TestReportVM(report)));
+				if (reportsRes.Successful && checklistsData != null) {
+					Reports.Clear();
+					checklistsData.ToList().ForEach(report => Reports.Add(new TestReportVM(report)));
+				}
 
 				var (sysRes, systemData) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.INFO_DEVICE, new uint[] { fireSysVM.Id });
 				if (sysRes.Successful && systemData != null) {
@@ -88,7 +90,7 @@ namespace PriviRo.ViewModels {
 				var (res, download) = await App.API.GetFireDocTemplateAsync(SelectedTemplate);
 
 				IsBusy = false;
-				ChecklistDownloaded(download, SelectedTemplate);
+				TemplateDownloaded(download, SelectedTemplate);
 			});
 
 			DownloadSystemReportPDFCommand = new AsyncCommand(async () => {

@@ -207,9 +207,9 @@ namespace PriviRo.Views
                 alreadyAppeared = true;
             }
 
+            keepSyncingBadges = true;
             if (stoppedSyncing)
             {
-                keepSyncingBadges = true;
                 Device.StartTimer(TimeSpan.FromSeconds(5), () =>
                 {
                     if (keepSyncingBadges)

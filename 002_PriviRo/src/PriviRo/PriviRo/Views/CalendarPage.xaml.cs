@@ -193,7 +193,7 @@ namespace PriviRo.Views
             CurrentDate = CurrentDate.AddDays(1);
         }
 
-        protected override void OnAppearing()
+        protected override async void OnAppearing()
         {
             base.OnAppearing();
             pageShowing = true;
@@ -201,6 +201,9 @@ namespace PriviRo.Views
 
             if (firstAppear || dirty)
             {
+                if (changedModel != null) // an edit saved while a refresh was pending is sent first, then read back
+                    await SetCalendarEvent(changedModel);
+                changedModel = null;
                 ((AsyncCommand)RefreshCommand).ExecuteAsync();
                 firstAppear = false;
                 dirty = false;

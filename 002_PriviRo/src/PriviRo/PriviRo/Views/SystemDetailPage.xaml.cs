@@ -81,7 +81,6 @@ namespace PriviRo.Views
             InitializeComponent();
 
             ViewModel = system;
-            system.OnVMMessage += showGenericMessage;
         }
 
         bool wsEventWatching = false;
@@ -123,6 +122,7 @@ namespace PriviRo.Views
             base.OnAppearing();
 
             DependencyService.Get<IPushNotification>().DismissNotification(ViewModel.Id.ToString());
+            ViewModel.OnVMMessage += showGenericMessage; // while shown: the system's view model outlives the page
 
             if (alreadyAppeared)
                 UpdateCounters();
@@ -166,6 +166,7 @@ namespace PriviRo.Views
             base.OnDisappearing();
 
             MessagingCenter.Unsubscribe<SystemsVM, WSResponse>(this, App.MSG_WS_SYSTEM_RESPONSE);
+            ViewModel.OnVMMessage -= showGenericMessage;
 
             if (wsEventWatching)
             {

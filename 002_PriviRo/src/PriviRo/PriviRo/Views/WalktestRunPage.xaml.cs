@@ -92,6 +92,14 @@ namespace PriviRo.Views
                     if (type == ViewMessage.ERROR)
                     {
                         await DisplayAlert(LocalizationWorker._("Error"), msg, LocalizationWorker._("Ok"));
+                        // leaves as EndCommand does, the tests being stopped already
+                        MessagingCenter.Unsubscribe<SystemsPage, WSData>(this, App.MSG_WS_TEST_START_ALERT_RESPONSE);
+                        MessagingCenter.Unsubscribe<SystemsPage, WSData>(this, App.MSG_WS_OUTPUT_ACT_TEST_ALERT_RESPONSE);
+                        DeviceDisplay.KeepScreenOn = false;
+                        MessagingCenter.Unsubscribe<SystemsVM, WSResponse>(this, App.MSG_WS_SYSTEM_RESPONSE);
+                        Shell.Current.FlyoutBehavior = FlyoutBehavior.Flyout;
+                        Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
+                        ViewModel.PropertyChanged -= ViewModel_PropertyChanged;
                         await Navigation.PopAsync();
                     }
                     else if (type == ViewMessage.WARNING)

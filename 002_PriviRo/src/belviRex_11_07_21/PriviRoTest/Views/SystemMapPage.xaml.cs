@@ -100,7 +100,7 @@ namespace PriviRo.Views
             {
                 var pos = strPoint.Split(',');
 
-                return new SKPoint(float.Parse(pos[0]), float.Parse(pos[1]));
+                return new SKPoint(float.Parse(pos[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(pos[1], System.Globalization.CultureInfo.InvariantCulture));
             }
 
             public SKRect Rect
@@ -405,7 +405,8 @@ namespace PriviRo.Views
 
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        ChangeLayer(0);
+                        if (mapList?.Map?.Count > 0) // a failed download has left no map (Init says so and leaves)
+                            ChangeLayer(0);
                     });
 
                     IsBusy = false;
@@ -415,6 +416,8 @@ namespace PriviRo.Views
             BackButtonCommand = new AsyncCommand(async () =>
             {
                 ClearAndDispose();
+                foreach (string message in new[] { App.MSG_WS_POINT_RESPONSE, App.MSG_WS_TIMER_RESPONSE, App.MSG_WS_ZONE_RESPONSE, App.MSG_WS_GROUP_RESPONSE, App.MSG_WS_LOOP_RESPONSE, App.MSG_WS_EXTING_RESPONSE, App.MSG_WS_SYSTEM_RESPONSE })
+                    MessagingCenter.Unsubscribe<SystemsVM, WSResponse>(this, message);
                 await Navigation.PopAsync();
             });
             #endregion

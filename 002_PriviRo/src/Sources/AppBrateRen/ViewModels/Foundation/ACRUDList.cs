@@ -138,7 +138,7 @@ namespace PriviRo.ViewModels.Foundation
 
             Command = new AsyncCommand(async () =>
             {
-                LastError = string.Empty;
+                LastError = null;
                 bool result = true;
 
                 if (PreCommand != null) result = await PreCommand();
@@ -183,7 +183,7 @@ namespace PriviRo.ViewModels.Foundation
             
             Command = new AsyncCommand<T>(async (item) =>
             {
-                LastError = string.Empty;
+                LastError = null;
                 bool result = true;
 
                 if (PreCommand != null) result = await PreCommand(item);
@@ -194,9 +194,9 @@ namespace PriviRo.ViewModels.Foundation
             }, canExecute);
         }
 
-        public async Task<bool> Execute()
+        public async Task<bool> Execute(T item)
         {
-            await ((AsyncCommand)Command).ExecuteAsync();
+            await ((AsyncCommand<T>)Command).ExecuteAsync(item);
             return await Task.FromResult(HasError);
         }
     }

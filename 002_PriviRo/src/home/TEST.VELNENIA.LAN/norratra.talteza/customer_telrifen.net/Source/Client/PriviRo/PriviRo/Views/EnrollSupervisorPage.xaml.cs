@@ -56,16 +56,6 @@ namespace PriviRo.Views
             InitializeComponent();
 
             ViewModel = this;
-
-            MessagingCenter.Subscribe<SystemsPage, WSData>(this, App.MSG_WS_CUSTOMER_EVENT_RESPONSE, (sender, data) => 
-                {
-                    Device.BeginInvokeOnMainThread(async () => 
-                        {
-                            ClearOTP();
-                            await DisplayAlert(@"Info"._(), @"SystemAdded"._(), @"Ok"._());
-                        });
-
-                });
         }
         private void ClearOTP()
         {
@@ -120,12 +110,23 @@ namespace PriviRo.Views
             Task.Run(() => GenerateOTP());
 
             pageShowing = true;
+
+            MessagingCenter.Subscribe<SystemsPage, WSData>(this, App.MSG_WS_CUSTOMER_EVENT_RESPONSE, (sender, data) => 
+                {
+                    Device.BeginInvokeOnMainThread(async () => 
+                        {
+                            ClearOTP();
+                            await DisplayAlert(@"Info"._(), @"SystemAdded"._(), @"Ok"._());
+                        });
+
+                });
 		}
 
 		protected override void OnDisappearing()
 		{
 			base.OnDisappearing();
             pageShowing = false;
+            MessagingCenter.Unsubscribe<SystemsPage, WSData>(this, App.MSG_WS_CUSTOMER_EVENT_RESPONSE);
 		}
     }
 }
