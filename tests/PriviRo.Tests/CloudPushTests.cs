@@ -74,16 +74,23 @@ public class CloudPushTests : AppPageTests
 		Until(() => !customers.ActiveElement.BoundSystems.Any(s => s.Id == 102), 20);
 	}
 
-	[Fact]
-	public void WalkTestMarksAWalkedPointTested()
+	// Shows SystemsPage and prepares the walk test of system 101's "Zone 1 Offices" as the zones page selects it.
+	WalktestVM WalkTestOfOffices(out FireZoneVM zone)
 	{
 		var system = ShowSystems();
 		Wait(system.LoadSystemData());
 		var panel = new PanelsVM(system).SelectedItem;
 		var zones = new ZonesVM(panel, false);
 		Wait(((AsyncCommand)zones.FetchAll).ExecuteAsync());
-		zones.Zones.Single(z => z.Name == "Zone 1 Offices").SelectedForWalktest = true;
-		var walktest = new WalktestVM(panel, zones.Zones.Where(z => z.SelectedForWalktest).ToList());
+		zone = zones.Zones.Single(z => z.Name == "Zone 1 Offices");
+		zone.SelectedForWalktest = true;
+		return new WalktestVM(panel, zones.Zones.Where(z => z.SelectedForWalktest).ToList());
+	}
+
+	[Fact]
+	public void WalkTestMarksAWalkedPointTested()
+	{
+		var walktest = WalkTestOfOffices(out _);
 		new WalktestRunPage(walktest); // hears the walked points from SystemsPage
 		string warning = null;
 		walktest.OnVMMessage += (type, message) => warning = message;
@@ -103,13 +110,7 @@ public class CloudPushTests : AppPageTests
 	[Fact]
 	public void WalkTestPageLeavesAndReleasesWhenItsZoneIsPutOutOfTest()
 	{
-		var system = ShowSystems();
-		Wait(system.LoadSystemData());
-		var panel = new PanelsVM(system).SelectedItem;
-		var zones = new ZonesVM(panel, false);
-		Wait(((AsyncCommand)zones.FetchAll).ExecuteAsync());
-		var zone = zones.Zones.Single(z => z.Name == "Zone 1 Offices");
-		var walktest = new WalktestVM(panel, new List<FireZoneVM> { zone });
+		var walktest = WalkTestOfOffices(out var zone);
 		var shell = new Shell();
 		shell.Items.Add(new ContentPage());
 		Application.Current.MainPage = shell;
