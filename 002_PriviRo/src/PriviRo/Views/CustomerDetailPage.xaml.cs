@@ -50,28 +50,27 @@ namespace PriviRo.Views
 				await SystemsPage.SpaghettiCode_Instance.HACK_ToRootPage();
 			}, null, null, false);
 
-			PhoneCallCommand = new Command(() =>
+			// An empty number or a device without a dialer is told, not thrown
+			void Dial(string number, string numberKey)
 			{
 				try
 				{
-					PhoneDialer.Open(ViewModel.ActiveElement.Phone);
+					PhoneDialer.Open(number);
 				}
 				catch (Exception ex) when (ex is ArgumentException || ex is FeatureNotSupportedException)
 				{
-					DisplayAlert(Extensions.LocalizationWorker._("Error"), Extensions.LocalizationWorker._(ex is ArgumentException ? "PhoneNumber" : "FeatureNotSupported"), Extensions.LocalizationWorker._("Ok"));
+					DisplayAlert(Extensions.LocalizationWorker._("Error"), Extensions.LocalizationWorker._(ex is ArgumentException ? numberKey : "FeatureNotSupported"), Extensions.LocalizationWorker._("Ok"));
 				}
+			}
+
+			PhoneCallCommand = new Command(() =>
+			{
+				Dial(ViewModel.ActiveElement.Phone, "PhoneNumber");
 			});
 
 			MobileCallCommand = new Command(() =>
 			{
-				try
-				{
-					PhoneDialer.Open(ViewModel.ActiveElement.Mobile);
-				}
-				catch (Exception ex) when (ex is ArgumentException || ex is FeatureNotSupportedException)
-				{
-					DisplayAlert(Extensions.LocalizationWorker._("Error"), Extensions.LocalizationWorker._(ex is ArgumentException ? "MobileNumber" : "FeatureNotSupported"), Extensions.LocalizationWorker._("Ok"));
-				}
+				Dial(ViewModel.ActiveElement.Mobile, "MobileNumber");
 			});
 
 			SendEmailCommand = new AsyncCommand(async () =>
