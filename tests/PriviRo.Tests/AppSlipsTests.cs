@@ -90,8 +90,12 @@ public class AppSlipsTests : AppPageTests
 		Pump(0.5);
 		Assert.Single(Screen.Outline().Split('\n'), l => l.StartsWith("[alert]"));
 		Screen.Tap("Ok");
+		Assert.True(Screen.Tap("SystemCommands"._()));
 		server.Store.SetOnline(101, false);
 		Until(() => Shown("SystemDown"._()));
+		var reset = Tree(PopupNavigation.Instance.PopupStack.Last()).OfType<Button>().Single(b => b.Text == "Reset"._()); // the open commands
+		Assert.False(reset.IsEnabled);
+		Assert.NotEqual(reset.BackgroundColor, reset.TextColor);
 		Screen.Tap("Ok");
 		Until(() => Screen.CurrentPage == page);
 	}

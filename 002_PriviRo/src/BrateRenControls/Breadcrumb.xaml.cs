@@ -11,7 +11,7 @@ namespace PriviRo.Controls
     {
         #region Properties
 
-        public static readonly BindableProperty SegmentsProperty = BindableProperty.Create(nameof(Segments), typeof(System.Collections.ObjectModel.ObservableCollection<string>), typeof(Breadcrumb), new System.Collections.ObjectModel.ObservableCollection<string>(), propertyChanged: SegmentsChanged);
+        public static readonly BindableProperty SegmentsProperty = BindableProperty.Create(nameof(Segments), typeof(System.Collections.ObjectModel.ObservableCollection<string>), typeof(Breadcrumb), null, propertyChanged: SegmentsChanged, defaultValueCreator: b => new System.Collections.ObjectModel.ObservableCollection<string>());
         public System.Collections.ObjectModel.ObservableCollection<string> Segments { get => (System.Collections.ObjectModel.ObservableCollection<string>)GetValue(SegmentsProperty); set => SetValue(SegmentsProperty, value); }
 
         public static readonly BindableProperty TextColorProperty = BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(Breadcrumb));

@@ -85,7 +85,7 @@ namespace PriviRo {
                         Property = VisualElement.IsEnabledProperty,
                         Value = false,
                         Setters = {
-                            CreateSetter(Button.TextColorProperty, Resources["SecondaryBgColor"]),
+                            CreateSetter(Button.TextColorProperty, Resources["GridBgColor"]),
                             CreateSetter(VisualElement.BackgroundColorProperty, Resources["SecondaryBgColor"])
                         }
                     }

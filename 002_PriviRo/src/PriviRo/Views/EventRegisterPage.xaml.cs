@@ -266,9 +266,9 @@ namespace PriviRo.Views
         }
         private void DoAnim(ActiveEventVM ce, int toValue, int duration) {
             Animation expanded = new Animation((v) => ce.RowHeight = (int)v, ce.RowHeight, toValue);
-            expanded.Commit(this, "SimpleAnim" + new Random(DateTime.Now.Millisecond).Next(100).ToString(), 16, (uint)duration, Easing.Linear, (v, f) => ce.IsExpanded = toValue != 0);
+            expanded.Commit(this, "SimpleAnim" + ce.Id, 16, (uint)duration, Easing.Linear, (v, f) => ce.IsExpanded = toValue != 0);
             Animation opacity = new Animation((v) => ce.RowOpacity = v, ce.RowOpacity, toValue > 1 ? 1 : toValue);
-            opacity.Commit(this, "SimpleOpAnim" + new Random(DateTime.Now.Millisecond).Next(100).ToString(), 16, (uint)duration);
+            opacity.Commit(this, "SimpleOpAnim" + ce.Id, 16, (uint)duration);
         }
         protected override void OnAppearing()
         {

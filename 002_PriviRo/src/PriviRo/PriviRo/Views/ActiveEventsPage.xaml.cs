@@ -186,7 +186,7 @@ namespace PriviRo.Views
                     ce.RowHeight = (int)v;
                 },
                 ce.RowHeight, toValue)
-                .Commit(this, "SimpleAnim" + new Random(DateTime.Now.Millisecond).Next(100).ToString(), 16, (uint)duration,
+                .Commit(this, "SimpleAnim" + ce.Id, 16, (uint)duration,
                 Easing.Linear, (double v, bool f) => ce.IsExpanded = toValue != 0);
             new Animation(
                 (double v) =>
@@ -194,7 +194,7 @@ namespace PriviRo.Views
                     ce.RowOpacity = v;
                 },
                 ce.RowOpacity, toValue > 1 ? 1 : toValue)
-                .Commit(this, "SimpleOpAnim" + new Random(DateTime.Now.Millisecond).Next(100).ToString(), 16, (uint)duration);
+                .Commit(this, "SimpleOpAnim" + ce.Id, 16, (uint)duration);
         }
 
         protected override void OnAppearing()
