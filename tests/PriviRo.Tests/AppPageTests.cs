@@ -38,6 +38,15 @@ public abstract class AppPageTests : IDisposable
 		return api;
 	}
 
+	// a Shell as the app's main page, for the pages that reach Shell.Current
+	internal static Shell ShowShell()
+	{
+		var shell = new Shell();
+		shell.Items.Add(new ContentPage());
+		Application.Current.MainPage = shell;
+		return shell;
+	}
+
 	// what other tests or the app's start left on the screen
 	internal static void CloseDialogsAndPopups()
 	{

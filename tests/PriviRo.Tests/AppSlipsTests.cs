@@ -280,9 +280,7 @@ public class AppSlipsTests : AppPageTests
 	{
 		LogIn("installer", false);
 		var system = LoadedSystem(101);
-		var shell = new Shell();
-		shell.Items.Add(new ContentPage());
-		Application.Current.MainPage = shell;
+		var shell = ShowShell();
 		var map = new SystemMapPage(system);
 		Wait(shell.Navigation.PushAsync(map));
 		Until(() => Shown("== SystemMapPage: Plant North =="));

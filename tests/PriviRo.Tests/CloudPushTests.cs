@@ -111,9 +111,7 @@ public class CloudPushTests : AppPageTests
 	public void WalkTestPageLeavesAndReleasesWhenItsZoneIsPutOutOfTest()
 	{
 		var walktest = WalkTestOfOffices(out var zone);
-		var shell = new Shell();
-		shell.Items.Add(new ContentPage());
-		Application.Current.MainPage = shell;
+		var shell = ShowShell();
 		Wait(shell.Navigation.PushAsync(new WalktestRunPage(walktest)));
 		Until(() => walktest.WalktestStarted && Xamarin.Essentials.DeviceDisplay.KeepScreenOn, 20);
 
