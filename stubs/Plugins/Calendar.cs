@@ -175,7 +175,7 @@ namespace Xamarin.Plugin.Calendar.Controls
 			dayEvents.ItemsSource = Events.TryGetValue(SelectedDate, out var list) ? list : null;
 		}
 
-		// what the agenda (CalendarPage.2) calls: the date shown, the day-tap callback that moves it (else a tap selects the day), the day-tap event and a redraw
+		// what the agenda (CalendarPage.Agenda.cs) calls: the date shown, the day-tap callback that moves it (else a tap selects the day), the day-tap event and a redraw
 		public DateTime Date { get => SelectedDate; set => SelectedDate = value; }
 		public Action<DateTime> OnDateClicked { get; set; }
 		public event EventHandler<DateTimeEventArgs> DayClicked;

@@ -8,7 +8,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xunit;
 
-// The agenda of the calendar page (CalendarPage.2) on the screen stand-in, against the cloud stand-in started in-process.
+// The agenda of the calendar page (CalendarPage.Agenda.cs) on the screen stand-in, against the cloud stand-in started in-process.
 [Collection("App")]
 public class AgendaTests : AppPageTests
 {

@@ -28,7 +28,7 @@ public class ViewModelJobsTests : IDisposable
 		server.Dispose();
 	}
 
-	// Logs in as LoginPage does (File_H-R.cs), opens the WebSocket as SystemsPage does, and sets App.API.
+	// Logs in as LoginPage does (LoginPage.xaml.cs), opens the WebSocket as SystemsPage does, and sets App.API.
 	async Task LogIn(string user, string password)
 	{
 		var api = new TalmenexAPI(server.BaseUrl + "/rest", "ws" + server.BaseUrl.Substring(4) + "/ws", server.BaseUrl + "/data", server.BaseUrl + "/push",

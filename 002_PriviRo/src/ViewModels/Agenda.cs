@@ -8,7 +8,7 @@ using SellaNex;
 using Xamarin.Essentials;
 using Xamarin.Plugin.Calendar.Models;
 
-// The agenda of CalendarPage (Views/CalendarPage.2.xaml.cs): its schedules and tasks, kept by the cloud, and the state it shares
+// The agenda of CalendarPage (Views/CalendarPage.Agenda.cs): its schedules and tasks, kept by the cloud, and the state it shares
 namespace PriviRo.ViewModels
 {
     public class BaseViewModel : ABaseViewModel

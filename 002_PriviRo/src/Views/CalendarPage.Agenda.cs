@@ -1,287 +1,1446 @@
 using System;
-using System.Globalization;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using Acr.UserDialogs;
+using System.Windows.Input;
+
+using PriviRo.Extensions;
+using PriviRo.Helpers;
 using PriviRo.ViewModels;
+
+using Newtonsoft.Json;
+
+using Acr.UserDialogs;
+
+using Rg.Plugins.Popup.Extensions;
+using Rg.Plugins.Popup.Services;
+
+using SkiaSharp;
 using SkiaSharp.Views.Forms;
+
+using Xamarin.Essentials;
 using Xamarin.Forms;
-using Calendar = Xamarin.Plugin.Calendar.Controls.Calendar;
+using Xamarin.Forms.Xaml;
+using Xamarin.Plugin.Calendar;
+using Xamarin.Plugin.Calendar.DateArguments;
+using Xamarin.Plugin.Calendar.Models;
 
 namespace PriviRo.Views
 {
-    // The view of the agenda (CalendarPage.2.xaml.cs names its controls and handles their events), written in C# as the page's other view
     public partial class CalendarPage : ContentPage
     {
-        double maxScale = 1;
-        uint easing = 250;
+        #region Animations
 
-        Calendar calendar;
-        StackLayout m_calendario, b_monthChoice, form_Choice, switchRecorrente, switchAllDay;
-        Label lbl_UserLogged, lbl_scheduleRegisterDay, lbl_infoTasks, lbl_listSchedulesSaved, lbl_listTasksSaved, lbl_PopupCalendarioDetalhesTitle,
-            lbl_EditSchedule, lbl_DescriptionEditSchedule, lbl_CheckEditSchedule;
-        DatePicker dat_Today, dat_DateTask, dat_InfoData;
-        NullableDatePicker entry_DateSchedule;
-        TimePicker entry_startTime, entry_EndTime, picker_TimeTask;
-        Entry entry_TitleSchedule, entry_TitleTarefa, entry_DescricaoTarefa;
-        Editor entry_EditSchedule;
-        Frame frm_Choice, frm_SchedulePlus, frm_TaskPlus, frm_CalendarioDetallesClosed, frm_CalendarioDetalles, frm_CalendarioEditScheduleClosed, frm_DescriptionEditSchedule;
-        Grid grid_ChoiceSchedule, grid_ChoiceTask;
-        BoxView b_boxChoice;
-        Switch sw_Recorrente, sw_AllDay;
-        Button btn_Event, btn_Tarefa, btn_saveSchedule, btn_CheckTask, record_desc_btn, resetSwitch_1, resetSwitch_2,
-            btn_Jamuary, btn_February, btn_March, btn_April, btn_May, btn_June, btn_July, btn_August, btn_September, btn_October, btn_November, btn_December;
-        Rating rating;
+        Animation heightCalendar1Out;
+        Animation heightCalendar2Out;
 
-        Opportunity selectedTask;
+        Animation heightCalendar1In;
+        Animation heightCalendar2In;
 
-        // the schedule form's date, that may be none (MinimumDate stands for none)
-        class NullableDatePicker : DatePicker
+        Animation heightAgenda;
+        Animation heightOffAgenda;
+
+        Animation heightSchedulePlus;
+        Animation heightOffSchedulePlus;
+
+        Animation heightTasksPlus;
+        Animation heightOffTasksPlus;
+
+        #endregion
+
+        #region Vars and Definiftions
+
+        string IdSchedule { get; set; } = null;
+        string IdTask { get; set; } = null;
+        string IdSchedule_ForEdit { get; set; } = null;
+
+        string TitleSchedule { get; set; } = "";
+
+        string TitleTask { get; set; } = "";
+
+        string titleSchedule_ForEdit { get; set; } = "";
+
+        string DateScheduledForEdit { get; set; } = "";
+
+        string TitleTask_ForEdit { get; set; } = "";
+
+        bool? allDaySchedulePlus_ForEdit { get; set; } = null;
+
+        bool? allDaySchedulePlus { get; set; } = null;
+
+        bool? taskPlusDated { get; set; } = null;
+
+        bool? taskPlusDated_ForEdit { get; set; } = null;
+
+        DateTime? dateSchedulePlus { get; set; } = null;
+
+        DateTime? timeStartSchedulePlus { get; set; } = null;
+
+        DateTime? timeEndSchedulePlus { get; set; } = null;
+
+        public ICommand NextMonthCommand { get; private set; }
+        public ICommand PrevMonthCommand { get; private set; }
+
+        public string MonthText { get; set; }
+
+        string TitleScheduleBase { get; set; } = null;
+
+        string MonthNamePlus { get; set; } = null;
+
+        int YearPlus { get; set; } = 2021;
+
+        public TimeSpan? SelectedTimeScheduleTemp { get; set; } = null;
+
+        public TimeSpan? SelectedTimeScheduleTemp_ForEdit { get; set; } = null;
+
+        public TimeSpan? SelectedTimeTask { get; set; } = null;
+
+        string DescScheduleForEdit { get; set; } = "";
+
+        bool IsClosedEditPopup { get; set; } = false;
+
+        #endregion
+
+        private async Task<(bool successMessage, List<ScheduleRenderTalmenex> listSchedulesRegisteredTemp, List<Opportunity>listTasksBrateRen)> CalendarioLoadInfo(bool loadMessageShow)
         {
-            public new DateTime? Date
+            bool successMessage = false;
+
+            List<ScheduleRenderTalmenex> listSchedulesRegisteredTemp = BaseViewModel.listSchedulesRegistered;
+            List<Opportunity> listTasksBrateRen = BaseViewModel.listTasksBrateRen;
+
+            await BaseViewModel.IsConnectedWiFi();
+
+            if (BaseViewModel.IsConnected)
             {
-                get => base.Date == MinimumDate ? (DateTime?)null : base.Date;
-                set => base.Date = value ?? MinimumDate;
+                try
+                {
+                    using (UserDialogs.Instance.Loading())
+                    {
+                        listSchedulesRegisteredTemp = BaseViewModel.listSchedulesRegistered = await BaseViewModel.SellaNex.Event().ListarEventosPorData(DateTime.Now.Date.AddDays(-90), DateTime.Now.Date.AddDays(1461));
+
+                        var loadTarefas = await BaseViewModel.SellaNex.Task().ListarTarefa(DateTime.Now.Date.AddDays(-90), DateTime.Now.Date.AddDays(1461));
+
+                        listTasksBrateRen = loadTarefas.ToList();
+                    }
+
+                    if (loadMessageShow)
+                    {
+                        UserDialogs.Instance.Toast("Calendário atualizado.");
+                    }
+
+                    successMessage = true;
+                }
+                catch (Exception e)
+                {
+                    if (loadMessageShow)
+                    {
+                        UserDialogs.Instance.Toast("ERRO: Não foi possível atualizar o calendário.", TimeSpan.FromSeconds(3));
+                    }
+                    System.Diagnostics.Debug.WriteLine(string.Concat("ERRO: CALENDARIO Listar Tarefas - ERRO [", e.ToString() + "]"));
+
+                }
+
             }
+
+            return (successMessage, listSchedulesRegisteredTemp, listTasksBrateRen);
         }
 
-        static T Named<T>(T element, string name) where T : Element
-        {
-            element.StyleId = name;
-            return element;
-        }
-
-        static Button NewButton(string text, EventHandler clicked, string name = null)
-        {
-            var button = Named(new Button { Text = text }, name);
-            button.Clicked += clicked;
-            return button;
-        }
-
-        static StackLayout Row(params View[] views)
-        {
-            var row = new StackLayout { Orientation = StackOrientation.Horizontal };
-            foreach (var v in views) row.Children.Add(v);
-            return row;
-        }
-
-        static StackLayout Column(params View[] views)
-        {
-            var column = new StackLayout();
-            foreach (var v in views) column.Children.Add(v);
-            return column;
-        }
-
-        View CreateAgendaView()
-        {
-            lbl_UserLogged = Named(new Label(), "lbl_UserLogged");
-            dat_Today = Named(new DatePicker(), "dat_Today");
-
-            var months = CultureInfo.CurrentCulture.DateTimeFormat.AbbreviatedMonthNames;
-            b_monthChoice = Named(Row(
-                btn_Jamuary = NewButton(months[0], OnMonthClicked, "btn_Jamuary"), btn_February = NewButton(months[1], OnMonthClicked, "btn_February"),
-                btn_March = NewButton(months[2], OnMonthClicked, "btn_March"), btn_April = NewButton(months[3], OnMonthClicked, "btn_April"),
-                btn_May = NewButton(months[4], OnMonthClicked, "btn_May"), btn_June = NewButton(months[5], OnMonthClicked, "btn_June"),
-                btn_July = NewButton(months[6], OnMonthClicked, "btn_July"), btn_August = NewButton(months[7], OnMonthClicked, "btn_August"),
-                btn_September = NewButton(months[8], OnMonthClicked, "btn_September"), btn_October = NewButton(months[9], OnMonthClicked, "btn_October"),
-                btn_November = NewButton(months[10], OnMonthClicked, "btn_November"), btn_December = NewButton(months[11], OnMonthClicked, "btn_December"),
-                NewButton("Fechar meses", OnCloseMonthPicker)), "b_monthChoice");
-            b_monthChoice.IsVisible = false;
-            b_monthChoice.HeightRequest = 0;
-
-            calendar = Named(new Calendar { HeaderSectionTemplate = MonthHeaderTemplate, EventTemplate = new DataTemplate(CreateAgendaItemView) }, "calendar");
-            calendar.DayClicked += OnDayClicked;
-
-            lbl_scheduleRegisterDay = Named(new Label { Text = $"Agenda {DateTime.Today:dd/MM/yyyy}" }, "lbl_scheduleRegisterDay");
-            lbl_infoTasks = Named(new Label { Text = $"Tarefas para {DateTime.Today:dd/MM/yyyy}" }, "lbl_infoTasks");
-            lbl_listSchedulesSaved = Named(new Label { IsVisible = false }, "lbl_listSchedulesSaved");
-            lbl_listTasksSaved = Named(new Label { IsVisible = false }, "lbl_listTasksSaved");
-
-            // the choice of what to add: a schedule (with its switches) or a task
-            sw_Recorrente = Named(new Switch(), "sw_Recorrente");
-            sw_Recorrente.Toggled += OnCheckedChangedRecorrente;
-            sw_AllDay = Named(new Switch(), "sw_AllDay");
-            sw_AllDay.Toggled += OnCheckedChangedAllDay;
-            resetSwitch_1 = NewButton("Repor", OnResetAllDay, "resetSwitch_1");
-            resetSwitch_2 = NewButton("Repor", OnResetAllDay, "resetSwitch_2");
-            switchRecorrente = Named(Row(new Label { Text = "Recorrente" }, sw_Recorrente, resetSwitch_1), "switchRecorrente");
-            switchAllDay = Named(Row(new Label { Text = "Dia todo" }, sw_AllDay, resetSwitch_2), "switchAllDay");
-            switchRecorrente.IsVisible = switchAllDay.IsVisible = resetSwitch_1.IsVisible = resetSwitch_2.IsVisible = false;
-            grid_ChoiceSchedule = Named(new Grid { IsVisible = false, Children = { Column(switchRecorrente, switchAllDay, NewButton("Continuar evento", OnLoadFormPlusTapped)) } }, "grid_ChoiceSchedule");
-            grid_ChoiceTask = Named(new Grid { IsVisible = false, Children = { NewButton("Continuar tarefa", OnLoadFormTaskTapped) } }, "grid_ChoiceTask");
-            form_Choice = Named(Row(btn_Event = NewButton("Evento", OnChoiceEventClicked, "btn_Event"), btn_Tarefa = NewButton("Tarefa", OnChoiceTaskClicked, "btn_Tarefa")), "form_Choice");
-            frm_Choice = Named(new Frame { IsVisible = false, Content = Column(NewButton("✕", OnCloseCalendarChoiceTapped), form_Choice, grid_ChoiceSchedule, grid_ChoiceTask) }, "frm_Choice");
-            b_boxChoice = Named(new BoxView(), "b_boxChoice");
-
-            // the new schedule
-            entry_TitleSchedule = Named(new Entry { Placeholder = "Título do evento" }, "entry_TitleSchedule");
-            entry_TitleSchedule.Focused += OnEntryFocus;
-            entry_TitleSchedule.Unfocused += OnEntryUnfocused;
-            entry_DateSchedule = Named(new NullableDatePicker { Date = null }, "entry_DateSchedule");
-            entry_startTime = Named(new TimePicker { Time = new TimeSpan(12, 0, 0) }, "entry_startTime");
-            entry_EndTime = Named(new TimePicker { Time = new TimeSpan(13, 0, 0) }, "entry_EndTime");
-            btn_saveSchedule = NewButton("Salvar evento", OnSaveScheduleClicked, "btn_saveSchedule");
-            frm_SchedulePlus = Named(new Frame { IsVisible = false, Content = Column(NewButton("✕ Evento", OnCloseSchedulePlusTapped),
-                entry_TitleSchedule, entry_DateSchedule, Row(entry_startTime, entry_EndTime), btn_saveSchedule) }, "frm_SchedulePlus");
-
-            // the new task, with its rating (a star image for each value)
-            entry_TitleTarefa = Named(new Entry { Placeholder = "Título da tarefa" }, "entry_TitleTarefa");
-            entry_TitleTarefa.Focused += OnEntryFocusTask;
-            entry_TitleTarefa.Unfocused += OnEntryUnfocusedTask;
-            entry_DescricaoTarefa = Named(new Entry { Placeholder = "Descrição da tarefa" }, "entry_DescricaoTarefa");
-            dat_DateTask = Named(new DatePicker(), "dat_DateTask");
-            picker_TimeTask = Named(new TimePicker { Time = new TimeSpan(9, 0, 0) }, "picker_TimeTask");
-            var stars = Row();
-            for (int i = 0; i <= 6; i++)
-            {
-                var star = new Image { ClassId = i.ToString(CultureInfo.InvariantCulture), Source = $"star{i}.png" };
-                var tap = new TapGestureRecognizer();
-                tap.Tapped += OnButtonClicked;
-                star.GestureRecognizers.Add(tap);
-                stars.Children.Add(star);
-            }
-            var starsCanvas = new SKCanvasView();
-            starsCanvas.PaintSurface += OnPaintSurface;
-            rating = Named(new Rating(), "rating");
-            frm_TaskPlus = Named(new Frame { IsVisible = false, Content = Column(NewButton("✕ Tarefa", OnCloseTaskPlusTapped),
-                entry_TitleTarefa, entry_DescricaoTarefa, Row(dat_DateTask, picker_TimeTask), new Grid { Children = { starsCanvas, stars } }, rating,
-                NewButton("Salvar tarefa", OnSaveTaskClicked)) }, "frm_TaskPlus");
-
-            // the details of a schedule
-            lbl_PopupCalendarioDetalhesTitle = Named(new Label(), "lbl_PopupCalendarioDetalhesTitle");
-            dat_InfoData = Named(new DatePicker(), "dat_InfoData");
-            frm_CalendarioDetalles = Named(new Frame { Content = Column(lbl_PopupCalendarioDetalhesTitle, dat_InfoData,
-                NewButton("Editar", OnCheckedEditScheduleTapped), NewButton("Fechar", OnCloseCalendarDetallesTapped)) }, "frm_CalendarioDetalles");
-            frm_CalendarioDetallesClosed = Named(new Frame { IsVisible = false, Content = frm_CalendarioDetalles }, "frm_CalendarioDetallesClosed");
-
-            // the edit of a schedule (its text, delete) or the tick of a task
-            lbl_EditSchedule = Named(new Label(), "lbl_EditSchedule");
-            var modifyDescription = new TapGestureRecognizer();
-            modifyDescription.Tapped += OnCheckedEditScheduleModDescTapped;
-            lbl_EditSchedule.GestureRecognizers.Add(modifyDescription);
-            lbl_DescriptionEditSchedule = Named(new Label(), "lbl_DescriptionEditSchedule");
-            frm_DescriptionEditSchedule = Named(new Frame { IsVisible = false, Content = lbl_DescriptionEditSchedule }, "frm_DescriptionEditSchedule");
-            entry_EditSchedule = Named(new Editor { IsVisible = false }, "entry_EditSchedule");
-            entry_EditSchedule.TextChanged += OnEntryModify;
-            record_desc_btn = NewButton("Gravar", OnCheckedEditScheduleSave, "record_desc_btn");
-            btn_CheckTask = NewButton("Concluir tarefa", OnTaskDoneClicked, "btn_CheckTask");
-            record_desc_btn.IsVisible = btn_CheckTask.IsVisible = false;
-            lbl_CheckEditSchedule = Named(new Label { IsVisible = false }, "lbl_CheckEditSchedule");
-            var closeEdit = NewButton("Fechar edição", OnCloseCalendarDetallesTapped);
-            closeEdit.Clicked += (s, e) => OnAppearingAgenda();
-            frm_CalendarioEditScheduleClosed = Named(new Frame { IsVisible = false, Content = Column(lbl_EditSchedule, frm_DescriptionEditSchedule, entry_EditSchedule,
-                record_desc_btn, btn_CheckTask, lbl_CheckEditSchedule, NewButton("Excluir evento", OnCheckedCancelarCalendarioEditTapped), closeEdit) }, "frm_CalendarioEditScheduleClosed");
-
-            m_calendario = Named(Column(
-                Row(lbl_UserLogged, dat_Today, NewButton("Hoje", OnClickedAgenda), NewButton("Detalhes", OnDetallAppearingClicked), NewButton("Meses", OnChangMonthClicked),
-                    NewButton("+", OnClickedAddSchedule)),
-                b_monthChoice, calendar, lbl_scheduleRegisterDay, lbl_infoTasks, lbl_listSchedulesSaved, lbl_listTasksSaved,
-                frm_Choice, b_boxChoice, frm_SchedulePlus, frm_TaskPlus, frm_CalendarioDetallesClosed, frm_CalendarioEditScheduleClosed), "m_calendario");
-            return m_calendario;
-        }
-
-        // A row of the agenda: a schedule (its hours) or a task (its hour, ✓ when done); a tap shows the schedule's details or ticks the task
-        View CreateAgendaItemView()
-        {
-            var title = new Label();
-            title.SetBinding(Label.TextProperty, "Title");
-            var hours = new Label();
-            var row = Row(title, hours);
-            row.BindingContextChanged += (s, e) =>
-                hours.Text = row.BindingContext is ScheduleRenderTalmenex schedule ? (schedule.IsAllDay ? "dia todo" : $"{schedule.Start:HH:mm}-{schedule.End:HH:mm}") + (schedule.IsRecurring ? " ↻" : "")
-                    : row.BindingContext is Opportunity task ? $"{task.Date:HH:mm}" + (task.Done ? " ✓" : "") : null;
-            var tap = new TapGestureRecognizer();
-            tap.Tapped += OnAgendaItemTapped;
-            row.GestureRecognizers.Add(tap);
-            return row;
-        }
-
-        private void OnAgendaItemTapped(object sender, EventArgs e)
-        {
-            var item = ((BindableObject)sender).BindingContext;
-            if (item is ScheduleRenderTalmenex schedule)
-            {
-                ResumoDoDia.Schedule = schedule;
-                IdSchedule_ForEdit = schedule.Id;
-                allDaySchedulePlus_ForEdit = schedule.IsAllDay;
-                DescScheduleForEdit = schedule.Description;
-                lbl_PopupCalendarioDetalhesTitle.Text = lbl_EditSchedule.Text = schedule.Title;
-                dat_InfoData.Date = schedule.Start.Date;
-                frm_CalendarioDetallesClosed.IsEnabled = frm_CalendarioDetallesClosed.IsVisible = frm_CalendarioDetalles.IsVisible = true;
-            }
-            else if (item is Opportunity task)
-            {
-                ResumoDoDia.Schedule = null;
-                selectedTask = task;
-                lbl_EditSchedule.Text = task.Title;
-                OnCheckTarefaClicked(sender, e);
-            }
-        }
-
-        private async void OnSaveScheduleClicked(object sender, EventArgs e)
-        {
-            if (string.IsNullOrEmpty(entry_TitleSchedule.Text) || entry_DateSchedule.Date == null || entry_EndTime.Time <= entry_startTime.Time)
-            {
-                OnEntryUnfocused(sender, null);
-                return;
-            }
-            DateTime day = entry_DateSchedule.Date.Value.Date;
-            var schedule = new ScheduleRenderTalmenex
-            {
-                Title = entry_TitleSchedule.Text,
-                Start = day + entry_startTime.Time,
-                End = day + entry_EndTime.Time,
-                IsAllDay = sw_AllDay.IsToggled,
-                IsRecurring = sw_Recorrente.IsToggled
-            };
-            await ResumoDoDia.EditSchedule(schedule);
-            if (schedule.Id == null) return;
-            lbl_listSchedulesSaved.Text = $"{lbl_listSchedulesSaved.Text}{schedule.Title} ";
-            lbl_listSchedulesSaved.IsVisible = true;
-            OnCloseSchedulePlusTapped(sender, e);
-            OnAppearingAgenda();
-        }
-
-        private async void OnSaveTaskClicked(object sender, EventArgs e)
-        {
-            if (string.IsNullOrEmpty(entry_TitleTarefa.Text))
-            {
-                OnEntryUnfocusedTask(sender, null);
-                return;
-            }
-            var task = new Opportunity
-            {
-                Title = entry_TitleTarefa.Text,
-                Description = entry_DescricaoTarefa.Text,
-                Date = dat_DateTask.Date.Date + picker_TimeTask.Time,
-                Rating = rating.Value
-            };
-            if (!await SaveTask(task)) return;
-            lbl_listTasksSaved.Text = $"{lbl_listTasksSaved.Text}{task.Title} ";
-            lbl_listTasksSaved.IsVisible = true;
-            OnCloseTaskPlusTapped(sender, e);
-            OnAppearingAgenda();
-        }
-
-        private async void OnTaskDoneClicked(object sender, EventArgs e)
-        {
-            selectedTask.Done = true;
-            if (!await SaveTask(selectedTask)) return;
-            OnCloseCalendarDetallesTapped(sender, e);
-            OnAppearingAgenda();
-        }
-
-        static async Task<bool> SaveTask(Opportunity task)
+        private async void OnAppearingAgenda()
         {
             try
             {
-                await BaseViewModel.SellaNex.Task().SalvarTarefa(task);
-                return true;
+                await Task.Delay(250);
+
+                var (successMessage, listSchedulesRegisteredTemp, listTasksBrateRen) = await CalendarioLoadInfo(false);
+
+                ResumoDoDia.UpdateResumo(listSchedulesRegisteredTemp, listTasksBrateRen, DateTime.Now);
+
+                await Task.Delay(250);
+
+                calendar.Events = new CalendarEvents();
+
+                var ListSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
+
+                var ListTasksBrateRenView = ResumoDoDia.ListTasksBrateRen;
+
+                var listEventsAgenda_temp = BaseViewModel.ProcessCalendarEvents(ListSchedulesRegisteredView, ListTasksBrateRenView, false);
+
+                foreach (var dayGroup in listEventsAgenda_temp)
+                {
+                    calendar.Events[dayGroup.ID] = dayGroup.Events;
+                }
+
+                calendar.OnDateClicked = async (DateTime dT) =>
+                {
+                    if (Math.Abs((dT.Date - calendar.Date.Date).TotalDays) >= 60)
+                    {
+                        calendar.Date = dT;
+
+                        var (successMessage, listSchedulesRegisteredTemp, listTasksBrateRen) = await CalendarioLoadInfo(false);
+
+                        ResumoDoDia.UpdateResumo(listSchedulesRegisteredTemp, listTasksBrateRen, dT);
+
+                        calendar.Events = new CalendarEvents();
+
+                        var ListSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
+
+                        var ListTasksBrateRenView = ResumoDoDia.ListTasksBrateRen;
+
+                        var listEventsAgenda_temp = BaseViewModel.ProcessCalendarEvents(ListSchedulesRegisteredView, ListTasksBrateRenView, false);
+
+                        foreach (var dayGroup in listEventsAgenda_temp)
+                        {
+                            calendar.Events[dayGroup.ID] = dayGroup.Events;
+                        }
+
+                        calendar.RefreshView();
+
+                        lbl_infoTasks.Text = $"Tarefas para {dT:dd/MM/yyyy}";
+
+                        lbl_scheduleRegisterDay.Text = $"Agenda {dT:dd/MM/yyyy}";
+                    }
+                    else
+                    {
+                        calendar.Date = dT;
+
+                        ResumoDoDia.UpdateResumo(listSchedulesRegisteredTemp, listTasksBrateRen, dT);
+
+                        var ListSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
+
+                        var ListTasksBrateRenView = ResumoDoDia.ListTasksBrateRen;
+
+                        lbl_scheduleRegisterDay.Text = $"Agenda {dT:dd/MM/yyyy}";
+                        lbl_infoTasks.Text = $"Tarefas para {dT:dd/MM/yyyy}";
+                    }
+                };
+
+                lbl_UserLogged.Text = $"{BaseViewModel.Configuracoes.LoggedUser.name} - ";
+
+                dat_Today.TextColor = Color.Gray;
+                dat_Today.Date = BaseViewModel.CalendarioLoadInfo.DateToday;
+
+                dat_Today.Date = BaseViewModel.CalendarioLoadInfo.DateToday;
+
+                calendar.RefreshView();
+
+                await BaseViewModel.IsConnectedWiFi();
+
+                if (!BaseViewModel.IsConnected)
+                {
+                    UserDialogs.Instance.Toast(new ToastConfig("Sem conexão com a internet. Não é possível atualizar o Calendário.")
+                    {
+                        Duration = TimeSpan.FromSeconds(4),
+                        Position = ToastPosition.Bottom,
+                        Icon = "ic_wifi_off_close.png",
+                        BackgroundColor = System.Drawing.Color.DarkRed,
+                        MessageTextColor = System.Drawing.Color.White,
+                    });
+                    m_calendario.IsEnabled = false;
+                }
+                else
+                {
+                    m_calendario.IsEnabled = true;
+                }
+
             }
-            catch (SellaNex.TalmenexAPIEXception ex)
+            catch (Exception ex)
             {
-                UserDialogs.Instance.Toast(ex.Message);
-                return false;
+                System.Diagnostics.Debug.WriteLine("ERRO: Calendario-OnAppearing[" + ex.ToString() + "]");
             }
         }
+
+        private async void OnDetallAppearingClicked(object sender, EventArgs e)
+        {
+            DateTimeOffset? DateAgenda = (DateTimeOffset?)dat_Today.Date;
+
+            if (DateAgenda != null)
+            {
+                await PopupNavigation.PushAsync(new CalendarioDetallesPopup(DateAgenda));
+            }
+        }
+
+        private void OnClickedAgenda(object sender, EventArgs e)
+        {
+            calendar.Date = (DateTime)dat_Today.Date;
+
+            calendar.RefreshView();
+        }
+
+        private void OnClickedAddSchedule(object sender, EventArgs e)
+        {
+            bool showSwitches = false;
+
+            frm_Choice.IsVisible = true;
+            form_Choice.IsVisible = true;
+
+            BaseViewModel.CalendarioLoadInfo.IsEnabledChoiceEvent = false;
+
+            if (BaseViewModel.Configuracoes.LoggedUser.isOwner == true || BaseViewModel.Configuracoes.LoggedUser.isAdmin == true || BaseViewModel.Configuracoes.LoggedUser.isTeamLeader == true)
+            {
+                showSwitches = true;
+            }
+            else
+            {
+                showSwitches = false;
+            }
+
+            if (showSwitches == true)
+            {
+                sw_Recorrente.IsToggled = false;
+                sw_AllDay.IsToggled = false;
+
+                switchRecorrente.IsVisible = true;
+                switchAllDay.IsVisible = true;
+                resetSwitch_1.IsVisible = true;
+                resetSwitch_2.IsVisible = true;
+            }
+
+        }
+
+        #region CloseChoice/Definition
+
+        private void OnCloseCalendarChoiceTapped(object sender, EventArgs e)
+        {
+            btn_Event.BackgroundColor = Color.Transparent;
+            btn_Tarefa.BackgroundColor = Color.Transparent;
+
+            IdSchedule = null;
+
+            if (frm_Choice.IsVisible == false)
+            {
+                frm_Choice.IsVisible = true;
+                grid_ChoiceTask.IsVisible = false;
+                grid_ChoiceSchedule.IsVisible = false;
+                form_Choice.IsVisible = true;
+            }
+            else
+            {
+                form_Choice.IsVisible = false;
+                grid_ChoiceTask.IsVisible = false;
+                grid_ChoiceSchedule.IsVisible = false;
+
+                frm_Choice.IsVisible = false;
+
+                lbl_listSchedulesSaved.Text = null;
+                lbl_listSchedulesSaved.IsVisible = false;
+
+                lbl_listTasksSaved.Text = null;
+                lbl_listTasksSaved.IsVisible = false;
+            }
+        }
+
+        private void OnChoiceEventClicked(object sender, EventArgs e)
+        {
+            btn_Event.BackgroundColor = Color.LightGray;
+            btn_Tarefa.BackgroundColor = Color.Transparent;
+
+            grid_ChoiceTask.IsVisible = false;
+            grid_ChoiceSchedule.IsVisible = true;
+        }
+
+        private void OnChoiceTaskClicked(object sender, EventArgs e)
+        {
+            btn_Event.BackgroundColor = Color.Transparent;
+            btn_Tarefa.BackgroundColor = Color.LightGray;
+
+            grid_ChoiceTask.IsVisible = true;
+            grid_ChoiceSchedule.IsVisible = false;
+
+            sw_Recorrente.IsToggled = false;
+            sw_AllDay.IsToggled = false;
+        }
+        #endregion
+
+        #region CloseSchedulePlus
+        private async void OnCloseSchedulePlusTapped(object sender, EventArgs e)
+        {
+            btn_Event.BackgroundColor = Color.Transparent;
+            btn_Tarefa.BackgroundColor = Color.Transparent;
+
+            IdSchedule = null;
+
+            TitleScheduleBase = null;
+
+            if (frm_SchedulePlus.IsVisible == true)
+            {
+                frm_Choice.IsVisible = false;
+
+                form_Choice.IsVisible = false;
+
+                grid_ChoiceTask.IsVisible = false;
+
+                grid_ChoiceSchedule.IsVisible = false;
+
+                heightOffSchedulePlus = new Animation(v => frm_SchedulePlus.HeightRequest = v, 500, 0);
+                heightOffSchedulePlus.Commit(this, "HeightOffAnimation", 8, 375, Easing.CubicInOut);
+
+                await Task.Delay(100);
+
+                frm_SchedulePlus.IsVisible = false;
+
+                return;
+            }
+
+            if (frm_SchedulePlus.IsVisible == false)
+            {
+                frm_Choice.IsVisible = true;
+            }
+            else
+            {
+                frm_Choice.IsVisible = false;
+            }
+        }
+        #endregion
+
+        #region CloseTasskPlus
+        private async void OnCloseTaskPlusTapped(object sender, EventArgs e)
+        {
+            btn_Event.BackgroundColor = Color.Transparent;
+            btn_Tarefa.BackgroundColor = Color.Transparent;
+
+            IdTask = null;
+
+            IdSchedule = null;
+
+            if (frm_TaskPlus.IsVisible == true)
+            {
+                frm_Choice.IsVisible = false;
+
+                form_Choice.IsVisible = false;
+
+                grid_ChoiceTask.IsVisible = false;
+
+                grid_ChoiceSchedule.IsVisible = false;
+
+                heightOffTasksPlus = new Animation(v => frm_TaskPlus.HeightRequest = v, 500, 0);
+                heightOffTasksPlus.Commit(this, "HeightOffAnimation", 8, 375, Easing.CubicInOut);
+
+                rating.Value = 0;
+
+                await Task.Delay(100);
+
+                frm_TaskPlus.IsVisible = false;
+
+                return;
+            }
+
+            if (frm_TaskPlus.IsVisible == false)
+            {
+                frm_Choice.IsVisible = true;
+            }
+            else
+            {
+                frm_Choice.IsVisible = false;
+            }
+        }
+        #endregion
+
+        #region ClosePopups
+        private async void OnCheckTarefaClicked(object sender, EventArgs e)
+        {
+            if (frm_CalendarioDetallesClosed.IsVisible == false && frm_CalendarioEditScheduleClosed.IsVisible == false)
+            {
+                frm_CalendarioEditScheduleClosed.IsVisible = true;
+                frm_CalendarioEditScheduleClosed.IsEnabled = true;
+                frm_CalendarioEditScheduleClosed.InputTransparent = false;
+
+                frm_CalendarioDetallesClosed.IsVisible = true;
+                frm_CalendarioDetallesClosed.IsEnabled = true;
+                frm_CalendarioDetallesClosed.InputTransparent = false;
+
+                frm_CalendarioDetalles.IsVisible = false;
+
+                btn_CheckTask.IsVisible = true;
+
+                entry_EditSchedule.IsVisible = false;
+                entry_EditSchedule.HeightRequest = 30;
+
+                lbl_EditSchedule.HeightRequest = 40;
+                lbl_EditSchedule.IsVisible = true;
+
+                frm_DescriptionEditSchedule.IsVisible = false;
+
+                await Task.Delay(100);
+
+                frm_CalendarioDetallesClosed.IsEnabled = false;
+                frm_CalendarioDetallesClosed.InputTransparent = false;
+            }
+        }
+
+        private async void OnCloseCalendarDetallesTapped(object sender, EventArgs e)
+        {
+            bool isClosedEdit = IsClosedEditPopup;
+
+            btn_CheckTask.IsVisible = false;
+
+            entry_EditSchedule.IsVisible = false;
+            entry_EditSchedule.HeightRequest = 30;
+
+            lbl_EditSchedule.HeightRequest = 40;
+            lbl_EditSchedule.IsVisible = true;
+
+            frm_DescriptionEditSchedule.IsVisible = false;
+
+
+            if (frm_CalendarioDetallesClosed.IsVisible == true && frm_CalendarioEditScheduleClosed.IsVisible == false && isClosedEdit == false)
+            {
+                frm_CalendarioEditScheduleClosed.InputTransparent = false;
+                frm_CalendarioEditScheduleClosed.IsVisible = false;
+
+                frm_CalendarioDetallesClosed.IsVisible = false;
+
+                frm_CalendarioDetalles.IsVisible = false;
+
+                await Task.Delay(100);
+
+                frm_CalendarioDetallesClosed.IsVisible = false;
+                frm_CalendarioDetallesClosed.InputTransparent = false;
+
+                return;
+            }
+            else if (frm_CalendarioDetallesClosed.IsVisible == false && frm_CalendarioEditScheduleClosed.IsVisible == true && isClosedEdit == false)
+            {
+                frm_CalendarioEditScheduleClosed.InputTransparent = false;
+                frm_CalendarioEditScheduleClosed.IsVisible = false;
+                frm_CalendarioEditScheduleClosed.IsEnabled = false;
+
+
+                frm_CalendarioDetallesClosed.IsVisible = false;
+                frm_CalendarioDetallesClosed.IsEnabled = false;
+
+                frm_CalendarioDetalles.IsVisible = false;
+
+                await Task.Delay(100);
+
+                frm_CalendarioDetallesClosed.IsVisible = false;
+                frm_CalendarioDetallesClosed.IsEnabled = false;
+                frm_CalendarioDetallesClosed.InputTransparent = false;
+
+                return;
+            }
+            else if (frm_CalendarioDetallesClosed.IsVisible == true && frm_CalendarioEditScheduleClosed.IsVisible == false && isClosedEdit == true)
+            {
+                frm_CalendarioEditScheduleClosed.InputTransparent = false;
+                frm_CalendarioEditScheduleClosed.IsVisible = false;
+
+                frm_CalendarioDetallesClosed.IsVisible = true;
+                frm_CalendarioDetallesClosed.IsEnabled = true;
+                frm_CalendarioDetallesClosed.InputTransparent = false;
+
+                frm_CalendarioDetalles.IsVisible = true;
+
+                await Task.Delay(100);
+
+                frm_CalendarioDetallesClosed.IsEnabled = false;
+                frm_CalendarioDetallesClosed.InputTransparent = false;
+
+                return;
+            }
+            else
+            {
+                frm_CalendarioEditScheduleClosed.InputTransparent = false;
+                frm_CalendarioEditScheduleClosed.IsVisible = false;
+
+                frm_CalendarioDetallesClosed.IsVisible = false;
+
+                frm_CalendarioDetalles.IsVisible = false;
+
+                await Task.Delay(100);
+
+                frm_CalendarioDetallesClosed.IsVisible = false;
+                frm_CalendarioDetallesClosed.InputTransparent = false;
+
+                return;
+            }
+        }
+
+        #endregion
+
+        #region Begin ButtonRating Vars/Definition
+        private SKImageInfo imageInfo;
+
+        private Rating.StateViewModel Star_Gray0 = new Rating.StateViewModel
+        {
+            Text = "Não garantido",
+            Color = Color.Gray,
+            StarByte = Color.Gray.ToByteArray()
+        };
+        private Rating.StateViewModel Star_Red1 = new Rating.StateViewModel
+        {
+            Text = "Baixa",
+            Color = Color.OrangeRed,
+            StarByte = Color.OrangeRed.ToByteArray()
+        };
+        private Rating.StateViewModel Star_Orange2 = new Rating.StateViewModel
+        {
+            Text = "Baixa Média",
+            Color = Color.Orange,
+            StarByte = Color.Orange.ToByteArray()
+        };
+        private Rating.StateViewModel Star_Yellow3 = new Rating.StateViewModel
+        {
+            Text = "Média",
+            Color = Color.Yellow,
+            StarByte = Color.Yellow.ToByteArray()
+        };
+        private Rating.StateViewModel Star_YellowGreen4 = new Rating.StateViewModel
+        {
+            Text = "Média Alta",
+            Color = Color.YellowGreen,
+            StarByte = Color.YellowGreen.ToByteArray()
+        };
+        private Rating.StateViewModel Star_Green5 = new Rating.StateViewModel
+        {
+            Text = "Alta",
+            Color = Color.Green,
+            StarByte = Color.Green.ToByteArray()
+        };
+        private Rating.StateViewModel Star_Green6 = new Rating.StateViewModel
+        {
+            Text = "Percentual Completo",
+            Color = Color.Green,
+            StarByte = Color.Green.ToByteArray()
+        };
+
+        private void OnPaintSurface(object sender, SKPaintSurfaceEventArgs e)
+        {
+            SKImageInfo surfaceInfo = e.Info;
+            SKSurface surface = e.Surface;
+
+            imageInfo = new SKImageInfo(surfaceInfo.Width, surfaceInfo.Height);
+        }
+
+        private void OnButtonClicked(object sender, EventArgs e)
+        {
+            Image image = (Image)sender;
+
+            switch (image.ClassId)
+            {
+                case "0":
+                    rating.Value = 0;
+                    break;
+                case "1":
+                    rating.Value = 1;
+                    break;
+                case "2":
+                    rating.Value = 2;
+                    break;
+                case "3":
+                    rating.Value = 3;
+                    break;
+                case "4":
+                    rating.Value = 4;
+                    break;
+                case "5":
+                    rating.Value = 5;
+                    break;
+                case "6":
+                    rating.Value = 6;
+                    break;
+            }
+        }
+        #endregion
+
+        #region Resize bbox/resize sheet
+
+        private async void OnLoadFormPlusTapped(object sender, EventArgs e)
+        {
+            switchRecorrente.IsVisible = false;
+            switchAllDay.IsVisible = false;
+
+            resetSwitch_1.IsVisible = false;
+            resetSwitch_2.IsVisible = false;
+
+            IsClosedEditPopup = false;
+
+            if (frm_Choice.IsVisible == true)
+            {
+                await PreResizeChoice();
+
+                frm_Choice.IsVisible = false;
+
+                b_boxChoice.HeightRequest = 300;
+
+                frm_SchedulePlus.IsVisible = true;
+
+                frm_SchedulePlus.ScaleTo(maxScale, easing);
+
+                heightSchedulePlus = new Animation(v => frm_SchedulePlus.HeightRequest = v, 8, 375);
+                heightSchedulePlus.Commit(this, "HeightSchedulePlusAnimation", 8, 500, Easing.CubicInOut);
+
+                form_Choice.IsVisible = false;
+
+                grid_ChoiceTask.IsVisible = false;
+
+                grid_ChoiceSchedule.IsVisible = true;
+
+                grid_ChoiceSchedule.IsVisible = false;
+            }
+            else
+            {
+                frm_Choice.IsVisible = false;
+
+                frm_SchedulePlus.IsVisible = true;
+
+                frm_SchedulePlus.ScaleTo(maxScale, easing);
+
+                heightSchedulePlus = new Animation(v => frm_SchedulePlus.HeightRequest = v, 8, 375);
+                heightSchedulePlus.Commit(this, "HeightSchedulePlusAnimation", 8, 500, Easing.CubicInOut);
+
+                form_Choice.IsVisible = false;
+
+                grid_ChoiceTask.IsVisible = false;
+
+                grid_ChoiceSchedule.IsVisible = true;
+
+                grid_ChoiceSchedule.IsVisible = false;
+            }
+
+            btn_Event.BackgroundColor = Color.Transparent;
+            btn_Tarefa.BackgroundColor = Color.Transparent;
+
+        }
+
+        private async void OnLoadFormTaskTapped(object sender, EventArgs e)
+        {
+            if (frm_Choice.IsVisible == true)
+            {
+                await PreResizeChoice();
+
+                frm_Choice.IsVisible = false;
+
+                b_boxChoice.HeightRequest = 300;
+
+                frm_TaskPlus.IsVisible = true;
+
+                frm_TaskPlus.ScaleTo(maxScale, easing);
+
+                heightTasksPlus = new Animation(v => frm_TaskPlus.HeightRequest = v, 8, 375);
+                heightTasksPlus.Commit(this, "HeightTasksPlusAnimation", 8, 500, Easing.CubicInOut);
+
+                form_Choice.IsVisible = false;
+
+                grid_ChoiceTask.IsVisible = true;
+
+                grid_ChoiceSchedule.IsVisible = false;
+
+                grid_ChoiceSchedule.IsVisible = false;
+            }
+            else
+            {
+                frm_Choice.IsVisible = false;
+
+                frm_TaskPlus.IsVisible = true;
+
+                frm_TaskPlus.ScaleTo(maxScale, easing);
+
+                heightTasksPlus = new Animation(v => frm_TaskPlus.HeightRequest = v, 8, 375);
+                heightTasksPlus.Commit(this, "HeightTasksPlusAnimation", 8, 500, Easing.CubicInOut);
+
+                form_Choice.IsVisible = false;
+
+                grid_ChoiceTask.IsVisible = true;
+
+                grid_ChoiceSchedule.IsVisible = false;
+
+                grid_ChoiceSchedule.IsVisible = false;
+            }
+
+            btn_Event.BackgroundColor = Color.Transparent;
+            btn_Tarefa.BackgroundColor = Color.Transparent;
+        }
+
+        #endregion
+
+        public static double Interpolate(double val, double max_target, double min_target, double max_val = 10, double min_val = 0)
+        {
+            return ((max_target - min_target) * (val - min_val) / (max_val - min_val)) + min_target;
+        }
+
+        private void OnDayClicked(object sender, DateTimeEventArgs e)
+        {
+            calendar.RefreshView();
+        }
+
+        #region Change Mounth
+        private void OnChangMonthClicked(object sender, EventArgs e)
+        {
+            if (b_monthChoice.HeightRequest == 0)
+            {
+                b_monthChoice.IsVisible = true;
+
+                Animation animationOpenBbox = new Animation(b => b_monthChoice.HeightRequest = b, 0, 54);
+                animationOpenBbox.Commit(this, "HeightChangeMonthAnimation", 1, 200, Easing.CubicInOut);
+            }
+        }
+
+        private async void OnCloseMonthPicker(object sender, EventArgs e)
+        {
+            if (b_monthChoice.IsVisible == true)
+            {
+                Animation animationCloseBbox = new Animation(b => b_monthChoice.HeightRequest = b, 54, 0);
+                animationCloseBbox.Commit(this, "HeightChangeMonthAnimation", 1, 200, Easing.CubicInOut);
+
+                await Task.Delay(200);
+
+                b_monthChoice.IsVisible = false;
+            }
+        }
+
+        public void OnMonthClicked(object sender, EventArgs e)
+        {
+            btn_Jamuary.BackgroundColor = Color.Transparent;
+            btn_February.BackgroundColor = Color.Transparent;
+            btn_March.BackgroundColor = Color.Transparent;
+            btn_April.BackgroundColor = Color.Transparent;
+            btn_May.BackgroundColor = Color.Transparent;
+            btn_June.BackgroundColor = Color.Transparent;
+            btn_July.BackgroundColor = Color.Transparent;
+            btn_August.BackgroundColor = Color.Transparent;
+            btn_September.BackgroundColor = Color.Transparent;
+            btn_October.BackgroundColor = Color.Transparent;
+            btn_November.BackgroundColor = Color.Transparent;
+            btn_December.BackgroundColor = Color.Transparent;
+
+            var MonthSelected = sender as Button;
+
+            if (MonthSelected == btn_Jamuary)
+            {
+                btn_Jamuary.BackgroundColor = Color.LightGray;
+                calendar.Date = calendar.Date.AddMonths(1 - calendar.Date.Month);
+
+            }
+            else if (MonthSelected == btn_February)
+            {
+                btn_February.BackgroundColor = Color.LightGray;
+                calendar.Date = calendar.Date.AddMonths(2 - calendar.Date.Month);
+
+            }
+            else if (MonthSelected == btn_March)
+            {
+                btn_March.BackgroundColor = Color.LightGray;
+                calendar.Date = calendar.Date.AddMonths(3 - calendar.Date.Month);
+
+            }
+            else if (MonthSelected == btn_April)
+            {
+                btn_April.BackgroundColor = Color.LightGray;
+                calendar.Date = calendar.Date.AddMonths(4 - calendar.Date.Month);
+
+            }
+            else if (MonthSelected == btn_May)
+            {
+                btn_May.BackgroundColor = Color.LightGray;
+                calendar.Date = calendar.Date.AddMonths(5 - calendar.Date.Month);
+
+            }
+            else if (MonthSelected == btn_June)
+            {
+                btn_June.BackgroundColor = Color.LightGray;
+                calendar.Date = calendar.Date.AddMonths(6 - calendar.Date.Month);
+
+            }
+            else if (MonthSelected == btn_July)
+            {
+                btn_July.BackgroundColor = Color.LightGray;
+                calendar.Date = calendar.Date.AddMonths(7 - calendar.Date.Month);
+
+            }
+            else if (MonthSelected == btn_August)
+            {
+                btn_August.BackgroundColor = Color.LightGray;
+                calendar.Date = calendar.Date.AddMonths(8 - calendar.Date.Month);
+
+            }
+            else if (MonthSelected == btn_September)
+            {
+                btn_September.BackgroundColor = Color.LightGray;
+                calendar.Date = calendar.Date.AddMonths(9 - calendar.Date.Month);
+
+            }
+            else if (MonthSelected == btn_October)
+            {
+                btn_October.BackgroundColor = Color.LightGray;
+                calendar.Date = calendar.Date.AddMonths(10 - calendar.Date.Month);
+
+            }
+            else if (MonthSelected == btn_November)
+            {
+                btn_November.BackgroundColor = Color.LightGray;
+                calendar.Date = calendar.Date.AddMonths(11 - calendar.Date.Month);
+
+            }
+            else if (MonthSelected == btn_December)
+            {
+                btn_December.BackgroundColor = Color.LightGray;
+                calendar.Date = calendar.Date.AddMonths(12 - calendar.Date.Month);
+
+            }
+        }
+        #endregion
+
+        #region Month header template
+
+        public static DataTemplate MonthHeaderTemplate { get; } = new DataTemplate(LoadMonthHeaderTemplate);
+
+        private static View LoadMonthHeaderTemplate()
+        {
+            var header = new Grid
+            {
+                Margin = new Thickness(0, 2),
+                Padding = new Thickness(0),
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                VerticalOptions = LayoutOptions.Start,
+                RowDefinitions =
+                {
+                    new RowDefinition { Height = GridLength.Auto }
+                },
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) },
+                    new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) },
+                    new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }
+                }
+            };
+            header.SetDynamicResource(VisualElement.BackgroundColorProperty, "PrimaryBgColor");
+            header.SetBinding(VisualElement.IsVisibleProperty, "ShowMonthPicker");
+
+            var prevMonth = CreateMonthArrow("\uF04D", "PrevMonthCommand", LayoutOptions.Center);
+            Grid.SetColumn(prevMonth, 0);
+            header.Children.Add(prevMonth);
+
+            var monthYear = new FormattedString();
+            var monthSpan = new Span();
+            monthSpan.SetBinding(Span.TextProperty, "MonthText", BindingMode.OneWay);
+            monthYear.Spans.Add(monthSpan);
+            monthYear.Spans.Add(new Span { Text = " " });
+            var yearSpan = new Span();
+            yearSpan.SetBinding(Span.TextProperty, "Year", BindingMode.OneWay);
+            monthYear.Spans.Add(yearSpan);
+
+            var monthLabel = new Label
+            {
+                FontAttributes = FontAttributes.Bold,
+                FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
+                HorizontalOptions = LayoutOptions.Center,
+                VerticalOptions = LayoutOptions.Center,
+                FormattedText = monthYear
+            };
+            monthLabel.SetBinding(Label.TextColorProperty, "MonthLabelColor");
+            Grid.SetColumn(monthLabel, 1);
+            header.Children.Add(monthLabel);
+
+            var nextMonth = CreateMonthArrow("\uF054", "NextMonthCommand", LayoutOptions.CenterAndExpand);
+            Grid.SetColumn(nextMonth, 2);
+            header.Children.Add(nextMonth);
+
+            return header;
+        }
+
+        private static Frame CreateMonthArrow(string glyph, string commandPath, LayoutOptions verticalOptions)
+        {
+            var icon = new Label
+            {
+                FontSize = 25,
+                HorizontalOptions = LayoutOptions.CenterAndExpand,
+                HorizontalTextAlignment = TextAlignment.Center,
+                InputTransparent = true,
+                Text = glyph,
+                VerticalOptions = LayoutOptions.CenterAndExpand,
+                VerticalTextAlignment = TextAlignment.Center
+            };
+            icon.SetDynamicResource(Label.FontFamilyProperty, "MaterialFontFamily");
+            icon.SetDynamicResource(Label.TextColorProperty, "SecondaryTxtColor");
+
+            var arrow = new Frame
+            {
+                Padding = new Thickness(0),
+                CornerRadius = 18,
+                HasShadow = false,
+                HeightRequest = 36,
+                WidthRequest = 36,
+                HorizontalOptions = LayoutOptions.CenterAndExpand,
+                VerticalOptions = verticalOptions,
+                Content = icon
+            };
+            arrow.SetDynamicResource(VisualElement.BackgroundColorProperty, "GridBgColor");
+
+            var tap = new TapGestureRecognizer();
+            tap.SetBinding(TapGestureRecognizer.CommandProperty, commandPath);
+            arrow.GestureRecognizers.Add(tap);
+
+            return arrow;
+        }
+
+        #endregion
+
+        #region [Methods to Choice/schedule/task preresize]
+
+        private async Task PreResizeChoice()
+        {
+            rating.Value = 0;
+
+            entry_TitleTarefa.Text = null;
+
+            entry_DescricaoTarefa.Text = null;
+
+            b_boxChoice.HeightRequest = 380;
+
+            await Task.Delay(100);
+        }
+
+        #endregion
+
+        #region [Helper methods for switches to schedule/task form]
+
+        private void OnCheckedChangedRecorrente(object sender, ToggledEventArgs e)
+        {
+            if (sw_Recorrente.IsToggled == true)
+            {
+                sw_AllDay.IsToggled = false;
+
+            }
+        }
+
+        private void OnResetAllDay(object sender, EventArgs e)
+        {
+            sw_Recorrente.IsToggled = false;
+
+            sw_AllDay.Focus();
+        }
+
+
+        private void OnCheckedChangedAllDay(object sender, ToggledEventArgs e)
+        {
+            if (sw_AllDay.IsToggled == true)
+            {
+                sw_Recorrente.IsToggled = false;
+
+                entry_startTime.Time = new TimeSpan(00, 00, 00);
+                entry_EndTime.Time = new TimeSpan(23, 59, 00);
+            }
+            else
+            {
+                entry_startTime.Time = new TimeSpan(12, 00, 00);
+                entry_EndTime.Time = new TimeSpan(13, 00, 00);
+            }
+
+            sw_Recorrente.Focus();
+        }
+
+        #endregion
+
+        #region [All methods to form schedule]
+
+        private async void OnEntryFocus(object sender, FocusEventArgs e)
+        {
+            IsClosedEditPopup = false;
+
+            try
+            {
+                await BaseViewModel.IsConnectedWiFi();
+
+                if (BaseViewModel.IsConnected)
+                {
+                    if (!string.IsNullOrEmpty(entry_DateSchedule.Date.ToString()))
+                    {
+                        var Data = (DateTime)entry_DateSchedule.Date;
+
+                        var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(Data, Data);
+
+                        var listTasksBrateRen_temp = await BaseViewModel.SellaNex.Task().ListarTarefa(Data, Data);
+
+                        ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, Data);
+                    }
+                }
+                else
+                {
+                    btn_saveSchedule.IsVisible = false;
+
+                    UserDialogs.Instance.Toast(new ToastConfig("Sem conexão com a internet. Não é possível continuar.")
+                    {
+                        Duration = TimeSpan.FromSeconds(4),
+                        Position = ToastPosition.Bottom,
+                        Icon = "ic_wifi_off_close.png",
+                        BackgroundColor = System.Drawing.Color.DarkRed,
+                        MessageTextColor = System.Drawing.Color.White,
+                    });
+                }
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Debug.WriteLine("[ERRO FORM SCHEDULE PLUS ONENTRYFOCUS]" + ex.ToString());
+            }
+        }
+
+        private async void OnEntryUnfocused(object sender, FocusEventArgs e)
+        {
+            eventTitleAlert();
+
+            DateTime? dateSchedulePlus = null; ;
+            TimeSpan? SelectedTimeScheduleTemp = null;
+            dateSchedulePlus = (DateTime?)entry_DateSchedule.Date;
+
+            if (entry_startTime.Time == null)
+            {
+                SelectedTimeScheduleTemp = SelectedTimeScheduleTemp;
+            }
+            else
+            {
+                SelectedTimeScheduleTemp = entry_startTime.Time;
+            }
+            System.Diagnostics.Debug.WriteLine($"TimeStart {SelectedTimeScheduleTemp}");
+
+            TimeSpan? SelectedTimeHourEnd = entry_EndTime.Time;
+            System.Diagnostics.Debug.WriteLine($"TimeEnd {SelectedTimeHourEnd}");
+
+            var totalValue = SelectedTimeHourEnd - SelectedTimeScheduleTemp;
+            System.Diagnostics.Debug.WriteLine($"TotalValue {totalValue}");
+
+            bool? allDaySchedulePlus = null;
+            allDaySchedulePlus = sw_AllDay.IsToggled;
+
+            try
+            {
+                await BaseViewModel.IsConnectedWiFi();
+
+                if (BaseViewModel.IsConnected)
+                {
+                    if (string.IsNullOrEmpty(entry_TitleSchedule.Text))
+                    {
+                        UserDialogs.Instance.Toast("Insira uma descrição no evento.");
+
+                        return;
+                    }
+
+                    if (string.IsNullOrEmpty(entry_DateSchedule.Date.ToString()))
+                    {
+                        UserDialogs.Instance.Toast("Nenhuma data foi selecionada.");
+
+                        return;
+                    }
+
+                    if (entry_startTime.Time == null)
+                    {
+                        SelectedTimeScheduleTemp = SelectedTimeScheduleTemp;
+                    }
+                    else
+                    {
+                        SelectedTimeScheduleTemp = entry_startTime.Time;
+                    }
+
+                    if (totalValue <= TimeSpan.Zero)
+                    {
+                        UserDialogs.Instance.Toast("O horário final deve ser maior que o horário inicial.");
+
+                        return;
+                    }
+
+                    var Data = (DateTime)entry_DateSchedule.Date;
+
+                    var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(Data, Data);
+
+                    var listTasksBrateRen_temp = await BaseViewModel.SellaNex.Task().ListarTarefa(Data, Data);
+
+                    ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, Data);
+                }
+                else
+                {
+                    btn_saveSchedule.IsVisible = false;
+
+                    UserDialogs.Instance.Toast(new ToastConfig("Sem conexão com a internet. Não é possível continuar.")
+                    {
+                        Duration = TimeSpan.FromSeconds(4),
+                        Position = ToastPosition.Bottom,
+                        Icon = "ic_wifi_off_close.png",
+                        BackgroundColor = System.Drawing.Color.DarkRed,
+                        MessageTextColor = System.Drawing.Color.White,
+                    });
+                }
+
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Debug.WriteLine("[ERRO FORM SCHEDULE PLUS ONENTRYUNFOCUS]" + ex.ToString());
+            }
+        }
+
+        #endregion
+
+        #region [All methods to form task]
+        private async void OnEntryFocusTask(object sender, FocusEventArgs e)
+        {
+            IsClosedEditPopup = false;
+
+            await BaseViewModel.IsConnectedWiFi();
+
+            if (BaseViewModel.IsConnected)
+            {
+
+            }
+            else
+            {
+                btn_saveSchedule.IsVisible = false;
+
+                UserDialogs.Instance.Toast(new ToastConfig("Sem conexão com a internet. Não é possível continuar.")
+                {
+                    Duration = TimeSpan.FromSeconds(4),
+                    Position = ToastPosition.Bottom,
+                    Icon = "ic_wifi_off_close.png",
+                    BackgroundColor = System.Drawing.Color.DarkRed,
+                    MessageTextColor = System.Drawing.Color.White,
+                });
+            }
+        }
+
+        private async void OnEntryUnfocusedTask(object sender, FocusEventArgs e)
+        {
+            eventTitleAlert();
+
+            TimeSpan? SelectedTimeScheduleTemp = null;
+
+            if (picker_TimeTask.Time == null)
+            {
+                SelectedTimeScheduleTemp = SelectedTimeTask;
+            }
+            else
+            {
+                SelectedTimeScheduleTemp = picker_TimeTask.Time;
+            }
+
+            await BaseViewModel.IsConnectedWiFi();
+
+            if (BaseViewModel.IsConnected)
+            {
+                if (string.IsNullOrEmpty(entry_TitleTarefa.Text))
+                {
+                    UserDialogs.Instance.Toast("Insira uma descrição na tarefa.");
+                    return;
+                }
+
+                if (string.IsNullOrEmpty(dat_DateTask.Date.ToString()))
+                {
+                    UserDialogs.Instance.Toast("Nenhuma data foi selecionada.");
+                    return;
+                }
+
+                if (picker_TimeTask.Time == null)
+                {
+                    SelectedTimeScheduleTemp = SelectedTimeTask;
+                }
+                else
+                {
+                    SelectedTimeScheduleTemp = picker_TimeTask.Time;
+                }
+            }
+            else
+            {
+                btn_saveSchedule.IsVisible = false;
+
+                UserDialogs.Instance.Toast(new ToastConfig("Sem conexão com a internet. Não é possível continuar.")
+                {
+                    Duration = TimeSpan.FromSeconds(4),
+                    Position = ToastPosition.Bottom,
+                    Icon = "ic_wifi_off_close.png",
+                    BackgroundColor = System.Drawing.Color.DarkRed,
+                    MessageTextColor = System.Drawing.Color.White,
+                });
+            }
+        }
+
+        #endregion
+
+        #region Edit Schedule
+
+        private async void OnCheckedEditScheduleTapped(object sender, EventArgs e)
+        {
+            await Task.Delay(100);
+
+            IsClosedEditPopup = true;
+
+            if (frm_CalendarioDetalles.IsVisible == true)
+            {
+                await BaseViewModel.IsConnectedWiFi();
+
+                if (BaseViewModel.IsConnected)
+                {
+                    frm_CalendarioDetalles.IsVisible = false;
+
+                    frm_CalendarioDetallesClosed.IsEnabled = false;
+                    frm_CalendarioDetallesClosed.InputTransparent = false;
+                    frm_CalendarioDetallesClosed.IsVisible = false;
+
+                    frm_CalendarioEditScheduleClosed.IsEnabled = true;
+                    frm_CalendarioEditScheduleClosed.InputTransparent = false;
+                    frm_CalendarioEditScheduleClosed.IsVisible = true;
+                }
+                else
+                {
+                    btn_saveSchedule.IsVisible = false;
+
+                    UserDialogs.Instance.Toast(new ToastConfig("Sem conexão com a internet. Não é possível alterar o evento.")
+                    {
+                        Duration = TimeSpan.FromSeconds(4),
+                        Position = ToastPosition.Bottom,
+                        Icon = "ic_wifi_off_close.png",
+                        BackgroundColor = System.Drawing.Color.DarkRed,
+                        MessageTextColor = System.Drawing.Color.White,
+                    });
+                }
+            }
+        }
+
+        private void OnCheckedEditScheduleModDescTapped(object sender, EventArgs e)
+        {
+            IsClosedEditPopup = true;
+
+            if (lbl_EditSchedule.IsVisible == true)
+            {
+                btn_CheckTask.IsVisible = false;
+
+                entry_EditSchedule.HeightRequest = 250;
+                entry_EditSchedule.IsVisible = true;
+
+                lbl_DescriptionEditSchedule.Text = "Alteração da descrição do evento";
+                frm_DescriptionEditSchedule.IsVisible = true;
+
+                lbl_EditSchedule.HeightRequest = 0;
+                lbl_EditSchedule.IsVisible = false;
+
+                record_desc_btn.IsVisible = true;
+            }
+        }
+
+        private async void OnCheckedEditScheduleSave(object sender, EventArgs e)
+        {
+            await BaseViewModel.IsConnectedWiFi();
+
+            if (BaseViewModel.IsConnected)
+            {
+                if (lbl_EditSchedule.Text == null)
+                {
+                    lbl_CheckEditSchedule.IsVisible = true;
+                    lbl_CheckEditSchedule.Text = "Ação cancelada, nenhuma alteração foi efetuada.";
+
+                    return;
+                }
+
+                ScheduleRenderTalmenex schedule = new ScheduleRenderTalmenex
+                {
+                    Id = IdSchedule_ForEdit,
+                    Start = (DateTimeOffset)dat_InfoData.Date,
+                    End = (DateTimeOffset)dat_InfoData.Date,
+                    IsAllDay = allDaySchedulePlus_ForEdit ?? false,
+                    Title = lbl_EditSchedule.Text,
+                    IsPrivate = false,
+                    Description = DescScheduleForEdit,
+                };
+
+                if (lbl_DescriptionEditSchedule.IsVisible == true && entry_EditSchedule.IsVisible == true)
+                {
+                    lbl_CheckEditSchedule.IsVisible = false;
+
+                    entry_TitleSchedule.Text = null;
+                    entry_DateSchedule.Date = null;
+                    sw_AllDay.IsToggled = false;
+
+                    allDaySchedulePlus_ForEdit = null;
+                    titleSchedule_ForEdit = null;
+                    DateScheduledForEdit = null;
+                    DescScheduleForEdit = null;
+
+                    var Data = (DateTime)dat_InfoData.Date;
+
+                    var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(Data, Data);
+
+                    var listTasksBrateRen_temp = await BaseViewModel.SellaNex.Task().ListarTarefa(Data, Data);
+
+                    ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, Data);
+                }
+
+                await ResumoDoDia.EditSchedule(schedule);
+
+                await Task.Delay(100);
+            }
+            else
+            {
+                btn_CheckTask.IsVisible = false;
+
+                entry_EditSchedule.IsVisible = false;
+                entry_EditSchedule.HeightRequest = 30;
+
+                lbl_EditSchedule.HeightRequest = 40;
+                lbl_EditSchedule.IsVisible = true;
+
+                frm_DescriptionEditSchedule.IsVisible = false;
+
+
+                UserDialogs.Instance.Toast(new ToastConfig("Sem conexão com a internet. Não é possível salvar o evento.")
+                {
+                    Duration = TimeSpan.FromSeconds(4),
+                    Position = ToastPosition.Bottom,
+                    Icon = "ic_wifi_off_close.png",
+                    BackgroundColor = System.Drawing.Color.DarkRed,
+                    MessageTextColor = System.Drawing.Color.White,
+                });
+
+                await Task.Delay(100);
+
+                frm_CalendarioEditScheduleClosed.IsVisible = false;
+
+                lbl_PopupCalendarioDetalhesTitle.Text = lbl_EditSchedule.Text;
+
+                frm_CalendarioDetalles.IsVisible = true;
+            }
+        }
+
+        private async void OnCheckedCancelarCalendarioEditTapped(object sender, EventArgs e)
+        {
+            IsClosedEditPopup = false;
+
+            await ResumoDoDia.DeleteSchedule();
+        }
+
+        private async void OnEntryModify(object sender, TextChangedEventArgs e)
+        {
+            await Task.Delay(000100);
+            {
+
+                int MaxFiveDigits = 100;
+
+                if (entry_EditSchedule.Text != null)
+                {
+                    int currentNumber = entry_EditSchedule.Text.Length;
+
+                    lbl_EditSchedule.Text = entry_EditSchedule.Text;
+
+                    if (currentNumber > MaxFiveDigits)
+                    {
+                        string entryQtt = entry_EditSchedule.Text.Substring(0, entry_EditSchedule.Text.Length - 1);
+                        entry_EditSchedule.Text = entryQtt;
+                    }
+                }
+
+                DescScheduleForEdit = lbl_EditSchedule.Text;
+            }
+        }
+        #endregion
+
+        #region Message Require Fields
+
+        private async void eventTitleAlert()
+        {
+            entry_TitleSchedule.PlaceholderColor = Color.DarkGray;
+            entry_EndTime.Time = entry_EndTime.Time;
+
+            await Task.Delay(2500);
+
+            entry_TitleSchedule.PlaceholderColor = Color.DarkGray;
+            entry_EndTime.Time = entry_EndTime.Time;
+
+        }
+        #endregion
     }
 }

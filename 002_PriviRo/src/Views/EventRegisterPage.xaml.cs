@@ -1,279 +1,299 @@
-using SellaNex;
-using PriviRo.Controls;
-using PriviRo.ViewModels;
 using System;
-using Xamarin.Essentials;
+using System.Linq;
+using System.Windows.Input;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using System.ComponentModel;
+using Rg.Plugins.Popup.Extensions;
+using PriviRo.ViewModels;
+using PriviRo.Helpers;
+using PriviRo.Extensions;
+using SellaNex;
+using SellaNex.Data;
+using System.Threading.Tasks;
 
 namespace PriviRo.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EventRegisterPage : ContentPage
     {
-        private View CreateEventItemView()
+        public EventsLVM ViewModel
         {
-            var itemGrid = new Grid
-            {
-                Padding = new Thickness(5, 5, 5, 5),
-                BackgroundColor = (Color)LookupResource("GridBgColor"),
-                RowSpacing = 0,
-                ColumnSpacing = 0
-            };
-            itemGrid.Triggers.Add(CreateDataTrigger(typeof(Grid), "ToBeNoted", "False", VisualElement.BackgroundColorProperty, LookupResource("GridBgColor")));
-            itemGrid.Triggers.Add(CreateDataTrigger(typeof(Grid), "ToBeNoted", "True", VisualElement.BackgroundColorProperty, LookupResource("AppAccentColor")));
-            itemGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            itemGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            itemGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            itemGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            itemGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            itemGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
+            get => BindingContext as EventsLVM;
+            set => BindingContext = value;
+        }
+        private SelectionMode _selectionMode = SelectionMode.Single;
+        public ICommand SelectionChCommand { get; private set; }
+        public ICommand OpenDetailCommand { get; private set; }
+        public ICommand OpenMapCommand { get; private set; }
+        public ICommand RequestSnapshotCommand { get; private set; }
+        public ICommand NewEventCommand { get; private set; }
+        public ICommand SignCommand { get; private set; }
+        public ICommand SignMultipleCommand { get; private set; }
+        public ICommand ToggleSelModeCommand { get; private set; }
+        public ICommand UpdateListCommand { get; private set; }
+        public ICommand RefreshListCommand { get; private set; }
+        public ICommand SignByDateRangeCommand { get; private set; }
 
-            var checkStack = new StackLayout
-            {
-                InputTransparent = true,
-                Padding = new Thickness(0),
-                Margin = new Thickness(0),
-                VerticalOptions = LayoutOptions.Center
-            };
-            Grid.SetRowSpan(checkStack, 4);
-            Grid.SetColumn(checkStack, 0);
-            checkStack.SetBinding(VisualElement.IsVisibleProperty, "IsRegister");
-            var selectBox = new CheckBox
-            {
-                InputTransparent = true,
-                Color = (Color)LookupResource("ContrastBgColor")
-            };
-            selectBox.SetBinding(CheckBox.IsCheckedProperty, "ToBeNoted");
-            selectBox.SetBinding(VisualElement.IsVisibleProperty, new Binding("BindingContext.IsMultiSelect", source: this));
-            checkStack.Children.Add(selectBox);
-            itemGrid.Children.Add(checkStack);
-
-            var headerGrid = new Grid
-            {
-                Margin = new Thickness(0, 0, 0, 0),
-                Padding = new Thickness(0, 0, 0, 0),
-                RowSpacing = 0,
-                ColumnSpacing = 5
-            };
-            Grid.SetRow(headerGrid, 0);
-            Grid.SetColumn(headerGrid, 1);
-            headerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
-            headerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            headerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(35) });
-            headerGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            headerGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-
-            var descriptionLabel = new Label
-            {
-                LineBreakMode = LineBreakMode.TailTruncation,
-                FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
-                TextColor = (Color)LookupResource("ContrastTxtColor")
-            };
-            Grid.SetRow(descriptionLabel, 0);
-            Grid.SetColumn(descriptionLabel, 0);
-            descriptionLabel.SetBinding(Label.TextProperty, "Description");
-            headerGrid.Children.Add(descriptionLabel);
-
-            var endPathLabel = new Label
-            {
-                LineBreakMode = LineBreakMode.TailTruncation,
-                TextColor = (Color)LookupResource("AlternativeTxtColor")
-            };
-            Grid.SetRow(endPathLabel, 1);
-            Grid.SetColumn(endPathLabel, 0);
-            endPathLabel.SetBinding(Label.TextProperty, "EndPathLabel");
-            headerGrid.Children.Add(endPathLabel);
-
-            var signStack = CreateStateStack();
-            signStack.SetBinding(VisualElement.IsVisibleProperty, "IsRegister");
-
-            var signedLabel = new Label
-            {
-                FontFamily = (string)LookupResource("MaterialFontFamily"),
-                Text = "ﹰ",
-                TextColor = (Color)LookupResource("ContrastTxtColor"),
-                FontSize = 15,
-                HorizontalTextAlignment = TextAlignment.Center,
-                VerticalTextAlignment = TextAlignment.End
-            };
-            signedLabel.SetBinding(VisualElement.IsVisibleProperty, "Signed");
-            signedLabel.GestureRecognizers.Add(CreatePageCommandTap("SignCommand"));
-            signStack.Children.Add(signedLabel);
-
-            var notesLabel = new Label
-            {
-                FontFamily = (string)LookupResource("MaterialFontFamily"),
-                TextColor = (Color)LookupResource("ContrastTxtColor"),
-                FontSize = 35,
-                HorizontalTextAlignment = TextAlignment.Center,
-                VerticalTextAlignment = TextAlignment.Center
-            };
-            notesLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "HasNotes", "True", Label.TextProperty, "\uF219"));
-            notesLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "HasNotes", "False", Label.TextProperty, "\uF224"));
-            notesLabel.GestureRecognizers.Add(CreatePageCommandTap("SignCommand"));
-            signStack.Children.Add(notesLabel);
-            headerGrid.Children.Add(signStack);
-
-            var placeholderStack = CreateStateStack();
-            placeholderStack.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsRegister", converter: (IValueConverter)LookupResource("InvertBool")));
-            var placeholderLabel = new Label
-            {
-                FontSize = 35,
-                Text = " ",
-                HorizontalTextAlignment = TextAlignment.Center,
-                VerticalTextAlignment = TextAlignment.Center
-            };
-            placeholderStack.Children.Add(placeholderLabel);
-            headerGrid.Children.Add(placeholderStack);
-
-            var objectTypeLabel = new Label
-            {
-                VerticalTextAlignment = TextAlignment.Center,
-                HorizontalTextAlignment = TextAlignment.Center,
-                FontSize = 35,
-                Text = " ",
-                FontFamily = (string)LookupResource("TalmenexFontFamily"),
-                TextColor = (Color)LookupResource("SecondaryTxtColor")
-            };
-            Grid.SetRowSpan(objectTypeLabel, 2);
-            Grid.SetColumn(objectTypeLabel, 2);
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)128, Label.TextProperty, "\uE823"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)129, Label.TextProperty, "\uE928"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)130, Label.TextProperty, "\uE912"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)131, Label.TextProperty, "\uE91A"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)132, Label.TextProperty, "\uE91A"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)133, Label.TextProperty, "\uE912"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)134, Label.TextProperty, "\uE915"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)135, Label.TextProperty, "\uE920"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)136, Label.TextProperty, "\uE916"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)138, Label.TextProperty, "\uE90B"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)139, Label.TextProperty, "\uE910"));
-            headerGrid.Children.Add(objectTypeLabel);
-            itemGrid.Children.Add(headerGrid);
-
-            var detailGrid = new Grid
-            {
-                Margin = new Thickness(0),
-                Padding = new Thickness(0),
-                RowSpacing = 0,
-                ColumnSpacing = 5
-            };
-            Grid.SetRow(detailGrid, 1);
-            Grid.SetColumn(detailGrid, 1);
-            detailGrid.SetBinding(VisualElement.OpacityProperty, "RowOpacity");
-            detailGrid.SetBinding(VisualElement.HeightRequestProperty, "RowHeight");
-            detailGrid.SetBinding(VisualElement.IsEnabledProperty, "IsExpanded");
-            detailGrid.SetBinding(VisualElement.IsVisibleProperty, "IsExpanded");
-            detailGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
-            detailGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });
-            detailGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });
-            detailGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });
-            detailGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });
-            detailGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-
-            var detailPath = new Breadcrumb
-            {
-                HorizontalOptions = LayoutOptions.Start,
-                TextColor = (Color)LookupResource("SecondaryTxtColor"),
-                SeparatorFontFamily = (string)LookupResource("MaterialFontFamily")
-            };
-            Grid.SetColumn(detailPath, 0);
-            detailPath.SetBinding(Breadcrumb.SegmentsProperty, "DetailPathSegments");
-            detailPath.SetValue(Breadcrumb.SeparatorProperty, "\uF337");
-            detailGrid.Children.Add(detailPath);
-
-            detailGrid.Children.Add(CreateActionLabel("CanJumpToMap", "\uF34E", 2, "OpenMapCommand"));
-            detailGrid.Children.Add(CreateActionLabel("CanSnapshot", "\uF567", 3, "RequestSnapshotCommand"));
-            detailGrid.Children.Add(CreateActionLabel("CanJumpTo", "\uF2FD", 4, "OpenDetailCommand"));
-            itemGrid.Children.Add(detailGrid);
-
-            var pathCrumb = new Breadcrumb
-            {
-                HorizontalOptions = LayoutOptions.End,
-                TextColor = (Color)LookupResource("SecondaryTxtColor"),
-                SeparatorFontFamily = (string)LookupResource("MaterialFontFamily")
-            };
-            Grid.SetRow(pathCrumb, 2);
-            Grid.SetColumn(pathCrumb, 1);
-            pathCrumb.SetBinding(Breadcrumb.SegmentsProperty, "PathSegments");
-            pathCrumb.SetValue(Breadcrumb.SeparatorProperty, "\uF337");
-            itemGrid.Children.Add(pathCrumb);
-
-            var timestampLabel = new Label
-            {
-                HorizontalOptions = LayoutOptions.End,
-                TextColor = (Color)LookupResource("AlternativeTxtColor")
-            };
-            Grid.SetRow(timestampLabel, 3);
-            Grid.SetColumn(timestampLabel, 1);
-            timestampLabel.SetBinding(Label.TextProperty, "Timestamp");
-            itemGrid.Children.Add(timestampLabel);
-
-            return itemGrid;
+        private FireSystemVM systemVM;
+        private Boolean alreadyAppeared = false;
+        private Boolean wsEventWatching = false;
+        private DateTime LastWSCheck = DateTime.MinValue;
+        private Boolean _needToUpdate = false;
+        public Boolean IsInstaller => App.CurrentUser.IsInstaller;
+        public ObservableCollection<string> PathSegments { get; private set; }
+        public SelectionMode SelectionMode {
+            get => _selectionMode;
+            set {
+                _selectionMode = value;
+                ViewModel.IsMultiSelect = value == SelectionMode.Multiple;
+                OnPropertyChanged(nameof(SelectionMode));
+            }
+        }
+        public Boolean NeedToUpdate {
+            get => _needToUpdate;
+            set {
+                _needToUpdate = value;
+                OnPropertyChanged(nameof(NeedToUpdate));
+            }
         }
 
-        private static StackLayout CreateStateStack()
+        public EventRegisterPage(ObservableCollection<String> path, FireSystemVM sysVM, EventFilter filter = EventFilter.ALL)
         {
-            var stack = new StackLayout
-            {
-                Spacing = 0,
-                Margin = new Thickness(2),
-                Padding = new Thickness(2),
-                Orientation = StackOrientation.Horizontal,
-                HorizontalOptions = LayoutOptions.End
-            };
-            Grid.SetRow(stack, 0);
-            Grid.SetRowSpan(stack, 2);
-            Grid.SetColumn(stack, 1);
-            return stack;
+            PathSegments = path;
+            systemVM = sysVM;
+
+            ViewModel = new EventsLVM(systemVM.Id, 50);
+            if (filter == EventFilter.ALARMS)
+                ViewModel.AlarmsFiltered = ViewModel.ToBeSignedFiltered = true;
+            else if (filter == EventFilter.FAULTS)
+                ViewModel.FaultsFiltered = ViewModel.ToBeSignedFiltered = true;
+            else if (filter == EventFilter.TESTS)
+                ViewModel.TestsFiltered = ViewModel.ToBeSignedFiltered = true;
+
+            List<ActiveEventVM> prevSelectedItems = new List<ActiveEventVM>();
+
+            ToggleSelModeCommand = new Command(() => {
+                foreach (ActiveEventVM ae in ViewModel.Events) {
+                    if (SelectionMode == SelectionMode.Single) {
+                        if (ae.IsExpanded)
+                            DoAnim(ae, 0, 250);
+                    } else
+                        ae.ToBeNoted = false;
+                }
+                if (SelectionMode == SelectionMode.Multiple) {
+                    cvItems.SelectedItems = null;
+                    prevSelectedItems.Clear();
+                }
+                SelectionMode = SelectionMode == SelectionMode.Single ? SelectionMode.Multiple : SelectionMode.Single;
+            });
+
+            SignByDateRangeCommand = new AsyncCommand(async () => await Navigation.PushAsync(new NoteSignByDatePage(path, systemVM.Id)));
+
+            OpenDetailCommand = new Command<ActiveEventVM>((ActiveEventVM e) => {
+                if (!e.PanelId.HasValue)
+                    return;
+                FireSystem tmpSys = SystemsVM.Instance.GetFireSystem(e.DeviceId);
+                FirePanel tmpPanel = SystemsVM.Instance.GetFirePanel(SellaNexHelper.ComposePanelUId(e.DeviceId, e.PanelId.Value));
+                if (SellaNexHelper.IsDevice(e.ObjectType)) {
+                    FirePoint tmpPoint = SystemsVM.Instance.GetFirePoint(e.ObjectId.Value);
+                    if (tmpPoint != null && tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
+                        Navigation.PushAsync(new PointDetailPage(e.DetailPathSegments, new FirePointVM(tmpPoint, new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)))));
+                    else
+                        DisplayAlert("Error".@_(), "UnreachablePoint".@_(), "Ok".@_());
+                }
+                else if (e.ObjectType == FireItem.LOOP) {
+                    if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
+                        Navigation.PushAsync(new LoopsPage(e.DetailPathSegments, new LoopsVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)), new List<ulong>() { e.ObjectId.Value })));
+                    else
+                        DisplayAlert("Error".@_(), "UnreachableLoop".@_(), "Ok".@_());
+                }
+                else if (e.ObjectType == FireItem.ZONE) {
+                    if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
+                        Navigation.PushAsync(new ZonesPage(e.DetailPathSegments, new ZonesVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)), false, new List<ulong>() { e.ObjectId.Value })));
+                    else 
+                        DisplayAlert("Error".@_(), "UnreachableZone".@_(), "Ok".@_());
+                }
+                else if(e.ObjectType == FireItem.GROUP) {
+                    if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
+                        Navigation.PushAsync(new GroupsPage(e.PathSegments, new GroupsVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)), new List<ulong>() { e.ObjectId.Value })));
+                    else
+                        DisplayAlert("Error".@_(), "UnreachableGroup".@_(), "Ok".@_());
+                }
+                else if (e.ObjectType == FireItem.TIMER) {
+                    if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
+                        Navigation.PushAsync(new TimersPage(e.PathSegments, new TimersVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)), new List<ulong>() { e.ObjectId.Value })));
+                    else
+                        DisplayAlert("Error".@_(), "UnreachableTimer".@_(), "Ok".@_());
+                }
+                else if (e.ObjectType == FireItem.DIALER) {
+                    if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
+                        Navigation.PushAsync(new DialersPage(e.PathSegments, new DialerVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)))));
+                    else
+                        DisplayAlert("Error".@_(), "UnreachableDialer".@_(), "Ok".@_());
+                }
+                else if (e.ObjectType == FireItem.EXTINCTION) {
+                    if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
+                        Navigation.PushAsync(new ExtinctionsPage(e.PathSegments, new ExtinctionsVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)), e.ObjectId.Value)));
+                    else
+                        DisplayAlert("Error".@_(), "UnreachableExtModule".@_(), "Ok".@_());
+                }
+            });
+
+            RequestSnapshotCommand = new AsyncCommand<ActiveEventVM>(async (ActiveEventVM e) => {
+                if (!e.PanelId.HasValue)
+                    return;
+                if (!e.ObjectId.HasValue) {
+                    await DisplayAlert("Error".@_(), "UnreachablePoint".@_(), "Ok".@_());
+                    return;
+                }
+                await Navigation.PushPopupAsync(new SnapshotPopup(e.DeviceId, e.ObjectId.Value, e.ObjectType == FireItem.ZONE));
+            });
+
+            OpenMapCommand = new AsyncCommand<ActiveEventVM>(async (ActiveEventVM e) => {
+                if (!e.PanelId.HasValue)
+                    return;
+                if (!e.ObjectId.HasValue) {
+                    await DisplayAlert("Error".@_(), "UnreachablePoint".@_(), "Ok".@_());
+                    return;
+                }
+                await Navigation.PushAsync(new SystemMapPage(systemVM, e.ObjectId.Value, e.ObjectType, false));
+            });
+
+            SelectionChCommand = new Command<ActiveEventVM>((ActiveEventVM e) => {
+                if (!ViewModel.IsMultiSelect) {
+                    cvItems.SelectedItem = null;
+                    if (e == null || (e.DetailPathSegments.Count == 0 && !e.IsInteractable))
+                        return;
+                    if (!e.IsExpanded) {
+                        foreach (ActiveEventVM ae in ViewModel.Events)
+                            if (ae != e && ae.IsExpanded)
+                                DoAnim(ae, 0, 250);
+                        e.IsExpanded = true;
+                        DoAnim(e, 40, 250);
+                    } else
+                        DoAnim(e, 0, 250);
+                } else if (cvItems.SelectedItems != null) {
+                    if (prevSelectedItems.Count < cvItems.SelectedItems.Count) {
+                        ActiveEventVM newEv = cvItems.SelectedItems.Last() as ActiveEventVM;
+                        if (newEv != null) {
+                            if (newEv.IsRegister) {
+                                prevSelectedItems.Add(newEv);
+                                newEv.ToBeNoted = true;
+                            }
+                            else
+                                cvItems.SelectedItems.Remove(newEv);
+                        }
+                    } else if (prevSelectedItems.Count > cvItems.SelectedItems.Count) {
+                        for (int i = 0; i < prevSelectedItems.Count; i++) {
+                            if (!cvItems.SelectedItems.Contains(prevSelectedItems[i])) {
+                                ActiveEventVM toBeRemoved = prevSelectedItems[i];
+                                toBeRemoved.ToBeNoted = false;
+                                prevSelectedItems.Remove(toBeRemoved);
+                                cvItems.SelectedItems.Remove(toBeRemoved);
+                                break;
+                            }
+                        }
+                    }
+                }
+            });
+
+            NewEventCommand = new AsyncCommand(async () => {
+                if (ViewModel.IsMultiSelect)
+                    return;
+                await Navigation.PushAsync((new NewEventPage(systemVM)));
+            });
+
+            SignCommand = new AsyncCommand<ActiveEventVM>(async (ActiveEventVM ev) => {
+                if (ViewModel.IsMultiSelect)
+                    return;
+                await Navigation.PushAsync(new NotesPage(PathSegments, ev));
+            });
+
+            SignMultipleCommand = new AsyncCommand(async () => {
+                if (!ViewModel.IsMultiSelect)
+                    return;
+                List<ActiveEventVM> events = new List<ActiveEventVM>();
+                cvItems.SelectedItems.ToList().ForEach((object ev) => { events.Add(ev as ActiveEventVM); });
+                if (events.Count < 1) {
+                    await DisplayAlert("Info".@_(), "EventsNoneSelected".@_(), "Ok".@_());
+                    return;
+                }
+                foreach (ActiveEventVM ae in ViewModel.Events)
+                    ae.ToBeNoted = false;
+                SelectionMode = SelectionMode.Single;
+                cvItems.SelectedItems = null;
+                prevSelectedItems.Clear();
+                await Navigation.PushAsync(new NotesPage(PathSegments, events));
+            });
+
+            UpdateListCommand = new AsyncCommand(async () => { 
+                NeedToUpdate = false;
+                ViewModel.WSInvalidated = true;
+                await ((AsyncCommand)ViewModel.RefreshCommand).ExecuteAsync();
+            });
+
+            RefreshListCommand = new AsyncCommand(async () => {
+                IsBusy = true;
+                NeedToUpdate = false;
+                await ((AsyncCommand)ViewModel.FetchAllCommand).ExecuteAsync();
+                IsBusy = false;
+            }, (object o) => !IsBusy);
+
+            InitializeComponent();
+            cvItems.ItemTemplate = new DataTemplate(CreateEventItemView);
+
+            MessagingCenter.Subscribe<SystemsPage, WSData>(this, App.MSG_WS_ALERTEVENT_EVENTREGISTER, async (sender, data) => {
+                if (data.Device_Id == systemVM.Id) {
+                    NeedToUpdate = true;
+                }
+                await Task.FromResult(true);
+            });
         }
 
-        private Label CreateActionLabel(string visiblePath, string glyph, int column, string commandPath)
+        private void WSInvalidated_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            var label = new Label
-            {
-                FontFamily = (string)LookupResource("MaterialFontFamily"),
-                Text = glyph,
-                TextColor = (Color)LookupResource("ContrastTxtColor"),
-                BackgroundColor = (Color)LookupResource("SecondaryBgColor"),
-                HeightRequest = 40,
-                HorizontalTextAlignment = TextAlignment.Center,
-                VerticalTextAlignment = TextAlignment.Center,
-                FontSize = 18,
-                Margin = new Thickness(0)
-            };
-            Grid.SetColumn(label, column);
-            label.SetBinding(VisualElement.IsVisibleProperty, visiblePath);
-            label.GestureRecognizers.Add(CreatePageCommandTap(commandPath));
-            return label;
+            if (!alreadyAppeared)
+                return;
+            if (e.PropertyName == nameof(SystemsVM.WSInvalidated) && SystemsVM.Instance.IsSystemInvalidated(systemVM.Id)) {
+                if ((DateTime.Now - LastWSCheck).TotalSeconds > 2) {
+                    SystemsVM.Instance.ResetInvalidSystem(systemVM.Id);
+                    LastWSCheck = DateTime.Now;
+                    NeedToUpdate = true;
+                }
+            }
+        }
+        private void DoAnim(ActiveEventVM ce, int toValue, int duration) {
+            Animation expanded = new Animation((v) => ce.RowHeight = (int)v, ce.RowHeight, toValue);
+            expanded.Commit(this, "SimpleAnim" + ce.Id, 16, (uint)duration, Easing.Linear, (v, f) => ce.IsExpanded = toValue != 0);
+            Animation opacity = new Animation((v) => ce.RowOpacity = v, ce.RowOpacity, toValue > 1 ? 1 : toValue);
+            opacity.Commit(this, "SimpleOpAnim" + ce.Id, 16, (uint)duration);
+        }
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            if (!alreadyAppeared) {
+                ViewModel.IsBusy = true;
+                Device.StartTimer(TimeSpan.FromSeconds(1), () => {
+                    ViewModel.FetchAllCommand.Execute(null);
+                    return false;
+                });
+                alreadyAppeared = true;
+            }
+            if (!wsEventWatching) {
+                SystemsVM.Instance.PropertyChanged += WSInvalidated_PropertyChanged;
+                wsEventWatching = true;
+            }
         }
 
-        private TapGestureRecognizer CreatePageCommandTap(string commandPath)
+        protected override void OnDisappearing()
         {
-            var tap = new TapGestureRecognizer();
-            tap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding(commandPath, source: this));
-            tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
-            return tap;
-        }
-
-        private static DataTrigger CreateDataTrigger(Type targetType, string path, object value, BindableProperty property, object setterValue)
-        {
-            var trigger = new DataTrigger(targetType)
-            {
-                Binding = new Binding(path),
-                Value = value
-            };
-            trigger.Setters.Add(new Setter { Property = property, Value = setterValue });
-            return trigger;
-        }
-
-        private object LookupResource(string key)
-        {
-            if (Resources != null && Resources.TryGetValue(key, out object value))
-                return value;
-            var appValue = Application.Current.Resources[key];
-            return appValue is OnPlatform<string> onPlatform ? (string)onPlatform : appValue;
+            base.OnDisappearing();
+            if (wsEventWatching) {
+                SystemsVM.Instance.PropertyChanged -= WSInvalidated_PropertyChanged;
+                wsEventWatching = false;
+            }
         }
     }
 }

@@ -1,88 +1,178 @@
-using SellaNex;
+using SellaNex.Data;
 using static PriviRo.Controls.Dashboard;
+using PriviRo.DependencyServices;
 using PriviRo.Extensions;
+using PriviRo.Helpers;
 using PriviRo.ViewModels;
-using Rg.Plugins.Popup.Extensions;
 using System;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Threading.Tasks;
+using System.Windows.Input;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace PriviRo.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SystemDetailPage : ContentPage
     {
-        async Task onTileTapped(DashboardElement e)
+        #region NAVIGATION CONST
+        private const string NAVIG_EVENTREGISTER = "_EVENTREGISTER";
+        private const string NAVIG_MAINTENANCE = "_MAINTENANCE";
+        private const string NAVIG_MAPS = "_MAPS";
+        private const string NAVIG_TESTREPORTS = "_TESTREPORTS";
+        #endregion
+
+        public FireSystemVM ViewModel
         {
-            switch (e.Tag)
+            get => BindingContext as FireSystemVM;
+            set => BindingContext = value;
+        }
+
+        public bool IsInstaller => App.CurrentUser.IsInstaller;
+
+        public GridLength MaintenanceWidth => IsInstaller ? GridLength.Star : 0;
+
+        private ObservableCollection<string> _pathSegments;
+        public ObservableCollection<string> PathSegments
+        {
+            get => _pathSegments;
+            set 
             {
-                case "TILE_TESTS":
-                    await Navigation.PushAsync(new TestReportsPage(PathSegments, ViewModel));
-                    break;
-                case "TILE_EVENTS":
-                    await Navigation.PushAsync(new EventRegisterPage(PathSegments, ViewModel, EventRegisterPage.EventFilter.ALL));
-                    break;
-                case "TILE_TREE":
-                    if (!ViewModel.IsOnline)
-                        await DisplayAlert(LocalizationWorker._("Error"), LocalizationWorker._("SystemNotConnected"), LocalizationWorker._("Ok"));
-                    else if (ViewModel.Panels == null)
-                        await DisplayAlert(LocalizationWorker._("Warning"), LocalizationWorker._("NoPanels"), LocalizationWorker._("Ok"));
-                    else
-                        await Navigation.PushAsync(new PanelsPage(PathSegments, new PanelsVM(ViewModel)));
-                    break;
-                case "TILE_MAPS":
-                    if (ViewModel.HasMaps)
-                        await Navigation.PushAsync(new SystemMapPage(ViewModel));
-                    else
-                        await DisplayAlert(LocalizationWorker._("Warning"), LocalizationWorker._("NoSysMaps"), LocalizationWorker._("Ok"));
-                    break;
+                _pathSegments = value;
+                OnPropertyChanged(nameof(PathSegments));
             }
         }
 
-        async Task onVMSourceEvents()
-        {
-            await Navigation.PushAsync(new EventRegisterPage(PathSegments, ViewModel, EventRegisterPage.EventFilter.ALARMS));
-        }
+        public ICommand SelectedCommand { get; private set; }
 
-        async Task onVMFaultEvents()
-        {
-            await Navigation.PushAsync(new EventRegisterPage(PathSegments, ViewModel, EventRegisterPage.EventFilter.FAULTS));
-        }
+        public ObservableCollection<DashboardElement> Elements { get; set; }
 
-        async Task onVMReports()
-        {
-            await Navigation.PushAsync(new EventRegisterPage(PathSegments, ViewModel, EventRegisterPage.EventFilter.TESTS));
-        }
+        public ICommand OpenAlarmEventsCommand { get; private set; }
+        public ICommand OpenFaultEventsCommand { get; private set; }
+        public ICommand OpenTestEventsCommand { get; private set; }
 
-        async Task onMaintenancePress()
+
+        public ICommand OpenCalendarCommand { get; private set; }
+
+        public ICommand OpenAdvancedCommand { get; private set; }
+
+        public ICommand OpenSystemCommands { get; private set; }
+
+        public SystemDetailPage(FireSystemVM system)
         {
-            await Navigation.PushPopupAsync(new EventsPeekPopup(EventClass.CALENDAR, (uint)ViewModel.MaintenanceCounter, 10, ViewModel.Id)
+            PathSegments = new ObservableCollection<string> { system.Name };
+            Elements = new ObservableCollection<DashboardElement>
             {
-                PopupWithResetAppeared = () => Device.BeginInvokeOnMainThread(UpdateCounters)
-            });
+                new DashboardElement { Title = LocalizationWorker._(NAVIG_TESTREPORTS), Tag = "TILE_TESTS", Image = "\uF219" },
+                new DashboardElement { Title = LocalizationWorker._(NAVIG_EVENTREGISTER), Tag = "TILE_EVENTS", Image = "\uF279" },
+                new DashboardElement { Title = LocalizationWorker._("_TREE"), Tag = "TILE_TREE", Image = "\uF645" },
+                new DashboardElement { Title = LocalizationWorker._(NAVIG_MAPS), Tag = "TILE_MAPS", Image = "\uF34D" }
+            };
+            SelectedCommand = new AsyncCommand<DashboardElement>(onTileTapped);
+            OpenAlarmEventsCommand = new AsyncCommand(onVMSourceEvents);
+            OpenFaultEventsCommand = new AsyncCommand(onVMFaultEvents);
+            OpenTestEventsCommand = new AsyncCommand(onVMReports);
+            OpenCalendarCommand = new AsyncCommand(onMaintenancePress);
+            OpenAdvancedCommand = new AsyncCommand(() => onAdvancedSys(ViewModel));
+            OpenSystemCommands = new AsyncCommand(() => OnCommands(ViewModel));
+
+            InitializeComponent();
+
+            ViewModel = system;
         }
 
-        void onCountersChanged()
+        bool wsEventWatching = false;
+        bool wsDirty = false;
+        bool wsProcessing = false;
+        private void UpdateCounters()
         {
-            Device.BeginInvokeOnMainThread(UpdateCounters);
+            if (!wsProcessing)
+            {
+                wsProcessing = true;
+                Task.Run(async () => 
+                {
+                    await Task.Delay(1000);
+                    do
+                    {
+                        wsDirty = false;
+                        await ((AsyncCommand)ViewModel.UpdateCountersCommand).ExecuteAsync();
+                        await Task.Delay(5000);
+                    } while (wsDirty);
+                    wsProcessing = false;
+                });
+            }
+            else
+                wsDirty = true;
         }
 
-        async Task onAdvancedSys(FireSystemVM system)
+        private void System_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            await Navigation.PushPopupAsync(new SystemAdvancedPopup(system));
-        }
-        async Task OnCommands(FireSystemVM system)
-        {
-            await Navigation.PushPopupAsync(new SystemCommandsPopup(system));
+            if (e.PropertyName == nameof(FireSystemVM.CountersInvalidated))
+            {
+                if (ViewModel.CountersInvalidated)
+                    UpdateCounters();
+            }
         }
 
-        async void showGenericMessage(ViewMessage type, string msg)
+        bool alreadyAppeared = false;
+        protected override void OnAppearing()
         {
-            if (type == ViewMessage.ERROR)
-                await DisplayAlert(LocalizationWorker._("Error"), $"{LocalizationWorker._("CannotConcludeOpe")} {msg}", LocalizationWorker._("Ok"));
-            else if (type == ViewMessage.INFO || type == ViewMessage.SUCCESS)
-                await DisplayAlert(LocalizationWorker._("Info"), msg, LocalizationWorker._("Ok"));
+            base.OnAppearing();
+
+            DependencyService.Get<IPushNotification>().DismissNotification(ViewModel.Id.ToString());
+            ViewModel.OnVMMessage += showGenericMessage; // while shown: the system's view model outlives the page
+
+            if (alreadyAppeared)
+                UpdateCounters();
+            else
+            {
+                Task.Run(async () =>
+                {
+                    await Task.Delay(100);
+                    await ViewModel.LoadSystemData();
+                });
+            }
+
+            MessagingCenter.Subscribe(this, App.MSG_WS_SYSTEM_RESPONSE, (SystemsVM sender, WSResponse response) =>
+                {
+                    bool handled = SystemsPage.HandleSystemResponse(this, ViewModel.Id, response, ViewModel.InnerCRCChanged);
+                    if (!handled)
+                    {
+                        if (Navigation.NavigationStack[Navigation.NavigationStack.Count - 1] == this && ViewModel.Id == response.Data.Device_Id && !ViewModel.InnerCRCChanged)
+                        {
+                            Device.BeginInvokeOnMainThread(async () =>
+                            {
+                                PathSegments.Clear();
+                                PathSegments.Add(ViewModel.Name);
+                                await DisplayAlert(LocalizationWorker._("Info", false, false, false, false), LocalizationWorker._("PanelReset", false, false, false, false), LocalizationWorker._("Ok", false, false, false, false));
+                            });
+                        }
+                    }
+                });
+            if (!wsEventWatching)
+            {
+                ViewModel.PropertyChanged += System_PropertyChanged;
+                wsEventWatching = true;
+            }
+
+            alreadyAppeared = true;
+
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+
+            MessagingCenter.Unsubscribe<SystemsVM, WSResponse>(this, App.MSG_WS_SYSTEM_RESPONSE);
+            ViewModel.OnVMMessage -= showGenericMessage;
+
+            if (wsEventWatching)
+            {
+                ViewModel.PropertyChanged -= System_PropertyChanged;
+                wsEventWatching = false;
+            }
         }
     }
 }
