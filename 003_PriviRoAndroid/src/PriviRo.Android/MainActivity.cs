@@ -58,12 +58,12 @@ namespace PriviRo.Droid {
             }
             else {
                 //Check if the app was launched from a broadcast notification
-                string Title = Intent.GetStringExtra("Title");
-                string Content = Intent.GetStringExtra("Content");
-                string ContentType = Intent.GetStringExtra("ContentType");
+                string title = Intent.GetStringExtra("Title");
+                string content = Intent.GetStringExtra("Content");
+                string contentType = Intent.GetStringExtra("ContentType");
 
-                if (Title != null && Content != null && ContentType != null)
-                    App.HandleBroadcastNotification(Title, Content, ContentType);
+                if (title != null && content != null && contentType != null)
+                    App.HandleBroadcastNotification(title, content, contentType);
             }
         }
 
@@ -82,8 +82,8 @@ namespace PriviRo.Droid {
             if (!Popup.SendBackPressed(OnPopupBackPressed)) {
                 try {
                     Page currentPage = Xamarin.Forms.Application.Current.MainPage;
-                    if (currentPage is Shell && (currentPage as Shell).Navigation.NavigationStack.Count <= 1 && (currentPage as Shell).Navigation.ModalStack.Count <= 0) {
-                        if ((currentPage as Shell).CurrentItem.Route == App.SYSTEMS_ROUTE) {
+                    if (currentPage is Shell shell && shell.Navigation.NavigationStack.Count <= 1 && shell.Navigation.ModalStack.Count <= 0) {
+                        if (shell.CurrentItem.Route == App.SYSTEMS_ROUTE) {
                             if (backAlreadyPressed) {
                                 base.OnBackPressed();
                                 return;
@@ -129,12 +129,12 @@ namespace PriviRo.Droid {
             }
             else {
                 //Check if the app was launched from a broadcast notification
-                string Title = newIntent.GetStringExtra("Title");
-                string Content = newIntent.GetStringExtra("Content");
-                string ContentType = newIntent.GetStringExtra("ContentType");
+                string title = newIntent.GetStringExtra("Title");
+                string content = newIntent.GetStringExtra("Content");
+                string contentType = newIntent.GetStringExtra("ContentType");
 
-                if (Title != null && Content != null && ContentType != null)
-                    App.HandleBroadcastNotification(Title, Content, ContentType);
+                if (title != null && content != null && contentType != null)
+                    App.HandleBroadcastNotification(title, content, contentType);
             }
         }
     }
