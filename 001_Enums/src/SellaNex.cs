@@ -7,16 +7,16 @@ namespace SellaNex
 {
 	public struct ReplyHeader
 	{
-		private uint hr;
-		private string hs;
+		private uint status;
+		private string errMsg;
 		[JsonProperty("ts")]
 		private string ts;
 
 		[JsonProperty("Status")]
 		public uint Status
 		{
-			readonly get => hr;
-			private set => hr = value;
+			readonly get => status;
+			private set => status = value;
 		}
 
 		[JsonIgnore]
@@ -27,8 +27,8 @@ namespace SellaNex
 		[JsonProperty("ErrMsg")]
 		public string ErrMsg
 		{
-			readonly get => hs;
-			private set => hs = value;
+			readonly get => errMsg;
+			private set => errMsg = value;
 		}
 
 		[JsonIgnore]
