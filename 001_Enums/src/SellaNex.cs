@@ -80,23 +80,23 @@ namespace SellaNex
 	{
 		public static JToken FlattenArrays(this JToken input)
 		{
-			System.Collections.Generic.List<JToken> jarray = new System.Collections.Generic.List<JToken>(input.Children());
+			System.Collections.Generic.List<JToken> properties = new System.Collections.Generic.List<JToken>(input.Children());
 
 			JArray ret = new JArray();
 
-			for (int i = 0; i < jarray.Count; i++)
+			for (int i = 0; i < properties.Count; i++)
 			{
-				JProperty jobj = (JProperty)jarray[i];
+				JProperty property = (JProperty)properties[i];
 
-				JToken val = jobj.Value;
+				JToken val = property.Value;
 				if (!(val is JArray))
 				{
-					val["Id"] = ulong.Parse(jobj.Name);
+					val["Id"] = ulong.Parse(property.Name);
 
-					System.Collections.Generic.List<JToken> chits = new System.Collections.Generic.List<JToken>(val.Children());
-					for (int j = 0; j < chits.Count; j++)
+					System.Collections.Generic.List<JToken> valProperties = new System.Collections.Generic.List<JToken>(val.Children());
+					for (int j = 0; j < valProperties.Count; j++)
 					{
-						JProperty prop = (JProperty)chits[j];
+						JProperty prop = (JProperty)valProperties[j];
 
 						if (prop.Value is JContainer)
 						{
