@@ -120,7 +120,7 @@ namespace SellaNex
 		public static ulong ComposeLoopUId(uint systemId, uint panelId, uint loopTypeIdx) => systemId * 100000000ul + panelId * 100000ul + loopTypeIdx;
 		public static (uint, uint, uint) DecomposeLoopUId(ulong loopUId) => ((uint)(loopUId / 100000000), (uint)(loopUId / 100000 % 1000), (uint)(loopUId % 100000));
 		public static uint ComposeLoopTypeIdx(uint loopType, uint loopIdx) => (loopType == (ulong)FireItem.CONTROLLER ? 0u : loopType) * 100u + loopIdx;
-		public static (uint, uint) DecomposeLoopTypeIdx(uint loopTypeIdx) => (loopTypeIdx / 100u, (uint)(loopTypeIdx % 100));
+		public static (uint, uint) DecomposeLoopTypeIdx(uint loopTypeIdx) => (loopTypeIdx / 100u, loopTypeIdx % 100);
 		public static ulong ComposePointUId(uint systemId, uint panelId, uint loopTypeIdx, uint pointId) => systemId * 100000000000ul + panelId * 100000000ul + loopTypeIdx * 1000ul + pointId;
 		public static (uint, uint, uint, uint) DecomposePointUId(ulong pointUId) => ((uint)(pointUId / 100000000000), (uint)(pointUId / 100000000 % 1000), (uint)(pointUId / 1000 % 100000), (uint)(pointUId % 1000));
 		public static ulong ComposeIFM4IOUId(uint systemId, uint panelId, uint pointId) => ComposePointUId(systemId, panelId, ComposeLoopTypeIdx((uint)FireItem.IFM4IO, pointId / 4), pointId % 4);
