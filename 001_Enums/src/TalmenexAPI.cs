@@ -1513,7 +1513,7 @@ namespace SellaNex {
 			// HACK This call will return a bad status code (10)
 			(ReplyHeader header, _) = await FetchJData("GetDevicesExtended", new JObject
 			{
-				{ "Info", 4096 }
+				{ "Info", (int)FireDeviceFilter.INFO_PRIVACY_REVISION }
 			});
 
 			if (!header.Successful)
@@ -1523,7 +1523,7 @@ namespace SellaNex {
 
 			//Because of the hack, the StatusCode property is deserialized from an error field which will be equal to (ErrorCode.MISSINGPARAMETERS | 4096)
 			//so we extract the upper 16 bits
-			int privacyRevision = (int)((uint)header.Status >> 16);
+			int privacyRevision = (int)(header.Status >> 16);
 
 			return (header, privacyRevision);
 		}
