@@ -221,9 +221,9 @@ namespace SellaNex.Data
         {
             get
             {
-                var (_, _, loopType, iid) = SellaNexHelper.DecomposePointUId(UId);
-                var (_, loopIdx) = SellaNexHelper.DecomposeLoopTypeIdx(loopType);
-                return (loopIdx << 8) + iid;
+                var (_, _, loopTypeIdx, pointId) = SellaNexHelper.DecomposePointUId(UId);
+                var (_, loopIdx) = SellaNexHelper.DecomposeLoopTypeIdx(loopTypeIdx);
+                return (loopIdx << 8) + pointId;
             }
         }
 
