@@ -7,16 +7,16 @@ namespace SellaNex
 {
 	public struct ReplyHeader
 	{
-		private uint hr;
-		private string hs;
+		private uint status;
+		private string errMsg;
 		[JsonProperty("ts")]
 		private string ts;
 
 		[JsonProperty("Status")]
 		public uint Status
 		{
-			readonly get => hr;
-			private set => hr = value;
+			readonly get => status;
+			private set => status = value;
 		}
 
 		[JsonIgnore]
@@ -27,8 +27,8 @@ namespace SellaNex
 		[JsonProperty("ErrMsg")]
 		public string ErrMsg
 		{
-			readonly get => hs;
-			private set => hs = value;
+			readonly get => errMsg;
+			private set => errMsg = value;
 		}
 
 		[JsonIgnore]
@@ -80,23 +80,23 @@ namespace SellaNex
 	{
 		public static JToken FlattenArrays(this JToken input)
 		{
-			System.Collections.Generic.List<JToken> jarray = new System.Collections.Generic.List<JToken>(input.Children());
+			System.Collections.Generic.List<JToken> properties = new System.Collections.Generic.List<JToken>(input.Children());
 
 			JArray ret = new JArray();
 
-			for (int i = 0; i < jarray.Count; i++)
+			for (int i = 0; i < properties.Count; i++)
 			{
-				JProperty jobj = (JProperty)jarray[i];
+				JProperty property = (JProperty)properties[i];
 
-				JToken val = jobj.Value;
+				JToken val = property.Value;
 				if (!(val is JArray))
 				{
-					val["Id"] = ulong.Parse(jobj.Name);
+					val["Id"] = ulong.Parse(property.Name);
 
-					System.Collections.Generic.List<JToken> chits = new System.Collections.Generic.List<JToken>(val.Children());
-					for (int j = 0; j < chits.Count; j++)
+					System.Collections.Generic.List<JToken> valProperties = new System.Collections.Generic.List<JToken>(val.Children());
+					for (int j = 0; j < valProperties.Count; j++)
 					{
-						JProperty prop = (JProperty)chits[j];
+						JProperty prop = (JProperty)valProperties[j];
 
 						if (prop.Value is JContainer)
 						{
@@ -120,7 +120,7 @@ namespace SellaNex
 		public static ulong ComposeLoopUId(uint systemId, uint panelId, uint loopTypeIdx) => systemId * 100000000ul + panelId * 100000ul + loopTypeIdx;
 		public static (uint, uint, uint) DecomposeLoopUId(ulong loopUId) => ((uint)(loopUId / 100000000), (uint)(loopUId / 100000 % 1000), (uint)(loopUId % 100000));
 		public static uint ComposeLoopTypeIdx(uint loopType, uint loopIdx) => (loopType == (ulong)FireItem.CONTROLLER ? 0u : loopType) * 100u + loopIdx;
-		public static (uint, uint) DecomposeLoopTypeIdx(uint loopTypeIdx) => (loopTypeIdx / 100u, (uint)(loopTypeIdx % 100));
+		public static (uint, uint) DecomposeLoopTypeIdx(uint loopTypeIdx) => (loopTypeIdx / 100u, loopTypeIdx % 100);
 		public static ulong ComposePointUId(uint systemId, uint panelId, uint loopTypeIdx, uint pointId) => systemId * 100000000000ul + panelId * 100000000ul + loopTypeIdx * 1000ul + pointId;
 		public static (uint, uint, uint, uint) DecomposePointUId(ulong pointUId) => ((uint)(pointUId / 100000000000), (uint)(pointUId / 100000000 % 1000), (uint)(pointUId / 1000 % 100000), (uint)(pointUId % 1000));
 		public static ulong ComposeIFM4IOUId(uint systemId, uint panelId, uint pointId) => ComposePointUId(systemId, panelId, ComposeLoopTypeIdx((uint)FireItem.IFM4IO, pointId / 4), pointId % 4);
