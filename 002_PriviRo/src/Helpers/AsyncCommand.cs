@@ -1,4 +1,4 @@
-// The project's AsyncCommand (PriviRo.Helpers), written from its callers.
+// The project's AsyncCommand (PriviRo.Helpers): an ICommand that awaits an async delegate.
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;

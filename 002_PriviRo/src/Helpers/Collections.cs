@@ -1,4 +1,4 @@
-// The project's collection helpers (PriviRo.Helpers), written from their callers.
+// The project's collection helpers (PriviRo.Helpers).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

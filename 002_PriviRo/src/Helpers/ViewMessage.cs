@@ -1,4 +1,4 @@
-// The project's ViewMessage (kinds of message a view model sends its page), written from its callers.
+// The project's ViewMessage (kinds of message a view model sends its page).
 namespace PriviRo.ViewModels
 {
     public enum ViewMessage

@@ -1,4 +1,4 @@
-// The project's codes for panel sub-objects, written from their callers (DialerVM, ExtinctionsVM) and the cloud payloads.
+// The project's codes for panel sub-objects, as DialerVM and ExtinctionsVM read them from the cloud payloads.
 namespace PriviRo.ViewModels
 {
     // Bits of FirePanel.DiallerCallDisabled (FireData.cs: alarm 0x01, fault 0x02, other 0x04)

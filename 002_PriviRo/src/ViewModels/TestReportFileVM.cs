@@ -1,4 +1,4 @@
-// The project's TestReportFileVM (PriviRo.ViewModels): a file attached to a new test report, written from NewTestReportPage.
+// The project's TestReportFileVM (PriviRo.ViewModels): a file NewTestReportPage attaches to a new test report.
 using System.IO;
 
 namespace PriviRo.ViewModels

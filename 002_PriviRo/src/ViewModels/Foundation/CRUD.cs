@@ -1,4 +1,4 @@
-// The project's CRUD vocabulary (PriviRo.ViewModels.Foundation), written from ACRUDElement and its users.
+// The project's CRUD vocabulary (PriviRo.ViewModels.Foundation), used by ACRUDElement and its users.
 using System.Threading.Tasks;
 
 namespace PriviRo.ViewModels.Foundation
