@@ -56,8 +56,8 @@ namespace PriviRo.ViewModels
                         return;
                     }
                     this.IsBusy = true;
-                    var (panelId, loopId, exId) = this.extinguisher.HierarchyIds;
-                    var (hdr, success) = await App.API.FireSetObjectStatusAsync(panelId, loopId, FireItem.EXTINCTION, exId, FireObjectOperation.EXTINCTION, !s.HasValue ? this.Extinction ?
+                    var (systemId, panelId, extinguisherId) = this.extinguisher.HierarchyIds;
+                    var (hdr, success) = await App.API.FireSetObjectStatusAsync(systemId, panelId, FireItem.EXTINCTION, extinguisherId, FireObjectOperation.EXTINCTION, !s.HasValue ? this.Extinction ?
                             FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE : !s.Value ?
                             FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE);
                     if (!hdr.Successful)
@@ -83,8 +83,8 @@ namespace PriviRo.ViewModels
                         return;
                     }
                     this.IsBusy = true;
-                    var (panelId, loopId, exId) = this.extinguisher.HierarchyIds;
-                    var (hdr, success) = await App.API.FireSetObjectStatusAsync(panelId, loopId, FireItem.EXTINCTION, exId, FireObjectOperation.EXTINCTION_MANUAL, !s.HasValue ?
+                    var (systemId, panelId, extinguisherId) = this.extinguisher.HierarchyIds;
+                    var (hdr, success) = await App.API.FireSetObjectStatusAsync(systemId, panelId, FireItem.EXTINCTION, extinguisherId, FireObjectOperation.EXTINCTION_MANUAL, !s.HasValue ?
                         (this.ManualExtinction ? FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE) : !s.Value ?
                         FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE);
                     if (!hdr.Successful)
@@ -111,8 +111,8 @@ namespace PriviRo.ViewModels
                     }
                     this.IsBusy = true;
                     OnPropertyChanged(nameof(IsBusy));
-                    var (panelId, loopId, exId) = this.extinguisher.HierarchyIds;
-                    var (hdr, success) = await App.API.FireSetObjectStatusAsync(panelId, loopId, FireItem.EXTINCTION, exId, FireObjectOperation.EXTINCTION_AUTO, !s.HasValue ?
+                    var (systemId, panelId, extinguisherId) = this.extinguisher.HierarchyIds;
+                    var (hdr, success) = await App.API.FireSetObjectStatusAsync(systemId, panelId, FireItem.EXTINCTION, extinguisherId, FireObjectOperation.EXTINCTION_AUTO, !s.HasValue ?
                         (this.AutoExtinction ? FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE) : !s.Value ?
                         FireObjectValue.EXCLUDE : FireObjectValue.INCLUDE);
                     if (!hdr.Successful)
