@@ -105,10 +105,10 @@ namespace PriviRo.ViewModels
 
                 IsBusy = true;
                (ReplyHeader result, bool retValue) = await App.API.FireSetObjectStatusAsync(
-                   (uint)systemId, (uint)panelId,
-                FireItem.ZONE, (uint)zoneId,
+                   systemId, panelId,
+                FireItem.ZONE, zoneId,
                 FireObjectOperation.EXCLUSION,
-                (bool)(s == null ? Bypassed : !(bool)s) ? FireObjectValue.INCLUDE : FireObjectValue.EXCLUDE
+                (s == null ? Bypassed : !(bool)s) ? FireObjectValue.INCLUDE : FireObjectValue.EXCLUDE
                ); // requests to switch zone bypass from cloud
 
                 if (!result.Successful)
@@ -144,8 +144,8 @@ namespace PriviRo.ViewModels
             }
 
             (ReplyHeader result, bool retValue) = await App.API.FireSetObjectStatusAsync(
-                    (uint)systemId, (uint)panelId,
-                    FireItem.ZONE, (uint)zoneId,
+                    systemId, panelId,
+                    FireItem.ZONE, zoneId,
                     FireObjectOperation.TEST, val ? FireObjectValue.START_TEST : FireObjectValue.END_TEST
                 ); 
 
