@@ -103,13 +103,13 @@ namespace PriviRo.ViewModels.Lists
 
             (ReplyHeader result, Customer[] data) = await App.API.GetCustomersAsync();
             if (!result.Successful) return IsBusy = false;
-            (ReplyHeader result2, FireSystem[] data2) = await App.API.GetDevicesExtendedAsync((FireDeviceFilter)(2048 + 1));
-            if (!result2.Successful) return IsBusy = false;
+            (ReplyHeader devicesResult, FireSystem[] devices) = await App.API.GetDevicesExtendedAsync(FireDeviceFilter.INFO_DEVICE | FireDeviceFilter.INFO_COUNTERS);
+            if (!devicesResult.Successful) return IsBusy = false;
 
             List<FireSystemVM> systems = new List<FireSystemVM>();
-            for (int i = 0; i < data2.Length; i++)
+            for (int i = 0; i < devices.Length; i++)
             {
-                systems.Add(new FireSystemVM(data2[i]) { OnVMMessage = (t, m) => OnVMMessage(t, m) });
+                systems.Add(new FireSystemVM(devices[i]) { OnVMMessage = (t, m) => OnVMMessage(t, m) });
             }
 
             Elements.Clear();
