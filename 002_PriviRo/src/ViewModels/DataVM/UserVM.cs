@@ -43,10 +43,10 @@ namespace PriviRo.ViewModels.DataVM
 						await App.API.SetAvatarAsync(photo.GetStream());
 						var response = await App.API.GetAvatarAsync(ImageType.THUMBNAIL);
 						var header = response.Item1;
-						Stream BinaryData = response.Item2;
-						if (header.Successful && BinaryData != null) {
-							AvatarStream = new MemoryStream(((MemoryStream)BinaryData).ToArray());
-							Avatar = ImageSource.FromStream(() => BinaryData);
+						Stream binaryData = response.Item2;
+						if (header.Successful && binaryData != null) {
+							AvatarStream = new MemoryStream(((MemoryStream)binaryData).ToArray());
+							Avatar = ImageSource.FromStream(() => binaryData);
 						}
 					}
 				}
@@ -72,7 +72,7 @@ namespace PriviRo.ViewModels.DataVM
 				Avatar = null;
 				var response = await App.API.GetAvatarAsync(ImageType.THUMBNAIL);
 				var header = response.Item1;
-				var BinaryData = response.Item2;
+				var binaryData = response.Item2;
 				if (!header.Successful) {
 					var hh = await App.API.SetAvatarAsync(await new HttpClient().GetStreamAsync(App.CloudUrl("/img/test-user-photo.png", "https://assets.example/img/test-user-photo.png")));
 					if(!hh.Item1.Successful) {
@@ -81,13 +81,13 @@ namespace PriviRo.ViewModels.DataVM
 					}
 					response = await App.API.GetAvatarAsync(ImageType.THUMBNAIL);
 					header = response.Item1;
-					BinaryData = response.Item2;
+					binaryData = response.Item2;
 					if (!header.Successful) {
 						LastError = ReplyHeader.ConstructReplyHeader(TalmenexAPI.MakeJObjectHeader(Consts.CANNOTCONNECT_STATUSCODE, "Avatar Error"));
 						return false;
 					}
 				}
-				Avatar = ImageSource.FromStream(() => new MemoryStream(((MemoryStream)BinaryData).ToArray()));
+				Avatar = ImageSource.FromStream(() => new MemoryStream(((MemoryStream)binaryData).ToArray()));
                 return true;
 			} catch(Exception ex) { LastError = ReplyHeader.ConstructReplyHeader(TalmenexAPI.MakeJObjectHeader(Consts.CANNOTCONNECT_STATUSCODE, "Read Catch Error. " + ex.Message + " " + ex.InnerException)); return false; }
 		}
