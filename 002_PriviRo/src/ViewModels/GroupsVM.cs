@@ -84,8 +84,8 @@ namespace PriviRo.ViewModels
 
                                 if (!polling || response.Data.InnerData.Groups.Length >= 1)
                                 {
-                                    var now = DateTime.Now - lastAlert;
-                                    if (!(now.TotalSeconds > App.WAIT_AFTER_ALERT) ||
+                                    var elapsed = DateTime.Now - lastAlert;
+                                    if (!(elapsed.TotalSeconds > App.WAIT_AFTER_ALERT) ||
                                         !response.Data.InnerData.Groups.Intersect(Groups.Select(group => group.UId)).Any())
                                         return;
                                 }
