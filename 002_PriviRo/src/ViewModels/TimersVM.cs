@@ -55,7 +55,7 @@ namespace PriviRo.ViewModels
                 if (!appeared)
                 {
                     Timers.Clear();
-                    panelVM.Timers.ToList().ForEach(FTp => Timers.Add(new FireTimerVM(FTp, ParentPanel, this) { OnVMMessage = (type, msg) => OnVMMessage(type, msg) }));
+                    panelVM.Timers.ToList().ForEach(timer => Timers.Add(new FireTimerVM(timer, ParentPanel, this) { OnVMMessage = (type, msg) => OnVMMessage(type, msg) }));
                     if (uIDsFilter != null)
                     {
                         for (int i = Timers.Count - 1; i >= 0; i--)
