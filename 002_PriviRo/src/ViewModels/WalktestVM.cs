@@ -162,14 +162,14 @@ namespace PriviRo.ViewModels
       });
     }
 
-    public void SetPointTested(ulong PointUId, bool inputTested)
+    public void SetPointTested(ulong pointUId, bool inputTested)
     {
       foreach (GroupedObservableCollection<WalktestFirePointVM> groupedCollection in GroupedPoints)
       {
         if (groupedCollection.Title == COMPLETED) continue;
-        if (groupedCollection.Count(point => point.UId == PointUId) > 0)
+        if (groupedCollection.Count(point => point.UId == pointUId) > 0)
         {
-          WalktestFirePointVM point = groupedCollection.First(p => p.UId == PointUId);
+          WalktestFirePointVM point = groupedCollection.First(p => p.UId == pointUId);
           if (inputTested) point.InputTested = true;
           else point.OutputTested = true;
           if (point.TestDone)
