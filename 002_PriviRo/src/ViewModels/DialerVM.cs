@@ -47,8 +47,7 @@ namespace PriviRo.ViewModels
                 if (ParentPanel!.FaultGSM) { faults.Add("FaultGSM"); }
                 if (ParentPanel!.FaultPSTN) { faults.Add("FaultPSTN"); }
                 if (ParentPanel!.FaultGPRS) { faults.Add("FaultGPRS"); }
-                String joined = String.Join(", ", faults);
-                return joined;
+                return String.Join(", ", faults);
             }
         }
 
@@ -190,7 +189,7 @@ namespace PriviRo.ViewModels
                             }
                             OnPropertyChanged(nameof(Fault));
                             OnPropertyChanged(nameof(CurrentFaults));                        
-                            if (response.Data.IsFaultyCategory && !polling) { _ = Task.Run((Func<Task>)(async () => { await Task.Delay(2000); if (appeared) { await ((AsyncCommand)RequestPollCommand).ExecuteAsync(); } })); }
+                            if (response.Data.IsFaultyCategory && !polling) { _ = Task.Run(async () => { await Task.Delay(2000); if (appeared) { await ((AsyncCommand)RequestPollCommand).ExecuteAsync(); } }); }
                         }
                         else if (response.Type == WSResponseType.EVENT && polling)
                         {
