@@ -106,20 +106,20 @@ namespace PriviRo.ViewModels
                 var localAppdataFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 var fileName = Path.Combine(localAppdataFolder, "avatar.img");
 
-                DateTime? oldAvatarTimestamp2;
+                DateTime? oldAvatarDate;
                 bool valid;
                 if (!String.IsNullOrEmpty(oldAvatarTimestamp) && oldAvatarTimestamp.Contains('|'))
                 {
                     var oldAvatarTimestampSplit = oldAvatarTimestamp.Split('|');
                     valid = uint.Parse(oldAvatarTimestampSplit[0]) == App.CurrentUser.Id;
-                    oldAvatarTimestamp2 = DateTime.Parse(oldAvatarTimestampSplit[1], null, System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime();
+                    oldAvatarDate = DateTime.Parse(oldAvatarTimestampSplit[1], null, System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime();
                 }
                 else
                 {
                     valid = true;
-                    oldAvatarTimestamp2 = null;
+                    oldAvatarDate = null;
                 }
-                if (!valid || !oldAvatarTimestamp2.HasValue || (App.CurrentUser.AvatarTimestamp.HasValue && oldAvatarTimestamp2 != App.CurrentUser.AvatarTimestamp) || !File.Exists(fileName))
+                if (!valid || !oldAvatarDate.HasValue || (App.CurrentUser.AvatarTimestamp.HasValue && oldAvatarDate != App.CurrentUser.AvatarTimestamp) || !File.Exists(fileName))
                 {
                     (ReplyHeader header, Stream binaryData) = await App.API.GetAvatarAsync(ImageType.THUMBNAIL);
 
@@ -138,7 +138,7 @@ namespace PriviRo.ViewModels
                         await SecureStorage.SetAsync("avatarts", App.CurrentUser.Id.ToString() + "|" + DateTime.MinValue.ToString("O"));
                     }
                 }
-                else if (oldAvatarTimestamp2.HasValue)
+                else if (oldAvatarDate.HasValue)
                 {
 
                     if (!App.CurrentUser.AvatarTimestamp.HasValue)
@@ -234,7 +234,7 @@ namespace PriviRo.ViewModels
                                 {
                                     try
                                     {
-                                        ((Page)Shell.Current)?.DisplayAlert(
+                                        Shell.Current?.DisplayAlert(
                                             "Error".@_(),
                                             "ConnectivityError".@_() + ": Error Code " + ((int)App.API.LastStatus).ToString(),
                                             "Ok".@_());
