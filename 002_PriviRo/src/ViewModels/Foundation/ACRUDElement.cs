@@ -101,7 +101,7 @@ namespace PriviRo.ViewModels.Foundation
         /// Clears the error record
         /// </summary>
         /// <returns>Null object</returns>
-        public object ClearError() { var retValue = (object)null; LastError = null; return retValue;  }
+        public object ClearError() { LastError = null; return null; }
 
         /// <summary>
         /// Inquire whether the element has recorded an error at the CRUD time
