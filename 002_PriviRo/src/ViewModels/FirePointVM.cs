@@ -508,9 +508,9 @@ namespace PriviRo.ViewModels
                     bool newOutput;
                     do
                     {
-                        var ssb = await App.API.FireReadPointRealTimeAsync(systemId, panelId, pointAddress);
-                        var readRes = ssb.Item1;
-                        FirePointRealTime dev = ssb.Item2;
+                        var rtReadRes = await App.API.FireReadPointRealTimeAsync(systemId, panelId, pointAddress);
+                        var readRes = rtReadRes.Item1;
+                        FirePointRealTime dev = rtReadRes.Item2;
 
                         if (!readRes.Successful)
                         {
@@ -574,9 +574,9 @@ namespace PriviRo.ViewModels
                     bool newOutput;
                     do
                     {
-                        var prodRes = await App.API.FireReadPointRealTimeAsync(systemId, panelId, pointAddress);
-                        var readRes = prodRes.Item1;
-                        FirePointRealTime dev = prodRes.Item2;
+                        var rtReadRes = await App.API.FireReadPointRealTimeAsync(systemId, panelId, pointAddress);
+                        var readRes = rtReadRes.Item1;
+                        FirePointRealTime dev = rtReadRes.Item2;
 
                         if (!readRes.Successful)
                         {
