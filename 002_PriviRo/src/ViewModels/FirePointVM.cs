@@ -82,7 +82,7 @@ namespace PriviRo.ViewModels
             {
                 var compUId = point.UId.ToString();
 
-                var path = (new[] { ParentItemType.ToString(), "/", null, null, null, }).ToArray();
+                var path = new[] { ParentItemType.ToString(), "/", null, null, null, };
 
                 #region Calculation
 
@@ -94,7 +94,7 @@ namespace PriviRo.ViewModels
                 path[3] = "/";
 
                 {
-                    var segments = (new[] { "", "", "", }).ToArray();
+                    var segments = new[] { "", "", "", };
 
                     {
                         segments[0] = compUId[compUId.Length - 3].ToString();
