@@ -292,8 +292,8 @@ namespace PriviRo.ViewModels
                             });
                             if (App.CurrentUser.IsInstaller)
                             {
-                                (ReplyHeader rh3, Customer[] cs) = await App.API.GetCustomersAsync();
-                                if (rh3.Successful && cs != null)
+                                (ReplyHeader customersReply, Customer[] cs) = await App.API.GetCustomersAsync();
+                                if (customersReply.Successful && cs != null)
                                 {
                                     cs.ToList().ForEach(customer => unfilteredCustomers.Add(new SimpleCustomerVM(customer)));
 
@@ -546,11 +546,11 @@ namespace PriviRo.ViewModels
             var cat = wsResponse.Data.Category;
             if (wsResponse.Type == WSResponseType.ALERT)
             {
-                FireItem bit = wsResponse.Data.Payload.BlockItemType;
+                FireItem blockItemType = wsResponse.Data.Payload.BlockItemType;
                 switch (cat)
                 {
                     case WSDataCategory.DISABLE: // BYPASS or RESTORE
-                        switch (bit)
+                        switch (blockItemType)
                         {
                             case FireItem.LOOP:
                                 UInt64 loopUId = wsResponse.Data.LoopUId_FromAlert;
@@ -560,7 +560,7 @@ namespace PriviRo.ViewModels
                                     MessagingCenter.Send(this, App.MSG_WS_LOOP_RESPONSE, wsResponse);
                                 }
                                 break;
-                            case FireItem _ when SellaNexHelper.IsDevice(bit):
+                            case FireItem _ when SellaNexHelper.IsDevice(blockItemType):
                                 UInt64 pointUId = wsResponse.Data.PointUId_FromAlert;
                                 if (dicFirePoints.ContainsKey(pointUId))
                                 {
@@ -625,7 +625,7 @@ namespace PriviRo.ViewModels
                         }
                         break;
                     case WSDataCategory _ when wsResponse.Data.IsFaultyCategory:
-                        switch (bit)
+                        switch (blockItemType)
                         {
                             case FireItem.LOOP:
                                 UInt64 loopUId = wsResponse.Data.LoopUId_FromAlert;
@@ -635,7 +635,7 @@ namespace PriviRo.ViewModels
                                     MessagingCenter.Send(this, App.MSG_WS_LOOP_RESPONSE, wsResponse);
                                 }
                                 break;
-                            case FireItem _ when SellaNexHelper.IsDevice(bit):
+                            case FireItem _ when SellaNexHelper.IsDevice(blockItemType):
                             case FireItem.ZONE:
                                 UInt64 pointUId = wsResponse.Data.PointUId_FromAlert;
                                 if (dicFirePoints.ContainsKey(pointUId))
@@ -774,7 +774,7 @@ namespace PriviRo.ViewModels
                         MessagingCenter.Send(this, App.MSG_WS_SYSTEM_RESPONSE, wsResponse);
                         break;
                     case WSDataCategory.ACTIVE_OUT:
-                        if (SellaNexHelper.IsDevice(bit))
+                        if (SellaNexHelper.IsDevice(blockItemType))
                         {
                             UInt64 pointUId = wsResponse.Data.PointUId_FromAlert;
                             if (dicFirePoints.ContainsKey(pointUId))
@@ -783,7 +783,7 @@ namespace PriviRo.ViewModels
                                 MessagingCenter.Send(this, App.MSG_WS_POINT_RESPONSE, wsResponse);
                             }
                         }
-                        else if (bit == FireItem.TIMER)
+                        else if (blockItemType == FireItem.TIMER)
                         {
                             UInt64 timerUId = wsResponse.Data.TimerUId_FromAlert;
                             if (dicFireTimers.ContainsKey(timerUId))
