@@ -110,9 +110,8 @@ namespace PriviRo.ViewModels
                     var unfilteredSystemsNoDoublesQuery = from sys in unfilteredSystems
                                                           group sys by sys.Id into grouped
                                                           select grouped.First();
-                    var unfilteredSystemsNoDoublesArray = unfilteredSystemsNoDoublesQuery
+                    return unfilteredSystemsNoDoublesQuery
                                             .Select(sys => sys.Id).ToArray();
-                    return unfilteredSystemsNoDoublesArray;
                 }
                 else if (SelectedCustomer != AllCustomersCustomer && SelectedSystem == AllSystemsSystem)
                 {
@@ -121,9 +120,8 @@ namespace PriviRo.ViewModels
                         var unfilteredSystemsNoDoublesQuery = from sys in unfilteredSystems
                                                               group sys by sys.Id into grouped
                                                               select grouped.First();
-                        var unfilteredSystemsNoDoublesArray = unfilteredSystemsNoDoublesQuery
+                        return unfilteredSystemsNoDoublesQuery
                                                 .Select(sys => sys.Id).ToArray();
-                        return unfilteredSystemsNoDoublesArray;
                     }
                     else
                     {
@@ -131,9 +129,8 @@ namespace PriviRo.ViewModels
                                                             where sys.CustomerId == SelectedCustomer.Id
                                                             group sys by sys.Id into grouped
                                                             select grouped.First();
-                        var filteredSystemsNoDoublesArray = filteredSystemsNoDoublesQuery
+                        return filteredSystemsNoDoublesQuery
                                                 .Select(sys => sys.Id).ToArray();
-                        return filteredSystemsNoDoublesArray;
                     }
                 }
                 else
