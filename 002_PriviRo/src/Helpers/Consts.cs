@@ -6,6 +6,6 @@ namespace PriviRo.Helpers
     public static class Consts
     {
         public const ErrorCode CANNOTCONNECT_STATUSCODE = ErrorCode.SDK_HTTPREQUESTFAILED;
-        public const ErrorCode APINOTCONFIGIRED_STATUSCODE = ErrorCode.UNIMPLEMENTED;
+        public const ErrorCode APINOTCONFIGURED_STATUSCODE = ErrorCode.UNIMPLEMENTED;
     }
 }

@@ -67,7 +67,7 @@ namespace PriviRo.ViewModels.DataVM
 			try
 			{
 				var x = await App.API.GetCustomersAsync(model.Id);
-				if (x.Item1.Successful || (x.Item1.StatusCode == Consts.APINOTCONFIGIRED_STATUSCODE))
+				if (x.Item1.Successful || (x.Item1.StatusCode == Consts.APINOTCONFIGURED_STATUSCODE))
 				{
 					ReplaceModel(x.Item2[0]);
 					return true;
@@ -82,7 +82,7 @@ namespace PriviRo.ViewModels.DataVM
 			try
 			{
 				var r = await App.API.DeleteCustomerAsync(model);
-				if (r.Successful || (r.StatusCode == Consts.APINOTCONFIGIRED_STATUSCODE))
+				if (r.Successful || (r.StatusCode == Consts.APINOTCONFIGURED_STATUSCODE))
 					return true;
 				LastError = r;
 				return false;
@@ -95,7 +95,7 @@ namespace PriviRo.ViewModels.DataVM
 				var x = await App.API.SetCustomerAsync(model);
 				var r = x.Item1;
 				var id = x.Item2;
-				if (r.Successful || (r.StatusCode == Consts.APINOTCONFIGIRED_STATUSCODE))
+				if (r.Successful || (r.StatusCode == Consts.APINOTCONFIGURED_STATUSCODE))
 				{
 					Id = id;
 					BackupModel();

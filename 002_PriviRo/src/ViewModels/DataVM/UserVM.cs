@@ -96,7 +96,7 @@ namespace PriviRo.ViewModels.DataVM
 			try
 			{
 				var r = await App.API.SetUserInfoAsync(model);
-				if (r.Successful || (r.StatusCode == Consts.APINOTCONFIGIRED_STATUSCODE))
+				if (r.Successful || (r.StatusCode == Consts.APINOTCONFIGURED_STATUSCODE))
 				{
 					BackupModel();
 					return true;
