@@ -115,7 +115,7 @@ namespace PriviRo.ViewModels {
 							var newPoints = new System.Collections.Generic.List<FirePoint>();
 							if (devices.Item2[0].Panels.First(p => p.Id == panelId).Loops != null) {
 								foreach (var loop in devices.Item2[0].Panels.First(p => p.Id == panelId).Loops) {
-									if (ParentZone.UId != unchecked((ulong)(-1)))
+									if (ParentZone.UId != UInt64.MaxValue)
 										loop.Points.Where(point => point.ZoneId == (int)parentId).ToList().ForEach(point => newPoints.Add(point));
 									else
 										loop.Points.Where(point => !point.BelongsToZone).ToList().ForEach(point => newPoints.Add(point));
