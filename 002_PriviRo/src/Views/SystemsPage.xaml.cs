@@ -117,14 +117,14 @@ namespace PriviRo.Views {
         public ICommand OpenFavoritesCommand { get; set; }
 
 
-        const string STR_0 = "_ALARMS";
-        const string STR_1 = "_FAULTS";
-        const string STR_2 = "_BYPASS";
-        const string STR_3 = "_EARLYWARNINGS";
-        const string STR_4 = "_MONITOR";
-        const string STR_5 = "_SUPERVISORY";
-        const string STR_6 = "_TEST";
-        const string STR_7 = "_GAS";
+        const string TILE_ALARMS = "_ALARMS";
+        const string TILE_FAULTS = "_FAULTS";
+        const string TILE_BYPASS = "_BYPASS";
+        const string TILE_EARLYWARNINGS = "_EARLYWARNINGS";
+        const string TILE_MONITOR = "_MONITOR";
+        const string TILE_SUPERVISORY = "_SUPERVISORY";
+        const string TILE_TEST = "_TEST";
+        const string TILE_GAS = "_GAS";
 
         private FireSystemVM prevSelectedFSVM;
 
@@ -154,14 +154,14 @@ namespace PriviRo.Views {
 
                 FireEventGroup feg = e.Tag switch
                 {
-                    STR_0 => FireEventGroup.ALARM,
-                    STR_1 => FireEventGroup.FAULT,
-                    STR_2 => FireEventGroup.DISABLE,
-                    STR_3 => FireEventGroup.EARLYWARNING,
-                    STR_4 => FireEventGroup.INFO,
-                    STR_5 => FireEventGroup.SUPERVISORY,
-                    STR_6 => FireEventGroup.TEST,
-                    STR_7 => FireEventGroup.GAS,
+                    TILE_ALARMS => FireEventGroup.ALARM,
+                    TILE_FAULTS => FireEventGroup.FAULT,
+                    TILE_BYPASS => FireEventGroup.DISABLE,
+                    TILE_EARLYWARNINGS => FireEventGroup.EARLYWARNING,
+                    TILE_MONITOR => FireEventGroup.INFO,
+                    TILE_SUPERVISORY => FireEventGroup.SUPERVISORY,
+                    TILE_TEST => FireEventGroup.TEST,
+                    TILE_GAS => FireEventGroup.GAS,
                     _ => FireEventGroup.ALL
                 };
 
@@ -212,50 +212,50 @@ namespace PriviRo.Views {
             Elements.Add(new EventDashboardElement {
                 Image = "\ue800",
                 Amount = 0,
-                Title = STR_0.@_(),
-                Tag = STR_0,
+                Title = TILE_ALARMS.@_(),
+                Tag = TILE_ALARMS,
             });
             Elements.Add(new EventDashboardElement {
                 Image = "\ue812",
                 Amount = 0,
-                Title = STR_1.@_(),
-                Tag = STR_1,
+                Title = TILE_FAULTS.@_(),
+                Tag = TILE_FAULTS,
             });
             Elements.Add(new EventDashboardElement {
                 Image = "\ue907",
                 Amount = 0,
-                Title = STR_2.@_(),
-                Tag = STR_2,
+                Title = TILE_BYPASS.@_(),
+                Tag = TILE_BYPASS,
             });
             Elements.Add(new EventDashboardElement {
                 Image = "\ue901",
                 Amount = 0,
-                Title = STR_3.@_(),
-                Tag = STR_3,
+                Title = TILE_EARLYWARNINGS.@_(),
+                Tag = TILE_EARLYWARNINGS,
             });
             Elements.Add(new EventDashboardElement {
                 Image = "\ue903",
                 Amount = 0,
-                Title = STR_4.@_(),
-                Tag = STR_4,
+                Title = TILE_MONITOR.@_(),
+                Tag = TILE_MONITOR,
             });
             Elements.Add(new EventDashboardElement {
                 Image = "\ue904",
                 Amount = 0,
-                Title = STR_5.@_(),
-                Tag = STR_5,
+                Title = TILE_SUPERVISORY.@_(),
+                Tag = TILE_SUPERVISORY,
             });
             Elements.Add(new EventDashboardElement {
                 Image = "\ue908",
                 Amount = 0,
-                Title = STR_6.@_(),
-                Tag = STR_6,
+                Title = TILE_TEST.@_(),
+                Tag = TILE_TEST,
             });
             Elements.Add(new EventDashboardElement {
                 Image = "\ue902",
                 Amount = 0,
-                Title = STR_7.@_(),
-                Tag = STR_7,
+                Title = TILE_GAS.@_(),
+                Tag = TILE_GAS,
             });
 
             MessagingCenter.Subscribe<SystemsPage, WSData>(this, App.MSG_WS_CUSTOMER_EVENT_RESPONSE, async (sender, data) => {
