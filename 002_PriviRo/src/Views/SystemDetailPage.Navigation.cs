@@ -40,7 +40,7 @@ namespace PriviRo.Views
             }
         }
 
-        async Task onVMSourceEvents()
+        async Task onVMAlarmEvents()
         {
             await Navigation.PushAsync(new EventRegisterPage(PathSegments, ViewModel, EventRegisterPage.EventFilter.ALARMS));
         }
@@ -50,7 +50,7 @@ namespace PriviRo.Views
             await Navigation.PushAsync(new EventRegisterPage(PathSegments, ViewModel, EventRegisterPage.EventFilter.FAULTS));
         }
 
-        async Task onVMReports()
+        async Task onVMTestEvents()
         {
             await Navigation.PushAsync(new EventRegisterPage(PathSegments, ViewModel, EventRegisterPage.EventFilter.TESTS));
         }

@@ -71,9 +71,9 @@ namespace PriviRo.Views
                 new DashboardElement { Title = LocalizationWorker._(NAVIG_MAPS), Tag = "TILE_MAPS", Image = "\uF34D" }
             };
             SelectedCommand = new AsyncCommand<DashboardElement>(onTileTapped);
-            OpenAlarmEventsCommand = new AsyncCommand(onVMSourceEvents);
+            OpenAlarmEventsCommand = new AsyncCommand(onVMAlarmEvents);
             OpenFaultEventsCommand = new AsyncCommand(onVMFaultEvents);
-            OpenTestEventsCommand = new AsyncCommand(onVMReports);
+            OpenTestEventsCommand = new AsyncCommand(onVMTestEvents);
             OpenCalendarCommand = new AsyncCommand(onMaintenancePress);
             OpenAdvancedCommand = new AsyncCommand(() => onAdvancedSys(ViewModel));
             OpenSystemCommands = new AsyncCommand(() => OnCommands(ViewModel));
