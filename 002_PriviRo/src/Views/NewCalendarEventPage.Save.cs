@@ -13,17 +13,17 @@ namespace PriviRo.Views
 
             if (SelectedSystem == null)
             {
-                await DisplayAlert(Extensions.LocalizationWorker._("Error", trimString: false, toLower: false, toUpper: false, trimBlanks: false), Extensions.LocalizationWorker._("PickASystem", trimString: false, toLower: false, toUpper: false, trimBlanks: false), Extensions.LocalizationWorker._("Ok", trimString: false, toLower: false, toUpper: false, trimBlanks: false));
+                await DisplayAlert(Extensions.LocalizationWorker._("Error"), Extensions.LocalizationWorker._("PickASystem"), Extensions.LocalizationWorker._("Ok"));
                 return;
             }
 
             if (ViewModel.Title.Length < 3 || ViewModel.Description.Length < 3)
             {
-                await DisplayAlert(Extensions.LocalizationWorker._("Error", trimString: false, toLower: false, toUpper: false, trimBlanks: false), Extensions.LocalizationWorker._("TitleDescriptionTooShort", trimString: false, toLower: false, toUpper: false, trimBlanks: false), Extensions.LocalizationWorker._("Ok", trimString: false, toLower: false, toUpper: false, trimBlanks: false));
+                await DisplayAlert(Extensions.LocalizationWorker._("Error"), Extensions.LocalizationWorker._("TitleDescriptionTooShort"), Extensions.LocalizationWorker._("Ok"));
                 return;
             }
 
-            if (!await DisplayAlert(Extensions.LocalizationWorker._("Confirm", trimString: false, toLower: false, toUpper: false, trimBlanks: false), ViewModel.IsNew ? Extensions.LocalizationWorker._("AskAddEvent", trimString: false, toLower: false, toUpper: false, trimBlanks: false) : Extensions.LocalizationWorker._("AskEditEvent", trimString: false, toLower: false, toUpper: false, trimBlanks: false), Extensions.LocalizationWorker._("Yes", trimString: false, toLower: false, toUpper: false, trimBlanks: false), Extensions.LocalizationWorker._("No", trimString: false, toLower: false, toUpper: false, trimBlanks: false)))
+            if (!await DisplayAlert(Extensions.LocalizationWorker._("Confirm"), ViewModel.IsNew ? Extensions.LocalizationWorker._("AskAddEvent") : Extensions.LocalizationWorker._("AskEditEvent"), Extensions.LocalizationWorker._("Yes"), Extensions.LocalizationWorker._("No")))
                 return;
 
 

@@ -146,7 +146,7 @@ namespace PriviRo.Views
                             {
                                 PathSegments.Clear();
                                 PathSegments.Add(ViewModel.Name);
-                                await DisplayAlert(LocalizationWorker._("Info", false, false, false, false), LocalizationWorker._("PanelReset", false, false, false, false), LocalizationWorker._("Ok", false, false, false, false));
+                                await DisplayAlert(LocalizationWorker._("Info"), LocalizationWorker._("PanelReset"), LocalizationWorker._("Ok"));
                             });
                         }
                     }
