@@ -99,15 +99,13 @@ namespace PriviRo.Views
 
         private void ChangeNotificationValue()
         {
-            int isValueSet;
-            if (string.IsNullOrEmpty(txtNotificationTime.Text) || !int.TryParse(txtNotificationTime.Text, out isValueSet))
+            int notificationValue;
+            if (string.IsNullOrEmpty(txtNotificationTime.Text) || !int.TryParse(txtNotificationTime.Text, out notificationValue))
             {
-                isValueSet = 0;
+                notificationValue = 0;
             }
-            if (chkNotification.IsChecked && isValueSet > 0)
+            if (chkNotification.IsChecked && notificationValue > 0)
             {
-                var notificationValue = isValueSet;
-
                 int notificationMinutes;
                 switch (pkrNotificationTimeType.SelectedIndex)
                 {
