@@ -124,11 +124,11 @@ namespace PriviRo.Views
                                 FireSystem system = systems.FirstOrDefault(d => d.Id == ev.DeviceId);
                                 Customer customer = null;
 
-                                bool removed = true;
+                                bool canEdit = true;
                                 if (system == null)
                                 {
                                     system = new FireSystem() { Name = $"{LocalizationWorker._("RemovedSystem")} {ev.DeviceId.ToString()}", Id = ev.DeviceId };
-                                    removed = false;
+                                    canEdit = false;
                                 }
                                 else
                                 {
@@ -142,7 +142,7 @@ namespace PriviRo.Views
                                         Events.Add(currentDate, new List<EventModel>());
                                     }
 
-                                    (Events[currentDate] as List<EventModel>).Add(new EventModel(ev, removed)
+                                    (Events[currentDate] as List<EventModel>).Add(new EventModel(ev, canEdit)
                                     {
                                         System = new SimpleFireSystemVM(system),
                                         SystemCustomer = customer == null ? null : new SimpleCustomerVM(customer)
