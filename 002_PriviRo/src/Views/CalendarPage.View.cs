@@ -21,19 +21,19 @@ namespace PriviRo.Views
                 FontFamily = (OnPlatform<string>)Application.Current.Resources["MaterialFontFamily"],
                 Glyph = "\uF450"
             };
-            ToolbarItem refreshBtm = new ToolbarItem{
+            ToolbarItem refreshBtn = new ToolbarItem{
                 IconImageSource = icon
             };
-            refreshBtm.SetBinding(MenuItem.CommandProperty, "RefreshCommand");
+            refreshBtn.SetBinding(MenuItem.CommandProperty, "RefreshCommand");
 
-            ToolbarItems.Add(refreshBtm);
+            ToolbarItems.Add(refreshBtn);
 
-            ToolbarItem addBtm = new ToolbarItem{
+            ToolbarItem addBtn = new ToolbarItem{
                 IconImageSource = new FontImageSource{ FontFamily = icon.FontFamily, Glyph = "\uF415" }
             };
-            addBtm.SetBinding(MenuItem.CommandProperty, "AddCommand");
+            addBtn.SetBinding(MenuItem.CommandProperty, "AddCommand");
 
-            ToolbarItems.Add(addBtm);
+            ToolbarItems.Add(addBtn);
 
             Calendar calendar = new Calendar {
                 VerticalOptions = LayoutOptions.FillAndExpand,
