@@ -50,7 +50,7 @@ namespace PriviRo.Views
 
         #endregion
 
-        #region Vars and Definiftions
+        #region Vars and Definitions
 
         string IdSchedule { get; set; } = null;
         string IdTask { get; set; } = null;
@@ -394,7 +394,7 @@ namespace PriviRo.Views
         }
         #endregion
 
-        #region CloseTasskPlus
+        #region CloseTaskPlus
         private async void OnCloseTaskPlusTapped(object sender, EventArgs e)
         {
             btn_Event.BackgroundColor = Color.Transparent;
@@ -764,8 +764,8 @@ namespace PriviRo.Views
             calendar.RefreshView();
         }
 
-        #region Change Mounth
-        private void OnChangMonthClicked(object sender, EventArgs e)
+        #region Change Month
+        private void OnChangeMonthClicked(object sender, EventArgs e)
         {
             if (b_monthChoice.HeightRequest == 0)
             {

@@ -172,7 +172,7 @@ namespace PriviRo.Views
                 record_desc_btn, btn_CheckTask, lbl_CheckEditSchedule, NewButton("Excluir evento", OnCheckedCancelarCalendarioEditTapped), closeEdit) }, "frm_CalendarioEditScheduleClosed");
 
             m_calendario = Named(Column(
-                Row(lbl_UserLogged, dat_Today, NewButton("Hoje", OnClickedAgenda), NewButton("Detalhes", OnDetallAppearingClicked), NewButton("Meses", OnChangMonthClicked),
+                Row(lbl_UserLogged, dat_Today, NewButton("Hoje", OnClickedAgenda), NewButton("Detalhes", OnDetallAppearingClicked), NewButton("Meses", OnChangeMonthClicked),
                     NewButton("+", OnClickedAddSchedule)),
                 b_monthChoice, calendar, lbl_scheduleRegisterDay, lbl_infoTasks, lbl_listSchedulesSaved, lbl_listTasksSaved,
                 frm_Choice, b_boxChoice, frm_SchedulePlus, frm_TaskPlus, frm_CalendarioDetallesClosed, frm_CalendarioEditScheduleClosed), "m_calendario");
