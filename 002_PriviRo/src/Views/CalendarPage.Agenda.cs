@@ -263,7 +263,7 @@ namespace PriviRo.Views
 
         private void OnClickedAgenda(object sender, EventArgs e)
         {
-            calendar.Date = (DateTime)dat_Today.Date;
+            calendar.Date = dat_Today.Date;
 
             calendar.RefreshView();
         }
@@ -1079,9 +1079,9 @@ namespace PriviRo.Views
         {
             eventTitleAlert();
 
-            DateTime? dateSchedulePlus = null; ;
+            DateTime? dateSchedulePlus = null;
             TimeSpan? SelectedTimeScheduleTemp = null;
-            dateSchedulePlus = (DateTime?)entry_DateSchedule.Date;
+            dateSchedulePlus = entry_DateSchedule.Date;
 
             if (entry_startTime.Time == null)
             {
@@ -1351,7 +1351,7 @@ namespace PriviRo.Views
                     DateScheduledForEdit = null;
                     DescScheduleForEdit = null;
 
-                    var Data = (DateTime)dat_InfoData.Date;
+                    var Data = dat_InfoData.Date;
 
                     var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(Data, Data);
 
@@ -1405,7 +1405,7 @@ namespace PriviRo.Views
 
         private async void OnEntryModify(object sender, TextChangedEventArgs e)
         {
-            await Task.Delay(000100);
+            await Task.Delay(100);
             {
 
                 int MaxFiveDigits = 100;
