@@ -1408,15 +1408,15 @@ namespace PriviRo.Views
             await Task.Delay(100);
             {
 
-                int MaxFiveDigits = 100;
+                int maxLength = 100;
 
                 if (entry_EditSchedule.Text != null)
                 {
-                    int currentNumber = entry_EditSchedule.Text.Length;
+                    int currentLength = entry_EditSchedule.Text.Length;
 
                     lbl_EditSchedule.Text = entry_EditSchedule.Text;
 
-                    if (currentNumber > MaxFiveDigits)
+                    if (currentLength > maxLength)
                     {
                         string entryQtt = entry_EditSchedule.Text.Substring(0, entry_EditSchedule.Text.Length - 1);
                         entry_EditSchedule.Text = entryQtt;
