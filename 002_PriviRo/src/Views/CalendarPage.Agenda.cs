@@ -161,11 +161,11 @@ namespace PriviRo.Views
 
                 calendar.Events = new CalendarEvents();
 
-                var ListSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
+                var listSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
 
-                var ListTasksBrateRenView = ResumoDoDia.ListTasksBrateRen;
+                var listTasksBrateRenView = ResumoDoDia.ListTasksBrateRen;
 
-                var listEventsAgenda_temp = BaseViewModel.ProcessCalendarEvents(ListSchedulesRegisteredView, ListTasksBrateRenView, false);
+                var listEventsAgenda_temp = BaseViewModel.ProcessCalendarEvents(listSchedulesRegisteredView, listTasksBrateRenView, false);
 
                 foreach (var dayGroup in listEventsAgenda_temp)
                 {
@@ -184,11 +184,11 @@ namespace PriviRo.Views
 
                         calendar.Events = new CalendarEvents();
 
-                        var ListSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
+                        var listSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
 
-                        var ListTasksBrateRenView = ResumoDoDia.ListTasksBrateRen;
+                        var listTasksBrateRenView = ResumoDoDia.ListTasksBrateRen;
 
-                        var listEventsAgenda_temp = BaseViewModel.ProcessCalendarEvents(ListSchedulesRegisteredView, ListTasksBrateRenView, false);
+                        var listEventsAgenda_temp = BaseViewModel.ProcessCalendarEvents(listSchedulesRegisteredView, listTasksBrateRenView, false);
 
                         foreach (var dayGroup in listEventsAgenda_temp)
                         {
@@ -207,9 +207,9 @@ namespace PriviRo.Views
 
                         ResumoDoDia.UpdateResumo(listSchedulesRegisteredTemp, listTasksBrateRen, dT);
 
-                        var ListSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
+                        var listSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
 
-                        var ListTasksBrateRenView = ResumoDoDia.ListTasksBrateRen;
+                        var listTasksBrateRenView = ResumoDoDia.ListTasksBrateRen;
 
                         lbl_scheduleRegisterDay.Text = $"Agenda {dT:dd/MM/yyyy}";
                         lbl_infoTasks.Text = $"Tarefas para {dT:dd/MM/yyyy}";
@@ -253,11 +253,11 @@ namespace PriviRo.Views
 
         private async void OnDetallAppearingClicked(object sender, EventArgs e)
         {
-            DateTimeOffset? DateAgenda = (DateTimeOffset?)dat_Today.Date;
+            DateTimeOffset? dateAgenda = (DateTimeOffset?)dat_Today.Date;
 
-            if (DateAgenda != null)
+            if (dateAgenda != null)
             {
-                await PopupNavigation.PushAsync(new CalendarioDetallesPopup(DateAgenda));
+                await PopupNavigation.PushAsync(new CalendarioDetallesPopup(dateAgenda));
             }
         }
 
@@ -804,75 +804,75 @@ namespace PriviRo.Views
             btn_November.BackgroundColor = Color.Transparent;
             btn_December.BackgroundColor = Color.Transparent;
 
-            var MonthSelected = sender as Button;
+            var monthSelected = sender as Button;
 
-            if (MonthSelected == btn_Jamuary)
+            if (monthSelected == btn_Jamuary)
             {
                 btn_Jamuary.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(1 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_February)
+            else if (monthSelected == btn_February)
             {
                 btn_February.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(2 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_March)
+            else if (monthSelected == btn_March)
             {
                 btn_March.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(3 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_April)
+            else if (monthSelected == btn_April)
             {
                 btn_April.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(4 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_May)
+            else if (monthSelected == btn_May)
             {
                 btn_May.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(5 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_June)
+            else if (monthSelected == btn_June)
             {
                 btn_June.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(6 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_July)
+            else if (monthSelected == btn_July)
             {
                 btn_July.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(7 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_August)
+            else if (monthSelected == btn_August)
             {
                 btn_August.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(8 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_September)
+            else if (monthSelected == btn_September)
             {
                 btn_September.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(9 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_October)
+            else if (monthSelected == btn_October)
             {
                 btn_October.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(10 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_November)
+            else if (monthSelected == btn_November)
             {
                 btn_November.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(11 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_December)
+            else if (monthSelected == btn_December)
             {
                 btn_December.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(12 - calendar.Date.Month);
@@ -1046,13 +1046,13 @@ namespace PriviRo.Views
                 {
                     if (!string.IsNullOrEmpty(entry_DateSchedule.Date.ToString()))
                     {
-                        var Data = (DateTime)entry_DateSchedule.Date;
+                        var data = (DateTime)entry_DateSchedule.Date;
 
-                        var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(Data, Data);
+                        var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(data, data);
 
-                        var listTasksBrateRen_temp = await BaseViewModel.SellaNex.Task().ListarTarefa(Data, Data);
+                        var listTasksBrateRen_temp = await BaseViewModel.SellaNex.Task().ListarTarefa(data, data);
 
-                        ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, Data);
+                        ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, data);
                     }
                 }
                 else
@@ -1093,10 +1093,10 @@ namespace PriviRo.Views
             }
             System.Diagnostics.Debug.WriteLine($"TimeStart {SelectedTimeScheduleTemp}");
 
-            TimeSpan? SelectedTimeHourEnd = entry_EndTime.Time;
-            System.Diagnostics.Debug.WriteLine($"TimeEnd {SelectedTimeHourEnd}");
+            TimeSpan? selectedTimeHourEnd = entry_EndTime.Time;
+            System.Diagnostics.Debug.WriteLine($"TimeEnd {selectedTimeHourEnd}");
 
-            var totalValue = SelectedTimeHourEnd - SelectedTimeScheduleTemp;
+            var totalValue = selectedTimeHourEnd - SelectedTimeScheduleTemp;
             System.Diagnostics.Debug.WriteLine($"TotalValue {totalValue}");
 
             bool? allDaySchedulePlus = null;
@@ -1138,13 +1138,13 @@ namespace PriviRo.Views
                         return;
                     }
 
-                    var Data = (DateTime)entry_DateSchedule.Date;
+                    var data = (DateTime)entry_DateSchedule.Date;
 
-                    var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(Data, Data);
+                    var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(data, data);
 
-                    var listTasksBrateRen_temp = await BaseViewModel.SellaNex.Task().ListarTarefa(Data, Data);
+                    var listTasksBrateRen_temp = await BaseViewModel.SellaNex.Task().ListarTarefa(data, data);
 
-                    ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, Data);
+                    ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, data);
                 }
                 else
                 {
@@ -1351,13 +1351,13 @@ namespace PriviRo.Views
                     DateScheduledForEdit = null;
                     DescScheduleForEdit = null;
 
-                    var Data = dat_InfoData.Date;
+                    var data = dat_InfoData.Date;
 
-                    var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(Data, Data);
+                    var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(data, data);
 
-                    var listTasksBrateRen_temp = await BaseViewModel.SellaNex.Task().ListarTarefa(Data, Data);
+                    var listTasksBrateRen_temp = await BaseViewModel.SellaNex.Task().ListarTarefa(data, data);
 
-                    ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, Data);
+                    ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, data);
                 }
 
                 await ResumoDoDia.EditSchedule(schedule);
