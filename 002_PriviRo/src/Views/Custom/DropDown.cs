@@ -135,7 +135,7 @@ namespace PriviRo.Views
 
         public object ItemsSource
         {
-            get { return (object)GetValue(ItemsSourceProperty); }
+            get { return GetValue(ItemsSourceProperty); }
             set { if (this.ItemsSource != value) SetValue(ItemsSourceProperty, value); }
         }
 
