@@ -129,7 +129,7 @@ namespace PriviRo.Views
             {
                 get
                 {
-                    return Action >= 1 && Action <= 4;
+                    return ButtonAction >= ButtonAction.INCLUDE && ButtonAction <= ButtonAction.DEACTIVATE;
                 }
             }
 
