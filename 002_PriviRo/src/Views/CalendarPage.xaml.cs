@@ -113,10 +113,10 @@ namespace PriviRo.Views
                     if (deviceResponseHeader.Successful)
                     {
                         systems = deviceData;
-                        (ReplyHeader customerResponseHeader, Customer[] _cust) = await App.API.GetCustomersAsync();
+                        (ReplyHeader customerResponseHeader, Customer[] customerData) = await App.API.GetCustomersAsync();
                         if (customerResponseHeader.Successful)
                         {
-                            customers = _cust;
+                            customers = customerData;
 
                             systems = deviceData;
                             foreach (CalendarEvent ev in calendarData)
