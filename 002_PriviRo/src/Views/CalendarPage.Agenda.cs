@@ -159,7 +159,7 @@ namespace PriviRo.Views
 
                 await Task.Delay(250);
 
-                calendar.Events = new CalendarEvents();
+                calendar.Events = new EventCollection();
 
                 var listSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
 
@@ -182,7 +182,7 @@ namespace PriviRo.Views
 
                         ResumoDoDia.UpdateResumo(listSchedulesRegisteredTemp, listTasksBrateRen, dT);
 
-                        calendar.Events = new CalendarEvents();
+                        calendar.Events = new EventCollection();
 
                         var listSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
 
