@@ -50,7 +50,7 @@ namespace PriviRo.Views
 
         #endregion
 
-        #region Vars and Definiftions
+        #region Vars and Definitions
 
         string IdSchedule { get; set; } = null;
         string IdTask { get; set; } = null;
@@ -159,13 +159,13 @@ namespace PriviRo.Views
 
                 await Task.Delay(250);
 
-                calendar.Events = new CalendarEvents();
+                calendar.Events = new EventCollection();
 
-                var ListSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
+                var listSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
 
-                var ListTasksBrateRenView = ResumoDoDia.ListTasksBrateRen;
+                var listTasksBrateRenView = ResumoDoDia.ListTasksBrateRen;
 
-                var listEventsAgenda_temp = BaseViewModel.ProcessCalendarEvents(ListSchedulesRegisteredView, ListTasksBrateRenView, false);
+                var listEventsAgenda_temp = BaseViewModel.ProcessCalendarEvents(listSchedulesRegisteredView, listTasksBrateRenView, false);
 
                 foreach (var dayGroup in listEventsAgenda_temp)
                 {
@@ -182,13 +182,13 @@ namespace PriviRo.Views
 
                         ResumoDoDia.UpdateResumo(listSchedulesRegisteredTemp, listTasksBrateRen, dT);
 
-                        calendar.Events = new CalendarEvents();
+                        calendar.Events = new EventCollection();
 
-                        var ListSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
+                        var listSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
 
-                        var ListTasksBrateRenView = ResumoDoDia.ListTasksBrateRen;
+                        var listTasksBrateRenView = ResumoDoDia.ListTasksBrateRen;
 
-                        var listEventsAgenda_temp = BaseViewModel.ProcessCalendarEvents(ListSchedulesRegisteredView, ListTasksBrateRenView, false);
+                        var listEventsAgenda_temp = BaseViewModel.ProcessCalendarEvents(listSchedulesRegisteredView, listTasksBrateRenView, false);
 
                         foreach (var dayGroup in listEventsAgenda_temp)
                         {
@@ -207,9 +207,9 @@ namespace PriviRo.Views
 
                         ResumoDoDia.UpdateResumo(listSchedulesRegisteredTemp, listTasksBrateRen, dT);
 
-                        var ListSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
+                        var listSchedulesRegisteredView = ResumoDoDia.ListSchedulesRegistered;
 
-                        var ListTasksBrateRenView = ResumoDoDia.ListTasksBrateRen;
+                        var listTasksBrateRenView = ResumoDoDia.ListTasksBrateRen;
 
                         lbl_scheduleRegisterDay.Text = $"Agenda {dT:dd/MM/yyyy}";
                         lbl_infoTasks.Text = $"Tarefas para {dT:dd/MM/yyyy}";
@@ -253,17 +253,17 @@ namespace PriviRo.Views
 
         private async void OnDetallAppearingClicked(object sender, EventArgs e)
         {
-            DateTimeOffset? DateAgenda = (DateTimeOffset?)dat_Today.Date;
+            DateTimeOffset? dateAgenda = (DateTimeOffset?)dat_Today.Date;
 
-            if (DateAgenda != null)
+            if (dateAgenda != null)
             {
-                await PopupNavigation.PushAsync(new CalendarioDetallesPopup(DateAgenda));
+                await PopupNavigation.PushAsync(new CalendarioDetallesPopup(dateAgenda));
             }
         }
 
         private void OnClickedAgenda(object sender, EventArgs e)
         {
-            calendar.Date = (DateTime)dat_Today.Date;
+            calendar.Date = dat_Today.Date;
 
             calendar.RefreshView();
         }
@@ -394,7 +394,7 @@ namespace PriviRo.Views
         }
         #endregion
 
-        #region CloseTasskPlus
+        #region CloseTaskPlus
         private async void OnCloseTaskPlusTapped(object sender, EventArgs e)
         {
             btn_Event.BackgroundColor = Color.Transparent;
@@ -764,8 +764,8 @@ namespace PriviRo.Views
             calendar.RefreshView();
         }
 
-        #region Change Mounth
-        private void OnChangMonthClicked(object sender, EventArgs e)
+        #region Change Month
+        private void OnChangeMonthClicked(object sender, EventArgs e)
         {
             if (b_monthChoice.HeightRequest == 0)
             {
@@ -804,75 +804,75 @@ namespace PriviRo.Views
             btn_November.BackgroundColor = Color.Transparent;
             btn_December.BackgroundColor = Color.Transparent;
 
-            var MonthSelected = sender as Button;
+            var monthSelected = sender as Button;
 
-            if (MonthSelected == btn_Jamuary)
+            if (monthSelected == btn_Jamuary)
             {
                 btn_Jamuary.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(1 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_February)
+            else if (monthSelected == btn_February)
             {
                 btn_February.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(2 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_March)
+            else if (monthSelected == btn_March)
             {
                 btn_March.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(3 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_April)
+            else if (monthSelected == btn_April)
             {
                 btn_April.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(4 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_May)
+            else if (monthSelected == btn_May)
             {
                 btn_May.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(5 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_June)
+            else if (monthSelected == btn_June)
             {
                 btn_June.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(6 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_July)
+            else if (monthSelected == btn_July)
             {
                 btn_July.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(7 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_August)
+            else if (monthSelected == btn_August)
             {
                 btn_August.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(8 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_September)
+            else if (monthSelected == btn_September)
             {
                 btn_September.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(9 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_October)
+            else if (monthSelected == btn_October)
             {
                 btn_October.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(10 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_November)
+            else if (monthSelected == btn_November)
             {
                 btn_November.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(11 - calendar.Date.Month);
 
             }
-            else if (MonthSelected == btn_December)
+            else if (monthSelected == btn_December)
             {
                 btn_December.BackgroundColor = Color.LightGray;
                 calendar.Date = calendar.Date.AddMonths(12 - calendar.Date.Month);
@@ -1046,13 +1046,13 @@ namespace PriviRo.Views
                 {
                     if (!string.IsNullOrEmpty(entry_DateSchedule.Date.ToString()))
                     {
-                        var Data = (DateTime)entry_DateSchedule.Date;
+                        var data = (DateTime)entry_DateSchedule.Date;
 
-                        var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(Data, Data);
+                        var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(data, data);
 
-                        var listTasksBrateRen_temp = await BaseViewModel.SellaNex.Task().ListarTarefa(Data, Data);
+                        var listTasksBrateRen_temp = await BaseViewModel.SellaNex.Task().ListarTarefa(data, data);
 
-                        ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, Data);
+                        ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, data);
                     }
                 }
                 else
@@ -1079,9 +1079,9 @@ namespace PriviRo.Views
         {
             eventTitleAlert();
 
-            DateTime? dateSchedulePlus = null; ;
+            DateTime? dateSchedulePlus = null;
             TimeSpan? SelectedTimeScheduleTemp = null;
-            dateSchedulePlus = (DateTime?)entry_DateSchedule.Date;
+            dateSchedulePlus = entry_DateSchedule.Date;
 
             if (entry_startTime.Time == null)
             {
@@ -1093,10 +1093,10 @@ namespace PriviRo.Views
             }
             System.Diagnostics.Debug.WriteLine($"TimeStart {SelectedTimeScheduleTemp}");
 
-            TimeSpan? SelectedTimeHourEnd = entry_EndTime.Time;
-            System.Diagnostics.Debug.WriteLine($"TimeEnd {SelectedTimeHourEnd}");
+            TimeSpan? selectedTimeHourEnd = entry_EndTime.Time;
+            System.Diagnostics.Debug.WriteLine($"TimeEnd {selectedTimeHourEnd}");
 
-            var totalValue = SelectedTimeHourEnd - SelectedTimeScheduleTemp;
+            var totalValue = selectedTimeHourEnd - SelectedTimeScheduleTemp;
             System.Diagnostics.Debug.WriteLine($"TotalValue {totalValue}");
 
             bool? allDaySchedulePlus = null;
@@ -1138,13 +1138,13 @@ namespace PriviRo.Views
                         return;
                     }
 
-                    var Data = (DateTime)entry_DateSchedule.Date;
+                    var data = (DateTime)entry_DateSchedule.Date;
 
-                    var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(Data, Data);
+                    var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(data, data);
 
-                    var listTasksBrateRen_temp = await BaseViewModel.SellaNex.Task().ListarTarefa(Data, Data);
+                    var listTasksBrateRen_temp = await BaseViewModel.SellaNex.Task().ListarTarefa(data, data);
 
-                    ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, Data);
+                    ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, data);
                 }
                 else
                 {
@@ -1351,13 +1351,13 @@ namespace PriviRo.Views
                     DateScheduledForEdit = null;
                     DescScheduleForEdit = null;
 
-                    var Data = (DateTime)dat_InfoData.Date;
+                    var data = dat_InfoData.Date;
 
-                    var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(Data, Data);
+                    var listSchedulesRegisteredbyDatesTemp = await BaseViewModel.SellaNex.Event().ListarEventosPorData(data, data);
 
-                    var listTasksBrateRen_temp = await BaseViewModel.SellaNex.Task().ListarTarefa(Data, Data);
+                    var listTasksBrateRen_temp = await BaseViewModel.SellaNex.Task().ListarTarefa(data, data);
 
-                    ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, Data);
+                    ResumoDoDia.UpdateResumo(listSchedulesRegisteredbyDatesTemp, listTasksBrateRen_temp, data);
                 }
 
                 await ResumoDoDia.EditSchedule(schedule);
@@ -1405,18 +1405,18 @@ namespace PriviRo.Views
 
         private async void OnEntryModify(object sender, TextChangedEventArgs e)
         {
-            await Task.Delay(000100);
+            await Task.Delay(100);
             {
 
-                int MaxFiveDigits = 100;
+                int maxLength = 100;
 
                 if (entry_EditSchedule.Text != null)
                 {
-                    int currentNumber = entry_EditSchedule.Text.Length;
+                    int currentLength = entry_EditSchedule.Text.Length;
 
                     lbl_EditSchedule.Text = entry_EditSchedule.Text;
 
-                    if (currentNumber > MaxFiveDigits)
+                    if (currentLength > maxLength)
                     {
                         string entryQtt = entry_EditSchedule.Text.Substring(0, entry_EditSchedule.Text.Length - 1);
                         entry_EditSchedule.Text = entryQtt;

@@ -71,9 +71,9 @@ namespace PriviRo.Views
                 new DashboardElement { Title = LocalizationWorker._(NAVIG_MAPS), Tag = "TILE_MAPS", Image = "\uF34D" }
             };
             SelectedCommand = new AsyncCommand<DashboardElement>(onTileTapped);
-            OpenAlarmEventsCommand = new AsyncCommand(onVMSourceEvents);
+            OpenAlarmEventsCommand = new AsyncCommand(onVMAlarmEvents);
             OpenFaultEventsCommand = new AsyncCommand(onVMFaultEvents);
-            OpenTestEventsCommand = new AsyncCommand(onVMReports);
+            OpenTestEventsCommand = new AsyncCommand(onVMTestEvents);
             OpenCalendarCommand = new AsyncCommand(onMaintenancePress);
             OpenAdvancedCommand = new AsyncCommand(() => onAdvancedSys(ViewModel));
             OpenSystemCommands = new AsyncCommand(() => OnCommands(ViewModel));
@@ -146,7 +146,7 @@ namespace PriviRo.Views
                             {
                                 PathSegments.Clear();
                                 PathSegments.Add(ViewModel.Name);
-                                await DisplayAlert(LocalizationWorker._("Info", false, false, false, false), LocalizationWorker._("PanelReset", false, false, false, false), LocalizationWorker._("Ok", false, false, false, false));
+                                await DisplayAlert(LocalizationWorker._("Info"), LocalizationWorker._("PanelReset"), LocalizationWorker._("Ok"));
                             });
                         }
                     }
