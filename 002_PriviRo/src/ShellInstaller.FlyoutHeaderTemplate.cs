@@ -6,7 +6,7 @@ namespace PriviRo
 {
   public partial class ShellInstaller : Shell
   {
-    private sealed partial class ab
+    private sealed class FlyoutHeaderTemplateLoader
     {
       internal object[] parentValues;
 

@@ -5,7 +5,7 @@ namespace PriviRo
 {
     public partial class ShellInstaller : Shell
     {
-        private sealed partial class ad
+        private sealed class MenuItemTemplateLoader
         {
             internal object[] parentValues;
 

@@ -62,11 +62,11 @@ namespace PriviRo
             return item;
         }
 
-        private object LoadFlyoutHeaderTemplate() => new ab { parentValues = new object[] { this } }.LoadDataTemplate();
+        private object LoadFlyoutHeaderTemplate() => new FlyoutHeaderTemplateLoader { parentValues = new object[] { this } }.LoadDataTemplate();
 
         private object LoadItemTemplate() => CreateFlyoutItemView();
 
-        private object LoadMenuItemTemplate() => new ad { parentValues = new object[] { this } }.LoadDataTemplate();
+        private object LoadMenuItemTemplate() => new MenuItemTemplateLoader { parentValues = new object[] { this } }.LoadDataTemplate();
 
         private static string Translate(string text, bool isPlural = false)
         {
