@@ -87,7 +87,7 @@ namespace PriviRo.Views
             };
 
             var itemTemplate = new DataTemplate();
-            var templateLoader = new dm();
+            var templateLoader = new EventTemplateLoader();
             templateLoader.parentValues = new object[] { itemTemplate, eventsCollection, listLayout, contentGrid, rootLayout, this };
             templateLoader.root = this;
             ((IDataTemplate)itemTemplate).LoadTemplate = templateLoader.LoadDataTemplate;
@@ -176,7 +176,7 @@ namespace PriviRo.Views
         }
 
         // The event row is the DataTemplate of the list in EventsPeekPopup.xaml; its resources are the popup's.
-        private sealed class dm
+        private sealed class EventTemplateLoader
         {
             internal object[] parentValues;
             internal EventsPeekPopup root;
