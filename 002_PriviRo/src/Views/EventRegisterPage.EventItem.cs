@@ -138,17 +138,17 @@ namespace PriviRo.Views
             };
             Grid.SetRowSpan(objectTypeLabel, 2);
             Grid.SetColumn(objectTypeLabel, 2);
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)128, Label.TextProperty, "\uE823"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)129, Label.TextProperty, "\uE928"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)130, Label.TextProperty, "\uE912"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)131, Label.TextProperty, "\uE91A"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)132, Label.TextProperty, "\uE91A"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)133, Label.TextProperty, "\uE912"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)134, Label.TextProperty, "\uE915"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)135, Label.TextProperty, "\uE920"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)136, Label.TextProperty, "\uE916"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)138, Label.TextProperty, "\uE90B"));
-            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", (FireItem)139, Label.TextProperty, "\uE910"));
+            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", FireItem.TIMER, Label.TextProperty, "\uE823"));
+            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", FireItem.ZONE, Label.TextProperty, "\uE928"));
+            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", FireItem.GROUP, Label.TextProperty, "\uE912"));
+            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", FireItem.LOOP, Label.TextProperty, "\uE91A"));
+            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", FireItem.POINT, Label.TextProperty, "\uE91A"));
+            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", FireItem.IFM4IO, Label.TextProperty, "\uE912"));
+            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", FireItem.IFM4R, Label.TextProperty, "\uE915"));
+            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", FireItem.PSU, Label.TextProperty, "\uE920"));
+            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", FireItem.IFM16IO, Label.TextProperty, "\uE916"));
+            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", FireItem.DIALER, Label.TextProperty, "\uE90B"));
+            objectTypeLabel.Triggers.Add(CreateDataTrigger(typeof(Label), "ObjectType", FireItem.EXTINCTION, Label.TextProperty, "\uE910"));
             headerGrid.Children.Add(objectTypeLabel);
             itemGrid.Children.Add(headerGrid);
 
