@@ -83,7 +83,7 @@ namespace PriviRo
             if (Enum.IsDefined(typeof(Language), langVal))
                 CurrLanguage = (Language)langVal;
             else
-                SecureStorage.SetAsync("lang", (0).ToString());
+                SecureStorage.SetAsync("lang", ((int)Language.DEFAULT).ToString());
            
 
             AppCenter.Start($"android=<android-app-secret>;" + 

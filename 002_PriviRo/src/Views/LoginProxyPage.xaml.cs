@@ -32,7 +32,7 @@ namespace PriviRo.Views
                         CultureInfo.InvariantCulture);
 
                     // init API connection
-                    if (serverMode == 0)
+                    if (serverMode == (int)ServerMode.TEST)
                     {
                         App.API = new TalmenexAPI(
                             App.API_TEST_REST_URL,
