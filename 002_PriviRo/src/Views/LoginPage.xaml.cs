@@ -201,8 +201,8 @@ namespace PriviRo.Views
             // popup privacy
             Task.Run(async () =>
             {
-                string temp = await SecureStorage.GetAsync("privacy");
-                if (temp == null)
+                string storedPrivacy = await SecureStorage.GetAsync("privacy");
+                if (storedPrivacy == null)
                 {
                     await Navigation.PushPopupAsync(new PrivacyPolicyPopup(-1, () =>
                     {

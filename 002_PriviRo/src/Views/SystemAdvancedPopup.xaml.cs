@@ -38,15 +38,15 @@ namespace PriviRo.Views
             {
                 try
                 {
-                    var fileReadPermission = await CrossPermissions.Current.CheckPermissionStatusAsync<LocationPermission>();
+                    var locationPermission = await CrossPermissions.Current.CheckPermissionStatusAsync<LocationPermission>();
                     Location location = null;
 
-                    if (fileReadPermission != PermissionStatus.Granted)
+                    if (locationPermission != PermissionStatus.Granted)
                     {
-                        fileReadPermission = await CrossPermissions.Current.RequestPermissionAsync<LocationPermission>();
+                        locationPermission = await CrossPermissions.Current.RequestPermissionAsync<LocationPermission>();
                     }
 
-                    if (fileReadPermission == PermissionStatus.Granted)
+                    if (locationPermission == PermissionStatus.Granted)
                     {
                         location = await Geolocation.GetLastKnownLocationAsync();
                     }

@@ -49,9 +49,9 @@ namespace PriviRo.Views
                     {
                         if (ViewModel.SelectedItem.Points != null)
                         {
-                            var t = new ObservableCollection<string>(path);
-                            t.Add(ViewModel.SelectedItem.Name);
-                            await Navigation.PushAsync(new PointsPage(t, new PointsVM(ViewModel.SelectedItem)));
+                            var newPath = new ObservableCollection<string>(path);
+                            newPath.Add(ViewModel.SelectedItem.Name);
+                            await Navigation.PushAsync(new PointsPage(newPath, new PointsVM(ViewModel.SelectedItem)));
                         }
                         else
                         {
