@@ -44,8 +44,7 @@ namespace PriviRo.Views
 				else
 				{
 					IsBusy = true;
-					var d = App.API.UploadDeviceCheckListAsync(systemId, ViewModel.StartDate, ViewModel.EndDate, ViewModel.Description, Files.Select(f => (f.FileStream, f.FileName)).ToArray());
-					var replyHdr = (await d).Item1;
+					var replyHdr = (await App.API.UploadDeviceCheckListAsync(systemId, ViewModel.StartDate, ViewModel.EndDate, ViewModel.Description, Files.Select(f => (f.FileStream, f.FileName)).ToArray())).Item1;
 
 					IsBusy = false;
 					if (!replyHdr.Successful)
