@@ -224,7 +224,7 @@ namespace PriviRo.Controls
             for (int i = 0; i < data.Length; i++)
             {
                 var center = new SKPoint(LeftToRight ? chartCanvas.Left + i * segmentLength : chartCanvas.Right - i * segmentLength, // x center of point/circle
-                    chartCanvas.Bottom - (((float)Math.Clamp(data[i], MinValue, MaxValue) - MinValue) / Math.Abs(MinValue - MaxValue)) * chartCanvas.Height); // y center of point/circle
+                    chartCanvas.Bottom - ((Math.Clamp(data[i], MinValue, MaxValue) - MinValue) / Math.Abs(MinValue - MaxValue)) * chartCanvas.Height); // y center of point/circle
                 canvas.DrawCircle(center, pointRadius, paintDataPoint);
                 if (ShowDataArea)
                 {

@@ -202,7 +202,7 @@ namespace PriviRo.Views
             NewEventCommand = new AsyncCommand(async () => {
                 if (ViewModel.IsMultiSelect)
                     return;
-                await Navigation.PushAsync((new NewEventPage(systemVM)));
+                await Navigation.PushAsync(new NewEventPage(systemVM));
             });
 
             SignCommand = new AsyncCommand<ActiveEventVM>(async (ActiveEventVM ev) => {

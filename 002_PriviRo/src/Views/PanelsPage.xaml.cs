@@ -169,10 +169,10 @@ namespace PriviRo.Views
                         break;
                 }
             });
-            FocusPickerCommand = new Command(new Action(() =>
+            FocusPickerCommand = new Command(() =>
             {
                 panelPicker.Focus();
-            }));
+            });
 
             InitializeComponent();
             ViewModel = viewModel;

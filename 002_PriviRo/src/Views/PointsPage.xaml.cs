@@ -12,7 +12,7 @@ namespace PriviRo.Views {
     public partial class PointsPage : ContentPage {
         public PointsVM ViewModel {
             get {
-                return BindingContext as PointsVM; ;
+                return BindingContext as PointsVM;
             }
             set {
                 BindingContext = value;
