@@ -1,4 +1,4 @@
-// The project's NotificationDetail and ServerMode, written from their callers (MainActivity, App, SystemsPage, LoginPage).
+// The details of a push notification (NotificationDetail) and the cloud server mode (ServerMode).
 using SellaNex;
 
 namespace PriviRo

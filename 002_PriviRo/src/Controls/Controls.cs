@@ -1,4 +1,4 @@
-// The project's small controls (PriviRo.Controls), written from the XAML and C# that use them.
+// The project's small controls (PriviRo.Controls).
 using System;
 using System.Collections.Generic;
 using Xamarin.Forms;

@@ -1,4 +1,4 @@
-// The project's value converters (PriviRo.Converters), written from the XAML and C# that name them.
+// The project's value converters (PriviRo.Converters).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -98,7 +98,7 @@ namespace PriviRo.Converters
 
     public class TalmenexPointTypeToIcon : IValueConverter
     {
-        // The glyphs of talmenex-font (missing here): one code point per point type from U+E900.
+        // The glyphs of talmenex-font: one code point per point type from U+E900.
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value is PointType t ? ((char)(0xE900 + (int)t)).ToString() : string.Empty;
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
     }

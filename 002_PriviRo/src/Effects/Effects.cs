@@ -1,4 +1,4 @@
-// The project's effects (PriviRo.Effects): RoutingEffects; their platform parts (long press, touch) are played by the host (stubs/AndroidHost).
+// The project's effects (PriviRo.Effects): RoutingEffects whose platform parts (long press, touch) the host supplies.
 using System;
 using System.Windows.Input;
 using Xamarin.Forms;

@@ -1,4 +1,4 @@
-// The project's XAML markup extensions (PriviRo.Extensions), written from their callers.
+// The project's XAML markup extensions (PriviRo.Extensions).
 using System;
 using System.Reflection;
 using Xamarin.Forms;
