@@ -37,7 +37,7 @@ namespace PriviRo
                     {
                         if (type == ViewMessage.ERROR)
                         {
-                            Device.BeginInvokeOnMainThread(async () => await DisplayAlert(LocalizationWorker._("Error", false, false, false, false), msg, LocalizationWorker._("Ok", false, false, false, false)));
+                            Device.BeginInvokeOnMainThread(async () => await DisplayAlert(LocalizationWorker._("Error"), msg, LocalizationWorker._("Ok")));
                         }
                     }
                 };

@@ -30,7 +30,7 @@ namespace PriviRo
                         {
                             Device.BeginInvokeOnMainThread(async () =>
                             {
-                                await DisplayAlert(LocalizationWorker._("Error", false, false, false, false), msg, LocalizationWorker._("Ok", false, false, false, false));
+                                await DisplayAlert(LocalizationWorker._("Error"), msg, LocalizationWorker._("Ok"));
                             });
                         }
                     }

@@ -58,7 +58,7 @@ namespace PriviRo.Converters
 
     public static class TalmenexConverterHelpers
     {
-        public static string StatusToLabel(FireItemState state) => state.ToString()._(false, false, false, false);
+        public static string StatusToLabel(FireItemState state) => state.ToString()._();
 
         public static Color StatusToColor(FireItemState state)
         {

@@ -35,7 +35,7 @@ namespace PriviRo.Views
                 // Validate
                 if (pickEventType.SelectedIndex < 0 || string.IsNullOrEmpty(txtMessage.Text))
                 {
-                    await DisplayAlert(LocalizationWorker._("Error", false, false, false, false), LocalizationWorker._("InvalidEventMessage", false, false, false, false), LocalizationWorker._("Ok", false, false, false, false));
+                    await DisplayAlert(LocalizationWorker._("Error"), LocalizationWorker._("InvalidEventMessage"), LocalizationWorker._("Ok"));
                     return;
                 }
 
@@ -58,10 +58,10 @@ namespace PriviRo.Views
                 // Save reply
                 if (reply.Successful)
                 {
-                    await DisplayAlert(LocalizationWorker._("Info", false, false, false, false), LocalizationWorker._("EventSaved", false, false, false, false), LocalizationWorker._("Ok", false, false, false, false));
+                    await DisplayAlert(LocalizationWorker._("Info"), LocalizationWorker._("EventSaved"), LocalizationWorker._("Ok"));
                     await Navigation.PopAsync();
                 }
-                else await DisplayAlert(LocalizationWorker._("Error", false, false, false, false), reply.ErrMsg, LocalizationWorker._("Ok", false, false, false, false));
+                else await DisplayAlert(LocalizationWorker._("Error"), reply.ErrMsg, LocalizationWorker._("Ok"));
             });
             ViewModel = this;
         }

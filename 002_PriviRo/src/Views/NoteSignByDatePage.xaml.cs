@@ -85,12 +85,12 @@ namespace PriviRo.Views
 
                 if (!result.Successful)
                 {
-                    await DisplayAlert(LocalizationWorker._("Error", false, false, false, false), result.ErrMsg, LocalizationWorker._("Ok", false, false, false, false));
+                    await DisplayAlert(LocalizationWorker._("Error"), result.ErrMsg, LocalizationWorker._("Ok"));
                     return;
                 }
                 else
                 {
-                    await DisplayAlert(LocalizationWorker._("Info", false, false, false, false), LocalizationWorker._("SignedEventsAmount", false, false, false, false) + ": " + signedCount.ToString(), LocalizationWorker._("Ok", false, false, false, false));
+                    await DisplayAlert(LocalizationWorker._("Info"), LocalizationWorker._("SignedEventsAmount") + ": " + signedCount.ToString(), LocalizationWorker._("Ok"));
                 }
 
                 await Navigation.PopAsync();

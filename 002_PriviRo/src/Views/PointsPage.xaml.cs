@@ -45,7 +45,7 @@ namespace PriviRo.Views {
             ViewModel.OnVMMessage += (type, message) => {
                 if (type == ViewMessage.ERROR) {
                     Device.BeginInvokeOnMainThread(async () =>
-                        await DisplayAlert(LocalizationWorker._("Error", false, false, false, false), message, LocalizationWorker._("Ok", false, false, false, false))
+                        await DisplayAlert(LocalizationWorker._("Error"), message, LocalizationWorker._("Ok"))
                     );
                 }
             };

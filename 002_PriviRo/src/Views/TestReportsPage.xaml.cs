@@ -46,7 +46,7 @@ namespace PriviRo.Views
 
 		public double PickerHeight { get; set; }
 
-		public string DownloadLinkText { get; set; } = LocalizationWorker._("ShowTemplates", false, false, false, false);
+		public string DownloadLinkText { get; set; } = LocalizationWorker._("ShowTemplates");
 
 		public bool ShowPicker { get; set; } = false;
 
@@ -86,13 +86,13 @@ namespace PriviRo.Views
 			{
 				if (show)
 				{
-					DownloadLinkText = LocalizationWorker._("ShowTemplates", false, false, false, false);
+					DownloadLinkText = LocalizationWorker._("ShowTemplates");
 					PickerHeight = 0;
 					ShowPicker = show = false;
 				}
 				else
 				{
-					DownloadLinkText = LocalizationWorker._("Hide", false, false, false, false);
+					DownloadLinkText = LocalizationWorker._("Hide");
 					PickerHeight = -1;
 					ShowPicker = show = true;
 				}
@@ -104,9 +104,9 @@ namespace PriviRo.Views
 			RequestReportCommand = new AsyncCommand(async () =>
 			{
 				if (
-					await DisplayAlert(LocalizationWorker._("Info", false, false, false, false),
-									   LocalizationWorker._("RequestReportConfirmation", false, false, false, false),
-									   LocalizationWorker._("Yes", false, false, false, false), LocalizationWorker._("No", false, false, false, false)))
+					await DisplayAlert(LocalizationWorker._("Info"),
+									   LocalizationWorker._("RequestReportConfirmation"),
+									   LocalizationWorker._("Yes"), LocalizationWorker._("No")))
 				{
 					await ViewModel.RequestReportCommand.ExecuteAsync();
 				}
@@ -123,7 +123,7 @@ namespace PriviRo.Views
 				{
 					Device.BeginInvokeOnMainThread(() =>
 					{
-						DisplayAlert(LocalizationWorker._("Error", false, false, false, false), LocalizationWorker._("DownloadFileError", false, false, false, false), LocalizationWorker._("Ok", false, false, false, false));
+						DisplayAlert(LocalizationWorker._("Error"), LocalizationWorker._("DownloadFileError"), LocalizationWorker._("Ok"));
 					});
 					return;
 				}
@@ -151,7 +151,7 @@ namespace PriviRo.Views
 				{
 					Device.BeginInvokeOnMainThread(() =>
 					{
-						DisplayAlert(LocalizationWorker._("Error", false, false, false, false), LocalizationWorker._("StoragePermissionError", false, false, false, false), LocalizationWorker._("Ok", false, false, false, false));
+						DisplayAlert(LocalizationWorker._("Error"), LocalizationWorker._("StoragePermissionError"), LocalizationWorker._("Ok"));
 					});
 				}
 			};
@@ -162,7 +162,7 @@ namespace PriviRo.Views
 				{
 					Device.BeginInvokeOnMainThread(() =>
 					{
-						DisplayAlert(LocalizationWorker._("Error", false, false, false, false), LocalizationWorker._("DownloadFileError", false, false, false, false), LocalizationWorker._("Ok", false, false, false, false));
+						DisplayAlert(LocalizationWorker._("Error"), LocalizationWorker._("DownloadFileError"), LocalizationWorker._("Ok"));
 					});
 					return;
 				}
@@ -190,7 +190,7 @@ namespace PriviRo.Views
 				{
 					Device.BeginInvokeOnMainThread(() =>
 					{
-						DisplayAlert(LocalizationWorker._("Error", false, false, false, false), LocalizationWorker._("StoragePermissionError", false, false, false, false), LocalizationWorker._("Ok", false, false, false, false));
+						DisplayAlert(LocalizationWorker._("Error"), LocalizationWorker._("StoragePermissionError"), LocalizationWorker._("Ok"));
 					});
 				}
 
@@ -203,14 +203,14 @@ namespace PriviRo.Views
 
 					Device.BeginInvokeOnMainThread(async () =>
 					{
-						await DisplayAlert(LocalizationWorker._("Info", false, false, false, false), message, LocalizationWorker._("Ok", false, false, false, false));
+						await DisplayAlert(LocalizationWorker._("Info"), message, LocalizationWorker._("Ok"));
 					});
 				}
 				else
 				{
 					Device.BeginInvokeOnMainThread(async () =>
 					{
-						await DisplayAlert(LocalizationWorker._("Error", false, false, false, false), message, LocalizationWorker._("Ok", false, false, false, false));
+						await DisplayAlert(LocalizationWorker._("Error"), message, LocalizationWorker._("Ok"));
 					});
 				}
 			};

@@ -24,19 +24,19 @@ namespace PriviRo.Views
             {
                 if (ViewModel.Zones.Count(zone => zone.SelectedForWalktest) < 1)
                 {
-                    await DisplayAlert(LocalizationWorker._("Info", false, false, false, false), LocalizationWorker._("PickOneZone", false, false, false, false), LocalizationWorker._("Ok", false, false, false, false));
+                    await DisplayAlert(LocalizationWorker._("Info"), LocalizationWorker._("PickOneZone"), LocalizationWorker._("Ok"));
                     return;
                 }
 
                 if (!panel.ParentSystem.CanActivate || !panel.ParentSystem.CanTest)
                 {
-                    await DisplayAlert(LocalizationWorker._("Warning", false, false, false, false), LocalizationWorker._("SystemOpeNotEnabled", false, false, false, false), LocalizationWorker._("Ok", false, false, false, false));
+                    await DisplayAlert(LocalizationWorker._("Warning"), LocalizationWorker._("SystemOpeNotEnabled"), LocalizationWorker._("Ok"));
                     return;
                 }
 
                 if (ViewModel.Zones.Where(zone => zone.SelectedForWalktest).All(z => z.Points.Count == 0))
                 {
-                    await DisplayAlert(LocalizationWorker._("Info", false, false, false, false), LocalizationWorker._("PickZoneWithPoints", false, false, false, false), LocalizationWorker._("Ok", false, false, false, false));
+                    await DisplayAlert(LocalizationWorker._("Info"), LocalizationWorker._("PickZoneWithPoints"), LocalizationWorker._("Ok"));
                     return;
                 }
 
