@@ -1079,13 +1079,13 @@ namespace SellaNex {
 		{
 			Task<ReplyHeader> res = Task.Run(async () =>
 			{
-				return await SetSoundPrefAsync(soundPrefs);
+				return await SetSoundPrefsAsync(soundPrefs);
 			});
 
 			return res.Result;
 		}
 
-		public async Task<ReplyHeader> SetSoundPrefAsync(SoundPref[] soundPref)
+		public async Task<ReplyHeader> SetSoundPrefsAsync(SoundPref[] soundPref)
 		{
 			JObject parameters = new JObject
 			{
@@ -1521,7 +1521,7 @@ namespace SellaNex {
 				return (header, -1);
 			}
 
-			//Because of the hack, the StatusCode property is deserialized from an error field which will be equal to (ErrorCode.MISSINGPARAMETERS | 4096)
+			//Because of the hack, the StatusCode property is deserialized from an error field which will be equal to (ErrorCode.MISSINGPARAMETER | 4096)
 			//so we extract the upper 16 bits
 			int privacyRevision = (int)(header.Status >> 16);
 

@@ -151,7 +151,7 @@ namespace SellaNex.Data
             }
         }
 
-        public bool IsWarninglyCategory
+        public bool IsWarningCategory
         {
             get
             {

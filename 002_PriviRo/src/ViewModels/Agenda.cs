@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Acr.UserDialogs;
 using SellaNex;
 using Xamarin.Essentials;
-using Xamarin.Plugin.Calendar.Models;
 
 // The agenda of CalendarPage (Views/CalendarPage.Agenda.cs): its schedules and tasks, kept by the cloud, and the state it shares
 namespace PriviRo.ViewModels
@@ -78,11 +77,6 @@ namespace PriviRo.ViewModels
         public DateTime Date { get; set; }
         public int Rating { get; set; }
         public bool Done { get; set; }
-    }
-
-    // The agenda's calendar days (day -> that day's schedules and tasks)
-    public class CalendarEvents : EventCollection
-    {
     }
 
     // The summary of the day the agenda shows: its lists, and the schedule shown in its details (that EditSchedule and DeleteSchedule change)

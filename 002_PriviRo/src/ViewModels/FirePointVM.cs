@@ -355,18 +355,18 @@ namespace PriviRo.ViewModels
         }
 
         private bool _inhibitMapJump = false;
-        public bool InihibitMapJump
+        public bool InhibitMapJump
         {
             get => _inhibitMapJump;
             set
             {
                 _inhibitMapJump = value;
-                OnPropertyChanged(nameof(InihibitMapJump));
+                OnPropertyChanged(nameof(InhibitMapJump));
                 OnPropertyChanged(nameof(CanMapJump));
             }
         }
 
-        public bool CanMapJump => ParentPanel.ParentSystem.HasMaps && !InihibitMapJump;
+        public bool CanMapJump => ParentPanel.ParentSystem.HasMaps && !InhibitMapJump;
 
         public bool HasCamera => point.HasCamera;
 
@@ -433,7 +433,7 @@ namespace PriviRo.ViewModels
                 {
                     if (!ParentPanel.ParentSystem.CanExclude)
                     {
-                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("SystemOpeNotEnabled", false, false, false, false));
+                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("SystemOpeNotEnabled"));
                         return;
                     }
 
@@ -452,7 +452,7 @@ namespace PriviRo.ViewModels
                     if (!result.Successful)
                         OnVMMessage(ViewMessage.ERROR, result.ErrMsg);
                     else if (!r)
-                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("OperationFailed", false, false, false, false));
+                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("OperationFailed"));
 
                     if (!(result.Successful && r))
                         IsBusy = false;
@@ -464,7 +464,7 @@ namespace PriviRo.ViewModels
                 {
                     if (!ParentPanel.ParentSystem.CanActivate)
                     {
-                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("SystemOpeNotEnabled", false, false, false, false));
+                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("SystemOpeNotEnabled"));
                         return;
                     }
 
@@ -496,7 +496,7 @@ namespace PriviRo.ViewModels
                     if (!result.Successful)
                         OnVMMessage(ViewMessage.ERROR, result.ErrMsg);
                     else if (!r)
-                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("OperationFailed", false, false, false, false));
+                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("OperationFailed"));
 
                     if (!(result.Successful && r))
                     {
@@ -539,7 +539,7 @@ namespace PriviRo.ViewModels
                 {
                     if (!HasRealtime)
                     {
-                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("PointOpeNotEnabled", false, false, false, false));
+                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("PointOpeNotEnabled"));
                         return;
                     }
 
@@ -562,7 +562,7 @@ namespace PriviRo.ViewModels
                     if (!result.Successful)
                         OnVMMessage(ViewMessage.ERROR, result.ErrMsg);
                     else if (!r)
-                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("OperationFailed", false, false, false, false));
+                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("OperationFailed"));
 
                     if (!(result.Successful && r))
                     {
@@ -726,7 +726,7 @@ namespace PriviRo.ViewModels
                 {
                     if (!ParentPanel.ParentSystem.CanActivate)
                     {
-                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("SystemOpeNotEnabled", false, false, false, false));
+                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("SystemOpeNotEnabled"));
                         return;
                     }
 
@@ -758,7 +758,7 @@ namespace PriviRo.ViewModels
                     if (!result.Successful)
                         OnVMMessage(ViewMessage.ERROR, result.ErrMsg);
                     else if (!r)
-                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("OperationFailed", false, false, false, false));
+                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("OperationFailed"));
 
                     if (!IsRealTimeRunning && result.Successful && r)
                         await ((AsyncCommand<bool>)FetchDetailsCommand).ExecuteAsync(false);
@@ -769,7 +769,7 @@ namespace PriviRo.ViewModels
                 {
                     if (!ParentPanel.ParentSystem.CanExclude)
                     {
-                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("SystemOpeNotEnabled", false, false, false, false));
+                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("SystemOpeNotEnabled"));
                         return;
                     }
 
@@ -790,7 +790,7 @@ namespace PriviRo.ViewModels
                     if (!result.Successful)
                         OnVMMessage(ViewMessage.ERROR, result.ErrMsg);
                     else if (!r)
-                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("OperationFailed", false, false, false, false));
+                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("OperationFailed"));
 
                     if (!IsRealTimeRunning && result.Successful && r)
                         await ((AsyncCommand<bool>)FetchDetailsCommand).ExecuteAsync(false);
@@ -817,7 +817,7 @@ namespace PriviRo.ViewModels
                     if (!result.Successful)
                         OnVMMessage(ViewMessage.ERROR, result.ErrMsg);
                     else if (!r)
-                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("OperationFailed", false, false, false, false));
+                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("OperationFailed"));
 
                     if (!IsRealTimeRunning && result.Successful && r)
                         await ((AsyncCommand<bool>)FetchDetailsCommand).ExecuteAsync(false);
@@ -829,7 +829,7 @@ namespace PriviRo.ViewModels
                 {
                     if (!ParentPanel.ParentSystem.CanExclude)
                     {
-                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("SystemOpeNotEnabled", false, false, false, false));
+                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("SystemOpeNotEnabled"));
                         return;
                     }
 
@@ -850,7 +850,7 @@ namespace PriviRo.ViewModels
                     if (!result.Successful)
                         OnVMMessage(ViewMessage.ERROR, result.ErrMsg);
                     else if (!r)
-                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("OperationFailed", false, false, false, false));
+                        OnVMMessage(ViewMessage.ERROR, LocalizationWorker._("OperationFailed"));
 
                     if (!IsRealTimeRunning && result.Successful && r)
                         await ((AsyncCommand<bool>)FetchDetailsCommand).ExecuteAsync(false);

@@ -65,18 +65,18 @@ namespace PriviRo.ViewModels
             IsBusy = false;
         }
 
-        public bool InihibitMapJump 
+        public bool InhibitMapJump 
         {
             get => _inhibitMapJump;
             set 
             {
                 _inhibitMapJump = value;
-                OnPropertyChanged(nameof(InihibitMapJump));
+                OnPropertyChanged(nameof(InhibitMapJump));
                 OnPropertyChanged(nameof(CanMapJump));
             }
         }
 
-        public bool CanMapJump => ParentPanel.ParentSystem.HasMaps && !InihibitMapJump;
+        public bool CanMapJump => ParentPanel.ParentSystem.HasMaps && !InhibitMapJump;
 
         public bool HasCamera => zone.HasCamera;
 

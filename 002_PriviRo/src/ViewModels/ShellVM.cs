@@ -73,7 +73,7 @@ namespace PriviRo.ViewModels
                 if (await Crashes.HasCrashedInLastSessionAsync())
                 {
                     email.Subject = "Crash Report";
-                    email.Body = "DescribeLastCrash".@_() + email.Body;
+                    email.Body = "DescribeLastCrash"._() + email.Body;
 
                     string crashReportAttachment = Path.Combine(FileSystem.CacheDirectory, "CrashReport.txt");
                     ErrorReport errorDetails = await Crashes.GetLastSessionCrashReportAsync();
@@ -89,16 +89,16 @@ namespace PriviRo.ViewModels
                 catch (FeatureNotSupportedException)
                 {
                     OnVMMessage.Invoke(ViewMessage.ERROR,
-                           "FeatureNotSupported".@_() + "\nEmail: " + App.EMAIL_CONTACT);
+                           "FeatureNotSupported"._() + "\nEmail: " + App.EMAIL_CONTACT);
                 }
                 catch (Exception)
                 {
                     OnVMMessage.Invoke(ViewMessage.ERROR, 
-                           "(2)" + "FeatureNotSupported".@_() + "\nEmail: " + App.EMAIL_CONTACT);
+                           "(2)" + "FeatureNotSupported"._() + "\nEmail: " + App.EMAIL_CONTACT);
                 }
             });
 
-            UserInfo = String.Concat(App.CurrentUser.Firstname, " ", App.CurrentUser.Lastname, Environment.NewLine, ("_" + App.CurrentUser.Role_Id.ToString()).@_());
+            UserInfo = String.Concat(App.CurrentUser.Firstname, " ", App.CurrentUser.Lastname, Environment.NewLine, ("_" + App.CurrentUser.Role_Id.ToString())._());
 
             var avatarSetterTask = Task.Run(async () =>
             {
@@ -235,9 +235,9 @@ namespace PriviRo.ViewModels
                                     try
                                     {
                                         Shell.Current?.DisplayAlert(
-                                            "Error".@_(),
-                                            "ConnectivityError".@_() + ": Error Code " + ((int)App.API.LastStatus).ToString(),
-                                            "Ok".@_());
+                                            "Error"._(),
+                                            "ConnectivityError"._() + ": Error Code " + ((int)App.API.LastStatus).ToString(),
+                                            "Ok"._());
                                     }
                                     catch (TargetInvocationException ex)
                                     {

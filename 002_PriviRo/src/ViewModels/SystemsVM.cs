@@ -714,7 +714,7 @@ namespace PriviRo.ViewModels
                             MessagingCenter.Send(this, App.MSG_WS_GROUP_RESPONSE, wsResponse);
                         }
                         break;
-                    case WSDataCategory _ when wsResponse.Data.IsWarninglyCategory:
+                    case WSDataCategory _ when wsResponse.Data.IsWarningCategory:
                         UInt64 warnPointUId = wsResponse.Data.PointUId_FromAlert;
                         if (dicFirePoints.ContainsKey(warnPointUId) && dicFirePoints[warnPointUId].AlarmStatus <= 1)
                         {

@@ -112,7 +112,7 @@ namespace PriviRo.ViewModels
                                 Zones.RemoveAt(i);
                             } else
                             {
-                                Zones[i].InihibitMapJump = true;
+                                Zones[i].InhibitMapJump = true;
                             }
                         }
                     }
@@ -213,7 +213,7 @@ namespace PriviRo.ViewModels
                                     }
                                     else
                                     {
-                                        Zones[i].InihibitMapJump = true;
+                                        Zones[i].InhibitMapJump = true;
                                     }
                             }
                         });

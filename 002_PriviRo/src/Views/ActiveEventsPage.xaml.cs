@@ -43,9 +43,9 @@ namespace PriviRo.Views
                 var fp = SystemsVM.Instance.GetFirePanel(SellaNexHelper.ComposePanelUId(e.DeviceId, e.PanelId.Value));
                 if (fp == null || fs == null || !fs.IsOnline || !e.ObjectId.HasValue)
                     await DisplayAlert(
-                        "Error".@_(),
-                        "UnreachablePoint".@_(),
-                        "Ok".@_()
+                        "Error"._(),
+                        "UnreachablePoint"._(),
+                        "Ok"._()
                         );
                 else
                 {
@@ -57,9 +57,9 @@ namespace PriviRo.Views
                                 new FirePointVM(point, new FirePanelVM(fp, new FireSystemVM(fs)))));
                         else
                             await DisplayAlert(
-                                "Error".@_(),
-                                "UnreachablePoint".@_(),
-                                "Ok".@_()
+                                "Error"._(),
+                                "UnreachablePoint"._(),
+                                "Ok"._()
                                 );
                     }
                     else if (e.ObjectType == FireItem.LOOP)
@@ -97,9 +97,9 @@ namespace PriviRo.Views
                 if (!e.ObjectId.HasValue)
                 {
                     await DisplayAlert(
-                        "Error".@_(),
-                        "UnreachablePoint".@_(),
-                        "Ok".@_()
+                        "Error"._(),
+                        "UnreachablePoint"._(),
+                        "Ok"._()
                         );
                     return;
                 }
@@ -126,9 +126,9 @@ namespace PriviRo.Views
                 if (!e.ObjectId.HasValue)
                 {
                     await DisplayAlert(
-                        "Error".@_(),
-                        "UnreachablePoint".@_(),
-                        "Ok".@_()
+                        "Error"._(),
+                        "UnreachablePoint"._(),
+                        "Ok"._()
                         );
                     return;
                 }

@@ -101,43 +101,43 @@ namespace PriviRo.Views
                     if (tmpPoint != null && tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
                         Navigation.PushAsync(new PointDetailPage(e.DetailPathSegments, new FirePointVM(tmpPoint, new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)))));
                     else
-                        DisplayAlert("Error".@_(), "UnreachablePoint".@_(), "Ok".@_());
+                        DisplayAlert("Error"._(), "UnreachablePoint"._(), "Ok"._());
                 }
                 else if (e.ObjectType == FireItem.LOOP) {
                     if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
                         Navigation.PushAsync(new LoopsPage(e.DetailPathSegments, new LoopsVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)), new List<ulong>() { e.ObjectId.Value })));
                     else
-                        DisplayAlert("Error".@_(), "UnreachableLoop".@_(), "Ok".@_());
+                        DisplayAlert("Error"._(), "UnreachableLoop"._(), "Ok"._());
                 }
                 else if (e.ObjectType == FireItem.ZONE) {
                     if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
                         Navigation.PushAsync(new ZonesPage(e.DetailPathSegments, new ZonesVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)), false, new List<ulong>() { e.ObjectId.Value })));
                     else 
-                        DisplayAlert("Error".@_(), "UnreachableZone".@_(), "Ok".@_());
+                        DisplayAlert("Error"._(), "UnreachableZone"._(), "Ok"._());
                 }
                 else if(e.ObjectType == FireItem.GROUP) {
                     if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
                         Navigation.PushAsync(new GroupsPage(e.PathSegments, new GroupsVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)), new List<ulong>() { e.ObjectId.Value })));
                     else
-                        DisplayAlert("Error".@_(), "UnreachableGroup".@_(), "Ok".@_());
+                        DisplayAlert("Error"._(), "UnreachableGroup"._(), "Ok"._());
                 }
                 else if (e.ObjectType == FireItem.TIMER) {
                     if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
                         Navigation.PushAsync(new TimersPage(e.PathSegments, new TimersVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)), new List<ulong>() { e.ObjectId.Value })));
                     else
-                        DisplayAlert("Error".@_(), "UnreachableTimer".@_(), "Ok".@_());
+                        DisplayAlert("Error"._(), "UnreachableTimer"._(), "Ok"._());
                 }
                 else if (e.ObjectType == FireItem.DIALER) {
                     if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
                         Navigation.PushAsync(new DialersPage(e.PathSegments, new DialerVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)))));
                     else
-                        DisplayAlert("Error".@_(), "UnreachableDialer".@_(), "Ok".@_());
+                        DisplayAlert("Error"._(), "UnreachableDialer"._(), "Ok"._());
                 }
                 else if (e.ObjectType == FireItem.EXTINCTION) {
                     if (tmpPanel != null && tmpSys != null && tmpSys.IsOnline)
                         Navigation.PushAsync(new ExtinctionsPage(e.PathSegments, new ExtinctionsVM(new FirePanelVM(tmpPanel, new FireSystemVM(tmpSys)), e.ObjectId.Value)));
                     else
-                        DisplayAlert("Error".@_(), "UnreachableExtModule".@_(), "Ok".@_());
+                        DisplayAlert("Error"._(), "UnreachableExtModule"._(), "Ok"._());
                 }
             });
 
@@ -145,7 +145,7 @@ namespace PriviRo.Views
                 if (!e.PanelId.HasValue)
                     return;
                 if (!e.ObjectId.HasValue) {
-                    await DisplayAlert("Error".@_(), "UnreachablePoint".@_(), "Ok".@_());
+                    await DisplayAlert("Error"._(), "UnreachablePoint"._(), "Ok"._());
                     return;
                 }
                 await Navigation.PushPopupAsync(new SnapshotPopup(e.DeviceId, e.ObjectId.Value, e.ObjectType == FireItem.ZONE));
@@ -155,7 +155,7 @@ namespace PriviRo.Views
                 if (!e.PanelId.HasValue)
                     return;
                 if (!e.ObjectId.HasValue) {
-                    await DisplayAlert("Error".@_(), "UnreachablePoint".@_(), "Ok".@_());
+                    await DisplayAlert("Error"._(), "UnreachablePoint"._(), "Ok"._());
                     return;
                 }
                 await Navigation.PushAsync(new SystemMapPage(systemVM, e.ObjectId.Value, e.ObjectType, false));
@@ -217,7 +217,7 @@ namespace PriviRo.Views
                 List<ActiveEventVM> events = new List<ActiveEventVM>();
                 cvItems.SelectedItems.ToList().ForEach((object ev) => { events.Add(ev as ActiveEventVM); });
                 if (events.Count < 1) {
-                    await DisplayAlert("Info".@_(), "EventsNoneSelected".@_(), "Ok".@_());
+                    await DisplayAlert("Info"._(), "EventsNoneSelected"._(), "Ok"._());
                     return;
                 }
                 foreach (ActiveEventVM ae in ViewModel.Events)

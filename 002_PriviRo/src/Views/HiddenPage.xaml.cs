@@ -36,44 +36,44 @@ namespace PriviRo.Views
             ClearLangKeyCommand = new AsyncCommand(async () =>
             {
                 SecureStorage.Remove("lang");
-                await DisplayAlert("Info".@_(), $"User selected language cleared.", "Ok".@_());
+                await DisplayAlert("Info"._(), $"User selected language cleared.", "Ok"._());
             });
 
             ClearWelcomeKeyCommand = new AsyncCommand(async () =>
             {
                 SecureStorage.Remove("notFirst");
-                await DisplayAlert("Info".@_(), $"Welcome screen already shown cleared.", "Ok".@_());
+                await DisplayAlert("Info"._(), $"Welcome screen already shown cleared.", "Ok"._());
             });
 
             ClearFavoritesKeyCommand = new AsyncCommand(async () =>
             {
                 SecureStorage.Remove("favorites");
-                await DisplayAlert("Info".@_(), $"Favorite systems list cleared.", "Ok".@_());
+                await DisplayAlert("Info"._(), $"Favorite systems list cleared.", "Ok"._());
             });
 
             ClearPrivacyKeyCommand = new AsyncCommand(async () =>
             {
                 SecureStorage.Remove("privacy");
-                await DisplayAlert("Info".@_(), $"Privacy agreement status cleared.", "Ok".@_());
+                await DisplayAlert("Info"._(), $"Privacy agreement status cleared.", "Ok"._());
             });
 
             ClearDisclaimerKeyCommand = new AsyncCommand(async () =>
             {
                 SecureStorage.Remove("disclaimer");
-                await DisplayAlert("Info".@_(), $"Version disclaimer agreement status cleared.", "Ok".@_());
+                await DisplayAlert("Info"._(), $"Version disclaimer agreement status cleared.", "Ok"._());
             });
 
             ClearTokenKeyCommand = new AsyncCommand(async () =>
             {
                 SecureStorage.Remove("sesstok");
                 SecureStorage.Remove("servmode");
-                await DisplayAlert("Info".@_(), $"Cloud session cleared. Please logout from the app.", "Ok".@_());
+                await DisplayAlert("Info"._(), $"Cloud session cleared. Please logout from the app.", "Ok"._());
             });
 
             ClearFirstTimeKeyCommand = new AsyncCommand(async () =>
             {
                 SecureStorage.Remove("firstTime");
-                await DisplayAlert("Info".@_(), $"First time message cleared. Please logout from the app.", "Ok".@_());
+                await DisplayAlert("Info"._(), $"First time message cleared. Please logout from the app.", "Ok"._());
             });
 
             OpenMapPageCommand = new AsyncCommand(async () =>

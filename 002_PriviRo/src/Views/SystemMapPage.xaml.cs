@@ -687,7 +687,7 @@ namespace PriviRo.Views
                                     {
                                         await Navigation.PushAsync(new PointDetailPage(
                                                 new ObservableCollection<string> { fireSystem.Name, panelVM.Name },
-                                                new FirePointVM(firePointsDic[mapObject.UId], panelVM) { InihibitMapJump = true })
+                                                new FirePointVM(firePointsDic[mapObject.UId], panelVM) { InhibitMapJump = true })
                                         );
                                     }
                                     else

@@ -51,14 +51,14 @@ namespace PriviRo.Views {
                 if (currentSystemId == response.Data.Device_Id) {
                     if (response.Data.Category == WSDataCategory.UNREACH) {
                         Device.BeginInvokeOnMainThread(async () => {
-                            await currentPage.DisplayAlert("Networking".@_(), "SystemDown".@_(), "Ok".@_());
+                            await currentPage.DisplayAlert("Networking"._(), "SystemDown"._(), "Ok"._());
                             await currentPage.Navigation.PopToRootAsync();
                         });
                         return true;
                     }
                     if (CRCChanged) {
                         Device.BeginInvokeOnMainThread(async () => {
-                            await currentPage.DisplayAlert("Warning".@_(), "CRCChanged".@_(), "Ok".@_());
+                            await currentPage.DisplayAlert("Warning"._(), "CRCChanged"._(), "Ok"._());
                             await currentPage.Navigation.PopToRootAsync();
                         });
                         return true;
@@ -145,7 +145,7 @@ namespace PriviRo.Views {
             SelectedCommand = new AsyncCommand(async () => {
                 if (ViewModel.SelectedSystem != null) {
                     if (ViewModel.SelectedSystem.HasCfgReadError)
-                        await DisplayAlert("Warning".@_(), "Read Cfg Error", "Ok".@_());
+                        await DisplayAlert("Warning"._(), "Read Cfg Error", "Ok"._());
                     await Navigation.PushAsync(new SystemDetailPage(ViewModel.SelectedSystem));
                 }
             }, s => !IsBusy);
@@ -204,7 +204,7 @@ namespace PriviRo.Views {
             ViewModel.OnVMMessage += (type, msg) => {
                 if (type == ViewMessage.ERROR)
                     Device.BeginInvokeOnMainThread(() => {
-                        DisplayAlert("Error".@_(), msg, "Ok".@_());
+                        DisplayAlert("Error"._(), msg, "Ok"._());
                     });
             };
 
@@ -212,49 +212,49 @@ namespace PriviRo.Views {
             Elements.Add(new EventDashboardElement {
                 Image = "\ue800",
                 Amount = 0,
-                Title = TILE_ALARMS.@_(),
+                Title = TILE_ALARMS._(),
                 Tag = TILE_ALARMS,
             });
             Elements.Add(new EventDashboardElement {
                 Image = "\ue812",
                 Amount = 0,
-                Title = TILE_FAULTS.@_(),
+                Title = TILE_FAULTS._(),
                 Tag = TILE_FAULTS,
             });
             Elements.Add(new EventDashboardElement {
                 Image = "\ue907",
                 Amount = 0,
-                Title = TILE_BYPASS.@_(),
+                Title = TILE_BYPASS._(),
                 Tag = TILE_BYPASS,
             });
             Elements.Add(new EventDashboardElement {
                 Image = "\ue901",
                 Amount = 0,
-                Title = TILE_EARLYWARNINGS.@_(),
+                Title = TILE_EARLYWARNINGS._(),
                 Tag = TILE_EARLYWARNINGS,
             });
             Elements.Add(new EventDashboardElement {
                 Image = "\ue903",
                 Amount = 0,
-                Title = TILE_MONITOR.@_(),
+                Title = TILE_MONITOR._(),
                 Tag = TILE_MONITOR,
             });
             Elements.Add(new EventDashboardElement {
                 Image = "\ue904",
                 Amount = 0,
-                Title = TILE_SUPERVISORY.@_(),
+                Title = TILE_SUPERVISORY._(),
                 Tag = TILE_SUPERVISORY,
             });
             Elements.Add(new EventDashboardElement {
                 Image = "\ue908",
                 Amount = 0,
-                Title = TILE_TEST.@_(),
+                Title = TILE_TEST._(),
                 Tag = TILE_TEST,
             });
             Elements.Add(new EventDashboardElement {
                 Image = "\ue902",
                 Amount = 0,
-                Title = TILE_GAS.@_(),
+                Title = TILE_GAS._(),
                 Tag = TILE_GAS,
             });
 
@@ -398,7 +398,7 @@ namespace PriviRo.Views {
                     catch (Exception) {
                         wsDirty = false;
                         Device.BeginInvokeOnMainThread(async () => {
-                            await DisplayAlert("Error".@_(), "Cannot update counters.", "Ok".@_());
+                            await DisplayAlert("Error"._(), "Cannot update counters.", "Ok"._());
                         });
                     }
 
@@ -416,7 +416,7 @@ namespace PriviRo.Views {
         public bool EnterSelectedFavorite() {
             if (favoriteSystemId.HasValue && ViewModel.FireSystemVMById(favoriteSystemId.Value) != null) {
                 if (!ViewModel.SelectSystem(favoriteSystemId.Value))
-                    DisplayAlert("Info".@_(), "SystemNotInList".@_(), "Ok".@_());
+                    DisplayAlert("Info"._(), "SystemNotInList"._(), "Ok"._());
 
                 var sId = favoriteSystemId.Value;
                 favoriteSystemId = null;
@@ -428,7 +428,7 @@ namespace PriviRo.Views {
                 }
                 else {
                     DependencyService.Get<IPushNotification>().DismissNotification(sId.ToString());
-                    DisplayAlert("Info".@_(), "PanelWithNoCustomer".@_(), "Ok".@_());
+                    DisplayAlert("Info"._(), "PanelWithNoCustomer"._(), "Ok"._());
                 }
 
                 return true;
@@ -465,7 +465,7 @@ namespace PriviRo.Views {
 
                                 if (await Crashes.HasCrashedInLastSessionAsync()) {
                                     Device.BeginInvokeOnMainThread(async () => {
-                                        if (await DisplayAlert("Warning".@_(), "LastSessionCrashed".@_(), "Yes".@_(), "No".@_())) {
+                                        if (await DisplayAlert("Warning"._(), "LastSessionCrashed"._(), "Yes"._(), "No"._())) {
                                             if (App.CurrentUser.IsInstaller)
                                                 await ((Shell.Current as ShellInstaller).ViewModel.SupportCommand as AsyncCommand).ExecuteAsync();
                                             else if (App.CurrentUser.IsSupervisor)
@@ -482,11 +482,11 @@ namespace PriviRo.Views {
 
                     }
                     else {
-                        DisplayAlert("Error".@_(), "Cloud error", "Ok".@_());
+                        DisplayAlert("Error"._(), "Cloud error", "Ok"._());
                     }
                 }
                 else if (App.API == null || !App.API.Initialized) {
-                    DisplayAlert("Error".@_(), "Cloud error", "Ok".@_());
+                    DisplayAlert("Error"._(), "Cloud error", "Ok"._());
                 }
 
                 if (App.API != null && App.API.Initialized) {
@@ -506,7 +506,7 @@ namespace PriviRo.Views {
                     });
                 }
                 else {
-                    DisplayAlert("Error".@_(), "Cloud error", "Ok".@_());
+                    DisplayAlert("Error"._(), "Cloud error", "Ok"._());
                 }
                 appeared = true;
             }
@@ -532,7 +532,7 @@ namespace PriviRo.Views {
 
                     Device.BeginInvokeOnMainThread(() => {
                         if (!ViewModel.SelectSystem((uint)notification.Value.Id)) {
-                            DisplayAlert("Info".@_(), "SystemNotInList".@_(), "Ok".@_());
+                            DisplayAlert("Info"._(), "SystemNotInList"._(), "Ok"._());
                             return;
                         }
 

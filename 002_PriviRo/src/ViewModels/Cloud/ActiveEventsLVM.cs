@@ -63,7 +63,7 @@ namespace PriviRo.ViewModels
                 (eventGroup == FireEventGroup.INFO) ? LocalizationWorker._("Monitor", true, false, false, false) : 
                 (eventGroup == FireEventGroup.SUPERVISORY) ? LocalizationWorker._("Supervisory", true, false, false, false) : 
                 (eventGroup == FireEventGroup.TEST) ? LocalizationWorker._("Test", true, false, false, false) :
-                LocalizationWorker._("Other", false, false, false, false);
+                LocalizationWorker._("Other");
 
             RefreshCommand = new AsyncCommand(async () =>
             {
