@@ -32,6 +32,7 @@ namespace SellaNex {
 
 		private readonly HttpClient httpClient = null;
 		private ClientWebSocket wsClient;
+		private readonly SemaphoreSlim wsSendLock = new SemaphoreSlim(1, 1);
 
 		public string UserToken { get { return jParams["Token"].ToString(); } set { jParams["Token"] = value; } }
 		public string ClientId { get { return jParams["ClientId"].ToString(); } private set { jParams["ClientId"] = value; } }
@@ -449,7 +450,7 @@ namespace SellaNex {
 				// Try to renew
 				if (await RenewTokenAsync())
 					// Retry
-					return await FetchBinary<T>(method, parameters, raiseException, endPoint, isGet, httpContent);
+					return await FetchBinary<T>(method, parameters, raiseException, endPoint, isGet, httpContent, alternativeTimeout);
 
 				// Don't raise exception here, return
 				return (header, null);
@@ -2359,6 +2360,8 @@ namespace SellaNex {
 						isListenerExecuting = true;
 
 						var buffer = new ArraySegment<byte>(new byte[WSResponseBufferSize]);
+						var decoder = Encoding.UTF8.GetDecoder();
+						var chars = new char[Encoding.UTF8.GetMaxCharCount(WSResponseBufferSize)];
 
 						try
 						{
@@ -2372,7 +2375,7 @@ namespace SellaNex {
 								do
 								{
 									result = await wsClient.ReceiveAsync(buffer, WSCancellationTokenSrc.Token);
-									messageBuilder.Append(Encoding.UTF8.GetString(buffer.Array, buffer.Offset, result.Count));
+									messageBuilder.Append(chars, 0, decoder.GetChars(buffer.Array, buffer.Offset, result.Count, chars, 0, result.EndOfMessage));
 								}
 								while (!result.EndOfMessage && !WSCancellationTokenSrc.IsCancellationRequested);
 
@@ -2517,6 +2520,7 @@ namespace SellaNex {
 					return false;
 				}
 
+				await wsSendLock.WaitAsync();
 				try
 				{
 					IsWSCommunicationOk = true;
@@ -2527,6 +2531,10 @@ namespace SellaNex {
 					WSAbort();
 
 					return false;
+				}
+				finally
+				{
+					wsSendLock.Release();
 				}
 
 				return true;
