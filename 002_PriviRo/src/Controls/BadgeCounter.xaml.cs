@@ -116,6 +116,8 @@ namespace PriviRo.Controls
             {
                 if (IsActive)
                     circleButton.BackgroundColor = labelButton.BackgroundColor = BadgeColor;
+                else
+                    circleButton.BorderColor = labelButton.BorderColor = BadgeColor;
             }
             else if (propertyName == BadgeFontFamilyProperty.PropertyName)
                 badgeLabel.FontFamily = BadgeFontFamily;

@@ -190,6 +190,7 @@ namespace PriviRo.ViewModels
                 var fetched = res.Item2;
 
                 Events.Clear();
+                stillMore = false;
                 if (reply.Successful && fetched != null && fetched.Length > 0) {
                     nextId = fetched.Last().Id - 1;
                     stillMore = (uint)fetched.Length == limitEvents;

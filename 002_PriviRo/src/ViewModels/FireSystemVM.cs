@@ -267,8 +267,9 @@ namespace PriviRo.ViewModels
                     system.counter_4 = res[0].counter_4;
                     OnPropertyChanged(nameof(CloudCounter));
                 }
+                else if (!header.Successful) OnVMMessage(ViewMessage.ERROR, header.ErrMsg);
                 IsBusy = false;
-                CountersInvalidated = false;
+                if (header.Successful) CountersInvalidated = false;
             }, (object o) => !IsBusy);
 
             UnbindCommand = new AsyncCommand(async () =>
@@ -293,7 +294,8 @@ namespace PriviRo.ViewModels
 
             SetCoilCommand =  new AsyncCommand<int>(async (int coil) =>
             {
-                await App.API.FireSetCoilAsync(Id, coil);
+                var header = await App.API.FireSetCoilAsync(Id, coil);
+                if (!header.Successful) OnVMMessage(ViewMessage.ERROR, header.ErrMsg);
             });
         }
 

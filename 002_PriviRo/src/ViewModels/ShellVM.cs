@@ -125,8 +125,9 @@ namespace PriviRo.ViewModels
 
                     if (header.Successful)
                     {
-                        try { await File.WriteAllBytesAsync(fileName, ((MemoryStream)binaryData).ToArray()); } catch (IOException) { }
-                        Avatar = ImageSource.FromStream(() => binaryData);
+                        var avatarBytes = ((MemoryStream)binaryData).ToArray();
+                        try { await File.WriteAllBytesAsync(fileName, avatarBytes); } catch (IOException) { }
+                        Avatar = ImageSource.FromStream(() => new MemoryStream(avatarBytes));
                         var response = await App.API.GetUserInfoAsync();
                         if (response.replyHeader.Successful && response.User.AvatarTimestamp.HasValue)
                         {

@@ -365,6 +365,7 @@ namespace PriviRo.ViewModels
                     systemsFetched = true;
                 }, (s) => !IsBusy, (ex) =>
                 {
+                    IsRefreshing = IsBusy = false;
                     Crashes.TrackError(new Exception("SystemsVM Exception (1) " + ex.Message, ex));
                 });
 

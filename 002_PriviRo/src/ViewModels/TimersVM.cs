@@ -189,7 +189,7 @@ namespace PriviRo.ViewModels
 
                     if (systems.Length == 1)
                     {
-                        FireTimer tim = systems.First(d => d.Id == ParentPanel.ParentSystem.Id).Panels.First(p => p.Id == ParentPanel.Id).Timers.FirstOrDefault(f => f.Id == timerId);
+                        FireTimer tim = systems.FirstOrDefault(d => d.Id == ParentPanel.ParentSystem.Id)?.Panels?.FirstOrDefault(p => p.Id == ParentPanel.Id)?.Timers?.FirstOrDefault(f => f.Id == timerId);
 
                         if (tim != null)
                         {

@@ -65,12 +65,12 @@ namespace PriviRo.Views
 
         private void LoadData()
         {
-            dirty = false;
             Device.StartTimer(TimeSpan.FromSeconds(dirty ? 0 : 0.5f), () =>
             {
                 ((AsyncCommand)ViewModel.FetchAllCommand).ExecuteAsync();
                 return false;
             });
+            dirty = false;
         }
 
         protected override void OnAppearing()

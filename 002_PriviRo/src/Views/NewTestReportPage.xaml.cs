@@ -105,7 +105,10 @@ namespace PriviRo.Views
 			RemoveFileCommand = new Command<TestReportFileVM>(file =>
 			{
 				if(Files.Contains(file))
+				{
 					Files.Remove(file);
+					file.FileStream?.Dispose();
+				}
 			});
 
 			InitializeComponent();

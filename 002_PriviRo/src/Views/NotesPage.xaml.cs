@@ -115,6 +115,7 @@ namespace PriviRo.Views
                 if (!header.Successful)
                 {
                     await DisplayAlert("Error"._(), header.ErrMsg, "Ok"._());
+                    return;
                 }
                 else
                     await DisplayAlert("Info"._(), "NoteAdded"._(), "Ok"._());

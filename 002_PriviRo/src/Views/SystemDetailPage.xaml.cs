@@ -101,6 +101,7 @@ namespace PriviRo.Views
                         await Task.Delay(5000);
                     } while (wsDirty);
                     wsProcessing = false;
+                    if (wsDirty) UpdateCounters(); // an invalidation that came after the last check
                 });
             }
             else

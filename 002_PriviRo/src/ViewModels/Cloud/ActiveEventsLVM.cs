@@ -90,6 +90,7 @@ namespace PriviRo.ViewModels
                 IsBusy = true;
                 var res = await App.API.GetFireDeviceEventsAsync(systemIds, true, null, null, null, true, EventClass.ALL, eventGroup, Tristate.UNDEFINED, Tristate.UNDEFINED, Tristate.UNDEFINED, limitEvents);
                 Events.Clear();
+                stillMore = false;
                 if (res.Item1.Successful && res.Item2 != null && res.Item2.Length > 0)
                 {
                     nextId = res.Item2.Last().Id - 1;

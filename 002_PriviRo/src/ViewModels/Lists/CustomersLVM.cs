@@ -90,6 +90,8 @@ namespace PriviRo.ViewModels.Lists
             catch (NullReferenceException ex)
             {
                 Crashes.TrackError(new Exception($"CustomersLVM Update Selected exception {ex.Message}", ex));
+                IsBusy = false;
+                return false;
             }
 
             IsBusy = false;

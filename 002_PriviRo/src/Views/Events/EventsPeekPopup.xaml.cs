@@ -81,7 +81,7 @@ namespace PriviRo.Views
 
                    this.IsBusy = false;
 
-               }, (s) => !this.IsBusy);
+               }, (s) => !this.IsBusy, (ex) => this.IsBusy = false);
 
             this.OpenCalendarCommand = new AsyncCommand(async () =>
             {
