@@ -101,6 +101,7 @@ namespace PriviRo.Controls
             }
             contentPadding.Width = (float)ChartPadding.Left;
             contentPadding.Height = (float)ChartPadding.Top;
+            mustSetScaledSizes = true;
 
             paintChart = new SKPaint
             {
@@ -156,7 +157,7 @@ namespace PriviRo.Controls
         private float ComputeMaxNumberTxtMeasure(SKFont measurePaint)
         {
             float result = 0;
-            for (int i = 0; i < ChartSteps + 1; i++)
+            for (int i = 0; i < chartSteps + 1; i++)
             {
                 var txt = ((chartSteps - i) * ((MaxValue - MinValue) / chartSteps) + MinValue).ToString(decimalPlaces);
                 var currentTxtMeasure = measurePaint.MeasureText("".PadLeft(txt.Length + 1, '9'));

@@ -153,8 +153,7 @@ namespace PriviRo.ViewModels
             {
                 OnVMMessage(ViewMessage.ERROR, result.ErrMsg);
             }
-
-            if (!retValue)
+            else if (!retValue)
             {
                 OnVMMessage(ViewMessage.ERROR, "OperationFailed"._());
             }

@@ -78,8 +78,9 @@ namespace PriviRo.ViewModels {
 			DownloadChecklistCommand = new AsyncCommand<TestReportVM>(async tRep => {
 				IsBusy = true;
 				var (res, download) = await App.API.GetDeviceCheckListAsync(tRep.Id);
+				var random = new Random();
 				string zipName = new string(Enumerable.Repeat("abcdefghijklmnopqrstuvwxyz0123456789", 5)
-					.Select(s => s[new Random().Next(s.Length)]).ToArray());
+					.Select(s => s[random.Next(s.Length)]).ToArray());
 
 				IsBusy = false;
 				ChecklistDownloaded(download, $"Checklist_{DateTime.Now:yyyyMMdd}_{zipName}.zip");

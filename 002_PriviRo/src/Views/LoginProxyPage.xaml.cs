@@ -102,19 +102,19 @@ namespace PriviRo.Views
                                     }
                                     else
                                     {
-                                        await DisplayAlert(
+                                        await Device.InvokeOnMainThreadAsync(() => DisplayAlert(
                                             W._("Warning"),
                                             $"Push Notifications: {resultPush.ErrMsg}",
-                                            W._("Ok"));
+                                            W._("Ok")));
                                     }
                                 }
                             }
                             else
                             {
-                                await DisplayAlert(
+                                await Device.InvokeOnMainThreadAsync(() => DisplayAlert(
                                     W._("Warning"),
                                     $"Cannot register for push notifications.",
-                                    W._("Ok"));
+                                    W._("Ok")));
                             }
 
                             if (data.IsInstaller)

@@ -1265,11 +1265,11 @@ namespace PriviRo.Views
                                 Directory.Delete(mapFolder, true);
                             }
 
-                            string zipfile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), $"maparchive_{new string(Enumerable.Repeat("abcdefghijklmnopqrstuvwxyz0123456789", 5).Select(s => s[new Random().Next(s.Length)]).ToArray())}.zip");
+                            var random = new Random();
+                            string zipfile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), $"maparchive_{new string(Enumerable.Repeat("abcdefghijklmnopqrstuvwxyz0123456789", 5).Select(s => s[random.Next(s.Length)]).ToArray())}.zip");
 
                             await File.WriteAllBytesAsync(zipfile, ((MemoryStream)maps.Item2).ToArray());
-                            ZipFile.ExtractToDirectory(zipfile, mapFolder);
-                            File.Delete(zipfile);
+                            try { ZipFile.ExtractToDirectory(zipfile, mapFolder); } finally { File.Delete(zipfile); }
                             await File.WriteAllTextAsync(Path.Combine(mapFolder, "checksum"), fireSystem.MapChecksum.ToString());
                         }
                         else

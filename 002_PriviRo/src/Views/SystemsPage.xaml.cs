@@ -403,6 +403,7 @@ namespace PriviRo.Views {
                     }
 
                     wsProcessing = false;
+                    if (wsDirty) UpdateCounters(); // an invalidation that came after the last check
                 });
             }
             else

@@ -46,7 +46,7 @@ namespace PriviRo.ViewModels.DataVM
 			BackupModel(new Customer());
 			PropertyChanged += CustomerVM_PropertyChanged;
 		}
-		private void CustomerVM_PropertyChanged(object sender, PropertyChangedEventArgs e) { if(e.PropertyName == "IsEditing") OnPropertyChanged("IsLegit"); }
+		private void CustomerVM_PropertyChanged(object sender, PropertyChangedEventArgs e) { if(e.PropertyName == "IsEditing") OnPropertyChanged("IsLegit"); else if(e.PropertyName == "Firstname" || e.PropertyName == "Lastname" || e.PropertyName == "Company") { OnPropertyChanged("Fullname"); OnPropertyChanged("DisplayName"); } }
 
 		public CustomerVM() : this (new Customer(), new ObservableCollection<FireSystemVM>()) { Mode = AccessMode.Create; }
 

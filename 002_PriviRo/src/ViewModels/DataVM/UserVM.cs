@@ -40,18 +40,19 @@ namespace PriviRo.ViewModels.DataVM
 				if (pstatus == PermissionStatus.Granted) {
 					MediaFile photo = await CrossMedia.Current.PickPhotoAsync();
 					if (photo != null) {
-						await App.API.SetAvatarAsync(photo.GetStream());
+						using (var photoStream = photo.GetStream())
+							await App.API.SetAvatarAsync(photoStream);
 						var response = await App.API.GetAvatarAsync(ImageType.THUMBNAIL);
 						var header = response.Item1;
 						Stream binaryData = response.Item2;
 						if (header.Successful && binaryData != null) {
 							AvatarStream = new MemoryStream(((MemoryStream)binaryData).ToArray());
-							Avatar = ImageSource.FromStream(() => binaryData);
+							Avatar = ImageSource.FromStream(() => new MemoryStream(((MemoryStream)binaryData).ToArray()));
 						}
 					}
 				}
 				IsBusy = false;
-			}, (canEx) => !IsBusy);
+			}, (canEx) => !IsBusy, (ex) => IsBusy = false);
 
 			model = new User();
 		}

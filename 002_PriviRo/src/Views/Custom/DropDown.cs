@@ -15,14 +15,14 @@ namespace PriviRo.Views
         private void DropDown_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (SelectedIndex < 0) return;
-            SelectedValue = ItemsLookup[Items[SelectedIndex]];
+            SelectedValue = ItemsLookup[SelectedIndex];
         }
 
-        private readonly System.Collections.Generic.Dictionary<string, string> ItemsLookup = new System.Collections.Generic.Dictionary<string, string>();
+        private readonly System.Collections.Generic.List<string> ItemsLookup = new System.Collections.Generic.List<string>();
 
         private void ItemsSource_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) => RefreshItems();
 
-        // Rebuilds Items (and the text -> value lookup) from the bound collection
+        // Rebuilds Items (and the value of each item at the same index) from the bound collection
         private void RefreshItems()
         {
             Items.Clear();
@@ -30,14 +30,14 @@ namespace PriviRo.Views
             if (!string.IsNullOrEmpty(DefaultText))
             {
                 Items.Add(DefaultText);
-                ItemsLookup[DefaultText] = "";
+                ItemsLookup.Add("");
             }
             if (ItemsSource is ObservableCollection<object> collection)
                 foreach (var item in collection)
                 {
                     string text = MemberText(item, DisplayMember);
                     Items.Add(text);
-                    ItemsLookup[text] = MemberText(item, ValueMember);
+                    ItemsLookup.Add(MemberText(item, ValueMember));
                 }
         }
 
