@@ -23,7 +23,7 @@ namespace PriviRo.ViewModels.DataVM
 		public string Fullname { get { return Firstname + " " + Lastname; } }
 		public string DisplayName { get { return ((!string.IsNullOrEmpty(Company) ? Company + " - " : String.Empty) + Fullname).Truncate(32, true); } }
 		public string Email { get { return model.Email; } set { model.Email = value; OnPropertyChanged("Email"); } }
-		public string Company { get { return model.Company; } set { model.Company = value; OnPropertyChanged("Company"); OnPropertyChanged("DisplayName"); } }
+		public string Company { get { return model.Company; } set { model.Company = value; OnPropertyChanged("Company"); } }
 		public string Address { get { return model.Address; } set { model.Address = value; OnPropertyChanged("Address"); } }
 		public string Phone { get { return model.Phone;  } set { model.Phone = value; OnPropertyChanged("Phone"); } }
 		public string Mobile { get { return model.Mobile; } set { model.Mobile = value; OnPropertyChanged("Mobile"); } }
